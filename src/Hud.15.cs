@@ -1,0 +1,662 @@
+using Godot;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MirNext.Protocol;
+
+namespace MirNext;
+
+/// <summary>
+/// The interface: a row of orbs, a chat box, and the bags window. Built in
+/// code rather than in the scene file, so it can be changed as easily as the
+/// rest of the client. The world reports what it knows through plain method
+/// calls and reads back what the player has asked for.
+/// </summary>
+public partial class Hud : CanvasLayer
+{
+    /// Builds the inspect window the first time it is needed.
+    void EnsureInspect()
+    {
+        // Built once; later calls find the window and do nothing.
+        if (inspectWindow != null) return;
+        var doll = new Vector2(264, 340);
+        // Screen size: the doll page plus the stat sheet beside it.
+        var screen = new Vector2(doll.X + 12 + 16 + 260 + 48, doll.Y + 156);
+        inspectWindow = Window("inspect", "Character", screen);
+        inspectWindow.Visible = false;
+        inspectWindow.AllowResize(Vector2.Zero);
+
+        // Name, level and class above the doll.
+        inspectHead = new Label
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            CustomMinimumSize = new Vector2(0, 22),
+        };
+        inspectHead.AddThemeFontSizeOverride("font_size", 13);
+        inspectHead.AddThemeColorOverride("font_color", UiSkin.Gold);
+        inspectWindow.Body.AddChild(inspectHead);
+        var body = new HBoxContainer();
+        body.AddThemeConstantOverride("separation", 12);
+        body.SizeFlagsVertical = SizeFlags.ExpandFill;
+        // Doll beside its slot frames on a page of its own.
+        inspectPage = new Control
+        {
+            CustomMinimumSize = new Vector2(doll.X + 12, doll.Y),
+            SizeFlagsHorizontal = SizeFlags.ShrinkBegin,
+            SizeFlagsVertical = SizeFlags.ShrinkBegin,
+            ClipContents = false,
+        };
+        body.AddChild(inspectPage);
+        var frameHolder = new Panel
+        {
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+        };
+        var frameSkin = new StyleBoxFlat { BgColor = new Color(0.03f, 0.025f, 0.02f) };
+        frameSkin.SetCornerRadiusAll(8);
+        frameHolder.AddThemeStyleboxOverride("panel", frameSkin);
+        frameHolder.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        inspectPage.AddChild(frameHolder);
+        // Its own viewport, oversized so the character is not cut off at the
+        // page's border.
+        var dollSize = doll + new Vector2(360, 360);
+        // The viewport is the page plus 360 each way, 624 by 700 for a 264 by 340 doll, so a
+        // character drawn past the page edge still renders.
+        var viewport = new SubViewport
+        {
+            TransparentBg = true,
+            Size = new Vector2I((int)dollSize.X, (int)dollSize.Y),
+            HandleInputLocally = false,
+            RenderTargetUpdateMode = SubViewport.UpdateMode.Always,
+            UseHdr2D = true,
+        };
+        // PagePad of 180 matches half the 360 added to the viewport, so the doll draws where it
+        // would on an unpadded page.
+        inspectDoll = new StateDoll { PagePad = new Vector2(180, 180) };
+        viewport.AddChild(inspectDoll);
+        // Shifting the container by the same 180 lines the padded viewport back up with the page;
+        // change one of these numbers and the doll slides off its slot frames.
+        var dollView = new SubViewportContainer
+        {
+            Position = new Vector2(-180, -180),
+            CustomMinimumSize = dollSize,
+            Size = dollSize,
+            Stretch = false,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+        };
+        dollView.AddChild(viewport);
+        // Added after the frame panel and before the slots, so the doll draws over the dark frame
+        // and under the slot buttons.
+        inspectPage.AddChild(dollView);
+        InspectSlot("weapon", "Weapon", new Vector2(84, 6));
+        InspectSlot("armour", "Armour", new Vector2(132, 6));
+        InspectSlot("mount", "Mount", new Vector2(224, hy(0)));
+        InspectSlot("helmet", "Helmet", new Vector2(224, hy(1)));
+        InspectSlot("necklace", "Necklace", new Vector2(224, hy(2)));
+        InspectSlot("torch", "Torch", new Vector2(224, hy(3)));
+        InspectSlot("bracelet", "Bracelet", new Vector2(12, hy(4)));
+        InspectSlot("bracelet2", "Bracelet", new Vector2(224, hy(4)));
+        InspectSlot("ring", "Ring", new Vector2(12, hy(5)));
+        InspectSlot("ring2", "Ring", new Vector2(224, hy(5)));
+        InspectSlot("amulet", "Amulet", new Vector2(12, hy(6)));
+        InspectSlot("boots", "Boots", new Vector2(65, hy(6)));
+        InspectSlot("belt", "Belt", new Vector2(118, hy(6)));
+        InspectSlot("stone", "Stone", new Vector2(171, hy(6)));
+        InspectSlot("poison", "Poison", new Vector2(224, hy(6)));
+
+        // The stat sheet beside the doll.
+        var sheet = new VBoxContainer
+        {
+            CustomMinimumSize = new Vector2(260, 0),
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill,
+        };
+        sheet.AddThemeConstantOverride("separation", 4);
+        inspectAvg = new Label { Text = "Avg item level 1" };
+        inspectAvg.AddThemeFontSizeOverride("font_size", 13);
+        inspectAvg.AddThemeColorOverride("font_color", UiSkin.Gold);
+        sheet.AddChild(inspectAvg);
+        var stats = new ScrollContainer
+        {
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
+            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            CustomMinimumSize = new Vector2(260, doll.Y - 28),
+        };
+        var statRows = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        statRows.AddThemeConstantOverride("separation", 4);
+        stats.AddChild(statRows);
+        sheet.AddChild(stats);
+        AddStatGroup(statRows, "Offense", new[] {
+            "attackPower", "spellPower", "healingPower", "accuracy",
+            "attackSpeed", "critChance", "critDamage" }, inspectStatRows);
+        AddStatGroup(statRows, "Defence", new[] {
+            "health", "mana", "defence", "magicDefence",
+            "agility", "hpRegain", "mpRegain" }, inspectStatRows);
+        AddStatGroup(statRows, "Utility", new[] { "moveSpeed", "goldFind", "potionPower" }, inspectStatRows);
+        AddElementTable(statRows, inspectElementRows);
+        AddStatGroup(statRows, "Afflictions", new[] {
+            "burnChance", "freezeChance", "poisonChance", "shockChance", "bleedChance" }, inspectStatRows);
+        body.AddChild(sheet);
+        inspectWindow.Body.AddChild(body);
+        var inspectSize = inspectWindow.Size;
+        // A window that has not been laid out yet can report a tiny size; below 80 wide its
+        // minimum size is trusted instead.
+        if (inspectSize.X < 80) inspectSize = inspectWindow.CustomMinimumSize;
+        // The chosen size never drops below the screen size worked out above, 600 by 496 for the
+        // default doll.
+        inspectWindow.SetChosenSize(new Vector2(Mathf.Max(inspectSize.X, screen.X),
+            Mathf.Max(inspectSize.Y, screen.Y)));
+        HoldOnScreen(inspectWindow);
+    }
+
+    /// <summary>
+    /// Slot buttons sit at fixed positions on the doll page and carry their slot id as metadata,
+    /// which is how a cell is found again.
+    /// </summary>
+    void InspectSlot(string slot, string tip, Vector2 at)
+    {
+        var cell = new Button
+        {
+            Position = at,
+            TooltipText = tip,
+            FocusMode = Control.FocusModeEnum.None,
+            MouseFilter = Control.MouseFilterEnum.Stop,
+        };
+        UiSkin.PaintSlot(cell);
+        cell.SetMeta("slot", slot);
+        inspectPage.AddChild(cell);
+    }
+
+    void BuildFriends()
+    {
+        var win = Window("friends", "Friends", new Vector2(360, 320));
+        win.DressContent();
+        win.Visible = false;
+        friendsBox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        friendsBox.AddThemeConstantOverride("separation", 8);
+        var scroller = new ScrollContainer
+        {
+            CustomMinimumSize = new Vector2(0, 240), SizeFlagsVertical = SizeFlags.ExpandFill,
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
+        };
+        scroller.AddChild(friendsBox);
+        win.Body.AddChild(scroller);
+        HoldOnScreen(win);
+    }
+
+    /// Whether the player already has this one befriended.
+    bool HasFriend(string name) => friendNames.Contains(name ?? "");
+
+    /// Refills the friends list.
+    public void ShowFriends(FriendState state)
+    {
+        // The name set is emptied before the null check, so HasFriend answers false for everyone
+        // if the list was never built.
+        friendNames.Clear();
+        if (friendsBox == null) return;
+        // QueueFree removes the old rows at the end of the frame, so the new rows are added beside
+        // them until then.
+        foreach (var child in friendsBox.GetChildren()) child.QueueFree();
+        if (state == null || state.Rows.Count == 0)
+        {
+            var empty = new Label
+            {
+                Text = "No friends yet. Ctrl+right-click a player to add one.",
+                AutowrapMode = TextServer.AutowrapMode.WordSmart,
+            };
+            empty.AddThemeFontSizeOverride("font_size", 12);
+            empty.AddThemeColorOverride("font_color", UiSkin.Dim);
+            friendsBox.AddChild(empty);
+        }
+        else foreach (var row in state.Rows)
+        {
+            var called = row.Name ?? "";
+            // Empty names still get a row but never count as befriended.
+            if (called.Length > 0) friendNames.Add(called);
+            var line = new HBoxContainer();
+            line.AddThemeConstantOverride("separation", 6);
+            var nameLabel = new Label
+            {
+                Text = called,
+                SizeFlagsHorizontal = SizeFlags.ExpandFill,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            nameLabel.AddThemeFontSizeOverride("font_size", 12);
+            nameLabel.AddThemeColorOverride("font_color", UiSkin.Ink);
+            var status = new Label
+            {
+                Text = row.Online ? "Online" : "Offline",
+                CustomMinimumSize = new Vector2(64, 0),
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            status.AddThemeFontSizeOverride("font_size", 12);
+            status.AddThemeColorOverride("font_color",
+                row.Online ? new Color(0.45f, 0.82f, 0.48f) : UiSkin.Dim);
+            var invite = new Button { Text = "Invite" };
+            invite.AddThemeFontSizeOverride("font_size", 11);
+            // Each row's buttons capture its own name, so pressing Invite or Whisper uses the row
+            // it sits on.
+            invite.Pressed += () => GroupInvitePressed?.Invoke(called);
+            var whisper = new Button { Text = "Whisper" };
+            whisper.AddThemeFontSizeOverride("font_size", 11);
+            whisper.Pressed += () => WhisperTo(called);
+            line.AddChild(nameLabel);
+            line.AddChild(status);
+            line.AddChild(invite);
+            line.AddChild(whisper);
+            friendsBox.AddChild(line);
+        }
+    }
+
+    public event Action RankPressed;
+    // ---- Rankings ----
+    void BuildRankings()
+    {
+        var win = Window("rank", "Rankings", new Vector2(560, 480));
+        win.DressContent();
+        win.AllowResize(Vector2.Zero);
+        win.Visible = false;
+        var refresh = win.AddHeaderButton(UiIcons.Mark("rank"), "Refresh rankings");
+        refresh.Pressed += AskRanks;
+        var filters = new HBoxContainer();
+        filters.AddThemeConstantOverride("separation", 4);
+        // AllowUnpress off keeps exactly one tab pressed, so a filter is always chosen.
+        var group = new ButtonGroup { AllowUnpress = false };
+        // The empty class id means no filter; it is the only tab pressed at the start.
+        AddRankFilter(filters, group, "All", "", true);
+        AddRankFilter(filters, group, "Warrior", "warrior", false);
+        AddRankFilter(filters, group, "Wizard", "wizard", false);
+        AddRankFilter(filters, group, "Taoist", "taoist", false);
+        AddRankFilter(filters, group, "Assassin", "assassin", false);
+        AddRankFilter(filters, group, "Archer", "archer", false);
+        win.Body.AddChild(filters);
+        win.Body.AddChild(RankHead());
+        var scroller = new ScrollContainer
+        {
+            SizeFlagsVertical = SizeFlags.ExpandFill,
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
+        };
+        rankList = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        rankList.AddThemeConstantOverride("separation", 2);
+        scroller.AddChild(rankList);
+        win.Body.AddChild(scroller);
+        HoldOnScreen(win);
+        // Painting at once leaves the window with the empty-list text rather than a blank area.
+        PaintRanks();
+    }
+
+    /// One tab of the class filter. Every tab names its class even at the
+    /// narrowest width, and the row shares the window, so six of them fill it.
+    void AddRankFilter(HBoxContainer row, ButtonGroup group, string label, string classId, bool on)
+    {
+        var tab = new Button
+        {
+            Text = label,
+            ToggleMode = true,
+            ButtonGroup = group,
+            ButtonPressed = on,
+            FocusMode = Control.FocusModeEnum.None,
+            ClipText = true,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+        };
+        tab.AddThemeFontSizeOverride("font_size", 12);
+        tab.AddThemeColorOverride("font_color", UiSkin.Ink);
+        tab.AddThemeColorOverride("font_pressed_color", UiSkin.Gold);
+        var pressed = UiSkin.Slot();
+        pressed.BorderColor = UiSkin.Gold;
+        tab.AddThemeStyleboxOverride("normal", UiSkin.Slot());
+        tab.AddThemeStyleboxOverride("hover", UiSkin.SlotHover());
+        tab.AddThemeStyleboxOverride("pressed", pressed);
+        tab.AddThemeStyleboxOverride("hover_pressed", pressed);
+        tab.Pressed += () =>
+        {
+            // The group clears the one that gives way, so reacting to every
+            // press would repaint for the tab it is about to switch off.
+            if (!tab.ButtonPressed) return;
+            rankFilter = classId;
+            PaintRanks();
+        };
+        row.AddChild(tab);
+    }
+
+    /// The column captions, drawn over the same widths the lines use so they
+    /// sit over the numbers as well as over the words.
+    static HBoxContainer RankHead()
+    {
+        var head = new HBoxContainer();
+        head.AddThemeConstantOverride("separation", 8);
+        head.AddChild(RankCaption("#", 36, UiSkin.Dim));
+        var name = RankCaption("Name", 0, UiSkin.Dim);
+        name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        head.AddChild(name);
+        head.AddChild(RankCaption("Class", 88, UiSkin.Dim));
+        head.AddChild(RankCaption("Level", 48, UiSkin.Dim));
+        return head;
+    }
+
+    static Label RankCaption(string text, float width, Color color)
+    {
+        var label = new Label { Text = text, VerticalAlignment = VerticalAlignment.Center };
+        if (width > 0) label.CustomMinimumSize = new Vector2(width, 0);
+        label.AddThemeFontSizeOverride("font_size", 12);
+        label.AddThemeColorOverride("font_color", color);
+        return label;
+    }
+
+    /// Asks for the table the window is about to show.
+    public void AskRanks()
+    {
+        // The waiting flag lets an empty list read as loading instead of as having no characters.
+        rankWaiting = true;
+        // With nothing shown yet, the list says it is loading while the board
+        // comes down.
+        if (rankRows.Count == 0) PaintRanks();
+        RankPressed?.Invoke();
+    }
+
+    /// Takes the server's table in whole and repaints.
+    public void ShowRankings(RankBoard board, string selfName)
+    {
+        rankWaiting = false;
+        rankSelf = selfName ?? "";
+        // The board replaces the old rows entirely; rows with no name are dropped, so every shown
+        // row has a name to compare.
+        rankRows.Clear();
+        if (board != null)
+            foreach (var row in board.Rows)
+                if (row != null && !string.IsNullOrEmpty(row.Name)) rankRows.Add(row);
+        PaintRanks();
+    }
+
+    void PaintRanks()
+    {
+        if (rankList == null) return;
+        foreach (var child in rankList.GetChildren()) child.QueueFree();
+        var shown = new List<RankRow>();
+        foreach (var row in rankRows)
+        {
+            // The filter compares class ids without regard to case, so "Warrior" and "warrior"
+            // match.
+            if (rankFilter.Length > 0
+                && !string.Equals(row.ClassId, rankFilter, StringComparison.OrdinalIgnoreCase)) continue;
+            shown.Add(row);
+        }
+        // Level first, then experience, then name, so the order never flickers
+        // between two rows that are level with each other.
+        shown.Sort((a, b) =>
+        {
+            var level = b.Level.CompareTo(a.Level);
+            if (level != 0) return level;
+            var xp = b.Xp.CompareTo(a.Xp);
+            if (xp != 0) return xp;
+            return string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase);
+        });
+        if (shown.Count == 0)
+        {
+            var empty = new Label
+            {
+                Text = rankRows.Count == 0 && rankWaiting ? "Loading rankings…"
+                    : rankFilter.Length == 0 ? "No characters yet."
+                    : "No characters of this class.",
+                AutowrapMode = TextServer.AutowrapMode.WordSmart,
+            };
+            empty.AddThemeFontSizeOverride("font_size", 12);
+            empty.AddThemeColorOverride("font_color", UiSkin.Dim);
+            rankList.AddChild(empty);
+            return;
+        }
+        // Places count from 1 in the filtered order, so a class tab renumbers its own players from
+        // 1.
+        for (var i = 0; i < shown.Count; i++) rankList.AddChild(RankLine(i + 1, shown[i]));
+    }
+
+    /// One stand: place, a presence light, name, class and level. The player's
+    /// own row takes the gold, and a right click fetches the read-only
+    /// character sheet, the same request the player list makes.
+    Control RankLine(int place, RankRow row)
+    {
+        // The player's own row is matched by name without regard to case and takes gold over the
+        // online and offline colours.
+        var self = string.Equals(row.Name, rankSelf, StringComparison.OrdinalIgnoreCase);
+        var ink = self ? UiSkin.Gold : row.Online ? UiSkin.Ink : UiSkin.Dim;
+        var line = new HBoxContainer();
+        line.AddThemeConstantOverride("separation", 8);
+        // Places 1, 2 and 3 get their own colours; every other place is dim.
+        var rank = place switch
+        {
+            1 => UiSkin.Gold,
+            2 => new Color(0.78f, 0.78f, 0.82f),
+            3 => new Color(0.72f, 0.52f, 0.32f),
+            _ => UiSkin.Dim,
+        };
+        line.AddChild(RankCaption(place.ToString(), 36, rank));
+        // The presence light beside the name, green while that name is signed in.
+        var nameRow = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        nameRow.AddThemeConstantOverride("separation", 6);
+        var presence = new Label
+        {
+            Text = "●",
+            VerticalAlignment = VerticalAlignment.Center,
+            TooltipText = row.Online ? "Online" : "Offline",
+        };
+        presence.AddThemeFontSizeOverride("font_size", 11);
+        presence.AddThemeColorOverride("font_color",
+            row.Online ? new Color(0.45f, 0.82f, 0.48f) : new Color(0.45f, 0.42f, 0.36f));
+        nameRow.AddChild(presence);
+        var name = RankCaption(row.Name, 0, ink);
+        name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        name.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+        nameRow.AddChild(name);
+        line.AddChild(nameRow);
+        line.AddChild(RankCaption(ClassTitle(row.ClassId), 88, ink));
+        var level = RankCaption(row.Level.ToString(), 48, ink);
+        level.HorizontalAlignment = HorizontalAlignment.Right;
+        line.AddChild(level);
+        var characterId = row.CharacterId;
+        // A zero id marks a row that cannot be inspected, so it gets no cursor, tooltip or click.
+        if (characterId != 0)
+        {
+            // The labels step out of the way so the click lands on the line.
+            line.MouseDefaultCursorShape = Control.CursorShape.PointingHand;
+            line.TooltipText = "Inspect";
+            // Children are set to ignore the mouse before the line stops it, so a right click
+            // anywhere on the row reaches its handler.
+            PassClicks(line);
+            line.MouseFilter = Control.MouseFilterEnum.Stop;
+            line.GuiInput += (InputEvent @event) =>
+            {
+                if (@event is InputEventMouseButton button && button.Pressed
+                    && button.ButtonIndex == MouseButton.Right)
+                {
+                    LookPressed?.Invoke(characterId);
+                    // The event is accepted so the right click does not fall through to the world
+                    // behind the window.
+                    line.AcceptEvent();
+                }
+            };
+        }
+        return line;
+    }
+
+    static void PassClicks(Control node)
+    {
+        foreach (var child in node.GetChildren())
+            if (child is Control control)
+            {
+                control.MouseFilter = Control.MouseFilterEnum.Ignore;
+                PassClicks(control);
+            }
+    }
+    public event Action InventoryGoldPressed;
+    public event Action BankGoldPressed;
+    public event Action DepositGoldPressed;
+    public event Action WithdrawGoldPressed;
+    public event Action<bool, int> GoldConfirmed;
+    public event Action<int> GoldDropped;
+    /// Tab, slot, picked up item, add to stack.
+    public event Action<int, int, ulong, bool> StorageClicked;
+    public event Action<int> BuySlotsPressed;
+    public event Action BuyTabPressed;
+    public event Action HomePressed;
+    public event Action StorageClosed;
+
+    // ---- Carrying the split gold ----
+
+    /// Whether the cursor holds the split gold.
+    public bool HoldingGold => holdingGold;
+    /// Where that hold began, "inventory" or "bank".
+    public string GoldFrom => goldFrom ?? "";
+
+    /// Puts the split gold on the cursor.
+    public void ShowGoldHold(string from)
+    {
+        // Holding gold clears any held belt entry or item, so only one thing is ever on the
+        // cursor.
+        beltHold = false;
+        heldItemId = 0;
+        holdingGold = true;
+        goldFrom = from ?? "";
+        // Any source but "bank" is shown as pocket gold.
+        ShowCursor(UiIcons.Gold(), from == "bank" ? "Stored gold" : "Gold");
+    }
+
+    // ---- Storage ----
+    /// Whether the storage window is the one on screen.
+    public bool StorageOpen => windows.TryGetValue("storage", out var win) && win.Visible;
+
+    /// Which bank page is showing.
+    public int StorageTab => storageTab;
+
+    /// Asks how much gold to put in or take out.
+    public void PromptGold(bool deposit, int available)
+    {
+        goldAsk = deposit ? "deposit" : "withdraw";
+        promptDeposit = deposit;
+        // Only one gold prompt shows at a time; the bags prompt is hidden before the bank's is
+        // shown.
+        if (inventoryGoldPrompt != null) inventoryGoldPrompt.Visible = false;
+        ShowGoldAsk(goldPrompt, goldPromptTitle, goldAmount,
+            deposit ? "Deposit how much?" : "Withdraw how much?", available);
+    }
+
+    /// Asks how much gold to drop: in the bank's prompt while the bank is
+    /// open, otherwise in the bags window, which is opened for it.
+    public void PromptDrop(int available)
+    {
+        goldAsk = "drop";
+        if (StorageOpen)
+        {
+            if (inventoryGoldPrompt != null) inventoryGoldPrompt.Visible = false;
+            ShowGoldAsk(goldPrompt, goldPromptTitle, goldAmount, "Drop how much?", available);
+        }
+        else
+        {
+            if (goldPrompt != null) goldPrompt.Visible = false;
+            // The bags window is opened first so the prompt inside it can be seen.
+            Open("inventory");
+            ShowGoldAsk(inventoryGoldPrompt, inventoryGoldTitle, inventoryGoldAmount,
+                "Drop how much?", available);
+        }
+    }
+
+    /// The prompt for gold in the pocket, shown in the bags window.
+    public Control InventoryGoldAsk()
+    {
+        // Each call makes a new prompt and replaces the stored one, so this is meant to be called
+        // once, when the bags window is built.
+        inventoryGoldPrompt = new VBoxContainer { Visible = false };
+        inventoryGoldPrompt.AddThemeConstantOverride("separation", 4);
+        inventoryGoldTitle = ScriptLabel("Drop how much?");
+        inventoryGoldPrompt.AddChild(inventoryGoldTitle);
+        inventoryGoldAmount = new LineEdit { PlaceholderText = "Amount" };
+        UiSkin.PaintField(inventoryGoldAmount);
+        inventoryGoldAmount.TextSubmitted += (_) => ConfirmGold();
+        inventoryGoldPrompt.AddChild(inventoryGoldAmount);
+        var row = new HBoxContainer();
+        row.AddThemeConstantOverride("separation", 6);
+        var confirm = ScriptButton("Confirm");
+        confirm.Pressed += ConfirmGold;
+        var cancel = ScriptButton("Cancel");
+        cancel.Pressed += () => inventoryGoldPrompt.Visible = false;
+        row.AddChild(confirm);
+        row.AddChild(cancel);
+        inventoryGoldPrompt.AddChild(row);
+        return inventoryGoldPrompt;
+    }
+
+    /// Puts a gold prompt on screen, filled in with the available amount.
+    static void ShowGoldAsk(VBoxContainer box, Label title, LineEdit field, string heading, int available)
+    {
+        if (box == null) return;
+        box.Visible = true;
+        if (title != null) title.Text = heading;
+        if (field == null) return;
+        // A negative amount is shown as 0; the text is selected so typing replaces it.
+        field.Text = Math.Max(0, available).ToString();
+        field.GrabFocus();
+        field.SelectAll();
+    }
+
+    public void Open(string id)
+    {
+        // A player with no guild gets the search and create page rather than an
+        // empty roster.
+        if (id == "guild" && !InGuild)
+        {
+            ShowNoGuild();
+            return;
+        }
+        if (!windows.TryGetValue(id, out var win)) return;
+        // The bank is moved before it is shown, so it never appears for a frame in its old place.
+        if (id == "storage") ParkStorage(win);
+        win.Visible = true;
+        RaiseWindow(win);
+    }
+
+    /// Shuts the bank window without telling the server.
+    public void CloseStorage()
+    {
+        // Closing an already hidden or unmade bank does nothing.
+        if (!windows.TryGetValue("storage", out var win) || !win.Visible) return;
+        win.Visible = false;
+    }
+
+    /// Moves the bank window clear of the left side of the screen if it sits
+    /// there in the upper part of the view.
+    static void ParkStorage(UiWindow window)
+    {
+        // The bank is pushed to x = 452 only while it overlaps the left band (x < 452) in the
+        // upper part (y < 560); its height is kept but never above 8, so a window at (100, -20)
+        // lands at (452, 8).
+        if (window.Position.X < 452f && window.Position.Y < 560f)
+            window.Position = new Vector2(452f, Mathf.Max(8f, window.Position.Y));
+    }
+
+    /// Takes the bank's state from the server and repaints the storage page.
+    public void ShowStorage(StorageState state, GameData data)
+    {
+        // State is ignored until the storage cells exist, so nothing sent before the window is
+        // built is kept.
+        if (state == null || storageCells == null) return;
+        storageState = state;
+        shownData = data;
+        // The bank copies the pocket gold text shown in the bags window rather than working out
+        // its own.
+        if (storageBagGold != null && goldLabel != null) storageBagGold.Text = goldLabel.Text;
+        PaintStorage();
+    }
+
+    /// Repaints the bank from the last state the server sent.
+    public void RefreshStorage() => PaintStorage();
+
+    /// Records the home point and when it can next be used, and refreshes
+    /// its button.
+    public void SetHome(string name, long readyUnix)
+    {
+        // An empty name keeps the last home name, while the ready time is always replaced.
+        if (!string.IsNullOrEmpty(name)) homeName = name;
+        homeReadyUnix = readyUnix;
+        RefreshHomeButton();
+    }
+}
