@@ -1,5 +1,4 @@
 using Godot;
-using MirNext.Proto;
 using System;
 using System.Linq;
 

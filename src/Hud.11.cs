@@ -28,13 +28,13 @@ public partial class Hud : CanvasLayer
             CustomMinimumSize = new Vector2(56f, 56f),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         preview.AddChild(itemPreview);
         itemDetail = new Label
         {
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         itemDetail.AddThemeFontSizeOverride("font_size", 12);
         itemDetail.AddThemeColorOverride("font_color", UiSkin.Dim);
@@ -165,7 +165,7 @@ public partial class Hud : CanvasLayer
         bag.Visible = false;
         // MouseFilter Stop lets the row take clicks even though its icon and label ignore the
         // mouse. The clicks land on the container itself.
-        HBoxContainer money = new() { MouseFilter = MouseFilterEnum.Stop, TooltipText = "Click, then drop it on the ground or on the gold in storage." };
+        HBoxContainer money = new() { MouseFilter = Control.MouseFilterEnum.Stop, TooltipText = "Click, then drop it on the ground or on the gold in storage." };
         money.AddThemeConstantOverride("separation", 6);
         money.GuiInput += @event =>
         {
@@ -177,10 +177,10 @@ public partial class Hud : CanvasLayer
             Texture = UiIcons.Gold(),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         money.AddChild(icon);
-        goldLabel = new Label { Text = "0", MouseFilter = MouseFilterEnum.Ignore };
+        goldLabel = new Label { Text = "0", MouseFilter = Control.MouseFilterEnum.Ignore };
         goldLabel.AddThemeFontSizeOverride("font_size", 13);
         goldLabel.AddThemeColorOverride("font_color", UiSkin.Gold);
         money.AddChild(goldLabel);
@@ -266,9 +266,9 @@ public partial class Hud : CanvasLayer
         book.Body.AddChild(spellClassPick);
         // The list is named so that code elsewhere can find it by name inside the scroll
         // container.
-        VBoxContainer list = new() { Name = "SpellList", SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        VBoxContainer list = new() { Name = "SpellList", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         list.AddThemeConstantOverride("separation", 8);
-        ScrollContainer scroll = new() { CustomMinimumSize = new Vector2(0f, 280f), SizeFlagsVertical = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
+        ScrollContainer scroll = new() { CustomMinimumSize = new Vector2(0f, 280f), SizeFlagsVertical = Control.SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
         scroll.AddChild(list);
         book.Body.AddChild(scroll);
     }
@@ -303,11 +303,6 @@ public partial class Hud : CanvasLayer
             TooltipText = "Corner map (M). Turn this off and run: the frame time stays flat if rebuilding that picture was the hitch.",
         };
         Compact(minimapToggle);
-        minimapToggle.Toggled += on =>
-        {
-            MapViewOptions.SetMinimap(on);
-            MinimapToggled?.Invoke(on);
-        };
         displayPage.AddChild(minimapToggle);
 
         ArtOptions.Load();
@@ -343,18 +338,13 @@ public partial class Hud : CanvasLayer
             MaxValue = 100,
             Step = 1,
             Value = Mathf.Round(UiLook.PanelOpacity * 100f),
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0f, 22f),
             TooltipText = "How solid see-through windows such as chat are.",
         };
         Label opacityValue = CompactLabel($"{Mathf.RoundToInt(UiLook.PanelOpacity * 100f)}%");
         opacityValue.CustomMinimumSize = new Vector2(40f, 0f);
         opacityValue.HorizontalAlignment = HorizontalAlignment.Right;
-        opacity.ValueChanged += value =>
-        {
-            UiLook.SetPanelOpacity((float)value / 100f);
-            opacityValue.Text = $"{Mathf.RoundToInt((float)value)}%";
-        };
         opacityRow.AddChild(opacity);
         opacityRow.AddChild(opacityValue);
         displayPage.AddChild(opacityRow);
@@ -379,31 +369,22 @@ public partial class Hud : CanvasLayer
         Button bindings = new() { Text = "Key bindings", Icon = UiIcons.Mark("key"), Alignment = HorizontalAlignment.Left };
         UiSkin.FitIcon(bindings, 18);
         Compact(bindings);
-        bindings.Pressed += ShowKeyBindings;
+        WireOptions(minimapToggle, opacity, opacityValue, bindings);
         controlsPage.AddChild(bindings);
         Button lockAll = new Button { Text = "Lock all windows", Icon = UiIcons.Lock(false), Alignment = HorizontalAlignment.Left };
         UiSkin.FitIcon(lockAll, 18);
         Compact(lockAll);
-        lockAll.Pressed += () =>
-        {
-            // ToggleAllLocks returns the new state, and the button label shows the action the next
-            // press will take.
-            bool locked = UiWindow.ToggleAllLocks();
-            lockAll.Icon = UiIcons.Lock(locked);
-            lockAll.Text = locked ? "Unlock all windows" : "Lock all windows";
-        };
         controlsPage.AddChild(lockAll);
         bar2Toggle = new CheckButton { Text = "Spell bar 2", TooltipText = "Ctrl+F1–F9" };
         bar3Toggle = new CheckButton { Text = "Spell bar 3", TooltipText = "Shift+F1–F9" };
         Compact(bar2Toggle);
         Compact(bar3Toggle);
-        // Both toggles are wired through the Button base type. Index 0 is bar 2 and index 1 is bar
-        // 3.
-        Button bar2 = bar2Toggle, bar3 = bar3Toggle;
-        bar2.Toggled += on => PlayBarExtraRequested?.Invoke(0, on);
-        bar3.Toggled += on => PlayBarExtraRequested?.Invoke(1, on);
-        controlsPage.AddChild(bar2);
-        controlsPage.AddChild(bar3);
+        var wiring = new au { pz = this, window = coWindow, tabs = coTabs, bar2 = bar2Toggle, bar3 = bar3Toggle, lockAll = lockAll };
+        lockAll.Pressed += wiring.ToggleLockAll;
+        bar2Toggle.Toggled += wiring.OnBar2Toggled;
+        bar3Toggle.Toggled += wiring.OnBar3Toggled;
+        controlsPage.AddChild(bar2Toggle);
+        controlsPage.AddChild(bar3Toggle);
 
         VBoxContainer sessionPage = TabPage(coTabs, "Session", false, false);
         staffButton = new Button { Text = "Gamemaster", Icon = UiIcons.Mark("character"), Alignment = HorizontalAlignment.Left, Visible = false };
@@ -413,58 +394,52 @@ public partial class Hud : CanvasLayer
         {
             // The quest tracker is hidden before the gamemaster view opens.
             questTrack.Visible = false;
-            GmRequested?.Invoke();
+            wiring.OpenStaff();
         };
         sessionPage.AddChild(staffButton);
         Button logout = new() { Text = "Log out", Icon = UiIcons.Mark("door"), Alignment = HorizontalAlignment.Left };
         UiSkin.FitIcon(logout, 18);
         Compact(logout);
-        logout.Pressed += () =>
-        {
-            // The logout event fires before the scene reloads or the game quits, so its handlers
-            // run while the current scene still exists.
-            LogoutRequested?.Invoke();
-            GetTree().ReloadCurrentScene();
-        };
+        logout.Pressed += wiring.OnSignOut;
         sessionPage.AddChild(logout);
         Button exit = new() { Text = "Exit game", Icon = UiIcons.Mark("exit"), Alignment = HorizontalAlignment.Left };
         UiSkin.FitIcon(exit, 18);
         Compact(exit);
-        exit.Pressed += () => { LogoutRequested?.Invoke(); GetTree().Quit(); };
+        exit.Pressed += wiring.OnExit;
         sessionPage.AddChild(exit);
 
         VBoxContainer socialPage = TabPage(coTabs, "Social", false, false);
         PartyViewOptions.Load();
-        // Invites start as accepted here and are not loaded from saved options. The game gets a
-        // GuildInvites or GroupInvites event only when the user toggles one.
+        // Invites start as accepted here and are not loaded from saved options. The game hears of
+        // one only when the user toggles it.
         guildInviteToggle = new CheckButton { Text = "Guild invites", ButtonPressed = true };
         Compact(guildInviteToggle);
-        guildInviteToggle.Toggled += on => GuildInvites?.Invoke(on);
+        guildInviteToggle.Toggled += wiring.OnGuildInvitesToggled;
         socialPage.AddChild(guildInviteToggle);
         groupInviteToggle = new CheckButton { Text = "Group invites", ButtonPressed = true };
         Compact(groupInviteToggle);
-        groupInviteToggle.Toggled += on => GroupInvites?.Invoke(on);
+        groupInviteToggle.Toggled += wiring.OnGroupInvitesToggled;
         socialPage.AddChild(groupInviteToggle);
         CheckButton showOwnPets = new() { Text = "Show own pets/summons in party UI", ButtonPressed = PartyViewOptions.Own };
         Compact(showOwnPets);
-        showOwnPets.Toggled += on => PartyViewOptions.SetOwn(on);
+        showOwnPets.Toggled += wiring.OnOnlyOwnToggled;
         socialPage.AddChild(showOwnPets);
         CheckButton showPartyPets = new() { Text = "Show party pets/summons in party UI", ButtonPressed = PartyViewOptions.Party };
         Compact(showPartyPets);
-        showPartyPets.Toggled += on => PartyViewOptions.SetParty(on);
+        showPartyPets.Toggled += wiring.OnOnlyPartyToggled;
         socialPage.AddChild(showPartyPets);
         CheckButton bareUi = new() { Text = "Hide party and target UI background", ButtonPressed = PartyViewOptions.Bare };
         Compact(bareUi);
-        bareUi.Toggled += on => PartyViewOptions.SetBare(on);
+        bareUi.Toggled += wiring.OnBarePartyToggled;
         socialPage.AddChild(bareUi);
         // Applies the loaded party options to the party UI right away, not only when a toggle
         // changes.
         ApplyPartyChrome();
         BuildKeyBindings();
         // Switching tabs or showing the window raises it above other windows, so the options stay
-        // on top while in use.
-        coTabs.TabChanged += _ => UiWindow.BringForward(coWindow);
-        coWindow.VisibilityChanged += () => { if (coWindow.Visible) UiWindow.BringForward(coWindow); };
+        // on top while in use, and fits it to the tab.
+        coTabs.TabChanged += tab => { RaiseWindow(coWindow); wiring.OnTabChanged(tab); };
+        coWindow.VisibilityChanged += () => { if (coWindow.Visible) { RaiseWindow(coWindow); wiring.OnWindowShown(); } };
         HoldOnScreen(coWindow);
     }
 
@@ -479,15 +454,15 @@ public partial class Hud : CanvasLayer
         Button openLog = questTrack.AddHeaderButton(UiIcons.Mark("list"), "Open the quest log");
         openLog.Pressed += OpenQuestLog;
         HoldOnScreen(questTrack);
-        ScrollContainer trackScroll = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
-        questTrackRows = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        ScrollContainer trackScroll = new() { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
+        questTrackRows = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         questTrackRows.AddThemeConstantOverride("separation", 6);
         trackScroll.AddChild(questTrackRows);
         questTrack.Body.AddChild(trackScroll);
         UiWindow quests = Window("quests", "Quests", new Vector2(380, 440f), true);
         quests.Visible = false;
-        ScrollContainer scroll = new() { CustomMinimumSize = new Vector2(340, 340f), SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
-        questRows = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        ScrollContainer scroll = new() { CustomMinimumSize = new Vector2(340, 340f), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
+        questRows = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         questRows.AddThemeConstantOverride("separation", 8);
         questEmpty = new Label { Text = "No active quests." };
         questEmpty.AddThemeFontOverride("font", UiSkin.RegularFont());

@@ -346,7 +346,7 @@ public partial class Hud : CanvasLayer
         Label key = UiSkin.Badge(btn, "Key");
         // Each group of nine slots gets its own key colour: 0–8 default, 9–17 blue, 18–26 amber.
         // Any later slot falls back to the default.
-        key.AddThemeColorOverride("font_color", index / 9 switch
+        key.AddThemeColorOverride("font_color", (index / 9) switch
         {
             1 => new Color(0.7f, 0.84f, 1f),
             2 => new Color(1f, 0.86f, 0.6f),

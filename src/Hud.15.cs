@@ -30,7 +30,7 @@ public partial class Hud : CanvasLayer
         inspectHead = new Label
         {
             HorizontalAlignment = HorizontalAlignment.Center,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0, 22),
         };
         inspectHead.AddThemeFontSizeOverride("font_size", 13);
@@ -38,13 +38,13 @@ public partial class Hud : CanvasLayer
         inspectWindow.Body.AddChild(inspectHead);
         var body = new HBoxContainer();
         body.AddThemeConstantOverride("separation", 12);
-        body.SizeFlagsVertical = SizeFlags.ExpandFill;
+        body.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
         // Doll beside its slot frames on a page of its own.
         inspectPage = new Control
         {
             CustomMinimumSize = new Vector2(doll.X + 12, doll.Y),
-            SizeFlagsHorizontal = SizeFlags.ShrinkBegin,
-            SizeFlagsVertical = SizeFlags.ShrinkBegin,
+            SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
+            SizeFlagsVertical = Control.SizeFlags.ShrinkBegin,
             ClipContents = false,
         };
         body.AddChild(inspectPage);
@@ -108,8 +108,8 @@ public partial class Hud : CanvasLayer
         var sheet = new VBoxContainer
         {
             CustomMinimumSize = new Vector2(260, 0),
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
         };
         sheet.AddThemeConstantOverride("separation", 4);
         inspectAvg = new Label { Text = "Avg item level 1" };
@@ -119,11 +119,11 @@ public partial class Hud : CanvasLayer
         var stats = new ScrollContainer
         {
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(260, doll.Y - 28),
         };
-        var statRows = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var statRows = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         statRows.AddThemeConstantOverride("separation", 4);
         stats.AddChild(statRows);
         sheet.AddChild(stats);
@@ -173,11 +173,11 @@ public partial class Hud : CanvasLayer
         var win = Window("friends", "Friends", new Vector2(360, 320));
         win.DressContent();
         win.Visible = false;
-        friendsBox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        friendsBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         friendsBox.AddThemeConstantOverride("separation", 8);
         var scroller = new ScrollContainer
         {
-            CustomMinimumSize = new Vector2(0, 240), SizeFlagsVertical = SizeFlags.ExpandFill,
+            CustomMinimumSize = new Vector2(0, 240), SizeFlagsVertical = Control.SizeFlags.ExpandFill,
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
         };
         scroller.AddChild(friendsBox);
@@ -219,7 +219,7 @@ public partial class Hud : CanvasLayer
             var nameLabel = new Label
             {
                 Text = called,
-                SizeFlagsHorizontal = SizeFlags.ExpandFill,
+                SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             nameLabel.AddThemeFontSizeOverride("font_size", 12);
@@ -274,10 +274,10 @@ public partial class Hud : CanvasLayer
         win.Body.AddChild(RankHead());
         var scroller = new ScrollContainer
         {
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
         };
-        rankList = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        rankList = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         rankList.AddThemeConstantOverride("separation", 2);
         scroller.AddChild(rankList);
         win.Body.AddChild(scroller);
@@ -298,7 +298,7 @@ public partial class Hud : CanvasLayer
             ButtonPressed = on,
             FocusMode = Control.FocusModeEnum.None,
             ClipText = true,
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         tab.AddThemeFontSizeOverride("font_size", 12);
         tab.AddThemeColorOverride("font_color", UiSkin.Ink);
@@ -328,7 +328,7 @@ public partial class Hud : CanvasLayer
         head.AddThemeConstantOverride("separation", 8);
         head.AddChild(RankCaption("#", 36, UiSkin.Dim));
         var name = RankCaption("Name", 0, UiSkin.Dim);
-        name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         head.AddChild(name);
         head.AddChild(RankCaption("Class", 88, UiSkin.Dim));
         head.AddChild(RankCaption("Level", 48, UiSkin.Dim));
@@ -432,7 +432,7 @@ public partial class Hud : CanvasLayer
         };
         line.AddChild(RankCaption(place.ToString(), 36, rank));
         // The presence light beside the name, green while that name is signed in.
-        var nameRow = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var nameRow = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         nameRow.AddThemeConstantOverride("separation", 6);
         var presence = new Label
         {
@@ -445,7 +445,7 @@ public partial class Hud : CanvasLayer
             row.Online ? new Color(0.45f, 0.82f, 0.48f) : new Color(0.45f, 0.42f, 0.36f));
         nameRow.AddChild(presence);
         var name = RankCaption(row.Name, 0, ink);
-        name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         name.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
         nameRow.AddChild(name);
         line.AddChild(nameRow);

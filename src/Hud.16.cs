@@ -21,7 +21,6 @@ public partial class Hud : CanvasLayer
         // with the rest.
         var window = Window("storage", "Storage", new Vector2(820, 480), resizable: true);
         window.Visible = false;
-        window.AllowResize(default);
 
         // In the overrides on purpose, not the theme: this tree is reparented
         // onto the HUD afterwards, and a theme set while it had no screen above
@@ -502,8 +501,8 @@ public partial class Hud : CanvasLayer
     /// <summary>Paints both cards: yourself in the party frame, the target in its own.</summary>
     public void ShowUnits(UnitView self, UnitView? target)
     {
-        Paint(partyWindow, partyCard, self, party: true);
-        Paint(targetWindow, targetCard, target, party: false);
+        Paint(partyWindow, partyCard, self, required: true);
+        Paint(targetWindow, targetCard, target, required: false);
     }
 
     /// <summary>

@@ -212,8 +212,8 @@ public partial class Hud : CanvasLayer
 
     string shownGlow = "";
 
-    /// <summary>Per spell: server-sent tick when cast allowed + spell GCD end.</summary>
-    readonly Dictionary<int, (ulong Ready, ulong Gcd)> cooldowns = new();
+    /// <summary>Per spell: the tick the cooldown began and the server-sent tick it ends.</summary>
+    readonly Dictionary<int, (ulong start, ulong end)> cooldowns = new();
 
     // ------------------------------------------------------------ bars
 

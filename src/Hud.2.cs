@@ -143,7 +143,7 @@ public partial class Hud : CanvasLayer
 
     private Control MemberFrame(PartyMember member, int font, int bar, float scale)
     {
-        var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         row.AddThemeConstantOverride("separation", 6);
         row.AddChild(Avatar(Mark(member.ClassId, member.Name), font, Math.Max(22f, 28f * scale)));
 
@@ -157,7 +157,7 @@ public partial class Hud : CanvasLayer
 
     private Control PetFrame(PartyCompanion pet, int font, int bar, bool mine)
     {
-        var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         row.AddThemeConstantOverride("separation", 4);
         // An empty pet name shows a dot instead of an initial.
         string init = string.IsNullOrEmpty(pet.Name) ? "·" : pet.Name.Substring(0, 1).ToUpperInvariant();
@@ -175,7 +175,7 @@ public partial class Hud : CanvasLayer
             plate.TooltipText = liveBars[liveBars.Count - 1].Tip;
         }
         if (mine) BindPetMenu(plate, pet.Id);
-        var indent = new MarginContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var indent = new MarginContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         indent.AddThemeConstantOverride("margin_left", 18);
         indent.AddChild(plate);
         return indent;
@@ -223,7 +223,7 @@ public partial class Hud : CanvasLayer
             CustomMinimumSize = new Vector2(size, size),
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter,
             SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         var style = new StyleBoxFlat
         {
@@ -239,7 +239,7 @@ public partial class Hud : CanvasLayer
             Text = mark,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         label.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         label.AddThemeFontSizeOverride("font_size", Math.Max(8, font - 1));
@@ -261,7 +261,7 @@ public partial class Hud : CanvasLayer
         style.SetCornerRadiusAll(6);
         var plate = new PanelContainer
         {
-            MouseFilter = MouseFilterEnum.Stop,
+            MouseFilter = Control.MouseFilterEnum.Stop,
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
             SizeFlagsVertical = Control.SizeFlags.ShrinkBegin,
         };
@@ -280,10 +280,10 @@ public partial class Hud : CanvasLayer
     {
         var col = new VBoxContainer
         {
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         col.AddThemeConstantOverride("separation", 1);
-        var title = new Label { MouseFilter = MouseFilterEnum.Ignore };
+        var title = new Label { MouseFilter = Control.MouseFilterEnum.Ignore };
         title.AddThemeFontSizeOverride("font_size", font);
         title.AddThemeColorOverride("font_color", UiSkin.Ink);
         col.AddChild(PartyChip(title));
@@ -297,7 +297,7 @@ public partial class Hud : CanvasLayer
             mpBar = new VitalBar(UiSkin.Mana, width, Math.Max(5, bar - 2));
             col.AddChild(mpBar);
         }
-        var icons = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var icons = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         icons.AddThemeConstantOverride("separation", 2);
         col.AddChild(PartyChip(icons));
 
@@ -373,7 +373,7 @@ public partial class Hud : CanvasLayer
                 CustomMinimumSize = new Vector2(size, size),
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
-                MouseFilter = MouseFilterEnum.Ignore,
+                MouseFilter = Control.MouseFilterEnum.Ignore,
                 TooltipText = AuraLook.Title(aura.Name),
             });
         }
@@ -393,7 +393,7 @@ public partial class Hud : CanvasLayer
             ContentMarginBottom = 1,
         };
         style.SetCornerRadiusAll(4);
-        var chip = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var chip = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         chip.AddThemeStyleboxOverride("panel", style);
         chip.AddChild(child);
         return chip;

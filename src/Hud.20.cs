@@ -7,8 +7,15 @@ namespace MirNext;
 
 public partial class Hud : CanvasLayer
 {
+    // The Options window's handlers (BuildOptions).
     private sealed partial class au
     {
+        internal Hud pz = null!;
+        internal UiWindow? window;
+        internal TabContainer? tabs;
+        internal CheckButton? bar2, bar3;
+        internal Button? lockAll;
+
         internal void ToggleLockAll()
         {
             // True when at least one window is unlocked; one click then locks all of them,

@@ -8,41 +8,6 @@ namespace MirNext;
 // Built in code so it shares the lobby's look (UiSkin) rather than a scene.
 public partial class Hud : CanvasLayer
 {
-    private CheckButton groupInviteToggle;
-    /// <summary>Guild rank bit for collecting guild tax.</summary>
-    private const int PermTax = 32;
-    private Label guildHead;
-    private Label guildNote;
-    private RichTextLabel guildChat;
-    private LineEdit guildChatInput;
-    private VBoxContainer guildRoster;
-    private VBoxContainer guildBoard;
-    private VBoxContainer guildLog;
-    private GridContainer guildGrid;
-    private Label guildGold;
-    private UiWindow guildNameWindow;
-    private UiWindow guildGate;
-    private Label guildGateInvite;
-    private Control guildGatePending;
-    private CheckButton guildInviteToggle;
-    private Label guildLevelLabel;
-    private ExpMeter guildXpBar;
-    private Label guildXpText;
-    private Label guildTaxLabel;
-    private LineEdit guildTaxInput;
-    private Button guildTaxSet;
-    private VBoxContainer guildBlessings;
-    private VBoxContainer guildAllies;
-    private VBoxContainer guildWars;
-    private LineEdit guildDiplomacyName;
-    private Button guildWithdrawGold;
-    private Control guildInviteRow;
-    private Control guildPending;
-    private Protocol.GuildState shownGuild;
-    private int guildTab;
-
-    public bool GuildOpen => shownGuild is { Id: > 0 };
-
     private void PaintGuildGate()
     {
         // The gate's invitation text and Accept/Decline controls appear only while the shown state
@@ -57,11 +22,6 @@ public partial class Hud : CanvasLayer
     }
 
     // --- Guild window content ------------------------------------------
-
-    private const int ActionBottomPad = 12;
-    private const int ActionSeat = 10;
-    private readonly List<ulong> guildSelected = new();
-    private readonly Dictionary<string, UiWindow> windows = new();
 
     // MarginContainer keeps the window's padding around each page.
     private static Godot.VBoxContainer GuildPage(TabContainer tabs, string title)

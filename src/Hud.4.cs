@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using MirNext.Protocol;
-using MirArt;
 
 namespace MirNext;
 
@@ -33,7 +32,7 @@ public partial class Hud : CanvasLayer
             pick.Toggled += on => { var key = (ulong)id; if (on) guildSelected.Add(key); else guildSelected.Remove(key); };
             row.AddChild(pick);
             row.AddChild(new ColorRect { Color = member.Online ? new Color(0.35f, 0.75f, 0.4f, 1f) : new Color(0.35f, 0.32f, 0.28f, 1f), CustomMinimumSize = new Vector2(8, 8) });
-            var label = new Label { Text = member.Name + "  Lv " + member.Level + "  " + member.Rank + (member.Online ? "" : "  offline"), SizeFlagsHorizontal = SizeFlags.ExpandFill };
+            var label = new Label { Text = member.Name + "  Lv " + member.Level + "  " + member.Rank + (member.Online ? "" : "  offline"), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
             label.AddThemeColorOverride("font_color", member.Online ? UiSkin.Ink : UiSkin.Dim);
             row.AddChild(label);
@@ -118,7 +117,7 @@ public partial class Hud : CanvasLayer
         string status = active ? "Active until " + DateTimeOffset.FromUnixTimeSeconds(state.BuffUntilUnix).ToLocalTime().ToString("HH:mm") : "Not active";
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 8);
-        var label = new Label { Text = "Experience +5%    200,000 gold    " + status, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var label = new Label { Text = "Experience +5%    200,000 gold    " + status, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
         label.AddThemeColorOverride("font_color", UiSkin.Ink);
         row.AddChild(label);
@@ -163,7 +162,7 @@ public partial class Hud : CanvasLayer
         // A relation with no name still gets a row, labelled by the other guild's id.
         string name = string.IsNullOrEmpty(relation.Name) ? "Guild " + relation.GuildId : relation.Name;
         string note = relation.Kind switch { "inbound" => "  ·  wants an alliance", "request" => "  ·  alliance offered", _ => "" };
-        var label = new Label { Text = name + note, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var label = new Label { Text = name + note, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
         label.AddThemeColorOverride("font_color", UiSkin.Ink);
         row.AddChild(label);
@@ -211,7 +210,7 @@ public partial class Hud : CanvasLayer
         foreach (GuildRank rank in state.Ranks) guildRoster.AddChild(TitleRow(rank));
         var add = new HBoxContainer();
         add.AddThemeConstantOverride("separation", 4);
-        var fresh = new LineEdit { PlaceholderText = "New title", SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var fresh = new LineEdit { PlaceholderText = "New title", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         fresh.AddThemeFontSizeOverride("font_size", ActionBottomPad);
         var create = new Button { Text = "Add" };
         create.AddThemeFontSizeOverride("font_size", ActionBottomPad);
@@ -236,7 +235,7 @@ public partial class Hud : CanvasLayer
         long rankId = rank.Id;
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 4);
-        var name = new LineEdit { Text = saved, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var name = new LineEdit { Text = saved, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         name.AddThemeFontSizeOverride("font_size", ActionBottomPad);
         Button save = new() { Text = "Save", Visible = false };
         save.AddThemeFontSizeOverride("font_size", ActionBottomPad);

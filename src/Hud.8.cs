@@ -512,3 +512,6 @@ public partial class Hud : CanvasLayer
         file.Save("user://map_marks.cfg");
     }
 }
+
+/// The map tool a click on the map uses.
+public enum MapArm { None, Mark, Warp, Spawn }

@@ -493,10 +493,15 @@ public partial class Hud : CanvasLayer
         if (windows.TryGetValue("map", out var map)) map.CenterOnce();
     }
 
-    private Win Window(string id, string title, Vector2 size, bool canClose)
+    // A modal window opens centred on the screen each time it is shown.
+    private Win Window(string id, string title, Vector2 size, bool canClose = true,
+        bool resizable = false, bool modal = false, bool collapsible = false)
     {
         var w = new Win(id, title, size, canClose);
         w.PlateAlpha = UiLook.PanelOpacity;
+        if (resizable) w.AllowResize();
+        if (collapsible) w.AllowCollapse();
+        if (modal) w.VisibilityChanged += () => { if (w.Visible) w.CenterOnScreen(); };
         // Adding to play before registering means every registered window already has a parent.
         play.AddChild(w);
         windows[id] = w;

@@ -627,3 +627,31 @@ public partial class Hud
         }
     }
 }
+
+/// <summary>The action bar's base: the stone column between the orbs from BaseTop down, a tray
+/// behind each row of slots and the experience groove along the top.</summary>
+public partial class ActionWell : Control
+{
+    public int ColumnX, ColumnW, BaseTop;
+    public Rect2 Groove;
+    public readonly List<Rect2> Trays = new();
+
+    public override void _Draw()
+    {
+        PlateArt.Plate(this, new Rect2(ColumnX, BaseTop, ColumnW, Size.Y - BaseTop), 6f, UiLook.PanelOpacity, false);
+        foreach (Rect2 tray in Trays) PlateArt.Tray(this, tray);
+        PlateArt.Tray(this, Groove);
+    }
+}
+
+/// <summary>The dashed rim over a slot whose toggle or stance spell is on.</summary>
+public partial class DashedRim : Control
+{
+    public override void _Draw()
+    {
+        Rect2 r = new Rect2(Vector2.Zero, Size).Grow(-1.5f);
+        Vector2 a = r.Position, b = new(r.End.X, a.Y), c = r.End, d = new(a.X, c.Y);
+        foreach ((Vector2 from, Vector2 to) in new[] { (a, b), (b, c), (c, d), (d, a) })
+            DrawDashedLine(from, to, PlateArt.BrightGold, 2f, 4f);
+    }
+}

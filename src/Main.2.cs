@@ -66,7 +66,7 @@ public partial class Main : Node2D
                 hud.LogServer(ChatLine.Parser.ParseFrom(env.Payload));
                 break;
             case MsgType.Sky:
-                var sky = Sky.Parser.ParseFrom(env.Payload);
+                var sky = Protocol.Sky.Parser.ParseFrom(env.Payload);
                 map.RedMoon = sky.RedMoon;
                 hud.SetRedMoon(sky.RedMoon, sky.UntilUnix);
                 break;

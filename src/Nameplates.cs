@@ -2,6 +2,9 @@ using Godot;
 
 namespace MirNext;
 
+/// How a name shows, as names.cfg stores it.
+public enum NameShow { Hover, Always, Never }
+
 /// Per-kind nameplate visibility preferences (self, players, monsters, items),
 /// stored in user://names.cfg.
 public static class Nameplates

@@ -698,3 +698,23 @@ public partial class VfxPlayer : Node2D
 		batch = null;
 	}
 }
+
+/// One effect on screen: its frames, timing and flight.
+public sealed class LiveFx
+{
+	public Sprite2D Sprite;
+	public MirLib Lib;
+	// Sixteen: Dir picks a heading of Count frames plus Skip unused slots
+	public int Start, Count, Skip, Dir, Split;
+	public bool Sixteen, Behind, Steady;
+	public float FrameSec, Delay, Life, Age;
+	public Node2D? Follow;
+	public Vector2 From;
+	// a missile: flies From→To over Travel s, tracking Chase or the aim cell, then plays Impact
+	public bool Moving, StopOnWall, Blocked, ImpactPlayed;
+	public float Travel;
+	public int FromX, FromY, AimX, AimY;
+	public Vector2 To;
+	public ActorView? Chase;
+	public MagicClip? Impact;
+}
