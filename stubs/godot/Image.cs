@@ -88,6 +88,26 @@ public partial class Image : Resource
 		data[i + 3] = (byte)Math.Clamp(c.A * 255f, 0, 255);
 	}
 
+	/// <summary>Gives each nearly transparent pixel the colour of the closest opaque one within 4 pixels, keeping its alpha.</summary>
+	public void FixAlphaEdges()
+	{
+		var old = (byte[])data.Clone();
+		for (int y = 0; y < height; y++)
+		for (int x = 0; x < width; x++)
+		{
+			int i = (y * width + x) * 4, best = int.MaxValue;
+			if (old[i + 3] >= 20) continue;
+			for (int dy = -4; dy <= 4; dy++)
+			for (int dx = -4; dx <= 4; dx++)
+			{
+				int sx = x + dx, sy = y + dy, j = (sy * width + sx) * 4;
+				if ((uint)sx >= (uint)width || (uint)sy >= (uint)height || old[j + 3] < 20 || dx * dx + dy * dy >= best) continue;
+				best = dx * dx + dy * dy;
+				Buffer.BlockCopy(old, j, data, i, 3);
+			}
+		}
+	}
+
 	/// <summary>A copy of the region; parts outside the image stay transparent.</summary>
 	public Image GetRegion(Rect2I region)
 	{

@@ -87,6 +87,20 @@ public partial class Font : Resource
 		=> new(MathF.Ceiling(text.Length * fontSize * 0.55f), GetAscent(fontSize) + GetDescent(fontSize));
 }
 
+public partial class FontVariation : Font
+{
+	public float VariationEmbolden { get; set; }
+}
+
+public partial class Theme : Resource
+{
+	internal readonly Dictionary<(StringName Type, StringName Name), StyleBox> Styleboxes = new();
+	internal readonly Dictionary<(StringName Type, StringName Name), Color> ThemeColors = new();
+
+	public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => Styleboxes[(themeType, name)] = texture;
+	public void SetColor(StringName name, StringName themeType, Color color) => ThemeColors[(themeType, name)] = color;
+}
+
 public partial class StyleBox : Resource
 {
 	public float ContentMarginLeft { get; set; } = -1;
