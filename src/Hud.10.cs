@@ -364,6 +364,11 @@ public partial class Hud : CanvasLayer
         {
             AskRanks();
         }
+        if (id == "character")
+        {
+            // Opened by hand, the window shows the equipment page again.
+            ShowCharacterPage("equip");
+        }
         RaiseWindow(w);
     }
 
@@ -668,6 +673,98 @@ public partial class Hud : CanvasLayer
         row.AddChild(meter);
         parent.AddChild(row);
         return meter;
+    }
+
+    /// <summary>
+    /// Weighs the bag, the worn pieces and the hand against their caps for the class and level,
+    /// on the bar's bag chip and the character page. A bag over its cap is Overburdened.
+    /// </summary>
+    private void RefreshCarry()
+    {
+        ItemText.Wearer wearer = LocalWearer();
+        int bag = 0;
+        int free = bagCells?.Length ?? 0;
+        foreach (var it in shownItems)
+        {
+            if (it == null || !string.IsNullOrEmpty(it.Equipped)) continue;
+            bag += ItemText.CarryOf(it, shownData);
+            free--;
+        }
+        int bagMax = shownData?.WeightCap(playerClass, "bag", playerLevel) ?? ItemText.CarryCap(playerLevel);
+        Overburdened = bag > bagMax;
+        if (bagFreeLabel != null) bagFreeLabel.Text = Mathf.Max(0, free).ToString();
+        Weigh(weightMeter, bag, bagMax);
+        Weigh(characterCarry, bag, bagMax);
+        Weigh(characterWear, wearer.WearUsed, wearer.WearMax);
+        Weigh(characterHand, wearer.HandUsed, wearer.HandMax);
+    }
+
+    private static void Weigh(ExpMeter meter, int used, int max)
+    {
+        if (meter == null) return;
+        meter.Ratio = max > 0 ? (float)used / max : 0f;
+        meter.TooltipText = $"{used} / {max}";
+    }
+
+    /// <summary>
+    /// The y of slot row 0 to 6 down the sides of the doll.
+    /// </summary>
+    private static float RightRow(int row) => SlotTop(row);
+
+    private void ToggleStats() => statsOpen = !statsOpen;
+
+    /// <summary>
+    /// The attribute drawer: the average item level over the stat groups. It hangs off the play
+    /// layer beside the character window, like the library's preview.
+    /// </summary>
+    private void BuildStatsDrawer()
+    {
+        statsDrawer = new PlatePanel(8) { Visible = false, MouseFilter = Control.MouseFilterEnum.Stop };
+        VBoxContainer sheet = new();
+        sheet.AddThemeConstantOverride("separation", 4);
+        statsDrawer.AddChild(sheet);
+        avgLevelLabel = new Label { Text = "Avg item level 1" };
+        avgLevelLabel.AddThemeFontSizeOverride("font_size", 13);
+        avgLevelLabel.AddThemeColorOverride("font_color", UiSkin.Gold);
+        sheet.AddChild(avgLevelLabel);
+        ScrollContainer scroll = new()
+        {
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
+            CustomMinimumSize = new Vector2(260, dollView.Y),
+        };
+        statsColumn = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        statsColumn.AddThemeConstantOverride("separation", 4);
+        scroll.AddChild(statsColumn);
+        sheet.AddChild(scroll);
+        AddStatGroup(statsColumn, "Offense", new[] {
+            "attackPower", "spellPower", "healingPower", "accuracy",
+            "attackSpeed", "critChance", "critDamage" }, statRows);
+        AddStatGroup(statsColumn, "Defence", new[] {
+            "health", "mana", "defence", "magicDefence",
+            "agility", "hpRegain", "mpRegain" }, statRows);
+        AddStatGroup(statsColumn, "Utility", new[] { "moveSpeed", "goldFind", "potionPower" }, statRows);
+        AddElementTable(statsColumn, elementRows);
+        AddStatGroup(statsColumn, "Afflictions", new[] {
+            "burnChance", "freezeChance", "poisonChance", "shockChance", "bleedChance" }, statRows);
+        play.AddChild(statsDrawer);
+    }
+
+    /// <summary>
+    /// Shows the open drawer against the character window's right edge while the window shows its
+    /// equipment page.
+    /// </summary>
+    private void SyncStatsDrawer(double delta)
+    {
+        if (statsDrawer == null || !windows.TryGetValue("character", out UiWindow win)) return;
+        bool want = statsOpen && win.Visible && !win.Collapsed && equipPage.Visible;
+        // Raised when it appears, with the action bar still on top.
+        if (want && !statsDrawer.Visible)
+        {
+            play.MoveChild(statsDrawer, play.GetChildCount() - 1);
+            KeepActionBarOnTop();
+        }
+        statsDrawer.Visible = want;
+        if (want) statsDrawer.Position = new Vector2(win.Position.X + win.Size.X + 8f, win.Position.Y);
     }
 
     /// <summary>

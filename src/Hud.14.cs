@@ -199,6 +199,8 @@ public partial class Hud : CanvasLayer
             jewel.Pressed += () =>
             {
                 SkillPicked?.Invoke(id);
+                ShowCharacterPage("skill");
+                ShowWindow("character");
             };
         }
         else
@@ -387,6 +389,33 @@ public partial class Hud : CanvasLayer
         }
 
         return rank;
+    }
+
+    // The spell's tip: its name, the element its hit carries, what it does, and what it gives
+    // on the level learned. Empty parts leave no line.
+    private string SpellBlurb(SpellRow spell)
+    {
+        spellSkills.TryGetValue(spell.Id, out var skill);
+        int lv = skill?.Level is >= 1 ? skill.Level : 1;
+        var lines = new List<string>
+        {
+            spell.Name, SpellTipButton.PrettyElement(HitElement(spell)), spell.Description,
+            WarriorNow(spell, lv), OtherNow(spell, lv)
+        };
+        return string.Join("\n", lines.FindAll(line => !string.IsNullOrEmpty(line)));
+    }
+
+    // The element of the hit a spell deals; none for one that strikes nothing: a heal, a
+    // summon, a passive, a stance or a buff.
+    private static string HitElement(SpellRow spell)
+    {
+        string kernel = spell.Kernel ?? "";
+        if (kernel is "heal" or "summon" or "passive" or "stance" || kernel.StartsWith("buff"))
+        {
+            return "";
+        }
+
+        return spell.Element ?? "";
     }
 
     // What a spell gives now, on this level's numbers.

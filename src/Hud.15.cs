@@ -88,6 +88,8 @@ public partial class Hud : CanvasLayer
         // Added after the frame panel and before the slots, so the doll draws over the dark frame
         // and under the slot buttons.
         inspectPage.AddChild(dollView);
+        // The slot rows of the character page.
+        static float hy(int row) => RightRow(row);
         InspectSlot("weapon", "Weapon", new Vector2(84, 6));
         InspectSlot("armour", "Armour", new Vector2(132, 6));
         InspectSlot("mount", "Mount", new Vector2(224, hy(0)));
@@ -168,6 +170,130 @@ public partial class Hud : CanvasLayer
         inspectPage.AddChild(cell);
     }
 
+    /// A titled group of stat rows: icon, name and value. Each value label is kept in rows under
+    /// its stat, to be filled later.
+    void AddStatGroup(VBoxContainer into, string title, string[] kinds, List<(string Kind, Label Value)> rows)
+    {
+        into.AddChild(StatCell(title, UiSkin.Gold));
+        foreach (var kind in kinds)
+        {
+            var line = new HBoxContainer();
+            line.AddThemeConstantOverride("separation", 6);
+            line.AddChild(new TextureRect
+            {
+                Texture = UiIcons.ForStat(kind),
+                CustomMinimumSize = new Vector2(16, 16),
+                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+                StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            });
+            // The name comes with the numbers, once the game data is known.
+            line.AddChild(StatCell(kind, UiSkin.Dim));
+            var value = StatCell("", UiSkin.Ink);
+            line.AddChild(value);
+            into.AddChild(line);
+            rows.Add((kind, value));
+        }
+    }
+
+    /// The elements as a table: damage dealt and resistance, a row for each element.
+    void AddElementTable(VBoxContainer into, List<(string, string, Label, Label)> rows)
+    {
+        var table = new GridContainer { Columns = 3 };
+        table.AddThemeConstantOverride("h_separation", 12);
+        table.AddChild(StatCell("Elements", UiSkin.Gold));
+        table.AddChild(StatCell("Damage", UiSkin.Dim));
+        table.AddChild(StatCell("Resist", UiSkin.Dim));
+        foreach (var (element, name) in EnchantChoices)
+        {
+            if (element == "") continue;
+            var dealt = StatCell("", UiSkin.Ink);
+            var resisted = StatCell("", UiSkin.Ink);
+            table.AddChild(StatCell(name, UiSkin.Dim));
+            table.AddChild(dealt);
+            table.AddChild(resisted);
+            rows.Add((element + "Damage", element + "Resist", dealt, resisted));
+        }
+        into.AddChild(table);
+    }
+
+    static Label StatCell(string text, Color ink)
+    {
+        var cell = new Label { Text = text, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        cell.AddThemeFontSizeOverride("font_size", 12);
+        cell.AddThemeColorOverride("font_color", ink);
+        return cell;
+    }
+
+    /// Writes a sheet's numbers: each stat from the worn items plus class growth at the level,
+    /// health and mana as sent.
+    void FillStats(List<(string Kind, Label Value)> rows, List<(string, string, Label, Label)> elements,
+        IReadOnlyList<Item> items, string classId, int level, GameData data, int hp, int mp)
+    {
+        foreach (var (kind, value) in rows)
+        {
+            value.GetParent().GetChild<Label>(1).Text = data?.StatName(kind) ?? kind;
+            value.Text = kind == "health" ? hp.ToString() : kind == "mana" ? mp.ToString()
+                : StatText(items, classId, level, data, kind);
+        }
+        foreach (var (dealt, resist, dealtValue, resistValue) in elements)
+        {
+            dealtValue.Text = StatText(items, classId, level, data, dealt);
+            resistValue.Text = StatText(items, classId, level, data, resist);
+        }
+    }
+
+    static string StatText(IReadOnlyList<Item> items, string classId, int level, GameData data, string kind)
+    {
+        ItemText.Span(items, classId, data, kind, out int min, out int max);
+        int grown = data?.Grown(classId, level, kind) ?? 0;
+        return ItemText.FormatPair(min + grown, max + grown, data != null && data.StatPercent(kind));
+    }
+
+    /// Fills the attribute drawer from the worn items, class growth at the player's level and the
+    /// pools as sent. It runs every frame, so nothing is worked out while the drawer is shut.
+    public void RefreshStats(IReadOnlyList<Item> items, string classId, GameData data, int maxHp, int maxMp)
+    {
+        if (statsDrawer == null || !statsDrawer.Visible) return;
+        avgLevelLabel.Text = "Avg item level " + ItemText.AverageItemLevel(items);
+        FillStats(statRows, elementRows, items, classId, playerLevel, data, maxHp, maxMp);
+    }
+
+    /// Fills the read-only Character window from a LOOK reply and shows it.
+    public void ShowInspect(LookResult look)
+    {
+        EnsureInspect();
+        var items = look.Items;
+        inspectHead.Text = $"{look.Name}  Lv {look.Level}  {ClassTitle(look.ClassId)}";
+        inspectAvg.Text = "Avg item level " + ItemText.AverageItemLevel(items);
+        FillStats(inspectStatRows, inspectElementRows, items, look.ClassId, look.Level, shownData, look.MaxHp, look.MaxMp);
+        foreach (var child in inspectPage.GetChildren())
+        {
+            if (child is not Button cell || !cell.HasMeta("slot")) continue;
+            string slot = cell.GetMeta("slot").AsString();
+            var item = Worn(items, slot);
+            UiSkin.SetPicture(cell, item == null ? GreyGhost(GhostImage(slot)) : ItemTexture(item), 3, false, true, false);
+            cell.Modulate = item == null ? Colors.White : GradeLook.Tint(ItemText.Grade(item.Stats));
+            // Another's items are not in the bag the item card reads, so their tip is plain text.
+            cell.TooltipText = item == null ? ItemText.EmptySlot(slot).Name
+                : (item.Name + "\n" + ItemText.Tooltip(item.Stats, shownData)).TrimEnd();
+        }
+        // Dressed as the player's own doll is: the female armour picture and the class's own
+        // weapon where the item base has them.
+        bool female = look.Gender == "female";
+        var armour = Worn(items, "armour");
+        var weapon = Worn(items, "weapon");
+        ItemBaseRow armourBase = shownData?.BaseOf("", armour?.Name);
+        ClassLook shaped = null;
+        shownData?.BaseOf("", weapon?.Name)?.Classes?.TryGetValue(look.ClassId, out shaped);
+        inspectDoll.SetFigure(female, look.ClassId == "assassin");
+        inspectDoll.ShowGear(armour != null,
+            weapon == null ? null : (shaped?.Shape > 0 ? shaped.Shape : weapon.Shape).ToString("00"),
+            weapon == null ? 0 : shaped?.Image > 0 ? shaped.Image : weapon.Image,
+            armour == null ? 0 : female && armourBase?.ImageFemale > 0 ? armourBase.ImageFemale : armour.Image);
+        inspectDoll.SetGlow(weapon == null ? "" : ItemText.ElementOf(weapon) ?? "");
+        ShowWindow("inspect");
+    }
+
     void BuildFriends()
     {
         var win = Window("friends", "Friends", new Vector2(360, 320));
@@ -187,6 +313,40 @@ public partial class Hud : CanvasLayer
 
     /// Whether the player already has this one befriended.
     bool HasFriend(string name) => friendNames.Contains(name ?? "");
+
+    /// Starts a whisper in the chat box, in its "/name " form.
+    void WhisperTo(string name)
+    {
+        if (chatInput == null) return;
+        chatInput.Text = "/" + name + " ";
+        FocusChat();
+    }
+
+    /// The player menu: befriend or unfriend, look at the character, invite to the group.
+    public void ShowPlayerMenu(ulong id, string name, Vector2 at)
+    {
+        bool friend = HasFriend(name);
+        var menu = new PopupMenu();
+        AddChild(menu);
+        menu.AddItem(friend ? "Remove friend" : "Add friend", 1);
+        menu.AddItem("Inspect", 2);
+        menu.AddItem("Invite to group", 3);
+        menu.IdPressed += (pick) =>
+        {
+            if (pick == 1) FriendCommand?.Invoke(new() { Op = friend ? "remove" : "add", Name = name });
+            else if (pick == 2) LookPressed?.Invoke(id);
+            else if (pick == 3) GroupInvitePressed?.Invoke(name);
+        };
+        // Freed on hide, and placed again after Popup has run, as the pet menu is.
+        menu.PopupHide += () => menu.QueueFree();
+        var spot = new Vector2I((int)at.X, (int)at.Y);
+        menu.Position = spot;
+        menu.Popup();
+        Callable.From(() =>
+        {
+            if (GodotObject.IsInstanceValid(menu)) menu.Position = spot;
+        }).CallDeferred();
+    }
 
     /// Refills the friends list.
     public void ShowFriends(FriendState state)

@@ -216,6 +216,20 @@ public partial class Hud : CanvasLayer
         };
     }
 
+    private void BindPlayerMenu(Control row, ulong id, string name)
+    {
+        row.GuiInput += (@event) =>
+        {
+            if (@event is not InputEventMouseButton button || !button.Pressed ||
+                button.ButtonIndex != MouseButton.Right)
+                return;
+            // The menu opens beside the row, as the pet menu does.
+            var rect = row.GetGlobalRect();
+            ShowPlayerMenu(id, name, new Vector2(rect.End.X + 4, rect.Position.Y));
+            row.AcceptEvent();
+        };
+    }
+
     private static Control Avatar(string mark, int font, float size)
     {
         var box = new Panel

@@ -56,6 +56,7 @@ public struct Vector2I : IEquatable<Vector2I>
 
 	public static Vector2I Zero => new(0, 0);
 
+	public static explicit operator Vector2I(Vector2 value) => new((int)value.X, (int)value.Y);
 	public static Vector2I operator -(Vector2I left, Vector2I right) => new(left.X - right.X, left.Y - right.Y);
 	public static Vector2I operator /(Vector2I vec, int divisor) => new(vec.X / divisor, vec.Y / divisor);
 	public static bool operator ==(Vector2I left, Vector2I right) => left.Equals(right);
