@@ -70,31 +70,25 @@ public sealed class MirLib
 
     static MirLib? Read(string path)
     {
-        try
+        string file = Path.Combine(Root(), path);
+        if (!File.Exists(file)) return null;
+        byte[] data = File.ReadAllBytes(file);
+        var r = new BinaryReader(new MemoryStream(data));
+        if (new string(r.ReadChars(4)) != "MNA1") return null;
+        var actions = new Dictionary<int, MirActionStrip>();
+        for (int n = r.ReadInt32(); n > 0; n--)
+            actions[r.ReadInt32()] = new MirActionStrip { Start = r.ReadInt32(), Count = r.ReadInt32(), Skip = r.ReadInt32(), Interval = r.ReadInt32() };
+        var entries = new Entry[r.ReadInt32()];
+        for (int i = 0; i < entries.Length; i++)
         {
-            byte[] data = File.ReadAllBytes(Path.Combine(Root(), path));
-            var r = new BinaryReader(new MemoryStream(data));
-            if (new string(r.ReadChars(4)) != "MNA1") return null;
-            var actions = new Dictionary<int, MirActionStrip>();
-            for (int n = r.ReadInt32(); n > 0; n--)
-                actions[r.ReadInt32()] = new MirActionStrip { Start = r.ReadInt32(), Count = r.ReadInt32(), Skip = r.ReadInt32(), Interval = r.ReadInt32() };
-            var entries = new Entry[r.ReadInt32()];
-            for (int i = 0; i < entries.Length; i++)
-            {
-                var e = new Entry { W = r.ReadInt32(), H = r.ReadInt32(), X = r.ReadInt32(), Y = r.ReadInt32(),
-                    AX = r.ReadInt32(), AY = r.ReadInt32(), BX = r.ReadInt32(), BY = r.ReadInt32(),
-                    GemX = r.ReadInt32(), Note = r.ReadString() };
-                e.Pixels = (int)r.BaseStream.Position;
-                if (e.W > 0 && e.H > 0) r.BaseStream.Position += 4L * e.W * e.H;
-                entries[i] = e;
-            }
-            return r.BaseStream.Position > data.Length ? null : new MirLib(path, data, entries, actions);
+            var e = new Entry { W = r.ReadInt32(), H = r.ReadInt32(), X = r.ReadInt32(), Y = r.ReadInt32(),
+                AX = r.ReadInt32(), AY = r.ReadInt32(), BX = r.ReadInt32(), BY = r.ReadInt32(),
+                GemX = r.ReadInt32(), Note = r.ReadString() };
+            e.Pixels = (int)r.BaseStream.Position;
+            if (e.W > 0 && e.H > 0) r.BaseStream.Position += 4L * e.W * e.H;
+            entries[i] = e;
         }
-        catch (Exception)
-        {
-            // A missing or unreadable file is no library.
-            return null;
-        }
+        return new MirLib(path, data, entries, actions);
     }
 
     public int Count => entries.Length;
