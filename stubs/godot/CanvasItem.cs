@@ -114,6 +114,7 @@ public partial class CanvasItem : Node
 	public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) { }
 	public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
 	public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) { }
+	public void DrawDashedLine(Vector2 from, Vector2 to, Color color, float width = -1, float dash = 2, bool aligned = true, bool antialiased = false) { }
 	public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) { }
 	public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[] uvs = null, Texture2D texture = null) { }
 	public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }

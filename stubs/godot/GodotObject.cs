@@ -30,6 +30,9 @@ public partial class GodotObject : IDisposable
 
 	internal virtual void Raise(string signal, Variant[] args) { }
 
+	/// <summary>Raises one of this object's events unless its signals are blocked.</summary>
+	internal void Emit(Action raise) { if (!SignalsBlocked) SceneTree.Guard(raise); }
+
 	public void Free() { Dispose(); }
 
 	public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }

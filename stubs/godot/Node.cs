@@ -85,6 +85,7 @@ public partial class Node : GodotObject
 
 	public Node GetParent() => parent;
 	public Node GetChild(int idx, bool includeInternal = false) => children[idx < 0 ? idx + children.Count : idx];
+	public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx);
 	public int GetChildCount(bool includeInternal = false) => children.Count;
 	public Array<Node> GetChildren(bool includeInternal = false) => new(children);
 	public int GetIndex(bool includeInternal = false) => parent?.children.IndexOf(this) ?? -1;
@@ -143,9 +144,7 @@ public partial class Node : GodotObject
 		children.Add(node);
 		Unique(node, forceReadableName);
 		ChildAdded(node);
-		if (!InTree) return;
-		node.PropagateEnter();
-		node.PropagateReady();
+		if (InTree) node.Enter();
 	}
 
 	internal virtual void ChildAdded(Node node) { }
@@ -189,12 +188,19 @@ public partial class Node : GodotObject
 		base.Dispose(disposing);
 	}
 
-	public Tween CreateTween() => new() { Bound = this };
+	public Tween CreateTween()
+	{
+		var tween = new Tween { Bound = this };
+		SceneTree.Current?.Tweens.Add(tween);
+		return tween;
+	}
 
 	public virtual void _Ready() { }
 	public virtual void _Process(double delta) { }
 	public virtual void _Input(InputEvent @event) { }
 	public virtual void _ExitTree() { }
+
+	internal void Enter() { PropagateEnter(); PropagateReady(); }
 
 	private void PropagateEnter()
 	{
@@ -203,7 +209,7 @@ public partial class Node : GodotObject
 		foreach (Node c in children.ToArray()) if (c.parent == this) c.PropagateEnter();
 	}
 
-	internal void PropagateReady()
+	private void PropagateReady()
 	{
 		foreach (Node c in children.ToArray()) if (c.parent == this && c.InTree) c.PropagateReady();
 		if (ReadyDone || !InTree) return;

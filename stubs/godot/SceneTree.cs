@@ -20,10 +20,6 @@ public partial class SceneTree : MainLoop
 	internal static readonly List<Exception> Errors = new();
 	private readonly List<SceneTreeTimer> timers = new();
 	internal readonly List<Tween> Tweens = new();
-	/// <summary>The start node (the last autoload) and how to make it again for ReloadCurrentScene.</summary>
-	internal Node Scene;
-	internal Func<Node> MakeScene;
-	private bool reload;
 	internal bool QuitRequested;
 	internal int ExitCode;
 
@@ -43,13 +39,6 @@ public partial class SceneTree : MainLoop
 	}
 
 	public void Quit(int exitCode = 0) { QuitRequested = true; ExitCode = exitCode; }
-
-	public Error ReloadCurrentScene()
-	{
-		if (Scene == null) return Error.Failed;
-		reload = true;
-		return Error.Ok;
-	}
 
 	/// <summary>Runs a script callback; an exception is printed and the game goes on, as in Godot.</summary>
 	internal static void Guard(Action call)
@@ -92,13 +81,6 @@ public partial class SceneTree : MainLoop
 		Control.LayoutAll(Root);
 		Root.UpdateHover();
 		CanvasItem.RedrawAll();
-		if (reload)
-		{
-			reload = false;
-			Scene.Free();
-			Scene = MakeScene();
-			Root.AddChild(Scene);
-		}
 		Performance.ProcessTime = clock.Elapsed.TotalSeconds;
 	}
 
@@ -147,7 +129,7 @@ public partial class Timer : Node
 	{
 		if (!running || (left -= delta) > 0) return;
 		left += WaitTime;
-		SceneTree.Guard(() => Timeout?.Invoke());
+		Emit(() => Timeout?.Invoke());
 	}
 }
 

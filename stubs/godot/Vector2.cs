@@ -34,6 +34,7 @@ public struct Vector2 : IEquatable<Vector2>
 		return new(X * c - Y * s, X * s + Y * c);
 	}
 
+	public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
 	public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
 	public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
 	public static Vector2 operator *(Vector2 left, Vector2 right) => new(left.X * right.X, left.Y * right.Y);
