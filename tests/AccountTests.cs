@@ -1,0 +1,118 @@
+using System.Linq;
+using Xunit;
+
+/// <summary>Jobs 3-11: sign in, accounts, characters, entering the world, leaving it.</summary>
+public class AccountTests
+{
+	[Fact]
+	public void SignInShowsTheRosterOrTheServersReason()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.Account("Create account", "ann", "secret");
+		Assert.True(game.Shows("ann (player)"));
+		game.Driver.Press("Sign out");
+		game.Account("Sign in", "ann", "wrong");
+		Assert.True(game.Shows("Wrong password."));
+		game.Account("Sign in", "nobody", "secret");
+		Assert.True(game.Shows("No such account."));
+		game.Account("Sign in", "ann", "secret");
+		Assert.True(game.Shows("Choose a character"));
+	}
+
+	[Fact]
+	public void CreateAccountRefusesATakenName()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.Account("Create account", "bea", "pw");
+		Assert.True(game.Shows("bea (player)"));
+		lock (game.Server.Gate) Assert.Equal("pw", game.Server.Accounts["bea"].Password);
+		game.Driver.Press("Sign out");
+		game.Account("Create account", "bea", "other");
+		Assert.True(game.Shows("That account name is taken."));
+	}
+
+	[Fact]
+	public void RememberMeFillsTheFieldsNextTime()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.Driver.Press("Remember me");
+		game.Account("Create account", "cid", "pw3");
+		Assert.True(game.Shows("cid (player)"));
+		string screen = game.Launch().Screen();
+		Assert.Contains("{account name|cid}", screen);
+		Assert.Contains("{password|***}", screen);
+		Assert.Contains("{|" + game.Address + "}", screen);
+	}
+
+	[Fact]
+	public void ServerFieldWithNothingListeningShowsTheConnectError()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.Server.Stop();
+		game.Account("Sign in", "dee", "pw");
+		Assert.True(game.Shows("refused"), game.Driver.Screen());
+		lock (game.Server.Gate) Assert.Empty(game.Server.Accounts);
+	}
+
+	[Fact]
+	public void CreateCharacterThenEnterTheWorld()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("eve", "Evelyn", "Archer");
+		Assert.Contains("8, 8", game.Driver.Screen());
+		lock (game.Server.Gate) Assert.Equal("Evelyn", game.Server.Sessions.Single().Character!.Name);
+		// A second account may not take a name already in the world.
+		game.Driver.Press("Options");
+		game.Driver.Press("Session");
+		game.Driver.Press("Log out");
+		game.Account("Create account", "fay", "pw");
+		Assert.True(game.Shows("No characters yet."));
+		game.Driver.Type("character name", "Evelyn");
+		game.Driver.Press("Create character");
+		Assert.True(game.Shows("That name is taken."));
+		game.Driver.Type("Evelyn", "Faye");
+		game.Driver.Press("Create character");
+		Assert.True(game.Shows("Faye"));
+		lock (game.Server.Gate) Assert.Equal(2, game.Server.Characters.Count);
+	}
+
+	[Fact]
+	public void LogOutReturnsToTheLoginScreenAndLeavesTheWorld()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("gus", "Gus");
+		game.Driver.Press("Options");
+		game.Driver.Press("Session");
+		game.Driver.Press("Log out");
+		Assert.True(game.Shows("[Create account]"));
+		Assert.True(game.Driver.WaitUntil(() => { lock (game.Server.Gate) return game.Server.Sessions.Count == 0; }));
+	}
+
+	[Fact]
+	public void ExitGameFromTheRosterEndsTheProgram()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.Account("Create account", "hal", "pw");
+		Assert.True(game.Shows("hal (player)"));
+		game.Driver.Press("Exit game");
+		Assert.True(game.Driver.Quitting);
+	}
+
+	[Fact]
+	public void ADroppedConnectionReturnsToLoginWithTheReason()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("ida", "Ida");
+		game.Server.Stop();
+		Assert.True(game.Shows("Server closed the connection."), game.Driver.Screen());
+		Assert.Contains("[Create account]", game.Driver.Screen());
+	}
+}

@@ -1,0 +1,117 @@
+extern alias server;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using MirNext.Host;
+using Xunit;
+using GameServer = server::MirNext.StubServer.GameServer;
+
+// The game's engine state is global: its tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The program as a new user finds it: a fresh install (a copy of the shipped res:// files), a fresh
+/// user://, the update stand-in serving stubs/patch and the game server stand-in on a free port.
+/// </summary>
+public sealed class Game : IDisposable
+{
+	public static readonly string Repo = FindRepo();
+	public readonly string Root = Directory.CreateTempSubdirectory("mirnext-res-").FullName;
+	public readonly string User = Directory.CreateTempSubdirectory("mirnext-user-").FullName;
+	public readonly GameServer Server = new(Repo, Path.Combine(Repo, "stubs/server/world.json"));
+	public readonly string Address;
+	public Driver Driver = null!;
+
+	public Game()
+	{
+		foreach (string dir in new[] { "data", "Shaders", "assets" }) Copy(Path.Combine(Repo, dir), Path.Combine(Root, dir));
+		File.Copy(Path.Combine(Repo, "project.godot"), Path.Combine(Root, "project.godot"));
+		UpdateSource.Start();
+		Address = "127.0.0.1:" + Server.Start(0);
+	}
+
+	/// <summary>Starts the program and waits for the file check to unlock sign-in.</summary>
+	public Driver Launch()
+	{
+		Driver = Driver.Start(Root, User);
+		Assert.True(Driver.WaitUntil(() => !MirNext.Patcher.Running, 3000));
+		Driver.Frames(2);
+		return Driver;
+	}
+
+	public bool Shows(string text, int frames = 600) => Driver.WaitUntil(() => Driver.Screen().Contains(text), frames);
+
+	/// <summary>Types the account and server into the login page and presses a button.</summary>
+	public void Account(string button, string name, string password)
+	{
+		Driver.Type("account name", name);
+		Driver.Type("password", password);
+		Driver.Type(ServerField(), Address);
+		Driver.Press(button);
+	}
+
+	/// <summary>The server field is named by what it holds: it is the login page's field with no placeholder.</summary>
+	public string ServerField()
+	{
+		foreach (string line in Driver.Screen().Split('\n'))
+			if (line.Trim() is var t && t.StartsWith("{|")) return t[2..^1];
+		throw new InvalidOperationException("no server field");
+	}
+
+	/// <summary>Registers, creates one character and enters the world with it.</summary>
+	public void EnterWorld(string account, string character, string cls = "Wizard")
+	{
+		Account("Create account", account, "pw");
+		Assert.True(Shows("Choose a character"), Driver.Screen());
+		Driver.Type("character name", character);
+		Driver.Pick(cls);
+		Driver.Press("Create character");
+		Assert.True(Shows(cls + "   ·"), Driver.Screen());
+		Driver.Press(character);
+		Assert.True(Shows("Greenfield  safe"), Driver.Screen());
+	}
+
+	public void Dispose()
+	{
+		Driver?.Stop();
+		Server.Stop();
+	}
+
+	private static void Copy(string from, string to)
+	{
+		Directory.CreateDirectory(to);
+		foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+		foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+	}
+
+	private static string FindRepo()
+	{
+		for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+			if (File.Exists(Path.Combine(dir.FullName, "project.godot"))) return dir.FullName;
+		throw new InvalidOperationException("project.godot not found");
+	}
+}
+
+/// <summary>The update server stand-in (README): python's http.server on project.godot's address.</summary>
+public static class UpdateSource
+{
+	private static Process? server;
+
+	public static void Start()
+	{
+		if (server != null || Listening()) return;
+		server = Process.Start(new ProcessStartInfo("python3", $"-m http.server 7401 --bind 127.0.0.1 --directory \"{Path.Combine(Game.Repo, "stubs/patch")}\"")
+			{ RedirectStandardError = true, RedirectStandardOutput = true })!;
+		server.BeginErrorReadLine();
+		server.BeginOutputReadLine();
+		AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+		for (int i = 0; i < 100 && !Listening(); i++) System.Threading.Thread.Sleep(50);
+	}
+
+	private static bool Listening()
+	{
+		try { using var probe = new TcpClient("127.0.0.1", 7401); return true; }
+		catch (SocketException) { return false; }
+	}
+}

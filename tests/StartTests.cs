@@ -1,0 +1,45 @@
+using System.IO;
+using Xunit;
+
+/// <summary>The program's start: data, the file check before sign-in, the patch notes, exit.</summary>
+public class StartTests
+{
+	[Fact]
+	public void StartShowsTheLoginScreenWithTheShippedDataAndExitEnds()
+	{
+		using var game = new Game();
+		var driver = game.Launch();
+		string screen = driver.Screen();
+		Assert.Empty(driver.Errors);
+		foreach (string text in new[] { "{account name|}", "{password|}", "[Sign in]", "[Create account]", "[Exit game]", "Game files are up to date." })
+			Assert.Contains(text, screen);
+		// GameData.Load throws in Main._Ready if a shipped file does not load; the login stays unwired.
+		Assert.Contains("Greenfield opens", screen);
+		driver.Press("Exit game");
+		Assert.True(driver.Quitting);
+	}
+
+	[Fact]
+	public void FileCheckBringsAChangedFileUpToDate()
+	{
+		using var game = new Game();
+		string sounds = Path.Combine(game.Root, "assets/sound/SoundList.lst");
+		Directory.CreateDirectory(Path.GetDirectoryName(sounds)!);
+		File.WriteAllText(sounds, "; an old list\n");
+		game.Launch();
+		Assert.Contains("Updated 1 game files.", game.Driver.Screen());
+		Assert.Equal(File.ReadAllText(Path.Combine(Game.Repo, "stubs/patch/assets/sound/SoundList.lst")), File.ReadAllText(sounds));
+		Assert.DoesNotContain("(disabled)", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void WithNoUpdateSourceSignInStaysLockedWithTheReason()
+	{
+		using var game = new Game();
+		string project = Path.Combine(game.Root, "project.godot");
+		File.WriteAllText(project, File.ReadAllText(project).Replace("127.0.0.1:7401", "127.0.0.1:9"));
+		string screen = game.Launch().Screen();
+		Assert.Contains("Could not get the list of game files.", screen);
+		Assert.Contains("[Updating…] (disabled)", screen);
+	}
+}
