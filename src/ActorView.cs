@@ -254,13 +254,13 @@ public partial class ActorView : Node2D
         if (icon == null) return;
         bool smooth = ArtOptions.SmoothItems;
         MirFrame got = null;
-        // Gem sprites are "gem:shape:tier". Anything else with the wrong number of parts or
+        // Gem sprites are "gem:grade:shape". Anything else with the wrong number of parts or
         // non-numeric fields shows no icon.
         if (sprite != null && sprite.StartsWith("gem:"))
         {
             string[] q = sprite.Split(':');
-            if (q.Length == 3 && int.TryParse(q[1], out int shape) && int.TryParse(q[2], out int tier))
-                got = ItemArt.Gem(shape, tier, smooth);
+            if (q.Length == 3 && int.TryParse(q[1], out int grade) && int.TryParse(q[2], out int shape))
+                got = ItemArt.Gem(grade, shape, smooth);
         }
         else if (int.TryParse(sprite, out int art) && art >= 0)
             got = MirLib.Open("Items.mir")?.Shown(art + 1, smooth);
