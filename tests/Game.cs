@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
 using MirNext.Host;
 using Xunit;
 using GameServer = server::MirNext.StubServer.GameServer;
@@ -34,6 +35,9 @@ public sealed class Game : IDisposable
 	/// <summary>Starts the program and waits for the file check to unlock sign-in.</summary>
 	public Driver Launch()
 	{
+		// The art the game opened stays open for the process; each start here is a new program.
+		((System.Collections.IDictionary)typeof(MirNext.MirLib).GetField("open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+		typeof(MirNext.Paperdoll).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
 		Driver = Driver.Start(Root, User);
 		Assert.True(Driver.WaitUntil(() => !MirNext.Patcher.Running, 3000));
 		Driver.Frames(2);
@@ -59,8 +63,8 @@ public sealed class Game : IDisposable
 		throw new InvalidOperationException("no server field");
 	}
 
-	/// <summary>Registers, creates one character and enters the world with it.</summary>
-	public void EnterWorld(string account, string character, string cls = "Wizard")
+	/// <summary>Registers, creates one character and enters the world with it; <paramref name="before"/> runs just before.</summary>
+	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null)
 	{
 		Account("Create account", account, "pw");
 		Assert.True(Shows("Choose a character"), Driver.Screen());
@@ -68,6 +72,7 @@ public sealed class Game : IDisposable
 		Driver.Pick(cls);
 		Driver.Press("Create character");
 		Assert.True(Shows(cls + "   ·"), Driver.Screen());
+		before?.Invoke();
 		Driver.Press(character);
 		Assert.True(Shows("Greenfield  safe"), Driver.Screen());
 	}

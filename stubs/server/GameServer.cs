@@ -107,6 +107,8 @@ public sealed partial class GameServer
 			case MsgType.EnterWorld: OnEnterWorld(session, EnterWorld.Parser.ParseFrom(payload)); break;
 			case MsgType.Move: OnMove(session, Move.Parser.ParseFrom(payload)); break;
 			case MsgType.Say: OnSay(session, Say.Parser.ParseFrom(payload)); break;
+			case MsgType.Look: OnLook(session, LookAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Friend: OnFriend(session, FriendAct.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -22,6 +22,8 @@ public sealed class Character
 	public List<Item> Items = new();
 	public string[] Belt = { "", "", "", "", "", "" };
 	public List<int> ActionBar = new();
+	/// <summary>Befriended character names.</summary>
+	public List<string> Friends = new();
 
 	public EntityState State() => new()
 	{
