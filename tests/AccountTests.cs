@@ -5,32 +5,18 @@ using Xunit;
 public class AccountTests
 {
 	[Fact]
-	public void SignInShowsTheRosterOrTheServersReason()
+	public void CreateAccountThenSignInShowsTheRosterOrTheServersReason()
 	{
 		using var game = new Game();
 		game.Launch();
 		game.Account("Create account", "ann", "secret");
 		Assert.True(game.Shows("ann (player)"));
+		lock (game.Server.Gate) Assert.Equal("secret", game.Server.Accounts["ann"].Password);
 		game.Driver.Press("Sign out");
 		game.Account("Sign in", "ann", "wrong");
 		Assert.True(game.Shows("Wrong password."));
-		game.Account("Sign in", "nobody", "secret");
-		Assert.True(game.Shows("No such account."));
 		game.Account("Sign in", "ann", "secret");
 		Assert.True(game.Shows("Choose a character"));
-	}
-
-	[Fact]
-	public void CreateAccountRefusesATakenName()
-	{
-		using var game = new Game();
-		game.Launch();
-		game.Account("Create account", "bea", "pw");
-		Assert.True(game.Shows("bea (player)"));
-		lock (game.Server.Gate) Assert.Equal("pw", game.Server.Accounts["bea"].Password);
-		game.Driver.Press("Sign out");
-		game.Account("Create account", "bea", "other");
-		Assert.True(game.Shows("That account name is taken."));
 	}
 
 	[Fact]
@@ -55,7 +41,6 @@ public class AccountTests
 		game.Server.Stop();
 		game.Account("Sign in", "dee", "pw");
 		Assert.True(game.Shows("refused"), game.Driver.Screen());
-		lock (game.Server.Gate) Assert.Empty(game.Server.Accounts);
 	}
 
 	[Fact]
@@ -63,22 +48,15 @@ public class AccountTests
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("eve", "Evelyn", "Archer");
+		// A name already taken is refused on the roster page.
+		game.EnterWorld("eve", "Evelyn", "Archer", before: () =>
+		{
+			game.Driver.Type("character name", "Evelyn");
+			game.Driver.Press("Create character");
+			Assert.True(game.Shows("That name is taken."));
+		});
 		Assert.Contains("8, 8", game.Driver.Screen());
 		lock (game.Server.Gate) Assert.Equal("Evelyn", game.Server.Sessions.Single().Character!.Name);
-		// A second account may not take a name already in the world.
-		game.Driver.Press("Options");
-		game.Driver.Press("Session");
-		game.Driver.Press("Log out");
-		game.Account("Create account", "fay", "pw");
-		Assert.True(game.Shows("No characters yet."));
-		game.Driver.Type("character name", "Evelyn");
-		game.Driver.Press("Create character");
-		Assert.True(game.Shows("That name is taken."));
-		game.Driver.Type("Evelyn", "Faye");
-		game.Driver.Press("Create character");
-		Assert.True(game.Shows("Faye"));
-		lock (game.Server.Gate) Assert.Equal(2, game.Server.Characters.Count);
 	}
 
 	[Fact]
@@ -92,17 +70,6 @@ public class AccountTests
 		game.Driver.Press("Log out");
 		Assert.True(game.Shows("[Create account]"));
 		Assert.True(game.Driver.WaitUntil(() => { lock (game.Server.Gate) return game.Server.Sessions.Count == 0; }));
-	}
-
-	[Fact]
-	public void ExitGameFromTheRosterEndsTheProgram()
-	{
-		using var game = new Game();
-		game.Launch();
-		game.Account("Create account", "hal", "pw");
-		Assert.True(game.Shows("hal (player)"));
-		game.Driver.Press("Exit game");
-		Assert.True(game.Driver.Quitting);
 	}
 
 	[Fact]

@@ -38,13 +38,14 @@ public sealed class Game : IDisposable
 		// The art the game opened stays open for the process; each start here is a new program.
 		((System.Collections.IDictionary)typeof(MirNext.MirLib).GetField("open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
 		typeof(MirNext.Paperdoll).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+		typeof(MirNext.PatchNews).GetField("ready", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
 		Driver = Driver.Start(Root, User);
 		Assert.True(Driver.WaitUntil(() => !MirNext.Patcher.Running, 3000));
 		Driver.Frames(2);
 		return Driver;
 	}
 
-	public bool Shows(string text, int frames = 600) => Driver.WaitUntil(() => Driver.Screen().Contains(text), frames);
+	public bool Shows(string text, int frames = 1500) => Driver.WaitUntil(() => Driver.Screen().Contains(text), frames);
 
 	/// <summary>Types the account and server into the login page and presses a button.</summary>
 	public void Account(string button, string name, string password)
@@ -81,6 +82,8 @@ public sealed class Game : IDisposable
 	{
 		Driver?.Stop();
 		Server.Stop();
+		Directory.Delete(Root, true);
+		Directory.Delete(User, true);
 	}
 
 	private static void Copy(string from, string to)

@@ -95,6 +95,7 @@ public class HudTests
 	static TcpClient Join(Game game, string account, string name, int x, int y)
 	{
 		var client = new TcpClient("127.0.0.1", int.Parse(game.Address.Split(':')[1]));
+		client.ReceiveTimeout = 5000;
 		var stream = client.GetStream();
 		void Send(Google.Protobuf.IMessage m, MsgType t) => stream.Write(FrameCodec.EncodeFrame(m, t));
 		Send(new Auth { Name = account, Password = "pw", Register = true }, MsgType.Auth);

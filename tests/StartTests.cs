@@ -14,7 +14,7 @@ public class StartTests
 		foreach (string text in new[] { "{account name|}", "{password|}", "[Sign in]", "[Create account]", "[Exit game]", "Game files are up to date." })
 			Assert.Contains(text, screen);
 		// GameData.Load throws in Main._Ready if a shipped file does not load; the login stays unwired.
-		Assert.Contains("Greenfield opens", screen);
+		Assert.True(game.Shows("Greenfield opens"));
 		driver.Press("Exit game");
 		Assert.True(driver.Quitting);
 	}

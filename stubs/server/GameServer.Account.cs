@@ -27,7 +27,7 @@ public sealed partial class GameServer
 		classes.TryGetValue(create.ClassId, out var power);
 		var character = new Character
 		{
-			Id = ++lastId, Account = session.Account.Name, Name = create.Name, ClassId = create.ClassId, Gender = create.Gender,
+			Id = ++lastId, Name = create.Name, ClassId = create.ClassId, Gender = create.Gender,
 			MapId = world.Map, X = world.StartX, Y = world.StartY,
 			MaxHp = power?.Hp > 0 ? power.Hp : 100, MaxMp = power?.Mp > 0 ? power.Mp : 50,
 		};

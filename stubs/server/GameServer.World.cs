@@ -8,14 +8,13 @@ public sealed partial class GameServer
 	/// <summary>Facing for a step's sign (dx, dy), indexed (dx+1) + 3(dy+1); 0 is up, clockwise.</summary>
 	private static readonly int[] Facings = { 7, 0, 1, 6, -1, 2, 5, 4, 3 };
 
-	/// <summary>Self and every actor within 48 cells (the client culls beyond that).</summary>
+	/// <summary>Self and every actor on the map.</summary>
 	private void SendSnapshot(Session session)
 	{
 		var me = session.Character!;
 		var snapshot = new WorldSnapshot { MapId = me.MapId, X = me.X, Y = me.Y };
-		var near = Actors.Where(a => a.MapId == me.MapId).Select(a => a.State())
-			.Concat(Playing().Select(s => s.Character!).Where(c => c.MapId == me.MapId).Select(c => c.State()));
-		snapshot.Entities.AddRange(near.Where(e => e.Id == me.Id || Math.Max(Math.Abs(e.X - me.X), Math.Abs(e.Y - me.Y)) <= 48));
+		snapshot.Entities.AddRange(Actors.Where(a => a.MapId == me.MapId).Select(a => a.State())
+			.Concat(Playing().Select(s => s.Character!).Where(c => c.MapId == me.MapId).Select(c => c.State())));
 		session.Send(snapshot, MsgType.Snapshot);
 	}
 
@@ -48,9 +47,9 @@ public sealed partial class GameServer
 		return x >= rows[y].Length || rows[y][x] != '#';
 	}
 
-	/// <summary>An NPC, monster or player stands there; ground items don't block.</summary>
+	/// <summary>An NPC, monster or player stands there.</summary>
 	private bool Occupied(string mapId, int x, int y) =>
-		Actors.Any(a => a.Kind != "item" && a.MapId == mapId && a.X == x && a.Y == y)
+		Actors.Any(a => a.MapId == mapId && a.X == x && a.Y == y)
 		|| Playing().Any(s => s.Character!.MapId == mapId && s.Character.X == x && s.Character.Y == y);
 
 	/// <summary>Plain text is said to the map, "!text" shouted to everyone, "/name text" whispered.</summary>

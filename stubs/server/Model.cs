@@ -16,7 +16,7 @@ public sealed class Account
 public sealed class Character
 {
 	public ulong Id;
-	public string Account = "", Name = "", ClassId = "", Gender = "", MapId = "";
+	public string Name = "", ClassId = "", Gender = "", MapId = "";
 	public int X, Y, Direction = 4, Hp, MaxHp, Mp, MaxMp, Gold, Level = 1, Xp;
 	public List<SkillState> Skills = new();
 	public List<Item> Items = new();
