@@ -42,11 +42,11 @@ public partial class AfflictionRig : Node2D
 
     public void Tick(string ailment, bool suppressed, Sprite2D? body)
     {
-        string names = suppressed ? "" : AuraLook.Visuals(ailment);
-        if (names != shown)
+        string tag = suppressed ? "" : ailment;
+        if (tag != shown)
         {
-            shown = names;
-            var want = new List<string>(names.Split(',', System.StringSplitOptions.RemoveEmptyEntries));
+            shown = tag;
+            var want = new List<string>(AuraLook.Visuals(tag).Split(',', System.StringSplitOptions.RemoveEmptyEntries));
             foreach (var name in new List<string>(layers.Keys))
                 if (!want.Contains(name)) { layers[name].QueueFree(); layers.Remove(name); }
             foreach (var name in want)

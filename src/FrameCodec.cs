@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.IO;
 using Google.Protobuf;
 using MirNext.Protocol;
@@ -10,19 +11,13 @@ namespace MirNext;
 /// </summary>
 public static class FrameCodec
 {
-	private const int MaxFrame = 16 * 1024 * 1024;
-
 	/// <summary>The whole frame, length prefix included, ready for one Write.</summary>
 	public static byte[] EncodeFrame(IMessage message, MsgType type)
 	{
 		var envelope = new Envelope { Type = type, Payload = message.ToByteString() };
 		byte[] body = envelope.ToByteArray();
-		int size = body.Length;
-		byte[] frame = new byte[4 + size];
-		frame[0] = (byte)(size >> 24);
-		frame[1] = (byte)(size >> 16);
-		frame[2] = (byte)(size >> 8);
-		frame[3] = (byte)size;
+		byte[] frame = new byte[4 + body.Length];
+		BinaryPrimitives.WriteInt32BigEndian(frame, body.Length);
 		body.CopyTo(frame, 4);
 		return frame;
 	}
@@ -30,9 +25,7 @@ public static class FrameCodec
 	/// <summary>Blocks until a whole frame has arrived; throws when the stream ends.</summary>
 	public static Envelope ReadEnvelope(Stream stream)
 	{
-		byte[] head = ReadExactly(stream, 4);
-		int size = head[0] << 24 | head[1] << 16 | head[2] << 8 | head[3];
-		if (size < 0 || size > MaxFrame) throw new InvalidDataException($"Frame of {size} bytes is too large.");
+		int size = BinaryPrimitives.ReadInt32BigEndian(ReadExactly(stream, 4));
 		return Envelope.Parser.ParseFrom(ReadExactly(stream, size));
 	}
 

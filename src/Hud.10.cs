@@ -736,16 +736,7 @@ public partial class Hud : CanvasLayer
         statsColumn.AddThemeConstantOverride("separation", 4);
         scroll.AddChild(statsColumn);
         sheet.AddChild(scroll);
-        AddStatGroup(statsColumn, "Offense", new[] {
-            "attackPower", "spellPower", "healingPower", "accuracy",
-            "attackSpeed", "critChance", "critDamage" }, statRows);
-        AddStatGroup(statsColumn, "Defence", new[] {
-            "health", "mana", "defence", "magicDefence",
-            "agility", "hpRegain", "mpRegain" }, statRows);
-        AddStatGroup(statsColumn, "Utility", new[] { "moveSpeed", "goldFind", "potionPower" }, statRows);
-        AddElementTable(statsColumn, elementRows);
-        AddStatGroup(statsColumn, "Afflictions", new[] {
-            "burnChance", "freezeChance", "poisonChance", "shockChance", "bleedChance" }, statRows);
+        AddStatSheet(statsColumn, statRows, elementRows);
         play.AddChild(statsDrawer);
     }
 

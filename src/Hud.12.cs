@@ -163,6 +163,7 @@ public partial class Hud : CanvasLayer
             float a = UiLook.PanelOpacity;
             foreach (var window in windows.Values)
                 if (window != null && window.Plated) window.PlateAlpha = a;
+            actionWell?.QueueRedraw();
         }
 
         // One row of the names picker: the point, then a dropdown with the three modes.

@@ -818,9 +818,13 @@ public partial class Hud : CanvasLayer
             level = 1;
         }
 
-        playerLevel = level;
-        // The level is stored and RefreshCarry runs even when there is no label to update.
-        RefreshCarry();
+        // The level is stored and the carry caps follow it even when there is no label to update;
+        // bag, class and data changes weigh again on their own.
+        if (level != playerLevel)
+        {
+            playerLevel = level;
+            RefreshCarry();
+        }
         if (levelLabel == null)
         {
             return;

@@ -129,16 +129,7 @@ public partial class Hud : CanvasLayer
         statRows.AddThemeConstantOverride("separation", 4);
         stats.AddChild(statRows);
         sheet.AddChild(stats);
-        AddStatGroup(statRows, "Offense", new[] {
-            "attackPower", "spellPower", "healingPower", "accuracy",
-            "attackSpeed", "critChance", "critDamage" }, inspectStatRows);
-        AddStatGroup(statRows, "Defence", new[] {
-            "health", "mana", "defence", "magicDefence",
-            "agility", "hpRegain", "mpRegain" }, inspectStatRows);
-        AddStatGroup(statRows, "Utility", new[] { "moveSpeed", "goldFind", "potionPower" }, inspectStatRows);
-        AddElementTable(statRows, inspectElementRows);
-        AddStatGroup(statRows, "Afflictions", new[] {
-            "burnChance", "freezeChance", "poisonChance", "shockChance", "bleedChance" }, inspectStatRows);
+        AddStatSheet(statRows, inspectStatRows, inspectElementRows);
         body.AddChild(sheet);
         inspectWindow.Body.AddChild(body);
         var inspectSize = inspectWindow.Size;
@@ -168,6 +159,21 @@ public partial class Hud : CanvasLayer
         UiSkin.PaintSlot(cell);
         cell.SetMeta("slot", slot);
         inspectPage.AddChild(cell);
+    }
+
+    /// The stat groups of a sheet, the element table before the afflictions.
+    void AddStatSheet(VBoxContainer into, List<(string Kind, Label Value)> rows, List<(string, string, Label, Label)> elements)
+    {
+        AddStatGroup(into, "Offense", new[] {
+            "attackPower", "spellPower", "healingPower", "accuracy",
+            "attackSpeed", "critChance", "critDamage" }, rows);
+        AddStatGroup(into, "Defence", new[] {
+            "health", "mana", "defence", "magicDefence",
+            "agility", "hpRegain", "mpRegain" }, rows);
+        AddStatGroup(into, "Utility", new[] { "moveSpeed", "goldFind", "potionPower" }, rows);
+        AddElementTable(into, elements);
+        AddStatGroup(into, "Afflictions", new[] {
+            "burnChance", "freezeChance", "poisonChance", "shockChance", "bleedChance" }, rows);
     }
 
     /// A titled group of stat rows: icon, name and value. Each value label is kept in rows under
@@ -249,11 +255,18 @@ public partial class Hud : CanvasLayer
         return ItemText.FormatPair(min + grown, max + grown, data != null && data.StatPercent(kind));
     }
 
+    string statsStamp = "";
+
     /// Fills the attribute drawer from the worn items, class growth at the player's level and the
-    /// pools as sent. It runs every frame, so nothing is worked out while the drawer is shut.
+    /// pools as sent. It runs every frame, so nothing is worked out while the drawer is shut or
+    /// nothing it shows has changed.
     public void RefreshStats(IReadOnlyList<Item> items, string classId, GameData data, int maxHp, int maxMp)
     {
         if (statsDrawer == null || !statsDrawer.Visible) return;
+        string stamp = $"{classId}|{playerLevel}|{maxHp}|{maxMp}|"
+            + string.Concat(items.Where(it => !string.IsNullOrEmpty(it.Equipped)).Select(it => it.Id + it.Stats));
+        if (stamp == statsStamp) return;
+        statsStamp = stamp;
         avgLevelLabel.Text = "Avg item level " + ItemText.AverageItemLevel(items);
         FillStats(statRows, elementRows, items, classId, playerLevel, data, maxHp, maxMp);
     }
@@ -271,7 +284,7 @@ public partial class Hud : CanvasLayer
             if (child is not Button cell || !cell.HasMeta("slot")) continue;
             string slot = cell.GetMeta("slot").AsString();
             var item = Worn(items, slot);
-            UiSkin.SetPicture(cell, item == null ? GreyGhost(GhostImage(slot)) : ItemTexture(item), 3, false, true, false);
+            UiSkin.SetPicture(cell, item == null ? GreyGhost(GhostImage(slot)) : ItemTexture(item));
             cell.Modulate = item == null ? Colors.White : GradeLook.Tint(ItemText.Grade(item.Stats));
             // Another's items are not in the bag the item card reads, so their tip is plain text.
             cell.TooltipText = item == null ? ItemText.EmptySlot(slot).Name
@@ -290,7 +303,7 @@ public partial class Hud : CanvasLayer
             weapon == null ? null : (shaped?.Shape > 0 ? shaped.Shape : weapon.Shape).ToString("00"),
             weapon == null ? 0 : shaped?.Image > 0 ? shaped.Image : weapon.Image,
             armour == null ? 0 : female && armourBase?.ImageFemale > 0 ? armourBase.ImageFemale : armour.Image);
-        inspectDoll.SetGlow(weapon == null ? "" : ItemText.ElementOf(weapon) ?? "");
+        inspectDoll.SetGlow(ItemText.ElementOf(weapon) ?? "");
         ShowWindow("inspect");
     }
 
@@ -337,15 +350,7 @@ public partial class Hud : CanvasLayer
             else if (pick == 2) LookPressed?.Invoke(id);
             else if (pick == 3) GroupInvitePressed?.Invoke(name);
         };
-        // Freed on hide, and placed again after Popup has run, as the pet menu is.
-        menu.PopupHide += () => menu.QueueFree();
-        var spot = new Vector2I((int)at.X, (int)at.Y);
-        menu.Position = spot;
-        menu.Popup();
-        Callable.From(() =>
-        {
-            if (GodotObject.IsInstanceValid(menu)) menu.Position = spot;
-        }).CallDeferred();
+        PopMenu(menu, new Vector2I((int)at.X, (int)at.Y));
     }
 
     /// Refills the friends list.

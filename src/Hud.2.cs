@@ -198,22 +198,26 @@ public partial class Hud : CanvasLayer
                 if (pick == 1) PetRecall?.Invoke(pet);
                 else if (pick == 2) PetDismiss?.Invoke(pet);
             };
-            // Each right click creates a new menu; freeing it on hide stops menus from piling up
-            // under the HUD.
-            menu.PopupHide += () => menu.QueueFree();
             var rect = row.GetGlobalRect();
-            var at = new Vector2I((int)rect.End.X + 4, (int)rect.Position.Y);
-            menu.Position = at;
-            menu.Popup();
-            Callable.From(() =>
-            {
-                // The position is applied again on the next idle frame, after Popup has run, so
-                // the menu ends up beside the row.
-                if (GodotObject.IsInstanceValid(menu)) menu.Position = at;
-            }).CallDeferred();
+            PopMenu(menu, new Vector2I((int)rect.End.X + 4, (int)rect.Position.Y));
             // Consumes the right click so it does not also reach controls underneath.
             row.AcceptEvent();
         };
+    }
+
+    private static void PopMenu(PopupMenu menu, Vector2I at)
+    {
+        // Each right click creates a new menu; freeing it on hide stops menus from piling up
+        // under the HUD.
+        menu.PopupHide += () => menu.QueueFree();
+        menu.Position = at;
+        menu.Popup();
+        Callable.From(() =>
+        {
+            // The position is applied again on the next idle frame, after Popup has run, so
+            // the menu ends up beside the row.
+            if (GodotObject.IsInstanceValid(menu)) menu.Position = at;
+        }).CallDeferred();
     }
 
     private void BindPlayerMenu(Control row, ulong id, string name)

@@ -18,14 +18,12 @@ public sealed class MirLib
 {
     struct Entry { public int W, H, X, Y, AX, AY, BX, BY, GemX, Pixels; public string Note; }
 
-    static readonly Dictionary<string, MirLib?> open = new();
-    static readonly int[] Near = { -1, 0, 1, 0, 0, -1, 0, 1 };
+    static readonly Dictionary<string, MirLib> open = new();
     readonly string name;
     readonly byte[] data;
     readonly Entry[] entries;
     readonly Dictionary<int, MirActionStrip> actions;
     readonly MirFrame?[] plain, soft;
-    bool shown;
 
     MirLib(string name, byte[] data, Entry[] entries, Dictionary<int, MirActionStrip> actions)
     {
@@ -39,12 +37,14 @@ public sealed class MirLib
 
     static string Root() => Path.Combine(ClientPaths.InstallRoot(), "art");
 
-    /// The library at a relative path, opened once; null (also remembered) when there is none.
+    /// The library at a relative path, opened once; null when there is none (tried again next call).
     public static MirLib? Open(string? path)
     {
         if (path == null) return null;
         if (open.TryGetValue(path, out var lib)) return lib;
-        return open[path] = Read(path);
+        lib = Read(path);
+        if (lib != null) open[path] = lib;
+        return lib;
     }
 
     /// Every library there is, as relative paths with '/'.
@@ -64,7 +64,7 @@ public sealed class MirLib
     public static void DropWorldFrames(bool smoothMap, bool smoothItems)
     {
         foreach (var lib in open.Values)
-            if (lib != null && lib.shown && !(lib.name.StartsWith("Map/") ? smoothMap : smoothItems))
+            if (!(lib.name.StartsWith("Map/") ? smoothMap : smoothItems))
                 Array.Clear(lib.soft);
     }
 
@@ -106,11 +106,7 @@ public sealed class MirLib
         Has(index) ? soft[index] ??= Make(entries[index], Bleed(entries[index], Pixels(index))) : null;
 
     /// The frame to show with smoothing on (the presentation frame) or off (the stored one).
-    public MirFrame? Shown(int index, bool soften)
-    {
-        shown = true;
-        return soften ? Presentation(index) : Frame(index);
-    }
+    public MirFrame? Shown(int index, bool soften) => soften ? Presentation(index) : Frame(index);
 
     /// The strip the library names for an action, if any.
     public bool TryAction(int action, out MirActionStrip strip) => actions.TryGetValue(action, out strip);
@@ -145,23 +141,9 @@ public sealed class MirLib
 
     static byte[] Bleed(Entry e, byte[] px)
     {
-        var o = (byte[])px.Clone();
-        for (int y = 0; y < e.H; y++)
-        for (int x = 0; x < e.W; x++)
-        {
-            int p = (y * e.W + x) * 4;
-            if (px[p + 3] != 0) continue;
-            for (int k = 0; k < Near.Length; k += 2)
-            {
-                int nx = x + Near[k], ny = y + Near[k + 1];
-                if (nx < 0 || ny < 0 || nx >= e.W || ny >= e.H) continue;
-                int q = (ny * e.W + nx) * 4;
-                if (px[q + 3] == 0) continue;
-                o[p] = px[q]; o[p + 1] = px[q + 1]; o[p + 2] = px[q + 2];
-                break;
-            }
-        }
-        return o;
+        var image = Image.CreateFromData(e.W, e.H, false, Image.Format.Rgba8, px);
+        image.FixAlphaEdges();
+        return image.GetData();
     }
 }
 
