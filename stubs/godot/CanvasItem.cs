@@ -54,7 +54,7 @@ public partial class CanvasItem : Node
 	public TextureFilterEnum TextureFilter { get; set; }
 	public TextureRepeatEnum TextureRepeat { get; set; }
 	public bool YSortEnabled { get; set; }
-	public bool ZAsRelative { get; set; } = true;
+	public bool ZAsRelative { get; set; }
 	public int ZIndex { get; set; }
 
 	private static void Propagate(CanvasItem item)
@@ -95,7 +95,8 @@ public partial class CanvasItem : Node
 
 	internal virtual Transform2D LocalXf => Transform2D.Identity;
 
-	internal Transform2D GlobalXf() => GetParent() is CanvasItem p ? Xf.Mul(p.GlobalXf(), LocalXf) : LocalXf;
+	internal Transform2D ParentXf() => GetParent() is CanvasItem p ? p.GlobalXf() : Transform2D.Identity;
+	internal Transform2D GlobalXf() => Xf.Mul(ParentXf(), LocalXf);
 
 	/// <summary>The canvas transform of the layer this item draws on (the camera's, outside layers).</summary>
 	internal Transform2D CanvasXf()
@@ -140,8 +141,6 @@ public partial class Node2D : CanvasItem
 
 	internal override Transform2D LocalXf => Xf.Make(Position, Rotation, Scale);
 
-	private Transform2D ParentXf() => GetParent() is CanvasItem p ? p.GlobalXf() : Transform2D.Identity;
-
 	public Vector2 GlobalPosition { get => GlobalXf().Origin; set => Position = Xf.Inv(ParentXf()) * value; }
 	public float GlobalRotation { get => Xf.Rot(GlobalXf()); set => Rotation = value - Xf.Rot(ParentXf()); }
 
@@ -163,7 +162,7 @@ public partial class CanvasLayer : Node
 
 public partial class CanvasModulate : Node2D
 {
-	public Color Color { get; set; } = Colors.White;
+	public Color Color { get; set; }
 }
 
 public partial class Camera2D : Node2D
@@ -207,9 +206,9 @@ public partial class Line2D : Node2D
 	public enum LineJointMode : long { Sharp = 0, Round = 2 }
 
 	public Vector2[] Points { get; set; } = System.Array.Empty<Vector2>();
-	public float Width { get; set; } = 10;
+	public float Width { get; set; }
 	public Curve WidthCurve { get; set; }
-	public Color DefaultColor { get; set; } = Colors.White;
+	public Color DefaultColor { get; set; }
 	public LineCapMode BeginCapMode { get; set; }
 	public LineCapMode EndCapMode { get; set; }
 	public LineJointMode JointMode { get; set; }
@@ -227,54 +226,47 @@ public partial class Line2D : Node2D
 
 public partial class Polygon2D : Node2D
 {
-	public Color Color { get; set; } = Colors.White;
-	public Vector2[] Polygon { get; set; } = System.Array.Empty<Vector2>();
+	public Color Color { get; set; }
+	public Vector2[] Polygon { get; set; }
 }
 
 public partial class Light2D : Node2D
 {
 	public enum BlendModeEnum : long { Add = 0 }
 
-	public Color Color { get; set; } = Colors.White;
-	public float Energy { get; set; } = 1;
+	public Color Color { get; set; }
+	public float Energy { get; set; }
 	public BlendModeEnum BlendMode { get; set; }
 	public bool ShadowEnabled { get; set; }
-	public int RangeZMin { get; set; } = -1024;
-	public int RangeZMax { get; set; } = 1024;
+	public int RangeZMin { get; set; }
+	public int RangeZMax { get; set; }
 }
 
 public partial class PointLight2D : Light2D
 {
 	public Texture2D Texture { get; set; }
-	public float TextureScale { get; set; } = 1;
+	public float TextureScale { get; set; }
 }
 
 public partial class GpuParticles2D : Node2D
 {
-	public int Amount { get; set; } = 8;
-	public bool Emitting { get; set; } = true;
+	public int Amount { get; set; }
+	public bool Emitting { get; set; }
 	public float Explosiveness { get; set; }
-	public double Lifetime { get; set; } = 1;
+	public double Lifetime { get; set; }
 	public bool LocalCoords { get; set; }
 	public bool OneShot { get; set; }
 	public Material ProcessMaterial { get; set; }
 	public Texture2D Texture { get; set; }
-	public Rect2 VisibilityRect { get; set; } = new(-100, -100, 200, 200);
+	public Rect2 VisibilityRect { get; set; }
 }
 
 public partial class TileMapLayer : Node2D
 {
-	private readonly Dictionary<Vector2I, (int Source, Vector2I Atlas, int Alt)> cells = new();
-
 	public TileSet TileSet { get; set; }
 
-	public void Clear() => cells.Clear();
-
-	public void SetCell(Vector2I coords, int sourceId = -1, Vector2I? atlasCoords = null, int alternativeTile = 0)
-	{
-		if (sourceId < 0) cells.Remove(coords);
-		else cells[coords] = (sourceId, atlasCoords ?? new(-1, -1), alternativeTile);
-	}
+	public void Clear() { }
+	public void SetCell(Vector2I coords, int sourceId = -1, Vector2I? atlasCoords = null, int alternativeTile = 0) { }
 
 	private Vector2 Tile => TileSet == null ? new(16, 16) : new(TileSet.TileSize.X, TileSet.TileSize.Y);
 	private bool Diamond => TileSet?.TileShape == TileSet.TileShapeEnum.Isometric;

@@ -14,7 +14,12 @@ public partial class Container : Control
 
 	internal List<Control> Shown => Kids.OfType<Control>().Where(c => c.Visible).ToList();
 
-	internal virtual void Sort() { }
+	internal virtual (float L, float T, float R, float B) Margins => default;
+
+	internal override Vector2 Intrinsic() { var m = Margins; return Largest(m.L + m.R, m.T + m.B); }
+
+	/// <summary>Each child fills the inside of the container less its margins.</summary>
+	internal virtual void Sort() { var m = Margins; foreach (var c in Shown) Fit(c, new(m.L, m.T), new(Size.X - m.L - m.R, Size.Y - m.T - m.B)); }
 
 	/// <summary>Gives a child the rect <paramref name="at"/>,<paramref name="room"/>, shrunk to its minimum on axes it doesn't fill.</summary>
 	internal static void Fit(Control child, Vector2 at, Vector2 room)
@@ -27,17 +32,9 @@ public partial class Container : Control
 		child.Resize(at, new(Math.Max(s.X, min.X), Math.Max(s.Y, min.Y)));
 	}
 
-	/// <summary>Each child fills the inside of the container less the given margins.</summary>
-	internal void FillInside(float l, float t, float r, float b)
-	{
-		foreach (var c in Shown) Fit(c, new(l, t), new(Size.X - l - r, Size.Y - t - b));
-	}
+	internal Vector2 Largest(float w = 0, float h = 0) => Max(Shown.Select(c => c.MinSize())) + new Vector2(w, h);
 
-	internal Vector2 Largest(float w = 0, float h = 0)
-	{
-		var m = Shown.Select(c => c.MinSize()).ToList();
-		return new(w + (m.Count > 0 ? m.Max(v => v.X) : 0), h + (m.Count > 0 ? m.Max(v => v.Y) : 0));
-	}
+	internal static Vector2 Max(IEnumerable<Vector2> v) => v.Aggregate(Vector2.Zero, (a, b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y)));
 
 	/// <summary>Splits <paramref name="room"/> among the expanding slots, none below its minimum.</summary>
 	internal static float[] Share(float[] mins, bool[] expand, float room)
@@ -187,17 +184,14 @@ public partial class CenterContainer : Container
 
 public partial class MarginContainer : Container
 {
-	private (int L, int T, int R, int B) M => (Const("margin_left", 0), Const("margin_top", 0), Const("margin_right", 0), Const("margin_bottom", 0));
-
-	internal override Vector2 Intrinsic() { var m = M; return Largest(m.L + m.R, m.T + m.B); }
-	internal override void Sort() { var m = M; FillInside(m.L, m.T, m.R, m.B); }
+	internal override (float L, float T, float R, float B) Margins => (Const("margin_left", 0), Const("margin_top", 0), Const("margin_right", 0), Const("margin_bottom", 0));
 }
 
 public partial class PanelContainer : Container
 {
 	public PanelContainer() { MouseFilter = MouseFilterEnum.Stop; }
 
-	private (float L, float T, float R, float B) M
+	internal override (float L, float T, float R, float B) Margins
 	{
 		get
 		{
@@ -208,9 +202,6 @@ public partial class PanelContainer : Container
 				Side(box.ContentMarginRight, flat?.BorderWidthRight ?? 0), Side(box.ContentMarginBottom, flat?.BorderWidthBottom ?? 0));
 		}
 	}
-
-	internal override Vector2 Intrinsic() { var m = M; return Largest(m.L + m.R, m.T + m.B); }
-	internal override void Sort() { var m = M; FillInside(m.L, m.T, m.R, m.B); }
 }
 
 public partial class Panel : Control
@@ -261,7 +252,7 @@ public partial class TabContainer : Container
 
 	public event TabChangedEventHandler TabChanged;
 
-	public bool ClipTabs { get; set; } = true;
+	public bool ClipTabs { get; set; }
 
 	internal List<Control> Tabs => Kids.OfType<Control>().ToList();
 
@@ -287,10 +278,7 @@ public partial class TabContainer : Container
 		else c.Visible = false;
 	}
 
-	private float Bar => LineHeight + 8;
-
-	internal override Vector2 Intrinsic() => Largest(0, Bar);
-	internal override void Sort() => FillInside(0, Bar, 0, 0);
+	internal override (float L, float T, float R, float B) Margins => (0, LineHeight + 8, 0, 0);
 }
 
 public partial class SubViewportContainer : Container
@@ -298,7 +286,7 @@ public partial class SubViewportContainer : Container
 	public bool Stretch { get; set; }
 
 	internal override Vector2 Intrinsic()
-		=> Stretch ? Vector2.Zero : Kids.OfType<SubViewport>().Select(v => new Vector2(v.Size.X, v.Size.Y)).DefaultIfEmpty().Aggregate((a, b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y)));
+		=> Stretch ? Vector2.Zero : Max(Kids.OfType<SubViewport>().Select(v => new Vector2(v.Size.X, v.Size.Y)));
 
 	internal override void Sort()
 	{

@@ -25,6 +25,7 @@ public partial class Control : CanvasItem
 	// Horizontal and vertical kind of each preset: Left/Top, Centre, Right/Bottom or Wide.
 	private const string Presets = "LTRTLBRBLCCTRCCBCCLWWTRWWBCWWCWW";
 	private static readonly HashSet<Control> resized = new();
+	private static readonly Font plain = new();
 	private static bool inPass;
 	private static int pass;
 
@@ -57,7 +58,7 @@ public partial class Control : CanvasItem
 	public Vector2 GlobalPosition
 	{
 		get => GlobalXf().Origin;
-		set => Position = Xf.Inv(GetParent() is CanvasItem p ? p.GlobalXf() : Transform2D.Identity) * value;
+		set => Position = Xf.Inv(ParentXf()) * value;
 	}
 
 	public float OffsetLeft { get => offset[0]; set { offset[0] = value; Place(); } }
@@ -110,20 +111,12 @@ public partial class Control : CanvasItem
 		QueueRedraw();
 	}
 
-	public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
-	{
-		var (p, s) = (pos, size);
-		Anchors(preset);
-		if (keepOffsets) Place();
-		else SetRect(p, s);
-	}
+	public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false) { Anchors(preset); SetRect(pos, size); }
 
 	public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
 	{
 		Anchors(preset);
-		Vector2 s = size, min = MinSize();
-		if (resizeMode is LayoutPresetMode.Minsize or (LayoutPresetMode)2) s.X = min.X;
-		if (resizeMode is LayoutPresetMode.Minsize or (LayoutPresetMode)1) s.Y = min.Y;
+		Vector2 s = MinSize();
 		(offset[0], offset[2]) = Offsets(Presets[(int)preset * 2], s.X, margin);
 		(offset[1], offset[3]) = Offsets(Presets[(int)preset * 2 + 1], s.Y, margin);
 		Place();
@@ -260,6 +253,7 @@ public partial class Control : CanvasItem
 
 	/// <summary>Plain text metrics: a fixed advance per character and ascent plus descent per line.</summary>
 	internal float CharWidth => FontSize() * 0.55f;
-	internal float LineHeight => MathF.Round(FontSize() * 0.9f) + MathF.Round(FontSize() * 0.25f);
+	internal float LineHeight => plain.GetAscent(FontSize()) + plain.GetDescent(FontSize());
 	internal float TextWidth(string text) => MathF.Ceiling((text ?? "").Split('\n').Max(l => l.Length) * CharWidth);
+	internal int Lines(string t) => t.Split('\n').Sum(l => Size.X > 0 ? Math.Max(1, (int)MathF.Ceiling(l.Length * CharWidth / Size.X)) : 1);
 }

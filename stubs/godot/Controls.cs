@@ -24,13 +24,8 @@ public partial class Label : Control
 	public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
 	public bool ClipText { get; set; }
 
-	internal override Vector2 Intrinsic()
-	{
-		var lines = Text.Split('\n');
-		bool wrap = AutowrapMode != default;
-		int count = wrap && Size.X > 0 ? lines.Sum(l => Math.Max(1, (int)MathF.Ceiling(l.Length * CharWidth / Size.X))) : lines.Length;
-		return new(wrap || ClipText || TextOverrunBehavior != default ? 0 : TextWidth(Text), count * LineHeight);
-	}
+	internal override Vector2 Intrinsic() => new(AutowrapMode != default || ClipText || TextOverrunBehavior != default ? 0 : TextWidth(Text),
+		(AutowrapMode != default ? Lines(Text) : Text.Split('\n').Length) * LineHeight);
 }
 
 public partial class BaseButton : Control
@@ -100,7 +95,7 @@ public partial class BaseButton : Control
 		Emit(() => Pressed?.Invoke());
 	}
 
-	internal override void Raise(string signal, Variant[] args)
+	internal override void Raise(string signal)
 	{
 		if (signal == "pressed") Emit(() => Pressed?.Invoke());
 	}
@@ -128,7 +123,7 @@ public partial class Button : BaseButton
 
 	public string Text { get => text; set => text = value ?? ""; }
 	public Texture2D Icon { get; set; }
-	public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
+	public HorizontalAlignment Alignment { get; set; }
 	public bool ClipText { get; set; }
 	public bool ExpandIcon { get; set; }
 	public bool Flat { get; set; }
@@ -145,12 +140,12 @@ public partial class Button : BaseButton
 
 public partial class CheckBox : Button
 {
-	public CheckBox() { ToggleMode = true; Alignment = HorizontalAlignment.Left; }
+	public CheckBox() { ToggleMode = true; }
 }
 
 public partial class CheckButton : Button
 {
-	public CheckButton() { ToggleMode = true; Alignment = HorizontalAlignment.Left; }
+	public CheckButton() { ToggleMode = true; }
 }
 
 public partial class OptionButton : Button
@@ -165,11 +160,7 @@ public partial class OptionButton : Button
 	public bool FitToLongestItem { get; set; } = true;
 	public int Selected { get => selected; set => Select(value); }
 
-	public int ItemCount
-	{
-		get => Items.Count;
-		set { while (Items.Count > value) Items.RemoveAt(Items.Count - 1); while (Items.Count < value) Items.Add(("", Items.Count)); }
-	}
+	public int ItemCount => Items.Count;
 
 	public void AddItem(string label, int id = -1)
 	{
@@ -295,9 +286,7 @@ public partial class RichTextLabel : Control
 	/// <summary>The text as shown, without BBCode tags.</summary>
 	internal string Plain => BbcodeEnabled ? Regex.Replace(text.ToString(), @"\[/?[a-z_]+[^\]]*\]", "") : text.ToString();
 
-	internal override Vector2 Intrinsic() => FitContent
-		? new(0, Plain.Split('\n').Sum(l => Size.X > 0 ? Math.Max(1, (int)MathF.Ceiling(l.Length * CharWidth / Size.X)) : 1) * LineHeight)
-		: Vector2.Zero;
+	internal override Vector2 Intrinsic() => FitContent ? new(0, Lines(Plain) * LineHeight) : Vector2.Zero;
 }
 
 public partial class Range : Control

@@ -91,15 +91,8 @@ public partial class ConfigFile : RefCounted
 					? "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" : value.AsString()).Append('\n');
 			}
 		}
-		try
-		{
-			File.WriteAllText(ProjectSettings.GlobalizePath(path), text.ToString());
-			return Error.Ok;
-		}
-		catch (IOException)
-		{
-			return Error.Failed;
-		}
+		File.WriteAllText(ProjectSettings.GlobalizePath(path), text.ToString());
+		return Error.Ok;
 	}
 
 	public Error Load(string path)
@@ -139,15 +132,9 @@ public partial class ConfigFile : RefCounted
 			i++;
 			return s.ToString();
 		}
-		int start = i, depth = 0;
-		for (bool quoted = false; i < t.Length && (depth > 0 || quoted || t[i] != '\n'); i++)
-		{
-			if (quoted) { if (t[i] == '\\') i++; else if (t[i] == '"') quoted = false; }
-			else if (t[i] == '"') quoted = true;
-			else if (t[i] is '(' or '[' or '{') depth++;
-			else if (t[i] is ')' or ']' or '}') depth--;
-		}
-		var raw = t[start..Math.Min(i, t.Length)].Trim();
+		int start = i;
+		i = t.IndexOf('\n', i) is int e and >= 0 ? e : t.Length;
+		var raw = t[start..i].Trim();
 		if (raw is "true" or "false") return raw == "true";
 		if (long.TryParse(raw, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var l)) return l;
 		if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return Variant.From(d);
@@ -212,16 +199,11 @@ public static partial class GD
 
 public partial class RandomNumberGenerator : RefCounted
 {
-	private ulong seed;
 	private Random random;
 
 	public RandomNumberGenerator() { Seed = (ulong)Random.Shared.NextInt64(); }
 
-	public ulong Seed
-	{
-		get => seed;
-		set { seed = value; random = new Random((int)(value ^ (value >> 32))); }
-	}
+	public ulong Seed { set => random = new Random((int)(value ^ (value >> 32))); }
 
 	public float RandfRange(float from, float to) => from + random.NextSingle() * (to - from);
 }

@@ -22,13 +22,9 @@ public partial class GodotObject : IDisposable
 	public void SetBlockSignals(bool enable) => SignalsBlocked = enable;
 
 	/// <summary>Raises the C# event behind a built-in signal name, as Godot's emit does.</summary>
-	public Error EmitSignal(StringName signal, params Variant[] args)
-	{
-		if (!SignalsBlocked) Raise(signal.ToString(), args);
-		return Error.Ok;
-	}
+	public Error EmitSignal(StringName signal, params Variant[] args) { Raise(signal.ToString()); return Error.Ok; }
 
-	internal virtual void Raise(string signal, Variant[] args) { }
+	internal virtual void Raise(string signal) { }
 
 	/// <summary>Raises one of this object's events unless its signals are blocked.</summary>
 	internal void Emit(Action raise) { if (!SignalsBlocked) SceneTree.Guard(raise); }

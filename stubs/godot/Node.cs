@@ -10,7 +10,7 @@ namespace Godot;
 
 public partial class Node : GodotObject
 {
-	public enum InternalMode : long { Disabled = 0, Front = 1, Back = 2 }
+	public enum InternalMode : long { Disabled = 0 }
 
 	private static long serial;
 	private static readonly Dictionary<(Type, string), bool> overrides = new();
@@ -167,10 +167,10 @@ public partial class Node : GodotObject
 
 	public void Reparent(Node newParent, bool keepGlobalTransform = true)
 	{
-		var keep = keepGlobalTransform && this is Node2D n2 ? n2.GlobalPosition : (Vector2?)null;
+		var keep = keepGlobalTransform && this is Control c ? c.GlobalPosition : (Vector2?)null;
 		parent?.RemoveChild(this);
 		newParent.AddChild(this);
-		if (keep is { } at) ((Node2D)this).GlobalPosition = at;
+		if (keep is { } at) ((Control)this).GlobalPosition = at;
 	}
 
 	public void QueueFree()

@@ -7,7 +7,7 @@ public struct Rect2
 {
 	public Vector2 Position { get; set; }
 	public Vector2 Size { get; set; }
-	public Vector2 End { readonly get => Position + Size; set => Size = value - Position; }
+	public readonly Vector2 End => Position + Size;
 
 	public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
 	public Rect2(float x, float y, float width, float height) : this(new(x, y), new(width, height)) { }
@@ -17,9 +17,8 @@ public struct Rect2
 	public readonly bool HasPoint(Vector2 point)
 		=> point.X >= Position.X && point.Y >= Position.Y && point.X < End.X && point.Y < End.Y;
 
-	public readonly bool Intersects(Rect2 b, bool includeBorders = false) => includeBorders
-		? Position.X <= b.End.X && End.X >= b.Position.X && Position.Y <= b.End.Y && End.Y >= b.Position.Y
-		: Position.X < b.End.X && End.X > b.Position.X && Position.Y < b.End.Y && End.Y > b.Position.Y;
+	public readonly bool Intersects(Rect2 b, bool includeBorders = false)
+		=> Position.X < b.End.X && End.X > b.Position.X && Position.Y < b.End.Y && End.Y > b.Position.Y;
 }
 
 public struct Rect2I

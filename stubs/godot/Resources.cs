@@ -1,7 +1,6 @@
 // Stand-in for the Godot engine: resources. Drawing, shading and sound output are the renderer's and
 // the device's, so these keep the values they are given.
 using System;
-using System.Collections.Generic;
 
 namespace Godot;
 #nullable disable
@@ -40,37 +39,24 @@ public partial class ImageTexture : Texture2D
 
 public partial class Gradient : Resource
 {
-	internal readonly List<(float Offset, Color Color)> Points = new() { (0, Colors.Black), (1, Colors.White) };
-
-	public void AddPoint(float offset, Color color) => Points.Add((offset, color));
-	public void SetColor(int point, Color color) => Points[point] = (Points[point].Offset, color);
-	public void SetOffset(int point, float offset) => Points[point] = (offset, Points[point].Color);
+	public void AddPoint(float offset, Color color) { }
+	public void SetColor(int point, Color color) { }
+	public void SetOffset(int point, float offset) { }
 }
 
 public partial class GradientTexture1D : Texture2D
 {
 	public Gradient Gradient { get; set; }
 	public bool UseHdr { get; set; }
-	public int Width { get; set; } = 256;
-	public override int GetWidth() => Width;
-	public override int GetHeight() => 1;
+	public int Width { get; set; }
 }
 
 public partial class Curve : Resource
 {
 	public enum TangentMode { Free = 0 }
 
-	internal readonly List<Vector2> Points = new();
-
-	/// <summary>Adds a point, kept in order of X; returns its index.</summary>
 	public int AddPoint(Vector2 position, float leftTangent = 0, float rightTangent = 0,
-		TangentMode leftMode = TangentMode.Free, TangentMode rightMode = TangentMode.Free)
-	{
-		int i = Points.FindIndex(p => p.X > position.X);
-		if (i < 0) i = Points.Count;
-		Points.Insert(i, position);
-		return i;
-	}
+		TangentMode leftMode = TangentMode.Free, TangentMode rightMode = TangentMode.Free) => 0;
 }
 
 /// <summary>Metrics of a plain font: a fixed advance per character, by size.</summary>
@@ -94,11 +80,8 @@ public partial class FontVariation : Font
 
 public partial class Theme : Resource
 {
-	internal readonly Dictionary<(StringName Type, StringName Name), StyleBox> Styleboxes = new();
-	internal readonly Dictionary<(StringName Type, StringName Name), Color> ThemeColors = new();
-
-	public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => Styleboxes[(themeType, name)] = texture;
-	public void SetColor(StringName name, StringName themeType, Color color) => ThemeColors[(themeType, name)] = color;
+	public void SetStylebox(StringName name, StringName themeType, StyleBox texture) { }
+	public void SetColor(StringName name, StringName themeType, Color color) { }
 }
 
 public partial class StyleBox : Resource
@@ -125,9 +108,9 @@ public partial class StyleBoxEmpty : StyleBox
 
 public partial class StyleBoxFlat : StyleBox
 {
-	public Color BgColor { get; set; } = new(0.6f, 0.6f, 0.6f);
-	public Color BorderColor { get; set; } = new(0.8f, 0.8f, 0.8f);
-	public Color ShadowColor { get; set; } = new(0, 0, 0, 0.6f);
+	public Color BgColor { get; set; }
+	public Color BorderColor { get; set; }
+	public Color ShadowColor { get; set; }
 	public Vector2 ShadowOffset { get; set; }
 	public int ShadowSize { get; set; }
 	public int BorderWidthLeft { get; set; }
@@ -151,7 +134,7 @@ public partial class StyleBoxFlat : StyleBox
 
 public partial class Shader : Resource
 {
-	public string Code { get; set; } = "";
+	public string Code { get; set; }
 }
 
 public partial class Material : Resource
@@ -160,10 +143,8 @@ public partial class Material : Resource
 
 public partial class ShaderMaterial : Material
 {
-	internal readonly Dictionary<StringName, Variant> Parameters = new();
-
 	public Shader Shader { get; set; }
-	public void SetShaderParameter(StringName param, Variant value) => Parameters[param] = value;
+	public void SetShaderParameter(StringName param, Variant value) { }
 }
 
 public partial class CanvasItemMaterial : Material
@@ -178,17 +159,17 @@ public partial class ParticleProcessMaterial : Material
 	public enum EmissionShapeEnum { Sphere = 1 }
 
 	public EmissionShapeEnum EmissionShape { get; set; }
-	public float EmissionSphereRadius { get; set; } = 1;
-	public Vector3 Direction { get; set; } = new(1, 0, 0);
-	public Vector3 Gravity { get; set; } = new(0, -9.8f, 0);
-	public float Spread { get; set; } = 45;
+	public float EmissionSphereRadius { get; set; }
+	public Vector3 Direction { get; set; }
+	public Vector3 Gravity { get; set; }
+	public float Spread { get; set; }
 	public float InitialVelocityMin { get; set; }
 	public float InitialVelocityMax { get; set; }
 	public float AngleMin { get; set; }
 	public float AngleMax { get; set; }
-	public float ScaleMin { get; set; } = 1;
-	public float ScaleMax { get; set; } = 1;
-	public Color Color { get; set; } = Colors.White;
+	public float ScaleMin { get; set; }
+	public float ScaleMax { get; set; }
+	public Color Color { get; set; }
 	public Texture2D ColorInitialRamp { get; set; }
 	public bool ParticleFlagAlignY { get; set; }
 }
@@ -203,8 +184,8 @@ public partial class AudioStreamWav : AudioStream
 
 	public FormatEnum Format { get; set; }
 	public bool Stereo { get; set; }
-	public byte[] Data { get; set; } = Array.Empty<byte>();
-	public int MixRate { get; set; } = 44100;
+	public byte[] Data { get; set; }
+	public int MixRate { get; set; }
 }
 
 public partial class TileSet : Resource
@@ -212,20 +193,11 @@ public partial class TileSet : Resource
 	public enum TileLayoutEnum { DiamondDown = 5 }
 	public enum TileShapeEnum { Isometric = 1 }
 
-	internal readonly Dictionary<int, TileSetSource> Sources = new();
-	private int nextId;
-
 	public TileLayoutEnum TileLayout { get; set; }
 	public TileShapeEnum TileShape { get; set; }
 	public Vector2I TileSize { get; set; } = new(16, 16);
 
-	public int AddSource(TileSetSource source, int atlasSourceIdOverride = -1)
-	{
-		int id = atlasSourceIdOverride >= 0 ? atlasSourceIdOverride : nextId;
-		nextId = Math.Max(nextId, id + 1);
-		Sources[id] = source;
-		return id;
-	}
+	public int AddSource(TileSetSource source, int atlasSourceIdOverride = -1) => Math.Max(0, atlasSourceIdOverride);
 }
 
 public partial class TileSetSource : Resource
@@ -235,11 +207,9 @@ public partial class TileSetSource : Resource
 
 public partial class TileSetAtlasSource : TileSetSource
 {
-	internal readonly Dictionary<Vector2I, Vector2I> Tiles = new();
-
 	public Texture2D Texture { get; set; }
-	public Vector2I TextureRegionSize { get; set; } = new(16, 16);
-	public void CreateTile(Vector2I atlasCoords, Vector2I? size = null) => Tiles[atlasCoords] = size ?? new(1, 1);
+	public Vector2I TextureRegionSize { get; set; }
+	public void CreateTile(Vector2I atlasCoords, Vector2I? size = null) { }
 }
 
 public partial class ButtonGroup : Resource

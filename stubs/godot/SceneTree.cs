@@ -206,10 +206,7 @@ public partial class PropertyTweener : Tweener
 	{
 		if (!IsInstanceValid(Target)) return;
 		string pascal = string.Concat(Property.Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
-		var prop = Target.GetType().GetProperty(pascal);
-		object v = Final.Obj;
-		if (prop == null || v == null) return;
-		prop.SetValue(Target, v is IConvertible && v.GetType() != prop.PropertyType ? Convert.ChangeType(v, prop.PropertyType) : v);
+		Target.GetType().GetProperty(pascal)?.SetValue(Target, Final.Obj);
 	}
 }
 

@@ -26,8 +26,6 @@ public readonly struct Variant
 	public static explicit operator int(Variant from) => from.AsInt32();
 	public static explicit operator long(Variant from) => from.Long();
 	public static explicit operator float(Variant from) => (float)from.Double();
-	public static explicit operator double(Variant from) => from.Double();
-	public static explicit operator string(Variant from) => from.AsString();
 
 	public bool AsBool() => Obj switch { null => false, bool b => b, long l => l != 0, double d => d != 0, string s => s.Length > 0, _ => true };
 	public int AsInt32() => (int)Long();
@@ -56,7 +54,7 @@ public readonly struct Variant
 	};
 }
 
-public sealed class StringName : IEquatable<StringName>
+public sealed class StringName
 {
 	private readonly string name;
 
@@ -64,9 +62,6 @@ public sealed class StringName : IEquatable<StringName>
 
 	public static implicit operator StringName(string from) => new(from);
 
-	public bool Equals(StringName? other) => other?.name == name;
-	public override bool Equals(object? obj) => obj is StringName s && Equals(s);
-	public override int GetHashCode() => name.GetHashCode();
 	public override string ToString() => name;
 }
 

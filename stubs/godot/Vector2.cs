@@ -71,7 +71,5 @@ public struct Vector2I : IEquatable<Vector2I>
 
 public struct Vector3
 {
-	public float X, Y, Z;
-
-	public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
+	public Vector3(float x, float y, float z) { }
 }

@@ -16,7 +16,7 @@ public partial class Viewport : Node
 
 	public event Action SizeChanged;
 
-	public bool HandleInputLocally { get; set; } = true;
+	public bool HandleInputLocally { get; set; }
 	public bool TransparentBg { get; set; }
 	public bool UseHdr2D { get; set; }
 
@@ -123,7 +123,7 @@ public partial class Viewport : Node
 		foreach (var (_, _, root) in roots.OrderBy(r => r.Layer).ThenBy(r => r.Order).Reverse())
 		{
 			if (!root.IsVisibleInTree()) continue;
-			var xf = root.GetParent() is CanvasItem pi ? pi.GetGlobalTransformWithCanvas() : root.CanvasXf();
+			var xf = Xf.Mul(root.CanvasXf(), root.ParentXf());
 			if (At(root, p, xf) is { } hit) return hit;
 		}
 		return null;
@@ -191,8 +191,7 @@ public partial class Window : Viewport
 		Size = new(Math.Max(size.X, (int)MathF.Ceiling(min.X)), Math.Max(size.Y, (int)MathF.Ceiling(min.Y)));
 	}
 
-	internal virtual Vector2 ContentMin() => Kids.OfType<Control>().Where(c => c.Visible).Select(c => c.MinSize())
-		.Aggregate(Vector2.Zero, (a, b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y)));
+	internal virtual Vector2 ContentMin() => Container.Max(Kids.OfType<Control>().Where(c => c.Visible).Select(c => c.MinSize()));
 }
 
 public partial class SubViewport : Viewport
@@ -200,7 +199,7 @@ public partial class SubViewport : Viewport
 	public enum UpdateMode : long { WhenParentVisible = 3, Always = 4 }
 
 	public Vector2I Size { get; set; } = new(512, 512);
-	public UpdateMode RenderTargetUpdateMode { get; set; } = (UpdateMode)2;
+	public UpdateMode RenderTargetUpdateMode { get; set; }
 
 	internal override Vector2 VisibleSize => new(Size.X, Size.Y);
 }

@@ -216,8 +216,7 @@ public sealed class Driver
 		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button); return; }
 		if (Find<TabContainer>(text, t => t.Tabs.Select(c => c.Name.ToString())) is { } tabs)
 		{
-			tabs.CurrentTab = tabs.Tabs.FindIndex(c => c.Name.ToString() == text) is int i and >= 0 ? i
-				: tabs.Tabs.FindIndex(c => c.Name.ToString().Contains(text, StringComparison.OrdinalIgnoreCase));
+			tabs.CurrentTab = Index(tabs.Tabs.ConvertAll(c => c.Name.ToString()), text);
 			Frames(1);
 			return;
 		}
@@ -235,7 +234,7 @@ public sealed class Driver
 		Frames(1);
 	}
 
-	private Control? FindField(string field) => Visible().Select(v => v.Node).OfType<Control>().FirstOrDefault(c =>
+	private Control? FindField(string field) => Visible().Select(v => v.Node).OfType<Control>().Reverse().FirstOrDefault(c =>
 		c is LineEdit && Names(c).Any(s => s.Equals(field, StringComparison.OrdinalIgnoreCase)) || c is SpinBox s && s.Value.ToString() == field);
 
 	// "type Account name alice": the field is the longest run of leading words that names a visible field.
@@ -252,28 +251,24 @@ public sealed class Driver
 	/// <summary>Picks the entry <paramref name="text"/> in a visible menu, option button or item list.</summary>
 	public void Pick(string text)
 	{
-		foreach (bool loose in new[] { false, true })
-		{
-			bool Is(string s) => loose ? s.Contains(text, StringComparison.OrdinalIgnoreCase) : s == text;
-			foreach (var (n, _) in Enumerable.Reverse(Visible()))
-			{
-				int i = n switch
-				{
-					PopupMenu m => m.Items.FindIndex(t => Is(t.Text)),
-					OptionButton o => o.Items.FindIndex(t => Is(t.Text)),
-					ItemList l => l.Items.FindIndex(Is),
-					_ => -1,
-				};
-				if (i < 0) continue;
-				if (n is PopupMenu pm) pm.Pick(i);
-				else if (n is OptionButton ob) ob.Pick(i);
-				else ((ItemList)n).Pick(i);
-				Frames(1);
-				return;
-			}
-		}
-		throw new InvalidOperationException($"no visible entry '{text}'");
+		var n = Find<Node>(text, Entries) ?? throw new InvalidOperationException($"no visible entry '{text}'");
+		int i = Index(Entries(n), text);
+		if (n is PopupMenu pm) pm.Pick(i);
+		else if (n is OptionButton ob) ob.Pick(i);
+		else ((ItemList)n).Pick(i);
+		Frames(1);
 	}
+
+	private static List<string> Entries(Node n) => n switch
+	{
+		PopupMenu m => m.Items.ConvertAll(t => t.Text),
+		OptionButton o => o.Items.ConvertAll(t => t.Text),
+		ItemList l => l.Items,
+		_ => new(),
+	};
+
+	/// <summary>The index of <paramref name="t"/> in <paramref name="n"/>: exact first, then one containing it.</summary>
+	private static int Index(List<string> n, string t) => n.IndexOf(t) is int i and >= 0 ? i : n.FindIndex(s => s.Contains(t, StringComparison.OrdinalIgnoreCase));
 
 	/// <summary>Presses and releases a key (a Godot Key name; a digit means Key0-Key9) with modifiers held.</summary>
 	public void Key(string name, bool ctrl = false, bool shift = false, bool alt = false)

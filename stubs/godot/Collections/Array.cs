@@ -4,15 +4,13 @@ using System.Collections.Generic;
 
 namespace Godot.Collections;
 
-public sealed class Array<T> : IReadOnlyList<T>
+public sealed class Array<T> : IEnumerable<T>
 {
 	private readonly List<T> items;
 
 	public Array() { items = new(); }
 	public Array(IEnumerable<T> collection) { items = new(collection); }
 
-	public T this[int index] { get => items[index]; set => items[index] = value; }
-	public int Count => items.Count;
 	public void Add(T item) => items.Add(item);
 	public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
