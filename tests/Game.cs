@@ -78,6 +78,26 @@ public sealed class Game : IDisposable
 		Assert.True(Shows("Greenfield  safe"), Driver.Screen());
 	}
 
+	/// <summary>Writes an art library of opaque 32 by 48 frames standing over their cell (format: src/MirLib.cs),
+	/// so bodies drawn from it can be clicked: no art ships.</summary>
+	public void WriteArt(string library, int frames)
+	{
+		string file = Path.Combine(Root, "art", library);
+		Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+		using var w = new BinaryWriter(File.Create(file));
+		w.Write("MNA1".ToCharArray());
+		w.Write(0);
+		w.Write(frames);
+		var pixels = new byte[32 * 48 * 4];
+		System.Array.Fill(pixels, (byte)255);
+		for (int i = 0; i < frames; i++)
+		{
+			foreach (int v in new[] { 32, 48, -16, -40, 0, 0, 0, 0, -1 }) w.Write(v);
+			w.Write("");
+			w.Write(pixels);
+		}
+	}
+
 	public void Dispose()
 	{
 		Driver?.Stop();

@@ -57,7 +57,8 @@ public class HudTests
 	public void PlayerMenuInspectsBefriendsAndTheFriendsListWhispers()
 	{
 		using var game = new Game();
-		WriteBody(game.Root);
+		// The plain player body's 32 standing frames, so a click can hit it.
+		game.WriteArt("CArmour/00.mir", 32);
 		using var bo = Join(game, "bob", "Bo", 10, 8);
 		game.Launch();
 		game.EnterWorld("dan", "Dan");
@@ -115,21 +116,4 @@ public class HudTests
 		return e;
 	}
 
-	/// <summary>The plain player body, art/CArmour/00.mir: the 32 standing frames, each an opaque 32 by 48 box over its cell.</summary>
-	static void WriteBody(string root)
-	{
-		string file = Path.Combine(root, "art/CArmour/00.mir");
-		Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-		using var w = new BinaryWriter(File.Create(file));
-		w.Write("MNA1".ToCharArray());
-		w.Write(0);
-		w.Write(32);
-		var pixels = Enumerable.Repeat((byte)255, 32 * 48 * 4).ToArray();
-		for (int i = 0; i < 32; i++)
-		{
-			foreach (int v in new[] { 32, 48, -16, -40, 0, 0, 0, 0, -1 }) w.Write(v);
-			w.Write("");
-			w.Write(pixels);
-		}
-	}
 }
