@@ -16,15 +16,15 @@ public class HudTests
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("ann", "Ann", before: () => { lock (game.Server.Gate) game.Server.Characters.Values.Single().Items.Add(new server::MirNext.Protocol.Item { Id = 1, Kind = "weapon", Name = "Wooden Sword" }); });
+		game.EnterWorld("ann", "Ann");
 		game.Driver.Key("C");
 		game.Driver.Press("Attributes");
 		Assert.True(game.Shows("Spell Power"));
 		string sheet = Flat(game.Driver.Screen());
 		foreach (string row in new[] { "Avg item level 1", "Spell Power\n9", "Health\n100", "Mana\n50", "Fire\n0\n0%", "Bleed Chance\n0%" })
 			Assert.Contains(row, sheet);
-		// The carry meters' tips: the sword in the bag weighs 5, nothing is worn, the caps are a level 1 wizard's.
-		foreach (var (caption, tip) in new[] { ("Bag", "5 / 100"), ("Wear", "0 / 30"), ("Hand", "0 / 30") })
+		// The carry meters' tips: the starting sword (5) and four potions (1 each) are in the bag, nothing is worn, the caps are a level 1 wizard's.
+		foreach (var (caption, tip) in new[] { ("Bag", "9 / 100"), ("Wear", "0 / 30"), ("Hand", "0 / 30") })
 			Assert.Equal(tip, All(game.Driver.Main).OfType<Label>().Single(l => l.Text == caption && l.IsVisibleInTree()).GetParent().GetChild<Control>(1).TooltipText);
 		game.Driver.Press("Attributes");
 		Assert.DoesNotContain("Spell Power", game.Driver.Screen());

@@ -223,6 +223,17 @@ public sealed class Driver
 		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
 	}
 
+	/// <summary>Clicks a control that shows no text (a bag cell, a worn slot): with the right button, or twice (a double click).</summary>
+	public void Press(Control c, bool right = false, bool twice = false) => ClickOn(c, right, twice);
+
+	/// <summary>Rests the pointer on a control, as for its tooltip card.</summary>
+	public void Hover(Control c)
+	{
+		Root.Forced = c;
+		MoveMouse(c.GetGlobalTransformWithCanvas() * (c.Size / 2));
+		Frames(1);
+	}
+
 	/// <summary>Types <paramref name="text"/> into the visible field whose placeholder or text is <paramref name="field"/>
 	/// (a spin box's text is its value).</summary>
 	public void Type(string field, string text)
@@ -312,16 +323,20 @@ public sealed class Driver
 	private void Button(Vector2 at, MouseButton button, bool pressed, bool twice = false)
 		=> Root.Pending.Add(Mods(new InputEventMouseButton { Position = at, ButtonIndex = button, Pressed = pressed, DoubleClick = twice }));
 
-	/// <summary>A left click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse).</summary>
-	private void ClickOn(Control c)
+	/// <summary>A click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse).</summary>
+	private void ClickOn(Control c, bool right = false, bool twice = false)
 	{
 		Control target = c;
 		while (target.MouseFilter == Control.MouseFilterEnum.Ignore && target.GetParent() is Control p) target = p;
 		Root.Forced = target;
 		Vector2 at = c.GetGlobalTransformWithCanvas() * (c.Size / 2);
 		MoveMouse(at);
-		Button(at, MouseButton.Left, true);
-		Button(at, MouseButton.Left, false);
+		var button = right ? MouseButton.Right : MouseButton.Left;
+		for (int i = 0; i < (twice ? 2 : 1); i++)
+		{
+			Button(at, button, true, i == 1);
+			Button(at, button, false);
+		}
 		Frames(1);
 	}
 
@@ -346,5 +361,13 @@ public sealed class Driver
 			Button(at, button, false);
 			Frames(1);
 		}
+	}
+
+	/// <summary>Rests the pointer on a world node where the camera shows it (a drop's picture).</summary>
+	public void Point(Node2D n)
+	{
+		Root.Forced = null;
+		MoveMouse(n.GetGlobalTransformWithCanvas().Origin);
+		Frames(1);
 	}
 }

@@ -33,6 +33,8 @@ public sealed partial class GameServer
 		};
 		character.Hp = character.MaxHp;
 		character.Mp = character.MaxMp;
+		character.Gold = world.StartGold;
+		foreach (string id in world.Kit) AddToBag(character, NewItem(bases[id]));
 		// A new character knows its class's spells at level 1.
 		foreach (int id in spells.Where(s => s.ClassId == create.ClassId).Select(s => s.Id).Distinct())
 			character.Skills.Add(new SkillState { SpellId = id, Level = 1 });

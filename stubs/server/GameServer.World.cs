@@ -47,9 +47,9 @@ public sealed partial class GameServer
 		return x >= rows[y].Length || rows[y][x] != '#';
 	}
 
-	/// <summary>An NPC, monster or player stands there.</summary>
+	/// <summary>An NPC, monster or player stands there (ground items don't block).</summary>
 	private bool Occupied(string mapId, int x, int y) =>
-		Actors.Any(a => a.MapId == mapId && a.X == x && a.Y == y)
+		Actors.Any(a => a.MapId == mapId && a.X == x && a.Y == y && a.Kind != "item")
 		|| Playing().Any(s => s.Character!.MapId == mapId && s.Character.X == x && s.Character.Y == y);
 
 	/// <summary>Plain text is said to the map, "!text" shouted to everyone, "/name text" whispered.</summary>

@@ -39,6 +39,11 @@ public sealed partial class GameServer
 		exp = Read<ProgressTable>(Path.Combine(data, "progress.json")).Exp;
 		foreach (string file in Directory.GetFiles(Path.Combine(data, "spells"), "*.json").Order(StringComparer.Ordinal))
 			spells.AddRange(Read<SpellFile>(file).Spells);
+		foreach (string file in Directory.GetFiles(Path.Combine(data, "items"), "*.json"))
+			foreach (var row in Read<ItemFile>(file).Bases) bases[row.Id] = row;
+		var potions = Read<PotionFile>(Path.Combine(data, "potions.json"));
+		stackSize = potions.StackSize > 0 ? potions.StackSize : 20;
+		foreach (var row in potions.Items) supplies[row.Name] = row;
 		world = Read<WorldFile>(worldFile);
 		foreach (var actor in world.Actors)
 		{
@@ -109,6 +114,13 @@ public sealed partial class GameServer
 			case MsgType.Say: OnSay(session, Say.Parser.ParseFrom(payload)); break;
 			case MsgType.Look: OnLook(session, LookAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Friend: OnFriend(session, FriendAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Place: OnPlace(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.Equip: OnEquip(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.UseItem: OnUseItem(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.DropItem: OnDropItem(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.Pickup: OnPickup(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.SetBelt: OnSetBelt(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.GrantItem: OnGrantItem(session, GrantItem.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -29,6 +29,8 @@ public sealed class Character
 	{
 		Id = Id, Kind = "player", Name = Name, ClassId = ClassId, Gender = Gender, X = X, Y = Y,
 		Direction = Direction, Hp = Hp, MaxHp = MaxHp, Mp = Mp, MaxMp = MaxMp,
+		WeaponShape = Items.FirstOrDefault(i => i.Equipped == "weapon")?.Shape ?? 0,
+		ArmourShape = Items.FirstOrDefault(i => i.Equipped == "armour")?.Shape ?? 0,
 	};
 }
 
@@ -38,8 +40,16 @@ public sealed class Actor
 	public ulong Id;
 	public string Kind = "", Name = "", Sprite = "", MapId = "";
 	public int X, Y, Hp, MaxHp;
+	/// <summary>A ground item's bag item, or its gold.</summary>
+	public Item? Loot;
+	public int Gold;
 
-	public EntityState State() => new() { Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp };
+	/// <summary>A ground item carries its item's kind as class and its stats blob as ailment.</summary>
+	public EntityState State() => new()
+	{
+		Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp,
+		ClassId = Loot?.Kind ?? "", Ailment = Loot?.Stats ?? "",
+	};
 }
 
 /// <summary>stubs/server/world.json: the one map, where players start, staff names and placed actors.</summary>
@@ -49,6 +59,9 @@ public sealed class WorldFile
 	public int StartX, StartY;
 	/// <summary>Account names that get role "admin" when registered.</summary>
 	public List<string> Staff = new();
+	/// <summary>What a new character starts with: gold and data/items ids (a repeated potion stacks).</summary>
+	public int StartGold;
+	public List<string> Kit = new();
 	public List<Actor> Actors = new();
 }
 
