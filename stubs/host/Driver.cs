@@ -210,17 +210,17 @@ public sealed class Driver
 	}
 
 	/// <summary>Presses the visible button or checkbox showing <paramref name="text"/> (or with that tooltip),
-	/// else a tab of that title, else clicks the visible text or picture so named.</summary>
-	public void Press(string text)
+	/// else a tab of that title, else clicks the visible text or picture so named; <paramref name="right"/> clicks with the right button.</summary>
+	public void Press(string text, bool right = false)
 	{
-		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button); return; }
+		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button, right); return; }
 		if (Find<TabContainer>(text, t => t.Tabs.Select(c => c.Name.ToString())) is { } tabs)
 		{
 			tabs.CurrentTab = Index(tabs.Tabs.ConvertAll(c => c.Name.ToString()), text);
 			Frames(1);
 			return;
 		}
-		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
+		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), right);
 	}
 
 	/// <summary>Types <paramref name="text"/> into the visible field whose placeholder or text is <paramref name="field"/>
@@ -312,16 +312,16 @@ public sealed class Driver
 	private void Button(Vector2 at, MouseButton button, bool pressed, bool twice = false)
 		=> Root.Pending.Add(Mods(new InputEventMouseButton { Position = at, ButtonIndex = button, Pressed = pressed, DoubleClick = twice }));
 
-	/// <summary>A left click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse).</summary>
-	private void ClickOn(Control c)
+	/// <summary>A click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse).</summary>
+	private void ClickOn(Control c, bool right = false)
 	{
 		Control target = c;
 		while (target.MouseFilter == Control.MouseFilterEnum.Ignore && target.GetParent() is Control p) target = p;
 		Root.Forced = target;
 		Vector2 at = c.GetGlobalTransformWithCanvas() * (c.Size / 2);
 		MoveMouse(at);
-		Button(at, MouseButton.Left, true);
-		Button(at, MouseButton.Left, false);
+		Button(at, right ? MouseButton.Right : MouseButton.Left, true);
+		Button(at, right ? MouseButton.Right : MouseButton.Left, false);
 		Frames(1);
 	}
 

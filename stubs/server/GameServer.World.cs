@@ -52,14 +52,13 @@ public sealed partial class GameServer
 		Actors.Any(a => a.MapId == mapId && a.X == x && a.Y == y)
 		|| Playing().Any(s => s.Character!.MapId == mapId && s.Character.X == x && s.Character.Y == y);
 
-	/// <summary>Plain text is said to the map, "!text" shouted to everyone, "/name text" whispered.</summary>
+	/// <summary>Plain text is said to the map, "!text" shouted to everyone, "/name text" whispered, "!~text" told the guild.</summary>
 	private void OnSay(Session session, Say say)
 	{
 		if (session.Character is not { } me) return;
 		string text = say.Text;
-		// "!~" is guild chat, answered once guilds are kept.
-		if (text.StartsWith("!~")) return;
-		if (text.StartsWith('!'))
+		if (text.StartsWith("!~")) GuildSay(me, text[2..]);
+		else if (text.StartsWith('!'))
 		{
 			var shout = new ChatLine { Text = $"{me.Name}: {text[1..]}", Kind = ChatKind.ChatShout };
 			foreach (var s in Playing()) s.Send(shout, MsgType.Chat);

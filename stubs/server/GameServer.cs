@@ -109,6 +109,8 @@ public sealed partial class GameServer
 			case MsgType.Say: OnSay(session, Say.Parser.ParseFrom(payload)); break;
 			case MsgType.Look: OnLook(session, LookAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Friend: OnFriend(session, FriendAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Party: OnParty(session, PartyAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Guild: OnGuild(session, GuildAct.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -24,6 +24,10 @@ public sealed class Character
 	public List<int> ActionBar = new();
 	/// <summary>Befriended character names.</summary>
 	public List<string> Friends = new();
+	public Party? Party;
+	/// <summary>Who invited this character to a group or a guild, until answered.</summary>
+	public Character? PartyInviter, GuildInviter;
+	public bool PartyInvites = true, GuildInvites = true;
 
 	public EntityState State() => new()
 	{
@@ -40,6 +44,29 @@ public sealed class Actor
 	public int X, Y, Hp, MaxHp;
 
 	public EntityState State() => new() { Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp };
+}
+
+/// <summary>A group: its leader and members by character id.</summary>
+public sealed class Party
+{
+	public ulong Leader;
+	public List<ulong> Members = new();
+}
+
+/// <summary>A guild: members with their rank ids, ranks (the first leads, the last is where newcomers start) and what it keeps.</summary>
+public sealed class Guild
+{
+	public long Id, LastId, BuffUntil;
+	public string Name = "", Buff = "";
+	public int Gold, Tax;
+	public Dictionary<ulong, long> Members = new();
+	public List<GuildRank> Ranks = new();
+	public List<GuildNotice> Notices = new();
+	public List<GuildChatLine> Chat = new();
+	public List<GuildLog> Logs = new();
+	public List<StorageItem> Items = new();
+	/// <summary>Other guild id to "ally", "war", "request" (asked by this guild) or "inbound" (asked of it).</summary>
+	public Dictionary<long, string> Relations = new();
 }
 
 /// <summary>stubs/server/world.json: the one map, where players start, staff names and placed actors.</summary>
