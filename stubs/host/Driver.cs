@@ -210,17 +210,17 @@ public sealed class Driver
 	}
 
 	/// <summary>Presses the visible button or checkbox showing <paramref name="text"/> (or with that tooltip),
-	/// else a tab of that title, else clicks the visible text or picture so named.</summary>
-	public void Press(string text)
+	/// else a tab of that title, else clicks the visible text or picture so named; <paramref name="right"/> clicks with the right button.</summary>
+	public void Press(string text, bool right = false)
 	{
-		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button); return; }
+		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button, right); return; }
 		if (Find<TabContainer>(text, t => t.Tabs.Select(c => c.Name.ToString())) is { } tabs)
 		{
 			tabs.CurrentTab = Index(tabs.Tabs.ConvertAll(c => c.Name.ToString()), text);
 			Frames(1);
 			return;
 		}
-		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
+		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), right);
 	}
 
 	/// <summary>Clicks a control that shows no text (a bag cell, a worn slot): with the right button, or twice (a double click).</summary>

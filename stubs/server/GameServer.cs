@@ -121,6 +121,8 @@ public sealed partial class GameServer
 			case MsgType.Pickup: OnPickup(session, ItemAction.Parser.ParseFrom(payload)); break;
 			case MsgType.SetBelt: OnSetBelt(session, ItemAction.Parser.ParseFrom(payload)); break;
 			case MsgType.GrantItem: OnGrantItem(session, GrantItem.Parser.ParseFrom(payload)); break;
+			case MsgType.Party: OnParty(session, PartyAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Guild: OnGuild(session, GuildAct.Parser.ParseFrom(payload)); break;
 		}
 	}
 
