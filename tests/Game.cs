@@ -2,6 +2,7 @@ extern alias server;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using MirNext.Host;
@@ -23,6 +24,10 @@ public sealed class Game : IDisposable
 	public readonly GameServer Server = new(Repo, Path.Combine(Repo, "stubs/server/world.json"));
 	public readonly string Address;
 	public Driver Driver = null!;
+	/// <summary>The static fields of the options the game reads from user://, as a new program has them.</summary>
+	private static readonly (FieldInfo, object?)[] Fresh = new[] { typeof(MirNext.ArtOptions), typeof(MirNext.UiLook), typeof(MirNext.Nameplates) }
+		.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).Where(f => !f.IsInitOnly)
+		.Select(f => (f, f.GetValue(null))).ToArray();
 
 	public Game()
 	{
@@ -39,6 +44,8 @@ public sealed class Game : IDisposable
 		((System.Collections.IDictionary)typeof(MirNext.MirLib).GetField("open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
 		typeof(MirNext.Paperdoll).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
 		typeof(MirNext.PatchNews).GetField("ready", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+		// So do the options it read from user://.
+		foreach (var (field, value) in Fresh) field.SetValue(null, value);
 		Driver = Driver.Start(Root, User);
 		Assert.True(Driver.WaitUntil(() => !MirNext.Patcher.Running, 3000));
 		Driver.Frames(2);

@@ -210,32 +210,33 @@ public sealed class Driver
 	}
 
 	/// <summary>Presses the visible button or checkbox showing <paramref name="text"/> (or with that tooltip),
-	/// else a tab of that title, else clicks the visible text or picture so named.</summary>
-	public void Press(string text)
+	/// else a tab of that title, else clicks the visible text or picture so named (<paramref name="right"/>: with the right button).</summary>
+	public void Press(string text, bool right = false)
 	{
-		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button); return; }
+		var mouse = right ? MouseButton.Right : MouseButton.Left;
+		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button, mouse); return; }
 		if (Find<TabContainer>(text, t => t.Tabs.Select(c => c.Name.ToString())) is { } tabs)
 		{
 			tabs.CurrentTab = Index(tabs.Tabs.ConvertAll(c => c.Name.ToString()), text);
 			Frames(1);
 			return;
 		}
-		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
+		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), mouse);
 	}
 
 	/// <summary>Types <paramref name="text"/> into the visible field whose placeholder or text is <paramref name="field"/>
-	/// (a spin box's text is its value).</summary>
+	/// (a spin box's or slider's text is its value).</summary>
 	public void Type(string field, string text)
 	{
 		var target = FindField(field) ?? throw new InvalidOperationException($"no visible field '{field}'");
 		ClickOn(target);
 		if (target is LineEdit edit) edit.Type(text);
-		else ((SpinBox)target).Value = double.Parse(text);
+		else ((Godot.Range)target).Value = double.Parse(text);
 		Frames(1);
 	}
 
 	private Control? FindField(string field) => Visible().Select(v => v.Node).OfType<Control>().Reverse().FirstOrDefault(c =>
-		c is LineEdit && Names(c).Any(s => s.Equals(field, StringComparison.OrdinalIgnoreCase)) || c is SpinBox s && s.Value.ToString() == field);
+		c is LineEdit && Names(c).Any(s => s.Equals(field, StringComparison.OrdinalIgnoreCase)) || c is SpinBox or HSlider && ((Godot.Range)c).Value.ToString() == field);
 
 	// "type Account name alice": the field is the longest run of leading words that names a visible field.
 	private void TypeWords(string[] words)
@@ -248,10 +249,13 @@ public sealed class Driver
 	/// <summary>Submits the focused field (the Enter key).</summary>
 	public void Enter() => Key("Enter");
 
-	/// <summary>Picks the entry <paramref name="text"/> in a visible menu, option button or item list.</summary>
-	public void Pick(string text)
+	/// <summary>Picks the entry <paramref name="text"/> in a visible menu, option button or item list; with <paramref name="after"/>,
+	/// in the first one after the visible text so named (the picker beside a label).</summary>
+	public void Pick(string text, string? after = null)
 	{
-		var n = Find<Node>(text, Entries) ?? throw new InvalidOperationException($"no visible entry '{text}'");
+		var n = (after == null ? Find<Node>(text, Entries)
+			: Visible().Select(v => v.Node).SkipWhile(v => !Names(v).Contains(after)).FirstOrDefault(v => Index(Entries(v), text) >= 0))
+			?? throw new InvalidOperationException($"no visible entry '{text}'");
 		int i = Index(Entries(n), text);
 		if (n is PopupMenu pm) pm.Pick(i);
 		else if (n is OptionButton ob) ob.Pick(i);
@@ -312,16 +316,27 @@ public sealed class Driver
 	private void Button(Vector2 at, MouseButton button, bool pressed, bool twice = false)
 		=> Root.Pending.Add(Mods(new InputEventMouseButton { Position = at, ButtonIndex = button, Pressed = pressed, DoubleClick = twice }));
 
-	/// <summary>A left click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse).</summary>
-	private void ClickOn(Control c)
+	/// <summary>Drags the visible text or control so named (a window's title, a grip) by <paramref name="dx"/>, <paramref name="dy"/>.</summary>
+	public void Drag(string text, float dx, float dy)
+		=> ClickOn(Find<Control>(text, Names) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), drag: new(dx, dy));
+
+	/// <summary>A click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse);
+	/// with <paramref name="drag"/>, the pointer moves that far with the button held before it comes up.</summary>
+	private void ClickOn(Control c, MouseButton button = MouseButton.Left, Vector2 drag = default)
 	{
 		Control target = c;
 		while (target.MouseFilter == Control.MouseFilterEnum.Ignore && target.GetParent() is Control p) target = p;
 		Root.Forced = target;
 		Vector2 at = c.GetGlobalTransformWithCanvas() * (c.Size / 2);
 		MoveMouse(at);
-		Button(at, MouseButton.Left, true);
-		Button(at, MouseButton.Left, false);
+		Button(at, button, true);
+		if (drag != default)
+		{
+			Frames(1);
+			MoveMouse(at += drag);
+			Frames(1);
+		}
+		Button(at, button, false);
 		Frames(1);
 	}
 
