@@ -39,6 +39,8 @@ public sealed class Game : IDisposable
 		((System.Collections.IDictionary)typeof(MirNext.MirLib).GetField("open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
 		typeof(MirNext.Paperdoll).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
 		typeof(MirNext.PatchNews).GetField("ready", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+		typeof(MirNext.MapViewOptions).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+		foreach (string option in new[] { "Beams", "Minimap" }) typeof(MirNext.MapViewOptions).GetProperty(option)!.SetValue(null, true);
 		Driver = Driver.Start(Root, User);
 		Assert.True(Driver.WaitUntil(() => !MirNext.Patcher.Running, 3000));
 		Driver.Frames(2);
@@ -64,8 +66,9 @@ public sealed class Game : IDisposable
 		throw new InvalidOperationException("no server field");
 	}
 
-	/// <summary>Registers, creates one character and enters the world with it; <paramref name="before"/> runs just before.</summary>
-	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null)
+	/// <summary>Registers, creates one character and enters the world with it, where <paramref name="place"/> shows;
+	/// <paramref name="before"/> runs just before.</summary>
+	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null, string place = "Greenfield  safe")
 	{
 		Account("Create account", account, "pw");
 		Assert.True(Shows("Choose a character"), Driver.Screen());
@@ -75,7 +78,7 @@ public sealed class Game : IDisposable
 		Assert.True(Shows(cls + "   ·"), Driver.Screen());
 		before?.Invoke();
 		Driver.Press(character);
-		Assert.True(Shows("Greenfield  safe"), Driver.Screen());
+		Assert.True(Shows(place), Driver.Screen());
 	}
 
 	/// <summary>Writes an art library of opaque 32 by 48 frames standing over their cell (format: src/MirLib.cs),

@@ -88,12 +88,12 @@ public class HudTests
 	}
 
 	/// <summary>The screen's lines without their indents.</summary>
-	static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
+	internal static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
 
 	static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
 
 	/// <summary>A second player as a plain protocol client: signs up, creates a warrior, enters and steps to x, y.</summary>
-	static TcpClient Join(Game game, string account, string name, int x, int y)
+	internal static TcpClient Join(Game game, string account, string name, int x, int y)
 	{
 		var client = new TcpClient("127.0.0.1", int.Parse(game.Address.Split(':')[1]));
 		client.ReceiveTimeout = 5000;
@@ -109,7 +109,7 @@ public class HudTests
 		return client;
 	}
 
-	static Envelope Next(Stream s, MsgType type)
+	internal static Envelope Next(Stream s, MsgType type)
 	{
 		Envelope e;
 		do e = FrameCodec.ReadEnvelope(s); while (e.Type != type);

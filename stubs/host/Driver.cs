@@ -128,6 +128,7 @@ public sealed class Driver
 			case "hold": Hold(w[1]); break;
 			case "release": Release(w[1]); break;
 			case "click": Click(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), w.Contains("double")); break;
+			case "mapclick": ClickMap(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right")); break;
 			case "wait": Frames(int.Parse(w[1])); break;
 			case "quit": Tree.Quit(); break;
 			default: throw new ArgumentException("unknown command: " + w[0]);
@@ -201,26 +202,34 @@ public sealed class Driver
 		_ => Array.Empty<string>(),
 	}).Concat(n is CanvasItem { Drawn: { } d } ? d : Enumerable.Empty<string>()).Where(s => s.Length > 0);
 
-	/// <summary>The topmost visible <typeparamref name="T"/> named <paramref name="text"/>: exact first, then one containing it.</summary>
-	private T? Find<T>(string text, Func<T, IEnumerable<string>> names) where T : class
+	/// <summary>The topmost visible <typeparamref name="T"/> named <paramref name="text"/>: exact first, then (unless
+	/// <paramref name="exact"/>) one containing it.</summary>
+	private T? Find<T>(string text, Func<T, IEnumerable<string>> names, bool exact = false) where T : class
 	{
 		var nodes = Visible().Select(v => v.Node).OfType<T>().Reverse().ToList();
 		return nodes.FirstOrDefault(n => names(n).Any(s => s == text))
-			?? nodes.FirstOrDefault(n => names(n).Any(s => s.Contains(text, StringComparison.OrdinalIgnoreCase)));
+			?? (exact ? null : nodes.FirstOrDefault(n => names(n).Any(s => s.Contains(text, StringComparison.OrdinalIgnoreCase))));
 	}
 
-	/// <summary>Presses the visible button or checkbox showing <paramref name="text"/> (or with that tooltip),
-	/// else a tab of that title, else clicks the visible text or picture so named.</summary>
+	private static IEnumerable<string> Titles(TabContainer t) => t.Tabs.Select(c => c.Name.ToString());
+
+	private static IEnumerable<string> Shown(Control c) => c is LineEdit ? Array.Empty<string>() : Names(c);
+
+	/// <summary>Presses what shows <paramref name="text"/>: a tab of that title not yet shown, else a button or checkbox
+	/// (or one with that tooltip), else a text or picture; then one whose name holds the text: a button, a tab, a text.</summary>
 	public void Press(string text)
 	{
-		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button); return; }
-		if (Find<TabContainer>(text, t => t.Tabs.Select(c => c.Name.ToString())) is { } tabs)
+		var tabs = Find<TabContainer>(text, Titles);
+		int tab = tabs == null ? -1 : Index(Titles(tabs).ToList(), text);
+		bool freshTab = tab >= 0 && Titles(tabs!).ElementAt(tab) == text && tab != tabs!.CurrentTab;
+		if (!freshTab && (Find<BaseButton>(text, Names, true) ?? Find<Control>(text, Shown, true) ?? (Control?)Find<BaseButton>(text, Names)) is { } c) { ClickOn(c); return; }
+		if (tabs != null)
 		{
-			tabs.CurrentTab = Index(tabs.Tabs.ConvertAll(c => c.Name.ToString()), text);
+			tabs.CurrentTab = tab;
 			Frames(1);
 			return;
 		}
-		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
+		ClickOn(Find<Control>(text, Shown) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
 	}
 
 	/// <summary>Types <paramref name="text"/> into the visible field whose placeholder or text is <paramref name="field"/>
@@ -346,5 +355,21 @@ public sealed class Driver
 			Button(at, button, false);
 			Frames(1);
 		}
+	}
+
+	/// <summary>Clicks cell <paramref name="x"/>,<paramref name="y"/> on the chart of the open map window, once it has
+	/// been laid out.</summary>
+	public void ClickMap(int x, int y, bool right = false)
+	{
+		Frames(2);
+		var marks = Visible().Select(v => v.Node).OfType<MapMarks>().First();
+		marks.View(out float ox, out float oy, out float w, out float h);
+		Vector2 at = marks.GetGlobalTransformWithCanvas() * new Vector2(ox + (x + 0.5f) * w / marks.MapW, oy + (y + 0.5f) * h / marks.MapH);
+		Root.Forced = marks;
+		MoveMouse(at);
+		var button = right ? MouseButton.Right : MouseButton.Left;
+		Button(at, button, true);
+		Button(at, button, false);
+		Frames(1);
 	}
 }

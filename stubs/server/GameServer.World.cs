@@ -12,7 +12,7 @@ public sealed partial class GameServer
 	private void SendSnapshot(Session session)
 	{
 		var me = session.Character!;
-		var snapshot = new WorldSnapshot { MapId = me.MapId, X = me.X, Y = me.Y };
+		var snapshot = new WorldSnapshot { MapId = me.MapId, Cave = me.Cave != null, X = me.X, Y = me.Y };
 		snapshot.Entities.AddRange(Actors.Where(a => a.MapId == me.MapId).Select(a => a.State())
 			.Concat(Playing().Select(s => s.Character!).Where(c => c.MapId == me.MapId).Select(c => c.State())));
 		session.Send(snapshot, MsgType.Snapshot);
@@ -25,7 +25,7 @@ public sealed partial class GameServer
 		// Staff may warp to any cell by clicking the map.
 		string? reason = session.Account!.Role == "admin" ? null
 			: Math.Max(Math.Abs(dx), Math.Abs(dy)) > 2 ? "Too far."
-			: !Walkable(move.X, move.Y) ? "Blocked."
+			: !Walkable(me, move.X, move.Y) ? "Blocked."
 			: Occupied(me.MapId, move.X, move.Y) ? "Occupied."
 			: null;
 		if (reason != null)

@@ -39,6 +39,8 @@ public sealed partial class GameServer
 		exp = Read<ProgressTable>(Path.Combine(data, "progress.json")).Exp;
 		foreach (string file in Directory.GetFiles(Path.Combine(data, "spells"), "*.json").Order(StringComparer.Ordinal))
 			spells.AddRange(Read<SpellFile>(file).Spells);
+		links = Read<LinksFile>(Path.Combine(data, "links.json"));
+		monsters = Read<MonsterFile>(Path.Combine(data, "monsters.json")).Monsters;
 		world = Read<WorldFile>(worldFile);
 		foreach (var actor in world.Actors)
 		{
@@ -109,6 +111,16 @@ public sealed partial class GameServer
 			case MsgType.Say: OnSay(session, Say.Parser.ParseFrom(payload)); break;
 			case MsgType.Look: OnLook(session, LookAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Friend: OnFriend(session, FriendAct.Parser.ParseFrom(payload)); break;
+			case MsgType.EnterCave: OnEnterCave(session); break;
+			case MsgType.LeaveCave: OnLeaveCave(session); break;
+			case MsgType.Home: OnHome(session, HomeAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Rank: OnRank(session); break;
+			case MsgType.MapMark: OnMapMark(session, MapMark.Parser.ParseFrom(payload)); break;
+			case MsgType.GmMode: OnGmMode(session, GmMode.Parser.ParseFrom(payload)); break;
+			case MsgType.GmWarp: OnGmWarp(session, GmWarp.Parser.ParseFrom(payload)); break;
+			case MsgType.BossBoard: OnBossBoard(session); break;
+			case MsgType.GmSpawn: OnGmSpawn(session, GmSpawn.Parser.ParseFrom(payload)); break;
+			case MsgType.StaffEdit: OnStaffEdit(session, StaffEdit.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -24,6 +24,13 @@ public sealed class Character
 	public List<int> ActionBar = new();
 	/// <summary>Befriended character names.</summary>
 	public List<string> Friends = new();
+	/// <summary>The generated cave the character is in (0 is wall), and the mouth it came in by.</summary>
+	public byte[]? Cave;
+	public (string Map, int X, int Y) Mouth;
+	/// <summary>When the teleport home may be used again (unix seconds).</summary>
+	public long HomeReady;
+	/// <summary>Staff modes, kept for combat and sight: cannot be killed, unseen.</summary>
+	public bool Superman, Hidden;
 
 	public EntityState State() => new()
 	{
@@ -38,11 +45,12 @@ public sealed class Actor
 	public ulong Id;
 	public string Kind = "", Name = "", Sprite = "", MapId = "";
 	public int X, Y, Hp, MaxHp;
+	public bool Boss;
 
 	public EntityState State() => new() { Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp };
 }
 
-/// <summary>stubs/server/world.json: the one map, where players start, staff names and placed actors.</summary>
+/// <summary>stubs/server/world.json: the one map, where players start, staff names, placed actors and home.</summary>
 public sealed class WorldFile
 {
 	public string Map = "";
@@ -50,6 +58,14 @@ public sealed class WorldFile
 	/// <summary>Account names that get role "admin" when registered.</summary>
 	public List<string> Staff = new();
 	public List<Actor> Actors = new();
+	/// <summary>Where the teleport home leads, on the map, and its cooldown in seconds.</summary>
+	public HomePoint Home = new();
+}
+
+public sealed class HomePoint
+{
+	public string Name = "";
+	public int X, Y, Cooldown;
 }
 
 /// <summary>One connection: the account signed in on it and the character it plays.</summary>

@@ -1,0 +1,73 @@
+extern alias server;
+using System.Linq;
+using MirNext;
+using MirNext.Protocol;
+using Xunit;
+
+/// <summary>Jobs 85-87 and 89-93: the world map, the minimap, markers and their beams, shared markers.</summary>
+public class MapTests
+{
+	[Fact]
+	public void BOpensAndClosesTheMapAndMHidesTheMinimap()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("mia", "Mia");
+		game.Driver.Key("B");
+		Assert.Contains("[(Place marker)]", game.Driver.Screen());
+		game.Driver.Key("B");
+		Assert.DoesNotContain("Place marker", game.Driver.Screen());
+		Assert.Contains("8, 8", game.Driver.Screen());
+		game.Driver.Key("M");
+		Assert.DoesNotContain("8, 8", game.Driver.Screen());
+		game.Driver.Press("Options");
+		Assert.Contains("[ ] Minimap", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void APlacedMarkerIsRenamedDrawnOnTheMapUnlessFilteredAndBeamsInTheWorld()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("nia", "Nia");
+		var d = game.Driver;
+		d.Key("B");
+		d.Press("Place marker");
+		d.ClickMap(12, 9);
+		Assert.Contains("[Mark]", d.Screen());
+		d.Type("Mark name", "Camp");
+		// The row, the label on the map and the beam's head in the world.
+		Assert.Contains("[Camp]", d.Screen());
+		Assert.Equal(2, Labels(d.Screen(), "Camp"));
+		d.Press("What the map shows");
+		d.Press("Markers");
+		Assert.Equal(1, Labels(d.Screen(), "Camp"));
+		d.Press("Options");
+		d.Press("Marker beams");
+		Assert.Equal(0, Labels(d.Screen(), "Camp"));
+	}
+
+	[Fact]
+	public void ASharedMarkerReachesTheOtherPlayersTheirsShowAsGroupAndRemovalFollows()
+	{
+		using var game = new Game();
+		using var bo = HudTests.Join(game, "bob", "Bo", 10, 8);
+		game.Launch();
+		game.EnterWorld("pia", "Pia");
+		var d = game.Driver;
+		d.Key("B");
+		d.Press("Place marker");
+		d.ClickMap(12, 9);
+		d.Pick("Party");
+		var mark = MapMark.Parser.ParseFrom(HudTests.Next(bo.GetStream(), MsgType.MapMark).Payload);
+		lock (game.Server.Gate) Assert.Equal(game.Server.Characters.Values.Single(c => c.Name == "Pia").Id, mark.Owner);
+		Assert.True(mark.Shared && mark is { X: 12, Y: 9, Label: "Mark", MapId: "greenfield" });
+		d.Press("Remove");
+		Assert.True(MapMark.Parser.ParseFrom(HudTests.Next(bo.GetStream(), MsgType.MapMark).Payload).Remove);
+		Assert.DoesNotContain("[Mark", d.Screen());
+		bo.GetStream().Write(FrameCodec.EncodeFrame(new MapMark { Id = 1, Shared = true, MapId = "greenfield", X = 20, Y = 20, Label = "Den" }, MsgType.MapMark));
+		Assert.True(game.Shows("[Den  (group)]"), d.Screen());
+	}
+
+	static int Labels(string screen, string text) => screen.Split('\n').Count(l => l.Trim() == text);
+}

@@ -1,0 +1,95 @@
+using System.Linq;
+using Xunit;
+
+/// <summary>Jobs 94-99, 101 and 102: the Gamemaster window of a staff account ("admin" in world.json).</summary>
+public class StaffTests
+{
+	/// <summary>Enters as the staff account and opens the Gamemaster window; <paramref name="install"/> changes the install first.</summary>
+	static Game Staff(string character, System.Action<Game>? install = null)
+	{
+		var game = new Game();
+		install?.Invoke(game);
+		game.Launch();
+		game.EnterWorld("admin", character);
+		game.Driver.Press("Options");
+		game.Driver.Press("Session");
+		game.Driver.Press("Gamemaster");
+		return game;
+	}
+
+	[Fact]
+	public void ModesAreEchoedBossesListedAndADemotedAccountIsRefused()
+	{
+		using var game = Staff("Ada");
+		game.Driver.Press("Superman");
+		Assert.True(game.Shows("You cannot be killed."), game.Driver.Screen());
+		lock (game.Server.Gate) Assert.True(game.Server.Characters.Values.Single().Superman);
+		game.Driver.Press("Bosses");
+		Assert.True(game.Shows("Greenfield\n"), game.Driver.Screen());
+		Assert.Contains("Greenfield\nForest Wolf\nup\n36, 14", HudTests.Flat(game.Driver.Screen()));
+		lock (game.Server.Gate) game.Server.Accounts["admin"].Role = "player";
+		game.Driver.Press("Modes");
+		game.Driver.Press("Invisible");
+		Assert.True(game.Shows("Staff only."), game.Driver.Screen());
+		Assert.Contains("[ ] Invisible", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void StaffTeleportToAPointOnTheMapAndToAnotherMap()
+	{
+		using var game = Staff("Ben");
+		var d = game.Driver;
+		d.Key("B");
+		d.Press("Teleport to");
+		d.ClickMap(30, 20);
+		Assert.True(game.Shows("30, 20"), d.Screen());
+		d.Press("Teleport");
+		d.Type("Find a map", "cave");
+		d.Press("Teleport");
+		Assert.True(game.Shows("2, 2"), d.Screen());
+		lock (game.Server.Gate) Assert.Equal("greenfield-cave", game.Server.Characters.Values.Single().MapId);
+	}
+
+	[Fact]
+	public void CreaturesSpawnInFrontAndWhereTheMapIsClicked()
+	{
+		using var game = Staff("Cy");
+		var d = game.Driver;
+		d.Press("Create");
+		d.Pick("Hen");
+		d.Type("1", "2");
+		d.Press("In front of me");
+		Assert.True(d.WaitUntil(() => Hens(d.Screen()) == 3), d.Screen());
+		d.Press("Choose on the map");
+		d.ClickMap(20, 20);
+		Assert.True(d.WaitUntil(() => Hens(d.Screen()) == 5), d.Screen());
+		lock (game.Server.Gate) Assert.Equal(new[] { (8, 9), (8, 9), (20, 20), (20, 20) }, game.Server.Actors.Where(a => a.Name == "Hen").Skip(1).Select(a => (a.X, a.Y)));
+	}
+
+	[Fact]
+	public void TheLibraryBrowserListsAnArtFilesFramesAndDescribesOne()
+	{
+		using var game = Staff("Di", g => g.WriteArt("Items.mir", 8));
+		game.Driver.Press("Create");
+		game.Driver.Press("Library browser");
+		Assert.True(game.Shows("8 frames. Scroll, then click one."), game.Driver.Screen());
+		game.Driver.Press("7");
+		Assert.Contains("index 7   32×48  offset -16,-40", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void CharacterTabSetsClassSexAndLevel()
+	{
+		using var game = Staff("Eve");
+		var d = game.Driver;
+		d.Press("Character");
+		d.Pick("Warrior");
+		d.Pick("Female");
+		d.Type("1", "7");
+		d.Press("Apply");
+		Assert.True(game.Shows("Lv 7"), d.Screen());
+		lock (game.Server.Gate) Assert.Equal(("warrior", 7, "female"), game.Server.Characters.Values.Single() is var c ? (c.ClassId, c.Level, c.Gender) : default);
+	}
+
+	static int Hens(string screen) => screen.Split('\n').Count(l => l.Trim() == "Hen");
+}

@@ -1,0 +1,51 @@
+extern alias server;
+using System.Linq;
+using Xunit;
+using Character = server::MirNext.StubServer.Character;
+
+/// <summary>Jobs 14, 15 and 84: the cave, the teleport home, the rankings.</summary>
+public class TravelTests
+{
+	[Fact]
+	public void EOnTheMouthEntersAGeneratedCaveAndOnItsExitLeavesIt()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("cas", "Cas", before: () => { lock (game.Server.Gate) { var c = game.Server.Characters.Values.Single(); (c.X, c.Y) = (34, 25); } },
+			place: "Greenfield  cave mouth  E");
+		game.Driver.Key("E");
+		Assert.True(game.Shows("Cave  exit  E"), game.Driver.Screen());
+		Assert.Contains("Generated cave. Stand on the exit and press E to leave.", game.Driver.Screen());
+		game.Driver.Key("E");
+		Assert.True(game.Shows("Greenfield  cave mouth  E"), game.Driver.Screen());
+		Assert.Contains("34, 25", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void HomeButtonTeleportsToBorderVillageThenCoolsDown()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("hal", "Hal");
+		game.Driver.Press("Teleport to Border Village");
+		Assert.True(game.Shows("6, 10"), game.Driver.Screen());
+		Assert.Contains("[(Border Village — ready in ", game.Driver.Screen());
+		game.Driver.Press("Border Village — ready in");
+		Assert.True(game.Shows("Border Village is ready in "), game.Driver.Screen());
+		lock (game.Server.Gate) Assert.Equal(6, game.Server.Characters.Values.Single().X);
+	}
+
+	[Fact]
+	public void RankingsListEveryCharacterByLevelAndTheClassTabsFilterThem()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("rae", "Rae", before: () => { lock (game.Server.Gate) game.Server.Characters[99] = new Character { Id = 99, Name = "Bo", ClassId = "warrior", Level = 3 }; });
+		game.Driver.Press("Rankings");
+		Assert.True(game.Shows("Warrior\n"), game.Driver.Screen());
+		Assert.Contains("1\n●\nBo\nWarrior\n3\n2\n●\nRae\nWizard\n1", HudTests.Flat(game.Driver.Screen()));
+		game.Driver.Press("Wizard");
+		Assert.Contains("1\n●\nRae\nWizard\n1", HudTests.Flat(game.Driver.Screen()));
+		Assert.DoesNotContain("\nBo\n", HudTests.Flat(game.Driver.Screen()));
+	}
+}
