@@ -25,7 +25,7 @@ public sealed class Game : IDisposable
 	public readonly string Address;
 	public Driver Driver = null!;
 	/// <summary>The static fields of the options the game reads from user://, as a new program has them.</summary>
-	private static readonly (FieldInfo, object?)[] Fresh = new[] { typeof(MirNext.ArtOptions), typeof(MirNext.UiLook), typeof(MirNext.Nameplates) }
+	private static readonly (FieldInfo, object?)[] Fresh = new[] { typeof(MirNext.ArtOptions), typeof(MirNext.UiLook), typeof(MirNext.Nameplates), typeof(MirNext.MapViewOptions) }
 		.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).Where(f => !f.IsInitOnly)
 		.Select(f => (f, f.GetValue(null))).ToArray();
 
@@ -71,8 +71,9 @@ public sealed class Game : IDisposable
 		throw new InvalidOperationException("no server field");
 	}
 
-	/// <summary>Registers, creates one character and enters the world with it; <paramref name="before"/> runs just before.</summary>
-	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null)
+	/// <summary>Registers, creates one character and enters the world with it, where <paramref name="place"/> shows;
+	/// <paramref name="before"/> runs just before.</summary>
+	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null, string place = "Greenfield  safe")
 	{
 		Account("Create account", account, "pw");
 		Assert.True(Shows("Choose a character"), Driver.Screen());
@@ -82,7 +83,7 @@ public sealed class Game : IDisposable
 		Assert.True(Shows(cls + "   ·"), Driver.Screen());
 		before?.Invoke();
 		Driver.Press(character);
-		Assert.True(Shows("Greenfield  safe"), Driver.Screen());
+		Assert.True(Shows(place), Driver.Screen());
 	}
 
 	/// <summary>Writes an art library of opaque 32 by 48 frames standing over their cell (format: src/MirLib.cs),

@@ -44,6 +44,8 @@ public sealed partial class GameServer
 		var potions = Read<PotionFile>(Path.Combine(data, "potions.json"));
 		stackSize = potions.StackSize > 0 ? potions.StackSize : 20;
 		foreach (var row in potions.Items) supplies[row.Name] = row;
+		links = Read<LinksFile>(Path.Combine(data, "links.json"));
+		monsters = Read<MonsterFile>(Path.Combine(data, "monsters.json")).Monsters;
 		world = Read<WorldFile>(worldFile);
 		foreach (var actor in world.Actors)
 		{
@@ -123,6 +125,16 @@ public sealed partial class GameServer
 			case MsgType.GrantItem: OnGrantItem(session, GrantItem.Parser.ParseFrom(payload)); break;
 			case MsgType.Party: OnParty(session, PartyAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Guild: OnGuild(session, GuildAct.Parser.ParseFrom(payload)); break;
+			case MsgType.EnterCave: OnEnterCave(session); break;
+			case MsgType.LeaveCave: OnLeaveCave(session); break;
+			case MsgType.Home: OnHome(session, HomeAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Rank: OnRank(session); break;
+			case MsgType.MapMark: OnMapMark(session, MapMark.Parser.ParseFrom(payload)); break;
+			case MsgType.GmMode: OnGmMode(session, GmMode.Parser.ParseFrom(payload)); break;
+			case MsgType.GmWarp: OnGmWarp(session, GmWarp.Parser.ParseFrom(payload)); break;
+			case MsgType.BossBoard: OnBossBoard(session); break;
+			case MsgType.GmSpawn: OnGmSpawn(session, GmSpawn.Parser.ParseFrom(payload)); break;
+			case MsgType.StaffEdit: OnStaffEdit(session, StaffEdit.Parser.ParseFrom(payload)); break;
 		}
 	}
 

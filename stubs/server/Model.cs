@@ -28,6 +28,13 @@ public sealed class Character
 	/// <summary>Who invited this character to a group or a guild, until answered.</summary>
 	public Character? PartyInviter, GuildInviter;
 	public bool PartyInvites = true, GuildInvites = true;
+	/// <summary>The generated cave the character is in (0 is wall), and the mouth it came in by.</summary>
+	public byte[]? Cave;
+	public (string Map, int X, int Y) Mouth;
+	/// <summary>When the teleport home may be used again (unix seconds).</summary>
+	public long HomeReady;
+	/// <summary>Staff modes, kept for combat and sight: cannot be killed, unseen.</summary>
+	public bool Superman, Hidden;
 
 	public EntityState State() => new()
 	{
@@ -47,6 +54,7 @@ public sealed class Actor
 	/// <summary>A ground item's bag item, or its gold.</summary>
 	public Item? Loot;
 	public int Gold;
+	public bool Boss;
 
 	/// <summary>A ground item carries its item's kind as class and its stats blob as ailment.</summary>
 	public EntityState State() => new()
@@ -79,7 +87,7 @@ public sealed class Guild
 	public Dictionary<long, string> Relations = new();
 }
 
-/// <summary>stubs/server/world.json: the one map, where players start, staff names and placed actors.</summary>
+/// <summary>stubs/server/world.json: the one map, where players start, staff names, placed actors and home.</summary>
 public sealed class WorldFile
 {
 	public string Map = "";
@@ -90,6 +98,14 @@ public sealed class WorldFile
 	public int StartGold;
 	public List<string> Kit = new();
 	public List<Actor> Actors = new();
+	/// <summary>Where the teleport home leads, on the map, and its cooldown in seconds.</summary>
+	public HomePoint Home = new();
+}
+
+public sealed class HomePoint
+{
+	public string Name = "";
+	public int X, Y, Cooldown;
 }
 
 /// <summary>One connection: the account signed in on it and the character it plays.</summary>
