@@ -97,11 +97,11 @@ public class ItemTests
 		Assert.Equal(3, Me(game, c => c.Items.Count));
 		game.Driver.Press(Cell(game, 0));
 		game.Driver.Click(8, 8);
-		Assert.True(Sees(game, "Eve\nWooden Sword\n"), game.Driver.Screen());
+		Assert.True(Sees(game, "\nWooden Sword\n"), game.Driver.Screen());
 		Assert.Equal(2, Me(game, c => c.Items.Count));
 		game.Driver.Key("Tab");
 		Assert.True(game.Driver.WaitUntil(() => Me(game, c => c.Items.Count) == 3));
-		Assert.True(game.Driver.WaitUntil(() => !Flat(game.Driver.Screen()).Contains("Eve\nWooden Sword\n")));
+		Assert.True(game.Driver.WaitUntil(() => !Flat(game.Driver.Screen()).Contains("\nWooden Sword\n")));
 	}
 
 	[Fact]

@@ -61,6 +61,7 @@ public sealed partial class GameServer
 		ok.ActionBar.AddRange(me.ActionBar);
 		session.Send(ok, MsgType.LoginOk);
 		SendSnapshot(session);
+		SendQuestLog(session);
 		ToMap(me.MapId, me.State(), MsgType.Entity, session);
 	}
 

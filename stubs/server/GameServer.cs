@@ -121,6 +121,10 @@ public sealed partial class GameServer
 			case MsgType.Pickup: OnPickup(session, ItemAction.Parser.ParseFrom(payload)); break;
 			case MsgType.SetBelt: OnSetBelt(session, ItemAction.Parser.ParseFrom(payload)); break;
 			case MsgType.GrantItem: OnGrantItem(session, GrantItem.Parser.ParseFrom(payload)); break;
+			case MsgType.Talk: OnTalk(session, Talk.Parser.ParseFrom(payload)); break;
+			case MsgType.Shop: OnShop(session, ShopOrder.Parser.ParseFrom(payload)); break;
+			case MsgType.QuestAct: OnQuestAct(session, QuestAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Storage: OnStorage(session, StorageAct.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -24,6 +24,12 @@ public sealed class Character
 	public List<int> ActionBar = new();
 	/// <summary>Befriended character names.</summary>
 	public List<string> Friends = new();
+	/// <summary>Items sold to shops, newest first: the buy-back lots.</summary>
+	public List<Item> Sold = new();
+	/// <summary>Taken quests with their step counts, and the ids of quests turned in.</summary>
+	public Dictionary<string, int[]> Quests = new();
+	public List<string> QuestsDone = new();
+	public Bank Bank = new();
 
 	public EntityState State() => new()
 	{
@@ -43,6 +49,9 @@ public sealed class Actor
 	/// <summary>A ground item's bag item, or its gold.</summary>
 	public Item? Loot;
 	public int Gold;
+	/// <summary>An NPC's talk pages by answer id ("" is the first) and the goods it trades.</summary>
+	public Dictionary<string, TalkPage> Pages = new();
+	public List<Ware> Goods = new();
 
 	/// <summary>A ground item carries its item's kind as class and its stats blob as ailment.</summary>
 	public EntityState State() => new()
@@ -63,6 +72,45 @@ public sealed class WorldFile
 	public int StartGold;
 	public List<string> Kit = new();
 	public List<Actor> Actors = new();
+	public List<QuestRow> Quests = new();
+}
+
+/// <summary>What an NPC says on one page, the answers offered and whether its shop shows.</summary>
+public sealed class TalkPage
+{
+	public List<string> Lines = new();
+	public List<NpcChoice> Choices = new();
+	public bool Shop;
+}
+
+/// <summary>A good an NPC trades: a data/items id, its price, what the shop pays and the stock (-1 unlimited).</summary>
+public sealed class Ware
+{
+	public string Item = "";
+	public int Price, Sell, Stock;
+}
+
+/// <summary>A quest its giver (an NPC's name) offers; a step counts talking to the NPC it names.</summary>
+public sealed class QuestRow
+{
+	public string Id = "", Title = "", Story = "", Giver = "";
+	public List<QuestStepRow> Steps = new();
+	public int RewardExp, RewardGold;
+}
+
+public sealed class QuestStepRow
+{
+	public string Label = "", Talk = "";
+	public int Need;
+}
+
+/// <summary>A character's storage: gold, the slots of each tab, the items with their tab and slot, the NPC it was opened at.</summary>
+public sealed class Bank
+{
+	public int Gold;
+	public List<int> Slots = new() { 10 };
+	public List<StorageItem> Items = new();
+	public ulong NpcId;
 }
 
 /// <summary>One connection: the account signed in on it and the character it plays.</summary>
