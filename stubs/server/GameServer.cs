@@ -125,6 +125,8 @@ public sealed partial class GameServer
 			case MsgType.Shop: OnShop(session, ShopOrder.Parser.ParseFrom(payload)); break;
 			case MsgType.QuestAct: OnQuestAct(session, QuestAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Storage: OnStorage(session, StorageAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Party: OnParty(session, PartyAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Guild: OnGuild(session, GuildAct.Parser.ParseFrom(payload)); break;
 		}
 	}
 
