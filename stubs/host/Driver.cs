@@ -100,7 +100,7 @@ public sealed class Driver
 
 	/// <summary>Runs frames until <paramref name="cond"/> holds, sleeping a little each frame so replies
 	/// from the network arrive. False if it still fails after <paramref name="maxFrames"/>.</summary>
-	public bool WaitUntil(Func<bool> cond, int maxFrames = 600)
+	public bool WaitUntil(Func<bool> cond, int maxFrames = 1500)
 	{
 		for (int i = 0; i < maxFrames && !Quitting; i++)
 		{
