@@ -109,6 +109,12 @@ public sealed partial class GameServer
 			case MsgType.Say: OnSay(session, Say.Parser.ParseFrom(payload)); break;
 			case MsgType.Look: OnLook(session, LookAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Friend: OnFriend(session, FriendAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Cast: OnCast(session, Cast.Parser.ParseFrom(payload)); break;
+			case MsgType.Resurrect: OnResurrect(session); break;
+			case MsgType.AttackMode: OnAttackMode(session, AttackMode.Parser.ParseFrom(payload)); break;
+			case MsgType.SetBar: OnSetBar(session, SetBar.Parser.ParseFrom(payload)); break;
+			case MsgType.OpenSocket: OnOpenSocket(session, OpenSocket.Parser.ParseFrom(payload)); break;
+			case MsgType.SocketGem: OnSocketGem(session, SocketGem.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -22,6 +22,9 @@ public sealed class Character
 	public List<Item> Items = new();
 	public string[] Belt = { "", "", "", "", "", "" };
 	public List<int> ActionBar = new();
+	public string AttackMode = "peaceful";
+	/// <summary>The "ready" spell that adds to the next swing.</summary>
+	public int Readied;
 	/// <summary>Befriended character names.</summary>
 	public List<string> Friends = new();
 
@@ -39,7 +42,7 @@ public sealed class Actor
 	public string Kind = "", Name = "", Sprite = "", MapId = "";
 	public int X, Y, Hp, MaxHp;
 
-	public EntityState State() => new() { Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp };
+	public EntityState State() => new() { Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp, Dead = Hp <= 0 };
 }
 
 /// <summary>stubs/server/world.json: the one map, where players start, staff names and placed actors.</summary>

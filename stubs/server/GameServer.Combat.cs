@@ -1,0 +1,183 @@
+// Stands in for the game server (a separate program, not in this repository): casting, kills and levels, dying, attack mode, the spell bar, spell sockets.
+using MirNext.Protocol;
+
+namespace MirNext.StubServer;
+
+public sealed partial class GameServer
+{
+	/// <summary>Kernels that strike the mob on the target cell; they are refused on safe ground.</summary>
+	private static readonly string[] Striking = { "melee", "melee_dash", "bolt", "shot" };
+
+	/// <summary>Spell 0 is the plain swing (class attack, reach 1, or 2 with Shift and skill 3 on). A "ready"
+	/// spell adds its power to the next swing. Toggles and stances flip and come back in Progress.</summary>
+	private void OnCast(Session session, Cast cast)
+	{
+		if (session.Character is not { } me) return;
+		var row = spells.FirstOrDefault(s => s.Id == cast.SpellId);
+		var skill = me.Skills.FirstOrDefault(s => s.SpellId == cast.SpellId);
+		string kernel = row == null ? "melee" : row.Mode == "ready" ? "ready" : row.Kernel;
+		int reach = row?.Range > 0 ? row.Range : cast.Shift && me.Skills.Any(s => s.SpellId == 3 && s.Toggled) ? 2 : 1;
+		string? reason = me.Hp <= 0 ? "You are dead."
+			: cast.SpellId != 0 && (row == null || skill == null) ? "Unknown spell."
+			: Striking.Contains(kernel) && Safe(me.X, me.Y) ? "Walk out of town before offensive spells."
+			: kernel is not ("toggle" or "stance" or "buff_self") && Math.Max(Math.Abs(cast.TargetX - me.X), Math.Abs(cast.TargetY - me.Y)) > reach ? "Out of range."
+			: kernel == "ready" && me.Readied == cast.SpellId ? "already ready"
+			: me.Mp < (row?.Mana ?? 0) ? "Not enough mana."
+			: null;
+		if (reason != null)
+		{
+			session.Send(new Reject { Action = "cast", Reason = reason, SpellId = cast.SpellId }, MsgType.Reject);
+			return;
+		}
+		me.Mp -= row?.Mana ?? 0;
+		int dx = Math.Sign(cast.TargetX - me.X), dy = Math.Sign(cast.TargetY - me.Y);
+		if (dx != 0 || dy != 0) me.Direction = Facings[dx + 1 + 3 * (dy + 1)];
+		var result = new CastResult
+		{
+			CasterId = me.Id, SpellId = cast.SpellId, Kernel = kernel, Vfx = row?.Vfx ?? "", Element = row?.Element ?? "",
+			OriginX = me.X, OriginY = me.Y, TargetX = cast.TargetX, TargetY = cast.TargetY, Direction = me.Direction,
+		};
+		int power = row == null ? classes[me.ClassId].AttackPower : row.Power + row.PowerPerLevel * (skill!.Level - 1);
+		if (row == null && spells.FirstOrDefault(s => s.Id == me.Readied) is { } readied)
+		{
+			power += readied.Power;
+			result.Overlays.Add(readied.Id);
+			me.Readied = 0;
+		}
+		if (kernel == "ready") me.Readied = row!.Id;
+		var mob = Striking.Contains(kernel) ? Actors.FirstOrDefault(a => a.Kind == "mob" && a.MapId == me.MapId && a.X == cast.TargetX && a.Y == cast.TargetY) : null;
+		if (mob != null)
+		{
+			mob.Hp = Math.Max(0, mob.Hp - power);
+			result.Hits.Add(new HitEvent { TargetId = mob.Id, Amount = power, HpAfter = mob.Hp, Killed = mob.Hp == 0, X = mob.X, Y = mob.Y });
+		}
+		var ally = kernel == "heal" ? Playing().Select(s => s.Character!).FirstOrDefault(c => c.MapId == me.MapId && c.X == cast.TargetX && c.Y == cast.TargetY && c.Hp > 0) : null;
+		if (ally != null) ally.Hp = Math.Min(ally.MaxHp, ally.Hp + power);
+		if (kernel == "teleport" && Walkable(cast.TargetX, cast.TargetY) && !Occupied(me.MapId, cast.TargetX, cast.TargetY))
+		{
+			me.X = cast.TargetX;
+			me.Y = cast.TargetY;
+			ally = me;
+		}
+		if (kernel is "toggle" or "stance") skill!.Toggled = !skill.Toggled;
+		result.CasterHp = me.Hp;
+		result.CasterMp = me.Mp;
+		ToMap(me.MapId, result, MsgType.CastResult);
+		if (ally != null) ToMap(me.MapId, ally.State(), MsgType.Entity);
+		if (kernel is "toggle" or "stance")
+		{
+			var progress = Progress(me);
+			progress.Skills.AddRange(me.Skills);
+			session.Send(progress, MsgType.Progress);
+		}
+		if (mob == null) return;
+		ToMap(me.MapId, mob.State(), MsgType.Entity);
+		if (mob.Hp == 0) Kill(session, mob);
+	}
+
+	/// <summary>The killer gets the mob's max hp as xp and the levels it reaches; the body goes after 2 s
+	/// and the mob stands again after 30 s.</summary>
+	private void Kill(Session session, Actor mob)
+	{
+		var me = session.Character!;
+		Actors.Remove(mob);
+		me.Xp += mob.MaxHp;
+		int was = me.Level;
+		while (me.Level < exp.Count && me.Xp >= exp[me.Level]) me.Level++;
+		session.Send(Progress(me), MsgType.Progress);
+		if (me.Level > was) ToMap(me.MapId, new CastResult { CasterId = me.Id, Vfx = "level" }, MsgType.CastResult);
+		Later(2000, () => ToMap(mob.MapId, new Despawn { Id = mob.Id }, MsgType.Despawn));
+		Later(30000, () =>
+		{
+			mob.Hp = mob.MaxHp;
+			Actors.Add(mob);
+			ToMap(mob.MapId, mob.State(), MsgType.Entity);
+		});
+	}
+
+	private Progress Progress(Character me) => new() { Level = me.Level, Xp = me.Xp, XpToNext = me.Level < exp.Count ? (int)exp[me.Level] : 0 };
+
+	/// <summary>Runs <paramref name="act"/> under the gate after <paramref name="ms"/>.</summary>
+	private void Later(int ms, Action act) => Task.Delay(ms).ContinueWith(_ => { lock (Gate) act(); });
+
+	/// <summary>Province cells 'S' and 'P' are town.</summary>
+	private bool Safe(int x, int y) => y >= 0 && y < province.Rows.Count && x >= 0 && x < province.Rows[y].Length && province.Rows[y][x] is 'S' or 'P';
+
+	/// <summary>The dead stand up whole at the start cell.</summary>
+	private void OnResurrect(Session session)
+	{
+		if (session.Character is not { } me) return;
+		if (me.Hp > 0)
+		{
+			session.Send(new Reject { Action = "resurrect", Reason = "You are not dead." }, MsgType.Reject);
+			return;
+		}
+		me.Hp = me.MaxHp;
+		me.Mp = me.MaxMp;
+		me.X = world.StartX;
+		me.Y = world.StartY;
+		SendSnapshot(session);
+		ToMap(me.MapId, me.State(), MsgType.Entity, session);
+	}
+
+	private void OnAttackMode(Session session, AttackMode mode)
+	{
+		if (session.Character is not { } me) return;
+		me.AttackMode = mode.Mode;
+		session.Send(mode, MsgType.AttackMode);
+	}
+
+	private void OnSetBar(Session session, SetBar bar)
+	{
+		if (session.Character is not { } me) return;
+		me.ActionBar.Clear();
+		me.ActionBar.AddRange(bar.Spells);
+	}
+
+	/// <summary>A socket stone opens the spell's next socket, up to three.</summary>
+	private void OnOpenSocket(Session session, OpenSocket open)
+	{
+		if (session.Character is not { } me) return;
+		var skill = me.Skills.FirstOrDefault(s => s.SpellId == open.SpellId);
+		var stone = me.Items.FirstOrDefault(i => i.Id == open.StoneId && i.Kind == "stone");
+		string? reason = skill == null ? "Unknown spell." : stone == null ? "No socket stone." : skill.OpenedSockets >= 3 ? "Every socket is open." : null;
+		if (reason == null)
+		{
+			UseUp(me, stone!);
+			skill!.OpenedSockets++;
+		}
+		SocketResult(session, reason, skill);
+	}
+
+	/// <summary>A gem from the bag goes into an opened, empty socket.</summary>
+	private void OnSocketGem(Session session, SocketGem socket)
+	{
+		if (session.Character is not { } me) return;
+		var skill = me.Skills.FirstOrDefault(s => s.SpellId == socket.SpellId);
+		var gem = me.Items.FirstOrDefault(i => i.Id == socket.GemId && i.Kind == "gem");
+		string? reason = skill == null ? "Unknown spell." : gem == null ? "No such gem."
+			: socket.SocketIndex >= skill.OpenedSockets || skill.Sockets.Any(g => g.Index == socket.SocketIndex) ? "That socket is not free." : null;
+		if (reason == null)
+		{
+			UseUp(me, gem!);
+			skill!.Sockets.Add(new SocketedGem { Index = socket.SocketIndex, Shape = gem!.Shape, Tier = gem.Tier });
+		}
+		SocketResult(session, reason, skill);
+	}
+
+	/// <summary>One of a stack is used; the last one leaves the bag.</summary>
+	private static void UseUp(Character me, Item item)
+	{
+		if (item.Count > 1) item.Count--;
+		else me.Items.Remove(item);
+	}
+
+	private static void SocketResult(Session session, string? reason, SkillState? skill)
+	{
+		var me = session.Character!;
+		var result = new ActionResult { Ok = reason == null, Reason = reason ?? "", Skill = reason == null ? skill : null, Gold = me.Gold };
+		result.Items.AddRange(me.Items);
+		result.Belt.AddRange(me.Belt);
+		session.Send(result, MsgType.ActionResult);
+	}
+}
