@@ -1,11 +1,13 @@
 extern alias server;
+using System.Collections.Generic;
 using System.Linq;
+using Godot;
 using Xunit;
 using Character = server::MirNext.StubServer.Character;
 using Item = server::MirNext.Protocol.Item;
 using MsgType = server::MirNext.Protocol.MsgType;
 
-/// <summary>Jobs 16-20, 22, 24-26 and the level read-out after a kill (113, 115): dying, fighting, casting, the bar, sockets.</summary>
+/// <summary>Jobs 16-22, 24-26 and the level read-out after a kill (113, 115): dying, fighting, casting, the bar, sockets.</summary>
 public class CombatTests
 {
 	[Fact]
@@ -36,10 +38,10 @@ public class CombatTests
 		game.WriteArt("Monster/003.mir", 32);
 		game.Launch();
 		game.EnterWorld("ada", "Ada", "Warrior", () => { lock (game.Server.Gate) { Hen(game, 16, 10); Me(game).Xp = 90; } });
-		Assert.True(game.Driver.WaitUntil(() => Flat(game.Driver.Screen()).Contains("\nHen\n")));
+		Assert.True(game.Driver.WaitUntil(() => HudTests.Flat(game.Driver.Screen()).Contains("\nHen\n")));
 		game.Driver.Click(16, 10);
 		// Three swings of 8 fell the hen's 20 hp; its 20 xp passes level 2's 100.
-		Assert.True(game.Driver.WaitUntil(() => game.Driver.Screen().Split("Hit Hen for 8.").Length == 4, 1500), game.Driver.Screen());
+		Assert.True(game.Driver.WaitUntil(() => game.Driver.Screen().Split("Hit Hen for 8.").Length == 4), game.Driver.Screen());
 		Assert.True(game.Shows("Lv 2"), game.Driver.Screen());
 		lock (game.Server.Gate) Assert.Equal((2, 110), (Me(game).Level, Me(game).Xp));
 	}
@@ -66,7 +68,7 @@ public class CombatTests
 		game.Driver.Press("Ward");
 		// Mana 50 - 5 - 12, and the slot counts down Ward's 10 s.
 		Assert.True(game.Shows("33 / 50"), game.Driver.Screen());
-		Assert.Contains("F2)]\n10.0", Flat(game.Driver.Screen()));
+		Assert.Contains("F2)]\n10.0", HudTests.Flat(game.Driver.Screen()));
 	}
 
 	[Fact]
@@ -89,7 +91,7 @@ public class CombatTests
 		game.EnterWorld("ida", "Ida");
 		game.Driver.Press("Peaceful");
 		game.Driver.Pick("All");
-		Assert.True(game.Driver.WaitUntil(() => Flat(game.Driver.Screen()).Contains("[All]\nFriendly")), game.Driver.Screen());
+		Assert.True(game.Driver.WaitUntil(() => HudTests.Flat(game.Driver.Screen()).Contains("[All]\nFriendly")), game.Driver.Screen());
 		lock (game.Server.Gate) Assert.Equal("all", Me(game).AttackMode);
 	}
 
@@ -111,15 +113,38 @@ public class CombatTests
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("hal", "Hal", before: () => { lock (game.Server.Gate) Me(game).Items.AddRange(new[] { new Item { Id = 1, Kind = "stone", Name = "Socket Stone" }, new Item { Id = 2, Kind = "gem", Name = "Round Gem", Shape = 1, Tier = 1 } }); });
+		game.EnterWorld("hal", "Hal", before: () => { lock (game.Server.Gate) Me(game).Items.AddRange(new[] { new Item { Id = 100, Slot = 10, Kind = "stone", Name = "Socket Stone", Count = 1 }, new Item { Id = 101, Slot = 11, Kind = "gem", Name = "Round Gem", Shape = 1, Tier = 1, Count = 1 } }); });
 		game.Driver.Key("S");
 		game.Driver.Press("Locked. Click to open this socket with a socket stone.");
 		Assert.True(game.Shows("Socket updated."), game.Driver.Screen());
 		game.Driver.Press("Open. Choose a gem on the Skill page.");
 		game.Driver.Press("Socket Round I");
 		Assert.True(game.Shows("1. Round I"), game.Driver.Screen());
-		lock (game.Server.Gate) Assert.Empty(Me(game).Items);
+		lock (game.Server.Gate) Assert.DoesNotContain(Me(game).Items, i => i.Id >= 100);
 	}
+
+	[Fact]
+	public void HoldingMendOverAMembersRowInThePartyFrameHealsThem()
+	{
+		using var game = new Game();
+		using var bo = HudTests.Join(game, "bob", "Bo", 10, 8);
+		lock (game.Server.Gate) game.Server.Characters.Values.Single(c => c.Name == "Bo").Hp = 50;
+		game.Launch();
+		game.EnterWorld("tao", "Tao", "Taoist");
+		PartyTests.Send(bo, new MirNext.Protocol.PartyAct { Op = "invite", Name = "Tao" }, MirNext.Protocol.MsgType.Party);
+		Assert.True(game.Shows("Join Bo"), game.Driver.Screen());
+		game.Driver.Press("Join Bo");
+		Assert.True(game.Shows("50 / 100"), game.Driver.Screen());
+		// The pointer rests on Bo's row (its card under the name) while F1, Mend, is held.
+		Node row = All(game.Driver.Main).OfType<Label>().Single(l => l.Text == "Bo  Lv 1" && l.IsVisibleInTree());
+		while (row is not PanelContainer { MouseFilter: Control.MouseFilterEnum.Stop }) row = row.GetParent();
+		game.Driver.Hover((Control)row);
+		game.Driver.Hold("F1");
+		Assert.True(game.Shows("70 / 100"), game.Driver.Screen());
+		game.Driver.Release("F1");
+	}
+
+	static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
 
 	static Character Me(Game game) => game.Server.Characters.Values.Single();
 
@@ -129,7 +154,4 @@ public class CombatTests
 		hen.X = x;
 		hen.Y = y;
 	}
-
-	/// <summary>The screen's lines without their indents.</summary>
-	static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
 }

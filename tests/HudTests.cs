@@ -16,15 +16,15 @@ public class HudTests
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("ann", "Ann", before: () => { lock (game.Server.Gate) game.Server.Characters.Values.Single().Items.Add(new server::MirNext.Protocol.Item { Id = 1, Kind = "weapon", Name = "Wooden Sword" }); });
+		game.EnterWorld("ann", "Ann");
 		game.Driver.Key("C");
 		game.Driver.Press("Attributes");
 		Assert.True(game.Shows("Spell Power"));
 		string sheet = Flat(game.Driver.Screen());
 		foreach (string row in new[] { "Avg item level 1", "Spell Power\n9", "Health\n100", "Mana\n50", "Fire\n0\n0%", "Bleed Chance\n0%" })
 			Assert.Contains(row, sheet);
-		// The carry meters' tips: the sword in the bag weighs 5, nothing is worn, the caps are a level 1 wizard's.
-		foreach (var (caption, tip) in new[] { ("Bag", "5 / 100"), ("Wear", "0 / 30"), ("Hand", "0 / 30") })
+		// The carry meters' tips: the starting sword (5) and four potions (1 each) are in the bag, nothing is worn, the caps are a level 1 wizard's.
+		foreach (var (caption, tip) in new[] { ("Bag", "9 / 100"), ("Wear", "0 / 30"), ("Hand", "0 / 30") })
 			Assert.Equal(tip, All(game.Driver.Main).OfType<Label>().Single(l => l.Text == caption && l.IsVisibleInTree()).GetParent().GetChild<Control>(1).TooltipText);
 		game.Driver.Press("Attributes");
 		Assert.DoesNotContain("Spell Power", game.Driver.Screen());
@@ -88,12 +88,12 @@ public class HudTests
 	}
 
 	/// <summary>The screen's lines without their indents.</summary>
-	static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
+	internal static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
 
 	static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
 
 	/// <summary>A second player as a plain protocol client: signs up, creates a warrior, enters and steps to x, y.</summary>
-	static TcpClient Join(Game game, string account, string name, int x, int y)
+	internal static TcpClient Join(Game game, string account, string name, int x, int y)
 	{
 		var client = new TcpClient("127.0.0.1", int.Parse(game.Address.Split(':')[1]));
 		client.ReceiveTimeout = 5000;
@@ -109,7 +109,7 @@ public class HudTests
 		return client;
 	}
 
-	static Envelope Next(Stream s, MsgType type)
+	internal static Envelope Next(Stream s, MsgType type)
 	{
 		Envelope e;
 		do e = FrameCodec.ReadEnvelope(s); while (e.Type != type);

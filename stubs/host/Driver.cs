@@ -100,7 +100,7 @@ public sealed class Driver
 
 	/// <summary>Runs frames until <paramref name="cond"/> holds, sleeping a little each frame so replies
 	/// from the network arrive. False if it still fails after <paramref name="maxFrames"/>.</summary>
-	public bool WaitUntil(Func<bool> cond, int maxFrames = 600)
+	public bool WaitUntil(Func<bool> cond, int maxFrames = 1500)
 	{
 		for (int i = 0; i < maxFrames && !Quitting; i++)
 		{
@@ -128,6 +128,7 @@ public sealed class Driver
 			case "hold": Hold(w[1]); break;
 			case "release": Release(w[1]); break;
 			case "click": Click(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), w.Contains("double")); break;
+			case "mapclick": ClickMap(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right")); break;
 			case "wait": Frames(int.Parse(w[1])); break;
 			case "quit": Tree.Quit(); break;
 			default: throw new ArgumentException("unknown command: " + w[0]);
@@ -201,41 +202,61 @@ public sealed class Driver
 		_ => Array.Empty<string>(),
 	}).Concat(n is CanvasItem { Drawn: { } d } ? d : Enumerable.Empty<string>()).Where(s => s.Length > 0);
 
-	/// <summary>The topmost visible <typeparamref name="T"/> named <paramref name="text"/>: exact first, then one containing it.</summary>
-	private T? Find<T>(string text, Func<T, IEnumerable<string>> names) where T : class
+	/// <summary>The topmost visible <typeparamref name="T"/> named <paramref name="text"/>: exact first, then (unless
+	/// <paramref name="exact"/>) one containing it.</summary>
+	private T? Find<T>(string text, Func<T, IEnumerable<string>> names, bool exact = false) where T : class
 	{
 		var nodes = Visible().Select(v => v.Node).OfType<T>().Reverse().ToList();
 		return nodes.FirstOrDefault(n => names(n).Any(s => s == text))
-			?? nodes.FirstOrDefault(n => names(n).Any(s => s.Contains(text, StringComparison.OrdinalIgnoreCase)));
+			?? (exact ? null : nodes.FirstOrDefault(n => names(n).Any(s => s.Contains(text, StringComparison.OrdinalIgnoreCase))));
 	}
 
-	/// <summary>Presses the visible button or checkbox showing <paramref name="text"/> (or with that tooltip),
-	/// else a tab of that title, else clicks the visible text or picture so named.</summary>
-	public void Press(string text)
+	private static IEnumerable<string> Titles(TabContainer t) => t.Tabs.Select(c => c.Name.ToString());
+
+	private static IEnumerable<string> Shown(Control c) => c is LineEdit ? Array.Empty<string>() : Names(c);
+
+	/// <summary>Presses what shows <paramref name="text"/>: a tab of that title not yet shown, else a button or checkbox
+	/// (or one with that tooltip), else a text or picture; then one whose name holds the text: a button, a tab, a text.
+	/// <paramref name="right"/> clicks with the right button.</summary>
+	public void Press(string text, bool right = false)
 	{
-		if (Find<BaseButton>(text, Names) is { } button) { ClickOn(button); return; }
-		if (Find<TabContainer>(text, t => t.Tabs.Select(c => c.Name.ToString())) is { } tabs)
+		var tabs = Find<TabContainer>(text, Titles);
+		int tab = tabs == null ? -1 : Index(Titles(tabs).ToList(), text);
+		bool freshTab = tab >= 0 && Titles(tabs!).ElementAt(tab) == text && tab != tabs!.CurrentTab;
+		if (!freshTab && (Find<BaseButton>(text, Names, true) ?? Find<Control>(text, Shown, true) ?? (Control?)Find<BaseButton>(text, Names)) is { } c) { ClickOn(c, right); return; }
+		if (tabs != null)
 		{
-			tabs.CurrentTab = Index(tabs.Tabs.ConvertAll(c => c.Name.ToString()), text);
+			tabs.CurrentTab = tab;
 			Frames(1);
 			return;
 		}
-		ClickOn(Find<Control>(text, c => c is LineEdit ? Array.Empty<string>() : Names(c)) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"));
+		ClickOn(Find<Control>(text, Shown) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), right);
+	}
+
+	/// <summary>Clicks a control that shows no text (a bag cell, a worn slot): with the right button, or twice (a double click).</summary>
+	public void Press(Control c, bool right = false, bool twice = false) => ClickOn(c, right, twice);
+
+	/// <summary>Rests the pointer on a control, as for its tooltip card.</summary>
+	public void Hover(Control c)
+	{
+		Root.Forced = c;
+		MoveMouse(c.GetGlobalTransformWithCanvas() * (c.Size / 2));
+		Frames(1);
 	}
 
 	/// <summary>Types <paramref name="text"/> into the visible field whose placeholder or text is <paramref name="field"/>
-	/// (a spin box's text is its value).</summary>
+	/// (a spin box's or slider's text is its value).</summary>
 	public void Type(string field, string text)
 	{
 		var target = FindField(field) ?? throw new InvalidOperationException($"no visible field '{field}'");
 		ClickOn(target);
 		if (target is LineEdit edit) edit.Type(text);
-		else ((SpinBox)target).Value = double.Parse(text);
+		else ((Godot.Range)target).Value = double.Parse(text);
 		Frames(1);
 	}
 
 	private Control? FindField(string field) => Visible().Select(v => v.Node).OfType<Control>().Reverse().FirstOrDefault(c =>
-		c is LineEdit && Names(c).Any(s => s.Equals(field, StringComparison.OrdinalIgnoreCase)) || c is SpinBox s && s.Value.ToString() == field);
+		c is LineEdit && Names(c).Any(s => s.Equals(field, StringComparison.OrdinalIgnoreCase)) || c is SpinBox or HSlider && ((Godot.Range)c).Value.ToString() == field);
 
 	// "type Account name alice": the field is the longest run of leading words that names a visible field.
 	private void TypeWords(string[] words)
@@ -248,10 +269,13 @@ public sealed class Driver
 	/// <summary>Submits the focused field (the Enter key).</summary>
 	public void Enter() => Key("Enter");
 
-	/// <summary>Picks the entry <paramref name="text"/> in a visible menu, option button or item list.</summary>
-	public void Pick(string text)
+	/// <summary>Picks the entry <paramref name="text"/> in a visible menu, option button or item list; with <paramref name="after"/>,
+	/// in the first one after the visible text so named (the picker beside a label).</summary>
+	public void Pick(string text, string? after = null)
 	{
-		var n = Find<Node>(text, Entries) ?? throw new InvalidOperationException($"no visible entry '{text}'");
+		var n = (after == null ? Find<Node>(text, Entries)
+			: Visible().Select(v => v.Node).SkipWhile(v => !Names(v).Contains(after)).FirstOrDefault(v => Index(Entries(v), text) >= 0))
+			?? throw new InvalidOperationException($"no visible entry '{text}'");
 		int i = Index(Entries(n), text);
 		if (n is PopupMenu pm) pm.Pick(i);
 		else if (n is OptionButton ob) ob.Pick(i);
@@ -312,16 +336,31 @@ public sealed class Driver
 	private void Button(Vector2 at, MouseButton button, bool pressed, bool twice = false)
 		=> Root.Pending.Add(Mods(new InputEventMouseButton { Position = at, ButtonIndex = button, Pressed = pressed, DoubleClick = twice }));
 
-	/// <summary>A left click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse).</summary>
-	private void ClickOn(Control c)
+	/// <summary>Drags the visible text or control so named (a window's title, a grip) by <paramref name="dx"/>, <paramref name="dy"/>.</summary>
+	public void Drag(string text, float dx, float dy)
+		=> ClickOn(Find<Control>(text, Names) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), drag: new(dx, dy));
+
+	/// <summary>A click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse);
+	/// <paramref name="twice"/> makes it a double click; with <paramref name="drag"/>, the pointer moves that far with the button held.</summary>
+	private void ClickOn(Control c, bool right = false, bool twice = false, Vector2 drag = default)
 	{
 		Control target = c;
 		while (target.MouseFilter == Control.MouseFilterEnum.Ignore && target.GetParent() is Control p) target = p;
 		Root.Forced = target;
 		Vector2 at = c.GetGlobalTransformWithCanvas() * (c.Size / 2);
 		MoveMouse(at);
-		Button(at, MouseButton.Left, true);
-		Button(at, MouseButton.Left, false);
+		var button = right ? MouseButton.Right : MouseButton.Left;
+		for (int i = 0; i < (twice ? 2 : 1); i++)
+		{
+			Button(at, button, true, i == 1);
+			if (drag != default)
+			{
+				Frames(1);
+				MoveMouse(at += drag);
+				Frames(1);
+			}
+			Button(at, button, false);
+		}
 		Frames(1);
 	}
 
@@ -346,5 +385,29 @@ public sealed class Driver
 			Button(at, button, false);
 			Frames(1);
 		}
+	}
+
+	/// <summary>Rests the pointer on a world node where the camera shows it (a drop's picture).</summary>
+	public void Point(Node2D n)
+	{
+		Root.Forced = null;
+		MoveMouse(n.GetGlobalTransformWithCanvas().Origin);
+		Frames(1);
+	}
+
+	/// <summary>Clicks cell <paramref name="x"/>,<paramref name="y"/> on the chart of the open map window, once it has
+	/// been laid out.</summary>
+	public void ClickMap(int x, int y, bool right = false)
+	{
+		Frames(2);
+		var marks = Visible().Select(v => v.Node).OfType<MapMarks>().First();
+		marks.View(out float ox, out float oy, out float w, out float h);
+		Vector2 at = marks.GetGlobalTransformWithCanvas() * new Vector2(ox + (x + 0.5f) * w / marks.MapW, oy + (y + 0.5f) * h / marks.MapH);
+		Root.Forced = marks;
+		MoveMouse(at);
+		var button = right ? MouseButton.Right : MouseButton.Left;
+		Button(at, button, true);
+		Button(at, button, false);
+		Frames(1);
 	}
 }

@@ -64,6 +64,9 @@ public sealed partial class GameServer
 		result.CasterMp = me.Mp;
 		ToMap(me.MapId, result, MsgType.CastResult);
 		if (ally != null) ToMap(me.MapId, ally.State(), MsgType.Entity);
+		// The group's frames show the healed hp.
+		if (kernel == "heal" && ally?.Party is { } party)
+			foreach (var c in party.Members.Select(id => Characters[id])) Online(c)?.Send(PartyOf(c), MsgType.Party);
 		if (kernel is "toggle" or "stance")
 		{
 			var progress = Progress(me);
@@ -139,14 +142,12 @@ public sealed partial class GameServer
 	{
 		if (session.Character is not { } me) return;
 		var skill = me.Skills.FirstOrDefault(s => s.SpellId == open.SpellId);
-		var stone = me.Items.FirstOrDefault(i => i.Id == open.StoneId && i.Kind == "stone");
-		string? reason = skill == null ? "Unknown spell." : stone == null ? "No socket stone." : skill.OpenedSockets >= 3 ? "Every socket is open." : null;
-		if (reason == null)
-		{
-			UseUp(me, stone!);
-			skill!.OpenedSockets++;
-		}
-		SocketResult(session, reason, skill);
+		var stone = Bagged(me, open.StoneId);
+		string? reason = skill == null ? "Unknown spell." : stone?.Kind != "stone" ? "No socket stone." : skill.OpenedSockets >= 3 ? "Every socket is open." : null;
+		if (reason != null) { Refuse(session, reason); return; }
+		if (--stone!.Count < 1) me.Items.Remove(stone);
+		skill!.OpenedSockets++;
+		SocketResult(session, skill);
 	}
 
 	/// <summary>A gem from the bag goes into an opened, empty socket.</summary>
@@ -154,30 +155,18 @@ public sealed partial class GameServer
 	{
 		if (session.Character is not { } me) return;
 		var skill = me.Skills.FirstOrDefault(s => s.SpellId == socket.SpellId);
-		var gem = me.Items.FirstOrDefault(i => i.Id == socket.GemId && i.Kind == "gem");
-		string? reason = skill == null ? "Unknown spell." : gem == null ? "No such gem."
+		var gem = Bagged(me, socket.GemId);
+		string? reason = skill == null ? "Unknown spell." : gem?.Kind != "gem" ? "No such gem."
 			: socket.SocketIndex >= skill.OpenedSockets || skill.Sockets.Any(g => g.Index == socket.SocketIndex) ? "That socket is not free." : null;
-		if (reason == null)
-		{
-			UseUp(me, gem!);
-			skill!.Sockets.Add(new SocketedGem { Index = socket.SocketIndex, Shape = gem!.Shape, Tier = gem.Tier });
-		}
-		SocketResult(session, reason, skill);
+		if (reason != null) { Refuse(session, reason); return; }
+		if (--gem!.Count < 1) me.Items.Remove(gem);
+		skill!.Sockets.Add(new SocketedGem { Index = socket.SocketIndex, Shape = gem.Shape, Tier = gem.Tier });
+		SocketResult(session, skill);
 	}
 
-	/// <summary>One of a stack is used; the last one leaves the bag.</summary>
-	private static void UseUp(Character me, Item item)
-	{
-		if (item.Count > 1) item.Count--;
-		else me.Items.Remove(item);
-	}
-
-	private static void SocketResult(Session session, string? reason, SkillState? skill)
+	private static void SocketResult(Session session, SkillState skill)
 	{
 		var me = session.Character!;
-		var result = new ActionResult { Ok = reason == null, Reason = reason ?? "", Skill = reason == null ? skill : null, Gold = me.Gold };
-		result.Items.AddRange(me.Items);
-		result.Belt.AddRange(me.Belt);
-		session.Send(result, MsgType.ActionResult);
+		session.Send(new ActionResult { Ok = true, Skill = skill, Gold = me.Gold, Items = { me.Items }, Belt = { me.Belt } }, MsgType.ActionResult);
 	}
 }

@@ -12,7 +12,7 @@ public sealed partial class GameServer
 	private void SendSnapshot(Session session)
 	{
 		var me = session.Character!;
-		var snapshot = new WorldSnapshot { MapId = me.MapId, X = me.X, Y = me.Y };
+		var snapshot = new WorldSnapshot { MapId = me.MapId, Cave = me.Cave != null, X = me.X, Y = me.Y };
 		snapshot.Entities.AddRange(Actors.Where(a => a.MapId == me.MapId).Select(a => a.State())
 			.Concat(Playing().Select(s => s.Character!).Where(c => c.MapId == me.MapId).Select(c => c.State())));
 		session.Send(snapshot, MsgType.Snapshot);
@@ -25,7 +25,7 @@ public sealed partial class GameServer
 		// Staff may warp to any cell by clicking the map.
 		string? reason = session.Account!.Role == "admin" ? null
 			: Math.Max(Math.Abs(dx), Math.Abs(dy)) > 2 ? "Too far."
-			: !Walkable(move.X, move.Y) ? "Blocked."
+			: !Walkable(me, move.X, move.Y) ? "Blocked."
 			: Occupied(me.MapId, move.X, move.Y) ? "Occupied."
 			: null;
 		if (reason != null)
@@ -47,19 +47,18 @@ public sealed partial class GameServer
 		return x >= rows[y].Length || rows[y][x] != '#';
 	}
 
-	/// <summary>An NPC, monster or player stands there.</summary>
+	/// <summary>An NPC, monster or player stands there (ground items don't block).</summary>
 	private bool Occupied(string mapId, int x, int y) =>
-		Actors.Any(a => a.MapId == mapId && a.X == x && a.Y == y)
+		Actors.Any(a => a.MapId == mapId && a.X == x && a.Y == y && a.Kind != "item")
 		|| Playing().Any(s => s.Character!.MapId == mapId && s.Character.X == x && s.Character.Y == y);
 
-	/// <summary>Plain text is said to the map, "!text" shouted to everyone, "/name text" whispered.</summary>
+	/// <summary>Plain text is said to the map, "!text" shouted to everyone, "/name text" whispered, "!~text" told the guild.</summary>
 	private void OnSay(Session session, Say say)
 	{
 		if (session.Character is not { } me) return;
 		string text = say.Text;
-		// "!~" is guild chat, answered once guilds are kept.
-		if (text.StartsWith("!~")) return;
-		if (text.StartsWith('!'))
+		if (text.StartsWith("!~")) GuildSay(me, text[2..]);
+		else if (text.StartsWith('!'))
 		{
 			var shout = new ChatLine { Text = $"{me.Name}: {text[1..]}", Kind = ChatKind.ChatShout };
 			foreach (var s in Playing()) s.Send(shout, MsgType.Chat);

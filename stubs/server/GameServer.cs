@@ -39,6 +39,13 @@ public sealed partial class GameServer
 		exp = Read<ProgressTable>(Path.Combine(data, "progress.json")).Exp;
 		foreach (string file in Directory.GetFiles(Path.Combine(data, "spells"), "*.json").Order(StringComparer.Ordinal))
 			spells.AddRange(Read<SpellFile>(file).Spells);
+		foreach (string file in Directory.GetFiles(Path.Combine(data, "items"), "*.json"))
+			foreach (var row in Read<ItemFile>(file).Bases) bases[row.Id] = row;
+		var potions = Read<PotionFile>(Path.Combine(data, "potions.json"));
+		stackSize = potions.StackSize > 0 ? potions.StackSize : 20;
+		foreach (var row in potions.Items) supplies[row.Name] = row;
+		links = Read<LinksFile>(Path.Combine(data, "links.json"));
+		monsters = Read<MonsterFile>(Path.Combine(data, "monsters.json")).Monsters;
 		world = Read<WorldFile>(worldFile);
 		foreach (var actor in world.Actors)
 		{
@@ -109,6 +116,29 @@ public sealed partial class GameServer
 			case MsgType.Say: OnSay(session, Say.Parser.ParseFrom(payload)); break;
 			case MsgType.Look: OnLook(session, LookAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Friend: OnFriend(session, FriendAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Place: OnPlace(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.Equip: OnEquip(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.UseItem: OnUseItem(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.DropItem: OnDropItem(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.Pickup: OnPickup(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.SetBelt: OnSetBelt(session, ItemAction.Parser.ParseFrom(payload)); break;
+			case MsgType.GrantItem: OnGrantItem(session, GrantItem.Parser.ParseFrom(payload)); break;
+			case MsgType.Talk: OnTalk(session, Talk.Parser.ParseFrom(payload)); break;
+			case MsgType.Shop: OnShop(session, ShopOrder.Parser.ParseFrom(payload)); break;
+			case MsgType.QuestAct: OnQuestAct(session, QuestAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Storage: OnStorage(session, StorageAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Party: OnParty(session, PartyAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Guild: OnGuild(session, GuildAct.Parser.ParseFrom(payload)); break;
+			case MsgType.EnterCave: OnEnterCave(session); break;
+			case MsgType.LeaveCave: OnLeaveCave(session); break;
+			case MsgType.Home: OnHome(session, HomeAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Rank: OnRank(session); break;
+			case MsgType.MapMark: OnMapMark(session, MapMark.Parser.ParseFrom(payload)); break;
+			case MsgType.GmMode: OnGmMode(session, GmMode.Parser.ParseFrom(payload)); break;
+			case MsgType.GmWarp: OnGmWarp(session, GmWarp.Parser.ParseFrom(payload)); break;
+			case MsgType.BossBoard: OnBossBoard(session); break;
+			case MsgType.GmSpawn: OnGmSpawn(session, GmSpawn.Parser.ParseFrom(payload)); break;
+			case MsgType.StaffEdit: OnStaffEdit(session, StaffEdit.Parser.ParseFrom(payload)); break;
 			case MsgType.Cast: OnCast(session, Cast.Parser.ParseFrom(payload)); break;
 			case MsgType.Resurrect: OnResurrect(session); break;
 			case MsgType.AttackMode: OnAttackMode(session, AttackMode.Parser.ParseFrom(payload)); break;
