@@ -19,7 +19,7 @@ public sealed partial class GameServer
 		int reach = row?.Range > 0 ? row.Range : cast.Shift && me.Skills.Any(s => s.SpellId == 3 && s.Toggled) ? 2 : 1;
 		string? reason = me.Hp <= 0 ? "You are dead."
 			: cast.SpellId != 0 && (row == null || skill == null) ? "Unknown spell."
-			: Striking.Contains(kernel) && Safe(me.X, me.Y) ? "Walk out of town before offensive spells."
+			: Striking.Contains(kernel) && Safe(me) ? "Walk out of town before offensive spells."
 			: kernel is not ("toggle" or "stance" or "buff_self") && Math.Max(Math.Abs(cast.TargetX - me.X), Math.Abs(cast.TargetY - me.Y)) > reach ? "Out of range."
 			: kernel == "ready" && me.Readied == cast.SpellId ? "already ready"
 			: me.Mp < (row?.Mana ?? 0) ? "Not enough mana."
@@ -37,7 +37,7 @@ public sealed partial class GameServer
 			CasterId = me.Id, SpellId = cast.SpellId, Kernel = kernel, Vfx = row?.Vfx ?? "", Element = row?.Element ?? "",
 			OriginX = me.X, OriginY = me.Y, TargetX = cast.TargetX, TargetY = cast.TargetY, Direction = me.Direction,
 		};
-		int power = row == null ? classes[me.ClassId].AttackPower : row.Power + row.PowerPerLevel * (skill!.Level - 1);
+		int power = row == null ? classes.GetValueOrDefault(me.ClassId)?.AttackPower ?? 1 : row.Power + row.PowerPerLevel * (skill!.Level - 1);
 		if (row == null && spells.FirstOrDefault(s => s.Id == me.Readied) is { } readied)
 		{
 			power += readied.Power;
@@ -53,7 +53,7 @@ public sealed partial class GameServer
 		}
 		var ally = kernel == "heal" ? Playing().Select(s => s.Character!).FirstOrDefault(c => c.MapId == me.MapId && c.X == cast.TargetX && c.Y == cast.TargetY && c.Hp > 0) : null;
 		if (ally != null) ally.Hp = Math.Min(ally.MaxHp, ally.Hp + power);
-		if (kernel == "teleport" && Walkable(cast.TargetX, cast.TargetY) && !Occupied(me.MapId, cast.TargetX, cast.TargetY))
+		if (kernel == "teleport" && Walkable(me, cast.TargetX, cast.TargetY) && !Occupied(me.MapId, cast.TargetX, cast.TargetY))
 		{
 			me.X = cast.TargetX;
 			me.Y = cast.TargetY;
@@ -103,8 +103,8 @@ public sealed partial class GameServer
 	/// <summary>Runs <paramref name="act"/> under the gate after <paramref name="ms"/>.</summary>
 	private void Later(int ms, Action act) => Task.Delay(ms).ContinueWith(_ => { lock (Gate) act(); });
 
-	/// <summary>Province cells 'S' and 'P' are town.</summary>
-	private bool Safe(int x, int y) => y >= 0 && y < province.Rows.Count && x >= 0 && x < province.Rows[y].Length && province.Rows[y][x] is 'S' or 'P';
+	/// <summary>Province cells 'S' and 'P' are town; caves have none.</summary>
+	private bool Safe(Character c) => c.Cave == null && c.Y >= 0 && c.Y < province.Rows.Count && c.X >= 0 && c.X < province.Rows[c.Y].Length && province.Rows[c.Y][c.X] is 'S' or 'P';
 
 	/// <summary>The dead stand up whole at the start cell.</summary>
 	private void OnResurrect(Session session)
