@@ -139,6 +139,12 @@ public sealed partial class GameServer
 			case MsgType.BossBoard: OnBossBoard(session); break;
 			case MsgType.GmSpawn: OnGmSpawn(session, GmSpawn.Parser.ParseFrom(payload)); break;
 			case MsgType.StaffEdit: OnStaffEdit(session, StaffEdit.Parser.ParseFrom(payload)); break;
+			case MsgType.Cast: OnCast(session, Cast.Parser.ParseFrom(payload)); break;
+			case MsgType.Resurrect: OnResurrect(session); break;
+			case MsgType.AttackMode: OnAttackMode(session, AttackMode.Parser.ParseFrom(payload)); break;
+			case MsgType.SetBar: OnSetBar(session, SetBar.Parser.ParseFrom(payload)); break;
+			case MsgType.OpenSocket: OnOpenSocket(session, OpenSocket.Parser.ParseFrom(payload)); break;
+			case MsgType.SocketGem: OnSocketGem(session, SocketGem.Parser.ParseFrom(payload)); break;
 		}
 	}
 

@@ -22,6 +22,9 @@ public sealed class Character
 	public List<Item> Items = new();
 	public string[] Belt = { "", "", "", "", "", "" };
 	public List<int> ActionBar = new();
+	public string AttackMode = "peaceful";
+	/// <summary>The "ready" spell that adds to the next swing.</summary>
+	public int Readied;
 	/// <summary>Befriended character names.</summary>
 	public List<string> Friends = new();
 	/// <summary>Items sold to shops, newest first: the buy-back lots.</summary>
@@ -68,7 +71,7 @@ public sealed class Actor
 	/// <summary>A ground item carries its item's kind as class and its stats blob as ailment.</summary>
 	public EntityState State() => new()
 	{
-		Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp,
+		Id = Id, Kind = Kind, Name = Name, Sprite = Sprite, X = X, Y = Y, Hp = Hp, MaxHp = MaxHp, Dead = Kind == "mob" && Hp <= 0,
 		ClassId = Loot?.Kind ?? "", Ailment = Loot?.Stats ?? "",
 	};
 }
