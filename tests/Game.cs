@@ -1,12 +1,18 @@
 extern alias server;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using Godot;
+using Google.Protobuf;
+using MirNext;
 using MirNext.Host;
+using MirNext.Protocol;
 using Xunit;
+using Character = server::MirNext.StubServer.Character;
 using GameServer = server::MirNext.StubServer.GameServer;
 
 // The game's engine state is global: its tests run one at a time.
@@ -18,7 +24,7 @@ using GameServer = server::MirNext.StubServer.GameServer;
 /// </summary>
 public sealed class Game : IDisposable
 {
-	public static readonly string Repo = FindRepo();
+	public static readonly string Repo = Driver.FindRoot(AppContext.BaseDirectory);
 	public readonly string Root = Directory.CreateTempSubdirectory("mirnext-res-").FullName;
 	public readonly string User = Directory.CreateTempSubdirectory("mirnext-user-").FullName;
 	public readonly GameServer Server = new(Repo, Path.Combine(Repo, "stubs/server/world.json"));
@@ -52,7 +58,36 @@ public sealed class Game : IDisposable
 		return Driver;
 	}
 
-	public bool Shows(string text, int frames = 1500) => Driver.WaitUntil(() => Driver.Screen().Contains(text), frames);
+	/// <summary>The screen's lines without their indents.</summary>
+	public string Screen() => string.Join("\n", Driver.Screen().Split('\n').Select(l => l.Trim()));
+
+	public bool Shows(string text, int frames = 1500) => Driver.WaitUntil(() => Screen().Contains(text), frames);
+
+	/// <summary>How many lines of the screen are <paramref name="t"/>.</summary>
+	public int Lines(string t) => Screen().Split('\n').Count(l => l == t);
+
+	/// <summary>Every node of the game, in tree order.</summary>
+	public IEnumerable<Node> Nodes() => All(Driver.Main);
+
+	private static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
+
+	/// <summary>Reads or changes the one character under the server's lock.</summary>
+	public T Me<T>(Func<Character, T> f)
+	{
+		lock (Server.Gate) return f(Server.Characters.Values.Single());
+	}
+
+	public UiWindow Chat() => Nodes().OfType<UiWindow>().Single(w => w.LayoutId == "chat");
+
+	/// <summary>A cell of the open bag.</summary>
+	public Button BagCell(int slot) => Nodes().OfType<GridContainer>().First(g => g.Columns == 8 && g.IsVisibleInTree()).GetChild<Button>(slot);
+
+	/// <summary>The topmost bag cell showing the named item (cells show no text).</summary>
+	public Button BagCell(string item)
+	{
+		string id = Me(c => c.Items.First(i => i.Name == item).Id.ToString());
+		return Nodes().OfType<Button>().Last(b => b.IsVisibleInTree() && b.GetMeta("id", "").AsString() == id);
+	}
 
 	/// <summary>Types the account and server into the login page and presses a button.</summary>
 	public void Account(string button, string name, string password)
@@ -84,6 +119,39 @@ public sealed class Game : IDisposable
 		before?.Invoke();
 		Driver.Press(character);
 		Assert.True(Shows(place), Driver.Screen());
+	}
+
+	/// <summary>Starts the program again on the same user folder and enters the world as <paramref name="character"/>.</summary>
+	public void Restart(string account, string character)
+	{
+		Launch();
+		Account("Sign in", account, "pw");
+		Assert.True(Shows("Choose a character"));
+		Driver.Press(character);
+		Assert.True(Shows("[Options]"));
+	}
+
+	/// <summary>A second player as a plain protocol client: signs up, creates a warrior, enters and steps to x, y.</summary>
+	public TcpClient Join(string account, string name, int x, int y)
+	{
+		var client = new TcpClient("127.0.0.1", int.Parse(Address.Split(':')[1]));
+		client.ReceiveTimeout = 5000;
+		Send(client, new Auth { Name = account, Password = "pw", Register = true }, MsgType.Auth);
+		Send(client, new CreateCharacter { Name = name, ClassId = "warrior", Gender = "male" }, MsgType.CreateCharacter);
+		var ok = Next(client, MsgType.AuthOk, AuthOk.Parser, a => a.Characters.Count > 0);
+		Send(client, new MirNext.Protocol.EnterWorld { CharacterId = ok.Characters[0].Id }, MsgType.EnterWorld);
+		Send(client, new Move { X = x, Y = y }, MsgType.Move);
+		Next(client, MsgType.Entity, EntityState.Parser);
+		return client;
+	}
+
+	public static void Send(TcpClient c, IMessage m, MsgType t) => c.GetStream().Write(FrameCodec.EncodeFrame(m, t));
+
+	/// <summary>The next message of type <paramref name="t"/> the client reads (that <paramref name="ok"/> accepts).</summary>
+	public static T Next<T>(TcpClient c, MsgType t, MessageParser<T> p, Func<T, bool>? ok = null) where T : IMessage<T>
+	{
+		while (true)
+			if (FrameCodec.ReadEnvelope(c.GetStream()) is var e && e.Type == t && p.ParseFrom(e.Payload) is var m && (ok == null || ok(m))) return m;
 	}
 
 	/// <summary>Writes an art library of opaque 32 by 48 frames standing over their cell (format: src/MirLib.cs),
@@ -119,13 +187,6 @@ public sealed class Game : IDisposable
 		Directory.CreateDirectory(to);
 		foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
 		foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
-	}
-
-	private static string FindRepo()
-	{
-		for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-			if (File.Exists(Path.Combine(dir.FullName, "project.godot"))) return dir.FullName;
-		throw new InvalidOperationException("project.godot not found");
 	}
 }
 

@@ -12,8 +12,8 @@ public class GuildTests
 	public void FoundedFromTheGateAndRunByItsLeader()
 	{
 		using var game = new Game();
-		using var bo = HudTests.Join(game, "bob", "Bo", 10, 8);
-		using var cy = HudTests.Join(game, "cyd", "Cy", 9, 9);
+		using var bo = game.Join("bob", "Bo", 10, 8);
+		using var cy = game.Join("cyd", "Cy", 9, 9);
 		game.Launch();
 		game.EnterWorld("ann", "Ann");
 		Found(game, "Oak");
@@ -50,8 +50,8 @@ public class GuildTests
 	public void LeaderKeepsGoldItemsNoticesBlessingAndAllies()
 	{
 		using var game = new Game();
-		using var bo = HudTests.Join(game, "bob", "Bo", 10, 8);
-		PartyTests.Send(bo, new GuildAct { Op = "create", Name = "Elm" }, MsgType.Guild);
+		using var bo = game.Join("bob", "Bo", 10, 8);
+		Game.Send(bo, new GuildAct { Op = "create", Name = "Elm" }, MsgType.Guild);
 		game.Launch();
 		game.EnterWorld("ann", "Ann", before: () =>
 		{
@@ -98,7 +98,7 @@ public class GuildTests
 		Assert.True(game.Shows("Elm  ·  alliance offered"), game.Driver.Screen());
 		long oak;
 		lock (game.Server.Gate) oak = game.Server.Guilds.Single(g => g.Name == "Oak").Id;
-		PartyTests.Send(bo, new GuildAct { Op = "ally_accept", GuildId = oak }, MsgType.Guild);
+		Game.Send(bo, new GuildAct { Op = "ally_accept", GuildId = oak }, MsgType.Guild);
 		Assert.True(game.Shows("[Break]"), game.Driver.Screen());
 	}
 
@@ -106,20 +106,18 @@ public class GuildTests
 	public void InvitationAcceptedAtTheGateThenGuildChat()
 	{
 		using var game = new Game();
-		using var bo = HudTests.Join(game, "bob", "Bo", 10, 8);
-		PartyTests.Send(bo, new GuildAct { Op = "create", Name = "Elm" }, MsgType.Guild);
+		using var bo = game.Join("bob", "Bo", 10, 8);
+		Game.Send(bo, new GuildAct { Op = "create", Name = "Elm" }, MsgType.Guild);
 		game.Launch();
 		game.EnterWorld("ann", "Ann");
-		PartyTests.Send(bo, new GuildAct { Op = "invite", Name = "Ann" }, MsgType.Guild);
+		Game.Send(bo, new GuildAct { Op = "invite", Name = "Ann" }, MsgType.Guild);
 		Assert.True(game.Shows("Bo invites you."), game.Driver.Screen());
 		game.Driver.Press("Accept");
 		Assert.True(game.Shows("Elm  ·  Member  ·  0 gold"), game.Driver.Screen());
 		game.Driver.Press("Chat");
 		game.Driver.Type("Guild chat", "hello all");
 		game.Driver.Enter();
-		ChatLine line;
-		do line = ChatLine.Parser.ParseFrom(HudTests.Next(bo.GetStream(), MsgType.Chat).Payload); while (line.Kind != ChatKind.ChatGuild);
-		Assert.Equal("Ann: hello all", line.Text);
+		Assert.Equal("Ann: hello all", Game.Next(bo, MsgType.Chat, ChatLine.Parser, l => l.Kind == ChatKind.ChatGuild).Text);
 		Assert.True(game.Shows("Ann: hello all"), game.Driver.Screen());
 	}
 
@@ -139,8 +137,8 @@ public class GuildTests
 	{
 		game.Driver.Type("Invite a player", name);
 		game.Driver.Press("Invite");
-		while (GuildState.Parser.ParseFrom(HudTests.Next(client.GetStream(), MsgType.Guild).Payload).InviteName == "") { }
-		PartyTests.Send(client, new GuildAct { Op = "accept" }, MsgType.Guild);
+		Game.Next(client, MsgType.Guild, GuildState.Parser, g => g.InviteName != "");
+		Game.Send(client, new GuildAct { Op = "accept" }, MsgType.Guild);
 		Assert.True(game.Shows($"{name}  Lv 1  Member"), game.Driver.Screen());
 	}
 }

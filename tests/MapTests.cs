@@ -1,6 +1,5 @@
 extern alias server;
 using System.Linq;
-using MirNext;
 using MirNext.Protocol;
 using Xunit;
 
@@ -38,20 +37,20 @@ public class MapTests
 		d.Type("Mark name", "Camp");
 		// The row, the label on the map and the beam's head in the world.
 		Assert.Contains("[Camp]", d.Screen());
-		Assert.Equal(2, Labels(d.Screen(), "Camp"));
+		Assert.Equal(2, game.Lines("Camp"));
 		d.Press("What the map shows");
 		d.Press("Markers");
-		Assert.Equal(1, Labels(d.Screen(), "Camp"));
+		Assert.Equal(1, game.Lines("Camp"));
 		d.Press("Options");
 		d.Press("Marker beams");
-		Assert.Equal(0, Labels(d.Screen(), "Camp"));
+		Assert.Equal(0, game.Lines("Camp"));
 	}
 
 	[Fact]
 	public void ASharedMarkerReachesTheOtherPlayersTheirsShowAsGroupAndRemovalFollows()
 	{
 		using var game = new Game();
-		using var bo = HudTests.Join(game, "bob", "Bo", 10, 8);
+		using var bo = game.Join("bob", "Bo", 10, 8);
 		game.Launch();
 		game.EnterWorld("pia", "Pia");
 		var d = game.Driver;
@@ -59,15 +58,13 @@ public class MapTests
 		d.Press("Place marker");
 		d.ClickMap(12, 9);
 		d.Pick("Party");
-		var mark = MapMark.Parser.ParseFrom(HudTests.Next(bo.GetStream(), MsgType.MapMark).Payload);
+		var mark = Game.Next(bo, MsgType.MapMark, MapMark.Parser);
 		lock (game.Server.Gate) Assert.Equal(game.Server.Characters.Values.Single(c => c.Name == "Pia").Id, mark.Owner);
 		Assert.True(mark.Shared && mark is { X: 12, Y: 9, Label: "Mark", MapId: "greenfield" });
 		d.Press("Remove");
-		Assert.True(MapMark.Parser.ParseFrom(HudTests.Next(bo.GetStream(), MsgType.MapMark).Payload).Remove);
+		Assert.True(Game.Next(bo, MsgType.MapMark, MapMark.Parser).Remove);
 		Assert.DoesNotContain("[Mark", d.Screen());
-		bo.GetStream().Write(FrameCodec.EncodeFrame(new MapMark { Id = 1, Shared = true, MapId = "greenfield", X = 20, Y = 20, Label = "Den" }, MsgType.MapMark));
+		Game.Send(bo, new MapMark { Id = 1, Shared = true, MapId = "greenfield", X = 20, Y = 20, Label = "Den" }, MsgType.MapMark);
 		Assert.True(game.Shows("[Den  (group)]"), d.Screen());
 	}
-
-	static int Labels(string screen, string text) => screen.Split('\n').Count(l => l.Trim() == text);
 }

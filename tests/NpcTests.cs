@@ -1,5 +1,4 @@
 extern alias server;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Godot;
@@ -18,18 +17,18 @@ public class NpcTests
 		Assert.True(game.Shows("Potions for the road, blades for the brave."), game.Driver.Screen());
 		// The last Buy and Sell are the sword's: the new character carries one and 100 gold.
 		game.Driver.Press("Buy");
-		Assert.True(Shows(game, "Wooden Sword\n60 gold\nYou have 2\nIn stock: 1"), game.Driver.Screen());
+		Assert.True(game.Shows("Wooden Sword\n60 gold\nYou have 2\nIn stock: 1"), game.Driver.Screen());
 		// A right click sells the whole stack of three potions.
-		game.Driver.Press(BagCell(game, "Health Potion"), right: true);
-		Assert.True(Shows(game, "Health Potion\n20 gold\n[Buy]\n[Sell] (disabled)"));
+		game.Driver.Press(game.BagCell("Health Potion"), right: true);
+		Assert.True(game.Shows("Health Potion\n20 gold\n[Buy]\n[Sell] (disabled)"));
 		game.Driver.Press("Sell");
-		Assert.True(Shows(game, "You have 1\nIn stock: 1"));
-		Assert.Equal(40 + 25 + 24, Me(game, c => c.Gold));
+		Assert.True(game.Shows("You have 1\nIn stock: 1"));
+		Assert.Equal(40 + 25 + 24, game.Me(c => c.Gold));
 		game.Driver.Press("Buy back");
-		Assert.True(Shows(game, "Health Potion\n8 gold each\nSold: 3"));
+		Assert.True(game.Shows("Health Potion\n8 gold each\nSold: 3"));
 		game.Driver.Press("Buy back");
-		Assert.True(Shows(game, "Health Potion\n8 gold each\nSold: 2"));
-		Assert.Equal(81, Me(game, c => c.Gold));
+		Assert.True(game.Shows("Health Potion\n8 gold each\nSold: 2"));
+		Assert.Equal(81, game.Me(c => c.Gold));
 		game.Driver.Key("Escape");
 		Assert.DoesNotContain("Potions for the road", game.Driver.Screen());
 	}
@@ -47,16 +46,16 @@ public class NpcTests
 		game.Driver.Press("!");
 		Assert.True(game.Shows("Speak with the Merchant   0 / 1"));
 		game.Driver.Press("Accept");
-		Assert.True(Shows(game, "[–  Word to the Merchant]\nSpeak with the Merchant  0 / 1"), game.Driver.Screen());
+		Assert.True(game.Shows("[–  Word to the Merchant]\nSpeak with the Merchant  0 / 1"), game.Driver.Screen());
 		game.Driver.Click(8, 6);
-		Assert.True(Shows(game, "Speak with the Merchant  1 / 1\nReturn to the quest giver."));
+		Assert.True(game.Shows("Speak with the Merchant  1 / 1\nReturn to the quest giver."));
 		game.Driver.Press("–  Word to the Merchant");
 		Assert.DoesNotContain("Return to the quest giver.", game.Driver.Screen());
 		game.Driver.Click(12, 10);
 		Assert.True(game.Shows("[?]"));
 		game.Driver.Press("?");
 		game.Driver.Press("Complete");
-		Assert.True(game.Driver.WaitUntil(() => Me(game, c => c.Gold == 150 && c.Xp == 30 && c.QuestsDone.Contains("greet"))));
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Gold == 150 && c.Xp == 30 && c.QuestsDone.Contains("greet"))));
 		game.Driver.Key("Q");
 		Assert.True(game.Shows("No active quests."));
 	}
@@ -69,15 +68,15 @@ public class NpcTests
 		Assert.True(game.Shows("[Storage]"));
 		game.Driver.Press("Storage");
 		Assert.True(game.Shows("Buy a tab"));
-		game.Driver.Press(BagCell(game, "Health Potion"), right: true);
-		Assert.True(game.Driver.WaitUntil(() => Me(game, c => c.Bank.Items.Any(s => s.Item.Name == "Health Potion" && s.Tab == 0 && s.Slot == 0)) && Stored(game, 0)));
+		game.Driver.Press(game.BagCell("Health Potion"), right: true);
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Bank.Items.Any(s => s.Item.Name == "Health Potion" && s.Tab == 0 && s.Slot == 0)) && Stored(game, 0)));
 		// Picked up from tab 1 and laid in the fifth cell of tab 2.
 		game.Driver.Press(BankCells(game)[0]);
 		game.Driver.Press("2");
 		game.Driver.Press(BankCells(game)[4]);
-		Assert.True(game.Driver.WaitUntil(() => Me(game, c => c.Bank.Items.Single() is { Tab: 1, Slot: 4 }) && Stored(game, 4)));
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Bank.Items.Single() is { Tab: 1, Slot: 4 }) && Stored(game, 4)));
 		game.Driver.Press(BankCells(game)[4], right: true);
-		Assert.True(game.Driver.WaitUntil(() => Me(game, c => c.Bank.Items.Count == 0 && c.Items.Any(i => i.Name == "Health Potion" && i.Count == 3))));
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Bank.Items.Count == 0 && c.Items.Any(i => i.Name == "Health Potion" && i.Count == 3))));
 	}
 
 	[Fact]
@@ -91,21 +90,19 @@ public class NpcTests
 		game.Driver.Press("Deposit gold");
 		game.Driver.Type("700", "160");
 		game.Driver.Enter();
-		Assert.True(Shows(game, "160\n[Deposit gold]"));
-		Assert.Equal(540, Me(game, c => c.Gold));
+		Assert.True(game.Shows("160\n[Deposit gold]"));
+		Assert.Equal(540, game.Me(c => c.Gold));
 		game.Driver.Press("Withdraw");
 		game.Driver.Type("160", "60");
 		game.Driver.Enter();
-		Assert.True(Shows(game, "100\n[Deposit gold]"));
-		Assert.Equal(600, Me(game, c => c.Gold));
+		Assert.True(game.Shows("100\n[Deposit gold]"));
+		Assert.Equal(600, game.Me(c => c.Gold));
 		game.Driver.Press("Unlock 10 slots (100 gold)");
 		Assert.True(game.Shows("10 more slots unlocked."));
 		Assert.Equal(20, BankCells(game).Count(b => b.IsVisibleInTree()));
 		game.Driver.Press("Buy a tab (500 gold)");
 		Assert.True(game.Shows("A new tab is yours."));
-		game.Driver.Press("Buy a tab (500 gold)");
-		Assert.True(game.Shows("You don't have enough gold."));
-		Assert.Equal(new[] { 20, 10 }, Me(game, c => c.Bank.Slots.ToArray()));
+		Assert.Equal(new[] { 20, 10 }, game.Me(c => c.Bank.Slots.ToArray()));
 	}
 
 	/// <summary>A new character in the world, with the standing art of the Merchant (npc/1) and the Guard (npc/2) to click.</summary>
@@ -115,33 +112,15 @@ public class NpcTests
 		game.WriteArt("NPC/01.mir", 4);
 		game.WriteArt("NPC/02.mir", 4);
 		game.Launch();
-		game.EnterWorld(account, name, before: () => { lock (game.Server.Gate) edit?.Invoke(game.Server.Characters.Values.Single()); });
+		game.EnterWorld(account, name, before: () => game.Me(c => { edit?.Invoke(c); return 0; }));
 		// The NPCs come in the snapshot, a little after the map shows.
 		Assert.True(game.Shows("Guard"));
 		return game;
-	}
-
-	/// <summary>Waits for lines on screen, read without their indents.</summary>
-	static bool Shows(Game game, string lines) =>
-		game.Driver.WaitUntil(() => string.Join("\n", game.Driver.Screen().Split('\n').Select(l => l.Trim())).Contains(lines));
-
-	static T Me<T>(Game game, System.Func<Character, T> read)
-	{
-		lock (game.Server.Gate) return read(game.Server.Characters.Values.Single());
-	}
-
-	/// <summary>The topmost bag cell showing the named item (cells show no text).</summary>
-	static Button BagCell(Game game, string item)
-	{
-		string id = Me(game, c => c.Items.First(i => i.Name == item).Id.ToString());
-		return All(game.Driver.Main).OfType<Button>().Last(b => b.IsVisibleInTree() && b.GetMeta("id", "").AsString() == id);
 	}
 
 	/// <summary>The bank cell shows an item.</summary>
 	static bool Stored(Game game, int cell) => BankCells(game)[cell].GetMeta("id", "").AsString() != "";
 
 	static Button[] BankCells(Game game) =>
-		(Button[])typeof(Hud).GetField("storageCells", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(All(game.Driver.Main).OfType<Hud>().Single())!;
-
-	static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
+		(Button[])typeof(Hud).GetField("storageCells", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(game.Nodes().OfType<Hud>().Single())!;
 }

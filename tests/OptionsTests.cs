@@ -36,20 +36,14 @@ public class OptionsTests
 		game.WriteArt("Items.mir", 2);
 		lock (game.Server.Gate) game.Server.Actors.Add(new() { Id = 99, Kind = "item", Name = "Dagger", Sprite = "0", MapId = "greenfield", X = 9, Y = 9 });
 		game.Launch();
-		game.Account("Create account", "al", "pw");
-		Assert.True(game.Shows("Choose a character"));
-		game.Driver.Type("character name", "Alma");
-		game.Driver.Pick("Wizard");
-		game.Driver.Press("Create character");
-		Assert.True(game.Shows("Wizard   ·"));
-		game.Driver.Press("Alma");
+		game.EnterWorld("al", "Alma", place: "Greenfield");
 		Assert.True(game.Driver.WaitUntil(() => Drawn(game).Any(s => s.GetParent() is ActorView)));
 		Assert.All(Drawn(game), t => Assert.Equal(CanvasItem.TextureFilterEnum.Linear, t.TextureFilter));
 		game.Driver.Press("Options");
 		game.Driver.Press("Soften map");
 		game.Driver.Press("Soften ground items");
 		Assert.All(Drawn(game), t => Assert.Equal(CanvasItem.TextureFilterEnum.Nearest, t.TextureFilter));
-		Restart(game, "al", "Alma");
+		game.Restart("al", "Alma");
 		Assert.True(game.Driver.WaitUntil(() => Drawn(game).Any(s => s.GetParent() is ActorView)));
 		Assert.All(Drawn(game), t => Assert.Equal(CanvasItem.TextureFilterEnum.Nearest, t.TextureFilter));
 	}
@@ -63,9 +57,9 @@ public class OptionsTests
 		game.Driver.Press("Options");
 		game.Driver.Type("78", "50");
 		Assert.Contains("50%", game.Driver.Screen());
-		Assert.Equal(0.5f, Chat(game).PlateAlpha);
-		Restart(game, "bo", "Bo");
-		Assert.Equal(0.5f, Chat(game).PlateAlpha);
+		Assert.Equal(0.5f, game.Chat().PlateAlpha);
+		game.Restart("bo", "Bo");
+		Assert.Equal(0.5f, game.Chat().PlateAlpha);
 	}
 
 	[Fact]
@@ -84,14 +78,15 @@ public class OptionsTests
 		{
 			game.Driver.Key("D");
 			Assert.True(game.Shows($"{x}, 8"));
+			Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) == x));
 			game.Driver.Frames(60);
 		}
 		game.Driver.Click(20, 12);
 		// Job 114: the locked target's card.
-		Assert.Contains("Target\n[(Lock position)]\n[(Close)]\nHen\n20 / 20", Flat(game.Driver.Screen()));
+		Assert.Contains("Target\n[(Lock position)]\n[(Close)]\nHen\n20 / 20", game.Screen());
 		// One step toward it, not the run's two (16, 6).
 		Assert.True(game.Shows("15, 7"), game.Driver.Screen());
-		Restart(game, "fay", "Fay");
+		game.Restart("fay", "Fay");
 		game.Driver.Press("Options");
 		Assert.Contains("[ ] Run to targets", game.Driver.Screen());
 	}
@@ -108,10 +103,10 @@ public class OptionsTests
 		game.Driver.Pick("Never", after: "Monsters");
 		game.Driver.Frames(2);
 		Assert.DoesNotContain("Hen", game.Driver.Screen());
-		Restart(game, "cy", "Cy");
+		game.Restart("cy", "Cy");
 		game.Driver.Press("Options");
 		game.Driver.Press("Names");
-		Assert.Contains("Monsters\n[Never v]", Flat(game.Driver.Screen()));
+		Assert.Contains("Monsters\n[Never v]", game.Screen());
 	}
 
 	[Fact]
@@ -132,7 +127,7 @@ public class OptionsTests
 		game.Driver.Key("I");
 		Assert.Contains("[Character    I]", game.Driver.Screen());
 		Assert.Contains("[Inventory    —]", game.Driver.Screen());
-		Restart(game, "di", "Di");
+		game.Restart("di", "Di");
 		game.Driver.Key("I");
 		Assert.Contains("Attributes", game.Driver.Screen());
 	}
@@ -149,7 +144,7 @@ public class OptionsTests
 		Assert.Contains("[x] Spell bar 2", game.Driver.Screen());
 		Assert.Contains("Ctrl+F9", game.Driver.Screen());
 		Assert.Contains("Shift+F9", game.Driver.Screen());
-		Restart(game, "ed", "Ed");
+		game.Restart("ed", "Ed");
 		Assert.Contains("Shift+F9", game.Driver.Screen());
 		game.Driver.Press("Options");
 		game.Driver.Press("Controls");
@@ -159,23 +154,7 @@ public class OptionsTests
 		Assert.DoesNotContain("Shift+F9", game.Driver.Screen());
 	}
 
-	/// <summary>Starts the program again on the same user folder and enters the world as <paramref name="character"/>.</summary>
-	internal static void Restart(Game game, string account, string character)
-	{
-		game.Launch();
-		game.Account("Sign in", account, "pw");
-		Assert.True(game.Shows("Choose a character"));
-		game.Driver.Press(character);
-		Assert.True(game.Shows("[Options]"));
-	}
-
-	static UiWindow Chat(Game game) => All(game.Driver.Main).OfType<UiWindow>().Single(w => w.LayoutId == "chat");
-
 	/// <summary>The ground tiles and the ground items' icons.</summary>
-	static IEnumerable<Sprite2D> Drawn(Game game) => All(game.Driver.Main).OfType<Sprite2D>()
+	static IEnumerable<Sprite2D> Drawn(Game game) => game.Nodes().OfType<Sprite2D>()
 		.Where(s => s.GetParent()?.GetParent()?.Name.ToString() == "Floor" || s.GetParent() is ActorView { Kind: "item" } && s.Texture != null);
-
-	static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
-
-	static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
 }

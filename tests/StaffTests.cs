@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-/// <summary>Jobs 94-99, 101 and 102: the Gamemaster window of a staff account ("admin" in world.json).</summary>
+/// <summary>Jobs 94-102: the Gamemaster window of a staff account ("admin" in world.json).</summary>
 public class StaffTests
 {
 	/// <summary>Enters as the staff account and opens the Gamemaster window; <paramref name="install"/> changes the install first.</summary>
@@ -23,10 +23,9 @@ public class StaffTests
 		using var game = Staff("Ada");
 		game.Driver.Press("Superman");
 		Assert.True(game.Shows("You cannot be killed."), game.Driver.Screen());
-		lock (game.Server.Gate) Assert.True(game.Server.Characters.Values.Single().Superman);
+		Assert.True(game.Me(c => c.Superman));
 		game.Driver.Press("Bosses");
-		Assert.True(game.Shows("Greenfield\n"), game.Driver.Screen());
-		Assert.Contains("Greenfield\nForest Wolf\nup\n36, 14", HudTests.Flat(game.Driver.Screen()));
+		Assert.True(game.Shows("Greenfield\nForest Wolf\nup\n36, 14"), game.Driver.Screen());
 		lock (game.Server.Gate) game.Server.Accounts["admin"].Role = "player";
 		game.Driver.Press("Modes");
 		game.Driver.Press("Invisible");
@@ -47,7 +46,7 @@ public class StaffTests
 		d.Type("Find a map", "cave");
 		d.Press("Teleport");
 		Assert.True(game.Shows("2, 2"), d.Screen());
-		lock (game.Server.Gate) Assert.Equal("greenfield-cave", game.Server.Characters.Values.Single().MapId);
+		Assert.Equal("greenfield-cave", game.Me(c => c.MapId));
 	}
 
 	[Fact]
@@ -59,10 +58,10 @@ public class StaffTests
 		d.Pick("Hen");
 		d.Type("1", "2");
 		d.Press("In front of me");
-		Assert.True(d.WaitUntil(() => Hens(d.Screen()) == 3), d.Screen());
+		Assert.True(d.WaitUntil(() => game.Lines("Hen") == 3), d.Screen());
 		d.Press("Choose on the map");
 		d.ClickMap(20, 20);
-		Assert.True(d.WaitUntil(() => Hens(d.Screen()) == 5), d.Screen());
+		Assert.True(d.WaitUntil(() => game.Lines("Hen") == 5), d.Screen());
 		lock (game.Server.Gate) Assert.Equal(new[] { (8, 9), (8, 9), (20, 20), (20, 20) }, game.Server.Actors.Where(a => a.Name == "Hen").Skip(1).Select(a => (a.X, a.Y)));
 	}
 
@@ -88,8 +87,18 @@ public class StaffTests
 		d.Type("1", "7");
 		d.Press("Apply");
 		Assert.True(game.Shows("Lv 7"), d.Screen());
-		lock (game.Server.Gate) Assert.Equal(("warrior", 7, "female"), game.Server.Characters.Values.Single() is var c ? (c.ClassId, c.Level, c.Gender) : default);
+		Assert.Equal(("warrior", 7, "female"), game.Me(c => (c.ClassId, c.Level, c.Gender)));
 	}
 
-	static int Hens(string screen) => screen.Split('\n').Count(l => l.Trim() == "Hen");
+	[Fact]
+	public void StaffMakeAnEnchantedItem()
+	{
+		using var game = Staff("Hal");
+		game.Driver.Press("Create");
+		game.Driver.Press("Create item");
+		game.Driver.Pick("Short Bow");
+		game.Driver.Press("Enchant: None");
+		game.Driver.Press("Create");
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Items.FirstOrDefault(i => i.Name == "Short Bow")?.Stats ?? "").Contains("\"element\":\"fire\"")));
+	}
 }

@@ -11,7 +11,7 @@ public class TravelTests
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("cas", "Cas", before: () => { lock (game.Server.Gate) { var c = game.Server.Characters.Values.Single(); (c.X, c.Y) = (34, 25); } },
+		game.EnterWorld("cas", "Cas", before: () => game.Me(c => (c.X, c.Y) = (34, 25)),
 			place: "Greenfield  cave mouth  E");
 		game.Driver.Key("E");
 		Assert.True(game.Shows("Cave  exit  E"), game.Driver.Screen());
@@ -32,7 +32,7 @@ public class TravelTests
 		Assert.Contains("[(Border Village — ready in ", game.Driver.Screen());
 		game.Driver.Press("Border Village — ready in");
 		Assert.True(game.Shows("Border Village is ready in "), game.Driver.Screen());
-		lock (game.Server.Gate) Assert.Equal(6, game.Server.Characters.Values.Single().X);
+		Assert.Equal(6, game.Me(c => c.X));
 	}
 
 	[Fact]
@@ -42,10 +42,9 @@ public class TravelTests
 		game.Launch();
 		game.EnterWorld("rae", "Rae", before: () => { lock (game.Server.Gate) game.Server.Characters[99] = new Character { Id = 99, Name = "Bo", ClassId = "warrior", Level = 3 }; });
 		game.Driver.Press("Rankings");
-		Assert.True(game.Shows("Warrior\n"), game.Driver.Screen());
-		Assert.Contains("1\n●\nBo\nWarrior\n3\n2\n●\nRae\nWizard\n1", HudTests.Flat(game.Driver.Screen()));
+		Assert.True(game.Shows("1\n●\nBo\nWarrior\n3\n2\n●\nRae\nWizard\n1"), game.Driver.Screen());
 		game.Driver.Press("Wizard");
-		Assert.Contains("1\n●\nRae\nWizard\n1", HudTests.Flat(game.Driver.Screen()));
-		Assert.DoesNotContain("\nBo\n", HudTests.Flat(game.Driver.Screen()));
+		Assert.Contains("1\n●\nRae\nWizard\n1", game.Screen());
+		Assert.DoesNotContain("\nBo\n", game.Screen());
 	}
 }

@@ -1,10 +1,10 @@
-using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Godot;
 using MirNext;
 using Xunit;
 
-/// <summary>Jobs 80, 110, 111, 113, 116 and 117: chat filters, arranging and opening windows, the read-outs.</summary>
+/// <summary>Jobs 79, 80, 110, 111, 113, 116 and 117: talking in chat, chat filters, arranging and opening windows, the read-outs.</summary>
 public class WindowTests
 {
 	const string Hint = "Walk out of town before offensive spells.";
@@ -39,7 +39,7 @@ public class WindowTests
 		using var game = new Game();
 		game.Launch();
 		game.EnterWorld("hal", "Hal");
-		var chat = Chat(game);
+		var chat = game.Chat();
 		Vector2 at = chat.Position + new Vector2(100, -50), size = chat.Size;
 		game.Driver.Drag("Chat", 100, -50);
 		Assert.Equal(at, chat.Position);
@@ -57,9 +57,9 @@ public class WindowTests
 		Assert.DoesNotContain("Attributes", game.Driver.Screen());
 		Assert.DoesNotContain("Run to targets", game.Driver.Screen());
 		Assert.Contains(Hint, game.Driver.Screen());
-		OptionsTests.Restart(game, "hal", "Hal");
-		Assert.Equal(at, Chat(game).Position);
-		Assert.Equal(size, Chat(game).Size);
+		game.Restart("hal", "Hal");
+		Assert.Equal(at, game.Chat().Position);
+		Assert.Equal(size, game.Chat().Size);
 		game.Driver.Press("Options");
 		game.Driver.Press("Controls");
 		Assert.Contains("[(Unlock position)]", game.Driver.Screen());
@@ -77,9 +77,9 @@ public class WindowTests
 		foreach (var (window, key) in new[] { ("Character", "C"), ("Inventory", "I"), ("Spells", "S"), ("Group", "P"), ("Guild", "G"), ("Friends", "F"), ("Quests", "Q") })
 		{
 			game.Driver.Key(key);
-			Assert.True(game.Driver.WaitUntil(() => Flat(game.Driver.Screen()).Contains($"\n{window}\n[(")), window);
+			Assert.True(game.Shows($"\n{window}\n[("), window);
 			game.Driver.Press(window);
-			Assert.DoesNotContain($"\n{window}\n[(", Flat(game.Driver.Screen()));
+			Assert.DoesNotContain($"\n{window}\n[(", game.Screen());
 		}
 	}
 
@@ -88,24 +88,15 @@ public class WindowTests
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("jo", "Jo", before: () =>
-		{
-			lock (game.Server.Gate) { var jo = game.Server.Characters.Values.Single(); (jo.Hp, jo.Gold, jo.Xp) = (40, 1234, 30); }
-		});
+		game.EnterWorld("jo", "Jo", before: () => game.Me(jo => (jo.Hp, jo.Gold, jo.Xp) = (40, 1234, 30)));
 		Assert.True(game.Shows("Forest Wolf") && game.Shows("FPS 60"));
-		string screen = Flat(game.Driver.Screen());
+		string screen = game.Screen();
 		Assert.Contains("Jo\nLv 1\n40 / 100\n50 / 50", screen);
 		Assert.Contains("\n1,234\n40\n100\n50\n50\n", screen);
-		Assert.Equal("Level 1\n30%    30 / 100", All(game.Driver.Main).OfType<LevelMedal>().Single().TooltipText);
+		Assert.Equal("Level 1\n30%    30 / 100", game.Nodes().OfType<LevelMedal>().Single().TooltipText);
 		Assert.Matches(@"\nFPS 60\n\d+\.\d ms\n0 draws", screen);
-		// The corner buttons with no handler change nothing.
+		// The corner buttons with no handler change nothing on screen but the frame time.
 		foreach (string button in new[] { "Mail", "Durability", "Achievements" }) game.Driver.Press(button);
-		Assert.Equal(screen.Split("FPS")[0], Flat(game.Driver.Screen()).Split("FPS")[0]);
+		Assert.Equal(Regex.Replace(screen, @"\S+ ms", ""), Regex.Replace(game.Screen(), @"\S+ ms", ""));
 	}
-
-	static UiWindow Chat(Game game) => All(game.Driver.Main).OfType<UiWindow>().Single(w => w.LayoutId == "chat");
-
-	static string Flat(string screen) => string.Join("\n", screen.Split('\n').Select(l => l.Trim()));
-
-	static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
 }

@@ -37,7 +37,7 @@ public sealed class Driver
 	public static Driver Start(string? resRoot = null, string? userRoot = null)
 	{
 		running?.Stop();
-		resRoot ??= FindRoot();
+		resRoot ??= FindRoot(Directory.GetCurrentDirectory());
 		ProjectSettings.ResRoot = Path.GetFullPath(resRoot);
 		ProjectSettings.UserRoot = userRoot ?? Directory.CreateTempSubdirectory("mirnext-user-").FullName;
 		Directory.CreateDirectory(ProjectSettings.UserRoot);
@@ -57,11 +57,12 @@ public sealed class Driver
 		return driver;
 	}
 
-	private static string FindRoot()
+	/// <summary>The folder holding project.godot, searched upward from <paramref name="from"/>.</summary>
+	public static string FindRoot(string from)
 	{
-		for (var dir = new DirectoryInfo(Directory.GetCurrentDirectory()); dir != null; dir = dir.Parent)
+		for (var dir = new DirectoryInfo(from); dir != null; dir = dir.Parent)
 			if (File.Exists(Path.Combine(dir.FullName, "project.godot"))) return dir.FullName;
-		throw new InvalidOperationException("project.godot not found above " + Directory.GetCurrentDirectory());
+		throw new InvalidOperationException("project.godot not found above " + from);
 	}
 
 	/// <summary>The [autoload] entries in order: node name and the class its script file names.</summary>
@@ -92,9 +93,9 @@ public sealed class Driver
 	{
 		for (int i = 0; i < n && !Quitting; i++)
 		{
-			var clock = System.Diagnostics.Stopwatch.StartNew();
+			var clock = RealTime ? System.Diagnostics.Stopwatch.StartNew() : null;
 			Tree.Step();
-			if (RealTime) Thread.Sleep(Math.Max(0, 16 - (int)clock.ElapsedMilliseconds));
+			if (clock != null) Thread.Sleep(Math.Max(0, 16 - (int)clock.ElapsedMilliseconds));
 		}
 	}
 
@@ -236,11 +237,11 @@ public sealed class Driver
 	/// <summary>Clicks a control that shows no text (a bag cell, a worn slot): with the right button, or twice (a double click).</summary>
 	public void Press(Control c, bool right = false, bool twice = false) => ClickOn(c, right, twice);
 
-	/// <summary>Rests the pointer on a control, as for its tooltip card.</summary>
-	public void Hover(Control c)
+	/// <summary>Rests the pointer on a control's centre, as for its tooltip card, or on a world node's origin (a drop's picture).</summary>
+	public void Hover(CanvasItem n)
 	{
-		Root.Forced = c;
-		MoveMouse(c.GetGlobalTransformWithCanvas() * (c.Size / 2));
+		Root.Forced = n as Control;
+		MoveMouse(n is Control c ? c.GetGlobalTransformWithCanvas() * (c.Size / 2) : n.GetGlobalTransformWithCanvas().Origin);
 		Frames(1);
 	}
 
@@ -341,13 +342,14 @@ public sealed class Driver
 		=> ClickOn(Find<Control>(text, Names) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), drag: new(dx, dy));
 
 	/// <summary>A click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse);
-	/// <paramref name="twice"/> makes it a double click; with <paramref name="drag"/>, the pointer moves that far with the button held.</summary>
-	private void ClickOn(Control c, bool right = false, bool twice = false, Vector2 drag = default)
+	/// <paramref name="twice"/> makes it a double click; with <paramref name="drag"/>, the pointer moves that far with the button held;
+	/// <paramref name="point"/> is another place in it.</summary>
+	private void ClickOn(Control c, bool right = false, bool twice = false, Vector2 drag = default, Vector2? point = null)
 	{
 		Control target = c;
 		while (target.MouseFilter == Control.MouseFilterEnum.Ignore && target.GetParent() is Control p) target = p;
 		Root.Forced = target;
-		Vector2 at = c.GetGlobalTransformWithCanvas() * (c.Size / 2);
+		Vector2 at = point ?? c.GetGlobalTransformWithCanvas() * (c.Size / 2);
 		MoveMouse(at);
 		var button = right ? MouseButton.Right : MouseButton.Left;
 		for (int i = 0; i < (twice ? 2 : 1); i++)
@@ -387,14 +389,6 @@ public sealed class Driver
 		}
 	}
 
-	/// <summary>Rests the pointer on a world node where the camera shows it (a drop's picture).</summary>
-	public void Point(Node2D n)
-	{
-		Root.Forced = null;
-		MoveMouse(n.GetGlobalTransformWithCanvas().Origin);
-		Frames(1);
-	}
-
 	/// <summary>Clicks cell <paramref name="x"/>,<paramref name="y"/> on the chart of the open map window, once it has
 	/// been laid out.</summary>
 	public void ClickMap(int x, int y, bool right = false)
@@ -402,12 +396,6 @@ public sealed class Driver
 		Frames(2);
 		var marks = Visible().Select(v => v.Node).OfType<MapMarks>().First();
 		marks.View(out float ox, out float oy, out float w, out float h);
-		Vector2 at = marks.GetGlobalTransformWithCanvas() * new Vector2(ox + (x + 0.5f) * w / marks.MapW, oy + (y + 0.5f) * h / marks.MapH);
-		Root.Forced = marks;
-		MoveMouse(at);
-		var button = right ? MouseButton.Right : MouseButton.Left;
-		Button(at, button, true);
-		Button(at, button, false);
-		Frames(1);
+		ClickOn(marks, right, point: marks.GetGlobalTransformWithCanvas() * new Vector2(ox + (x + 0.5f) * w / marks.MapW, oy + (y + 0.5f) * h / marks.MapH));
 	}
 }
