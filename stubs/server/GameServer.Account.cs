@@ -36,12 +36,13 @@ public sealed partial class GameServer
 		character.Gold = world.StartGold;
 		foreach (string id in world.Kit) AddToBag(character, NewItem(bases[id]));
 		// A new character knows its class's spells at level 1.
-		foreach (int id in spells.Where(s => s.ClassId == create.ClassId).Select(s => s.Id).Distinct())
-			character.Skills.Add(new SkillState { SpellId = id, Level = 1 });
+		character.Skills = ClassSkills(create.ClassId);
 		Characters[character.Id] = character;
 		session.Account.Characters.Add(character.Id);
 		SendRoster(session);
 	}
+
+	private List<SkillState> ClassSkills(string classId) => spells.Where(s => s.ClassId == classId).Select(s => s.Id).Distinct().Select(id => new SkillState { SpellId = id, Level = 1 }).ToList();
 
 	private void OnEnterWorld(Session session, EnterWorld enter)
 	{
@@ -52,7 +53,7 @@ public sealed partial class GameServer
 		{
 			Protocol = 1, CharacterId = me.Id, Name = me.Name, ClassId = me.ClassId, Gender = me.Gender, MapId = me.MapId,
 			X = me.X, Y = me.Y, Direction = me.Direction, Hp = me.Hp, MaxHp = me.MaxHp, Mp = me.Mp, MaxMp = me.MaxMp,
-			Gold = me.Gold, Level = me.Level, Xp = me.Xp, XpToNext = me.Level < exp.Count ? (int)exp[me.Level] : 0,
+			Gold = me.Gold, Level = me.Level, Xp = me.Xp, XpToNext = ToNext(me),
 			Role = session.Account.Role,
 		};
 		ok.Skills.AddRange(me.Skills);

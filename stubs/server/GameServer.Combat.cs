@@ -30,8 +30,7 @@ public sealed partial class GameServer
 			return;
 		}
 		me.Mp -= row?.Mana ?? 0;
-		int dx = Math.Sign(cast.TargetX - me.X), dy = Math.Sign(cast.TargetY - me.Y);
-		if (dx != 0 || dy != 0) me.Direction = Facings[dx + 1 + 3 * (dy + 1)];
+		Face(me, cast.TargetX, cast.TargetY);
 		var result = new CastResult
 		{
 			CasterId = me.Id, SpellId = cast.SpellId, Kernel = kernel, Vfx = row?.Vfx ?? "", Element = row?.Element ?? "",
@@ -82,13 +81,8 @@ public sealed partial class GameServer
 	/// and the mob stands again after 30 s.</summary>
 	private void Kill(Session session, Actor mob)
 	{
-		var me = session.Character!;
 		Actors.Remove(mob);
-		me.Xp += mob.MaxHp;
-		int was = me.Level;
-		while (me.Level < exp.Count && me.Xp >= exp[me.Level]) me.Level++;
-		session.Send(Progress(me), MsgType.Progress);
-		if (me.Level > was) ToMap(me.MapId, new CastResult { CasterId = me.Id, Vfx = "level" }, MsgType.CastResult);
+		Gain(session, mob.MaxHp);
 		Later(2000, () => ToMap(mob.MapId, new Despawn { Id = mob.Id }, MsgType.Despawn));
 		Later(30000, () =>
 		{
@@ -98,13 +92,26 @@ public sealed partial class GameServer
 		});
 	}
 
-	private Progress Progress(Character me) => new() { Level = me.Level, Xp = me.Xp, XpToNext = me.Level < exp.Count ? (int)exp[me.Level] : 0 };
+	private int ToNext(Character me) => me.Level < exp.Count ? (int)exp[me.Level] : 0;
+
+	private Progress Progress(Character me) => new() { Level = me.Level, Xp = me.Xp, XpToNext = ToNext(me) };
+
+	/// <summary>Adds xp and the levels it reaches; the map sees a level-up.</summary>
+	private void Gain(Session session, int xp)
+	{
+		var me = session.Character!;
+		int was = me.Level;
+		me.Xp += xp;
+		while (me.Level < exp.Count && me.Xp >= exp[me.Level]) me.Level++;
+		session.Send(Progress(me), MsgType.Progress);
+		if (me.Level > was) ToMap(me.MapId, new CastResult { CasterId = me.Id, Vfx = "level" }, MsgType.CastResult);
+	}
 
 	/// <summary>Runs <paramref name="act"/> under the gate after <paramref name="ms"/>.</summary>
 	private void Later(int ms, Action act) => Task.Delay(ms).ContinueWith(_ => { lock (Gate) act(); });
 
 	/// <summary>Province cells 'S' and 'P' are town; caves have none.</summary>
-	private bool Safe(Character c) => c.Cave == null && c.Y >= 0 && c.Y < province.Rows.Count && c.X >= 0 && c.X < province.Rows[c.Y].Length && province.Rows[c.Y][c.X] is 'S' or 'P';
+	private bool Safe(Character c) => c.Cave == null && Cell(c.X, c.Y) is 'S' or 'P';
 
 	/// <summary>The dead stand up whole at the start cell.</summary>
 	private void OnResurrect(Session session)
@@ -112,15 +119,12 @@ public sealed partial class GameServer
 		if (session.Character is not { } me) return;
 		if (me.Hp > 0)
 		{
-			session.Send(new Reject { Action = "resurrect", Reason = "You are not dead." }, MsgType.Reject);
+			Deny(session, "resurrect", "You are not dead.");
 			return;
 		}
 		me.Hp = me.MaxHp;
 		me.Mp = me.MaxMp;
-		me.X = world.StartX;
-		me.Y = world.StartY;
-		SendSnapshot(session);
-		ToMap(me.MapId, me.State(), MsgType.Entity, session);
+		Place(session, world.Map, world.StartX, world.StartY);
 	}
 
 	private void OnAttackMode(Session session, AttackMode mode)
@@ -147,7 +151,7 @@ public sealed partial class GameServer
 		if (reason != null) { Refuse(session, reason); return; }
 		if (--stone!.Count < 1) me.Items.Remove(stone);
 		skill!.OpenedSockets++;
-		SocketResult(session, skill);
+		Result(session, skill);
 	}
 
 	/// <summary>A gem from the bag goes into an opened, empty socket.</summary>
@@ -161,12 +165,6 @@ public sealed partial class GameServer
 		if (reason != null) { Refuse(session, reason); return; }
 		if (--gem!.Count < 1) me.Items.Remove(gem);
 		skill!.Sockets.Add(new SocketedGem { Index = socket.SocketIndex, Shape = gem.Shape, Tier = gem.Tier });
-		SocketResult(session, skill);
-	}
-
-	private static void SocketResult(Session session, SkillState skill)
-	{
-		var me = session.Character!;
-		session.Send(new ActionResult { Ok = true, Skill = skill, Gold = me.Gold, Items = { me.Items }, Belt = { me.Belt } }, MsgType.ActionResult);
+		Result(session, skill);
 	}
 }

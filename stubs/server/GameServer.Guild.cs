@@ -42,7 +42,7 @@ public sealed partial class GameServer
 		if (act.Op == "set_invites") me.GuildInvites = act.AllowInvites;
 		else if (g == null)
 		{
-			if (act.Op == "create" && act.Name.Length is >= 2 and <= 14)
+			if (act.Op == "create")
 			{
 				g = new Guild { Id = ++lastGuild, Name = act.Name, LastId = 2, Members = { [me.Id] = 1 } };
 				g.Ranks.Add(new GuildRank { Id = 1, Name = "Leader", Leader = true, Permissions = AllAbilities });
@@ -108,8 +108,8 @@ public sealed partial class GameServer
 					Log(g, me, gold > 0 ? "deposited" : "withdrew", $"{act.Gold:N0} gold");
 					break;
 				case "deposit" or "move":
-					var item = act.Op == "move" ? stored?.Item : me.Items.FirstOrDefault(i => i.Id == act.ItemId && i.Equipped == "");
-					int slot = act.Slot >= 0 ? act.Slot : FreeSlot(g.Items.Where(s => s.Tab == act.Tab).Select(s => s.Slot));
+					var item = act.Op == "move" ? stored?.Item : Bagged(me, act.ItemId);
+					int slot = act.Slot >= 0 ? act.Slot : FirstFree(g.Items.Where(s => s.Tab == act.Tab).Select(s => s.Slot));
 					if (item == null || g.Items.Any(s => s.Tab == act.Tab && s.Slot == slot)) return "That cannot go there.";
 					if (stored != null) (stored.Tab, stored.Slot) = (act.Tab, slot);
 					else
@@ -120,9 +120,8 @@ public sealed partial class GameServer
 					}
 					break;
 				case "withdraw" when stored != null:
+					if (!AddToBag(me, stored.Item)) return "Your bag is full.";
 					g.Items.Remove(stored);
-					stored.Item.Slot = FreeSlot(me.Items.Where(i => i.Equipped == "").Select(i => i.Slot));
-					me.Items.Add(stored.Item);
 					Log(g, me, "withdrew", stored.Item.Name);
 					break;
 				case "post":
@@ -147,7 +146,7 @@ public sealed partial class GameServer
 					break;
 			}
 			if (act.Op.Contains("deposit") || act.Op.Contains("withdraw"))
-				Online(me)?.Send(new ActionResult { Ok = true, Gold = me.Gold, Items = { me.Items } }, MsgType.ActionResult);
+				Result(Online(me)!);
 		}
 		return null;
 	}
@@ -188,5 +187,5 @@ public sealed partial class GameServer
 		g.Logs.Add(new GuildLog { Who = who.Name, Action = action, Detail = detail, AtUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
 
 	/// <summary>The lowest cell not in use.</summary>
-	private static int FreeSlot(IEnumerable<int> used) => Enumerable.Range(0, int.MaxValue).First(i => !used.Contains(i));
+	private static int FirstFree(IEnumerable<int> used) => Enumerable.Range(0, int.MaxValue).First(i => !used.Contains(i));
 }

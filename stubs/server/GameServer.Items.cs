@@ -47,16 +47,18 @@ public sealed partial class GameServer
 	private static Item? Bagged(Character me, ulong id) => me.Items.FirstOrDefault(i => i.Id == id && i.Equipped == "");
 
 	/// <summary>The whole bag, gold and belt after a change.</summary>
-	private static void Result(Session session)
+	private static void Result(Session session, SkillState? skill = null)
 	{
 		var me = session.Character!;
-		var result = new ActionResult { Ok = true, Gold = me.Gold };
+		var result = new ActionResult { Ok = true, Gold = me.Gold, Skill = skill };
 		result.Items.AddRange(me.Items);
 		result.Belt.AddRange(me.Belt);
 		session.Send(result, MsgType.ActionResult);
 	}
 
 	private static void Refuse(Session session, string reason) => session.Send(new ActionResult { Reason = reason }, MsgType.ActionResult);
+
+	private static void Deny(Session s, string action, string reason) => s.Send(new Reject { Action = action, Reason = reason }, MsgType.Reject);
 
 	/// <summary>A bag item moves to a cell; an item already there takes its old cell.</summary>
 	private void OnPlace(Session session, ItemAction act)
@@ -139,7 +141,7 @@ public sealed partial class GameServer
 			: drop.MapId != me.MapId || Math.Max(Math.Abs(drop.X - me.X), Math.Abs(drop.Y - me.Y)) > 1 ? "nothing nearby"
 			: drop.Loot != null && !AddToBag(me, drop.Loot) ? "Your bag is full."
 			: null;
-		if (reason != null) { session.Send(new Reject { Action = "pickup", Reason = reason }, MsgType.Reject); return; }
+		if (reason != null) { Deny(session, "pickup", reason); return; }
 		me.Gold += drop!.Gold;
 		Actors.Remove(drop);
 		Result(session);

@@ -85,10 +85,8 @@ public sealed partial class GameServer
 			me.Quests.Remove(quest.Id);
 			me.QuestsDone.Add(quest.Id);
 			me.Gold += quest.RewardGold;
-			me.Xp += quest.RewardExp;
-			while (me.Level < exp.Count && me.Xp >= exp[me.Level]) me.Level++;
 			Result(session);
-			session.Send(new Progress { Level = me.Level, Xp = me.Xp, XpToNext = me.Level < exp.Count ? (int)exp[me.Level] : 0 }, MsgType.Progress);
+			Gain(session, quest.RewardExp);
 		}
 		else return;
 		SendQuestLog(session);

@@ -13,7 +13,7 @@ public sealed partial class GameServer
 	{
 		if (session.Character == null) return false;
 		if (session.Account!.Role == "admin") return true;
-		session.Send(new Reject { Action = action, Reason = "Staff only." }, MsgType.Reject);
+		Deny(session, action, "Staff only.");
 		return false;
 	}
 
@@ -30,7 +30,7 @@ public sealed partial class GameServer
 		if (!Staff(session, "warp")) return;
 		if (!links.Maps.Any(m => m.Id == warp.MapId))
 		{
-			session.Send(new Reject { Action = "warp", Reason = $"No map {warp.MapId}." }, MsgType.Reject);
+			Deny(session, "warp", $"No map {warp.MapId}.");
 			return;
 		}
 		var gate = links.Gates.FirstOrDefault(g => g.To == warp.MapId);
@@ -42,7 +42,7 @@ public sealed partial class GameServer
 	{
 		if (!Staff(session, "boss")) return;
 		var board = new BossBoard();
-		foreach (var a in Actors.Where(a => a.Boss))
+		foreach (var a in world.Actors.Where(a => a.Boss))
 			board.Rows.Add(new BossRow { MapId = a.MapId, Name = a.Name, X = a.X, Y = a.Y, Up = a.Hp > 0 });
 		session.Send(board, MsgType.BossBoard);
 	}
@@ -55,7 +55,7 @@ public sealed partial class GameServer
 		var me = session.Character!;
 		if (monsters.FirstOrDefault(m => m.Id == spawn.MonsterId) is not { } row)
 		{
-			session.Send(new Reject { Action = "spawn", Reason = $"No creature {spawn.MonsterId}." }, MsgType.Reject);
+			Deny(session, "spawn", $"No creature {spawn.MonsterId}.");
 			return;
 		}
 		int facing = Array.IndexOf(Facings, me.Direction);
@@ -76,15 +76,17 @@ public sealed partial class GameServer
 		if (!Staff(session, "staff")) return;
 		var me = session.Character!;
 		(me.ClassId, me.Level, me.Gender) = (edit.ClassId, Math.Clamp(edit.Level, 1, 99), edit.Gender);
-		me.Skills = spells.Where(s => s.ClassId == me.ClassId).Select(s => s.Id).Distinct().Select(id => new SkillState { SpellId = id, Level = 1 }).ToList();
-		var progress = new Progress { Level = me.Level, Xp = me.Xp, XpToNext = me.Level < exp.Count ? (int)exp[me.Level] : 0, ClassId = me.ClassId, Gender = me.Gender };
+		me.Skills = ClassSkills(me.ClassId);
+		var progress = Progress(me);
+		progress.ClassId = me.ClassId;
+		progress.Gender = me.Gender;
 		progress.Skills.AddRange(me.Skills);
 		session.Send(progress, MsgType.Progress);
 		ToMap(me.MapId, me.State(), MsgType.Entity);
 	}
 
 	private sealed class Named { public string Id = "", Name = ""; }
-	public sealed class LinkGate { public string To = ""; public int Tx, Ty; }
+	private sealed class LinkGate { public string To = ""; public int Tx, Ty; }
 	private sealed class LinksFile { public List<Named> Maps = new(); public List<LinkGate> Gates = new(); }
 	private sealed class MonsterFile { public List<Named> Monsters = new(); }
 }

@@ -71,11 +71,7 @@ public sealed partial class GameServer
 	private static void SendBank(Session session, string note, bool open)
 	{
 		var bank = session.Character!.Bank;
-		var state = new StorageState
-		{
-			Gold = bank.Gold, SlotPrice = SlotPrice, TabPrice = TabPrice, Note = note, Open = open, NpcId = bank.NpcId,
-			MaxSlots = BankCeiling, MaxTabs = BankTabs,
-		};
+		var state = new StorageState { Gold = bank.Gold, SlotPrice = SlotPrice, TabPrice = TabPrice, Note = note, Open = open, NpcId = bank.NpcId };
 		state.Slots.AddRange(bank.Slots);
 		state.Items.AddRange(bank.Items);
 		session.Send(state, MsgType.Storage);

@@ -12,14 +12,12 @@ public sealed partial class GameServer
 	private void OnEnterCave(Session session)
 	{
 		if (session.Character is not { } me) return;
-		var rows = province.Rows;
-		if (me.Cave != null || me.Y >= rows.Count || me.X >= rows[me.Y].Length || rows[me.Y][me.X] != 'C')
+		if (me.Cave != null || Cell(me.X, me.Y) != 'C')
 		{
-			session.Send(new Reject { Action = "cave", Reason = "Stand on a cave mouth to enter." }, MsgType.Reject);
+			Deny(session, "cave", "Stand on a cave mouth to enter.");
 			return;
 		}
-		long seed = Random.Shared.NextInt64();
-		var random = new Random((int)seed);
+		var random = Random.Shared;
 		var tiles = new byte[CaveW * CaveH];
 		int x = CaveW / 2, y = CaveH / 2;
 		for (int i = 0; i < tiles.Length; i++)
@@ -33,11 +31,7 @@ public sealed partial class GameServer
 		for (int i = 0; i < tiles.Length; i++)
 			if (rle.Count > 0 && rle[^2] == tiles[i] && rle[^1] < 255) rle[^1]++;
 			else rle.AddRange(new[] { tiles[i], (byte)1 });
-		var cave = new CaveMap
-		{
-			InstanceId = me.Id, Seed = seed, Width = CaveW, Height = CaveH, Rle = ByteString.CopyFrom(rle.ToArray()),
-			SpawnX = CaveW / 2, SpawnY = CaveH / 2, ExitX = CaveW / 2, ExitY = CaveH / 2,
-		};
+		var cave = new CaveMap { Width = CaveW, Height = CaveH, Rle = ByteString.CopyFrom(rle.ToArray()), ExitX = CaveW / 2, ExitY = CaveH / 2 };
 		session.Send(cave, MsgType.CaveMap);
 		me.Mouth = (me.MapId, me.X, me.Y);
 		Place(session, "cave:" + me.Id, cave.ExitX, cave.ExitY, tiles);
@@ -49,7 +43,7 @@ public sealed partial class GameServer
 		if (session.Character is not { Cave: not null } me) return;
 		if (me.X != CaveW / 2 || me.Y != CaveH / 2)
 		{
-			session.Send(new Reject { Action = "cave", Reason = "Stand on the exit to leave." }, MsgType.Reject);
+			Deny(session, "cave", "Stand on the exit to leave.");
 			return;
 		}
 		Place(session, me.Mouth.Map, me.Mouth.X, me.Mouth.Y);
@@ -62,11 +56,11 @@ public sealed partial class GameServer
 		long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), left = me.HomeReady - now;
 		if (left > 0)
 		{
-			session.Send(new Reject { Action = "home", Reason = $"{home.Name} is ready in {left / 60}m {left % 60}s." }, MsgType.Reject);
+			Deny(session, "home", $"{home.Name} is ready in {left / 60}m {left % 60}s.");
 			return;
 		}
 		me.HomeReady = now + home.Cooldown;
-		session.Send(new HomeState { MapId = world.Map, X = home.X, Y = home.Y, Name = home.Name, ReadyUnix = me.HomeReady }, MsgType.Home);
+		session.Send(new HomeState { Name = home.Name, ReadyUnix = me.HomeReady }, MsgType.Home);
 		Place(session, world.Map, home.X, home.Y);
 	}
 
@@ -82,7 +76,7 @@ public sealed partial class GameServer
 	}
 
 	/// <summary>In a cave any nonzero tile is open; elsewhere the province grid decides.</summary>
-	private bool Walkable(Character me, int x, int y) => me.Cave == null ? Walkable(x, y)
+	private bool Walkable(Character me, int x, int y) => me.Cave == null ? Cell(x, y) != '#'
 		: x >= 0 && y >= 0 && x < CaveW && y < CaveH && me.Cave[y * CaveW + x] != 0;
 
 	/// <summary>Every character, online or not.</summary>

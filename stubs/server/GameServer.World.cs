@@ -33,19 +33,20 @@ public sealed partial class GameServer
 			session.Send(new Reject { Action = "move", Reason = reason, X = me.X, Y = me.Y }, MsgType.Reject);
 			return;
 		}
-		if (dx != 0 || dy != 0) me.Direction = Facings[Math.Sign(dx) + 1 + 3 * (Math.Sign(dy) + 1)];
+		Face(me, move.X, move.Y);
 		me.X = move.X;
 		me.Y = move.Y;
 		ToMap(me.MapId, me.State(), MsgType.Entity);
 	}
 
-	/// <summary>The province grid: outside it and '#' are blocked.</summary>
-	private bool Walkable(int x, int y)
+	private static void Face(Character c, int x, int y)
 	{
-		var rows = province.Rows;
-		if (x < 0 || y < 0 || y >= rows.Count || x >= rows[0].Length) return false;
-		return x >= rows[y].Length || rows[y][x] != '#';
+		int dx = Math.Sign(x - c.X), dy = Math.Sign(y - c.Y);
+		if (dx != 0 || dy != 0) c.Direction = Facings[dx + 1 + 3 * (dy + 1)];
 	}
+
+	/// <summary>The province cell; outside it is '#'.</summary>
+	private char Cell(int x, int y) => y >= 0 && y < province.Rows.Count && x >= 0 && x < province.Rows[y].Length ? province.Rows[y][x] : '#';
 
 	/// <summary>An NPC, monster or player stands there (ground items don't block).</summary>
 	private bool Occupied(string mapId, int x, int y) =>

@@ -42,7 +42,7 @@ public sealed class Character
 	public (string Map, int X, int Y) Mouth;
 	/// <summary>When the teleport home may be used again (unix seconds).</summary>
 	public long HomeReady;
-	/// <summary>Staff modes, kept for combat and sight: cannot be killed, unseen.</summary>
+	/// <summary>Staff modes, as last echoed.</summary>
 	public bool Superman, Hidden;
 
 	public EntityState State() => new()
