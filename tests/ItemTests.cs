@@ -42,6 +42,9 @@ public class ItemTests
 		game.Driver.Key("C");
 		game.Driver.Press(game.Nodes().OfType<Button>().Single(b => b.HasMeta("slot") && b.GetMeta("slot").AsString() == "weapon" && b.IsVisibleInTree()));
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Items.Single(i => i.Name == "Wooden Sword").Equipped) == ""));
+		// The reply puts it on the pointer.
+		var held = typeof(MirNext.Main).GetField("heldId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+		Assert.True(game.Driver.WaitUntil(() => (ulong)held.GetValue(game.Driver.Main)! != 0));
 		game.Driver.Press(game.BagCell(20));
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Items.Single(i => i.Name == "Wooden Sword").Slot) == 20));
 	}

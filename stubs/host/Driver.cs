@@ -105,11 +105,18 @@ public sealed class Driver
 	{
 		for (int i = 0; i < maxFrames && !Quitting; i++)
 		{
-			if (cond()) return true;
+			if (cond()) return Settle();
 			Frames(1);
 			Thread.Sleep(2);
 		}
-		return cond();
+		return cond() && Settle();
+	}
+
+	// A few more frames, so replies already sent (the server's state is seen first) reach the game.
+	private bool Settle()
+	{
+		for (int i = 0; i < 3; i++) { Thread.Sleep(5); Frames(1); }
+		return true;
 	}
 
 	/// <summary>Runs one command line (see design.md "The start here"); returns what it prints.</summary>
