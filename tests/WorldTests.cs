@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>Job 12: walking with the keyboard.</summary>
+/// <summary>Jobs 12 and 13: walking with the keyboard and with the right mouse button.</summary>
 public class WorldTests
 {
 	[Fact]
@@ -17,5 +17,20 @@ public class WorldTests
 		game.Driver.Key("D", alt: true);
 		Assert.True(game.Shows("11, 8"), game.Driver.Screen());
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) == 11));
+	}
+
+	[Fact]
+	public void RightButtonHeldOverACellWalksTowardItAndAShortPressOnlyTurns()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("kit", "Kit");
+		game.Driver.Click(11, 8, right: true);
+		game.Driver.Frames(30);
+		Assert.Equal(8, game.Me(c => c.X));
+		// Held 250 ms or more (15 frames), the player walks along the bearing until it is let go.
+		game.Driver.Click(11, 8, right: true, hold: 40);
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) > 8), game.Driver.Screen());
+		Assert.Equal(8, game.Me(c => c.Y));
 	}
 }

@@ -374,8 +374,8 @@ public sealed class Driver
 	}
 
 	/// <summary>Clicks the world cell <paramref name="x"/>,<paramref name="y"/>: the pointer goes where the camera shows
-	/// that cell, the button goes down for a frame and comes up.</summary>
-	public void Click(int x, int y, bool right = false, bool twice = false)
+	/// that cell, the button goes down for <paramref name="hold"/> frames and comes up.</summary>
+	public void Click(int x, int y, bool right = false, bool twice = false, int hold = 1)
 	{
 		var map = SceneTree.TreeOrder(Main).OfType<MapView>().First();
 		Vector2 corner = map.CellToWorld(x, y), at = default;
@@ -390,7 +390,7 @@ public sealed class Driver
 		for (int i = 0; i < (twice ? 2 : 1); i++)
 		{
 			Button(at, button, true, i == 1);
-			Frames(1);
+			Frames(hold);
 			Button(at, button, false);
 			Frames(1);
 		}
