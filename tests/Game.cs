@@ -174,6 +174,17 @@ public sealed class Game : IDisposable
 		}
 	}
 
+	/// <summary>Writes maps/<paramref name="id"/>.map in the classic format MirMap.cs reads: 16 by 16 cells, each back
+	/// tile frame 0 of library 0.</summary>
+	public void WriteMap(string id)
+	{
+		var map = new byte[8 + 16 * 16 * 26];
+		new byte[] { 1, 0, (byte)'C', (byte)'#', 16, 0, 16, 0 }.CopyTo(map, 0);
+		for (int p = 8; p < map.Length; p += 26) map[p + 2] = 1;
+		Directory.CreateDirectory(Path.Combine(Root, "maps"));
+		File.WriteAllBytes(Path.Combine(Root, "maps", id + ".map"), map);
+	}
+
 	public void Dispose()
 	{
 		Driver?.Stop();

@@ -3,7 +3,7 @@ using System.Linq;
 using MirNext.Protocol;
 using Xunit;
 
-/// <summary>Jobs 85-87 and 89-93: the world map, the minimap, markers and their beams, shared markers.</summary>
+/// <summary>Jobs 85-93: the world map, the minimap, markers and their beams, shared markers.</summary>
 public class MapTests
 {
 	[Fact]
@@ -21,6 +21,22 @@ public class MapTests
 		Assert.DoesNotContain("8, 8", game.Driver.Screen());
 		game.Driver.Press("Options");
 		Assert.Contains("[ ] Minimap", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void AnEntranceOnTheMapShowsTheMapBeyondItUntilClosed()
+	{
+		using var game = new Game();
+		game.WriteMap("greenfield-cave");
+		game.Launch();
+		game.EnterWorld("ned", "Ned");
+		game.Driver.Key("B");
+		Assert.DoesNotContain("Cave", game.Driver.Screen());
+		game.Driver.ClickMap(34, 25);
+		Assert.True(game.Shows("Cave"), game.Driver.Screen());
+		game.Driver.Key("B");
+		game.Driver.Key("B");
+		Assert.DoesNotContain("Cave", game.Driver.Screen());
 	}
 
 	[Fact]

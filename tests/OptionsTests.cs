@@ -25,13 +25,8 @@ public class OptionsTests
 	public void SofteningOffDrawsGroundTilesAndItemsCrispNowAndNextStart()
 	{
 		using var game = new Game();
-		// A 16 by 16 map whose every back tile is frame 0 of Map/00.mir, and a dagger (Items.mir frame 1) lying at 9, 9:
-		// no map or art ships.
-		var map = new byte[8 + 16 * 16 * 26];
-		new byte[] { 1, 0, (byte)'C', (byte)'#', 16, 0, 16, 0 }.CopyTo(map, 0);
-		for (int p = 8; p < map.Length; p += 26) map[p + 2] = 1;
-		Directory.CreateDirectory(Path.Combine(game.Root, "maps"));
-		File.WriteAllBytes(Path.Combine(game.Root, "maps/greenfield.map"), map);
+		// Map/00.mir frame 0 under every cell, and a dagger (Items.mir frame 1) lying at 9, 9: no map or art ships.
+		game.WriteMap("greenfield");
 		game.WriteArt("Map/00.mir", 1);
 		game.WriteArt("Items.mir", 2);
 		lock (game.Server.Gate) game.Server.Actors.Add(new() { Id = 99, Kind = "item", Name = "Dagger", Sprite = "0", MapId = "greenfield", X = 9, Y = 9 });
