@@ -493,6 +493,8 @@ public partial class Hud : CanvasLayer
     void SavePins()
     {
         ConfigFile file = new();
+        // Other sections of the file (the view options) survive the save.
+        file.Load("user://map_marks.cfg");
         file.SetValue("pins", "count", pins.Count);
         for (int i = 0; i < pins.Count; i++)
         {

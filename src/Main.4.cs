@@ -257,8 +257,9 @@ public partial class Main : Node2D
 
     private int HeldSpellIndex()
     {
-        // While a LineEdit has focus, every key belongs to the text, so no spell counts as held.
-        return Typing() ? -1 : hud.HeldAction();
+        // A clicked bar slot counts as held while its cast is sent. While a LineEdit has focus,
+        // every key belongs to the text, so no spell counts as held.
+        return clickedSlot >= 0 ? clickedSlot : Typing() ? -1 : hud.HeldAction();
     }
 
     private bool Typing()
@@ -764,9 +765,11 @@ public partial class Main : Node2D
 
     private void OnSlot(int index)
     {
+        clickedSlot = index;
         LockAim();
         armedSpell = index;
         ReleaseCast(index);
+        clickedSlot = -1;
     }
 
     private void OnOpenSocket()

@@ -55,6 +55,8 @@ public partial class Main : Node2D
     // the cast's target and the click's cell and which quick-select key cast
     // (-1 = number key), held until the release
     private int armedSpell = -1;
+    // the bar slot a click casts, which aims as a held key would (-1: none)
+    private int clickedSlot = -1;
     // the worn spine's sprite sheets - the torso follows the model, not the hero
     private string armourId = "00";
     // the torch in hand

@@ -302,7 +302,7 @@ public partial class Main : Node2D
 			// While the patcher runs, or a restart is pending, nothing else in the frame runs.
 			if (Patcher.Running || patch.Restart)
 			{
-				hud.ShowPatch(patch);
+				if (!relaunching) hud.ShowPatch(patch);
 				// The client was rewritten: start the new one and quit.
 				if (!Patcher.Running && patch.Restart && !relaunching)
 				{

@@ -67,6 +67,18 @@ public class CombatTests
 	}
 
 	[Fact]
+	public void ClickingTheMendSlotHealsAsItsKeyDoes()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("tam", "Tam", "Taoist", () => game.Me(c => c.Hp = 50));
+		Assert.True(game.Shows("50 / 100"), game.Driver.Screen());
+		// The slot holds no key: with no body under the pointer, the heal still falls back to the caster.
+		game.Driver.Press("Mend");
+		Assert.True(game.Shows("70 / 100"), game.Driver.Screen());
+	}
+
+	[Fact]
 	public void ATogglesMeterInTheBookSwitchesItOn()
 	{
 		using var game = new Game();

@@ -208,18 +208,25 @@ public static class UpdateSource
 
 	public static void Start()
 	{
-		if (server != null || Listening()) return;
-		server = Process.Start(new ProcessStartInfo("python3", $"-m http.server 7401 --bind 127.0.0.1 --directory \"{Path.Combine(Game.Repo, "stubs/patch")}\"")
-			{ RedirectStandardError = true, RedirectStandardOutput = true })!;
-		server.BeginErrorReadLine();
-		server.BeginOutputReadLine();
+		if (server != null || Listening(7401)) return;
+		server = Serve(Path.Combine(Game.Repo, "stubs/patch"), 7401);
 		AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-		for (int i = 0; i < 100 && !Listening(); i++) System.Threading.Thread.Sleep(50);
 	}
 
-	private static bool Listening()
+	/// <summary>Serves <paramref name="folder"/> as an update source on <paramref name="port"/>, once it listens.</summary>
+	public static Process Serve(string folder, int port)
 	{
-		try { using var probe = new TcpClient("127.0.0.1", 7401); return true; }
+		var process = Process.Start(new ProcessStartInfo("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{folder}\"")
+			{ RedirectStandardError = true, RedirectStandardOutput = true })!;
+		process.BeginErrorReadLine();
+		process.BeginOutputReadLine();
+		for (int i = 0; i < 100 && !Listening(port); i++) System.Threading.Thread.Sleep(50);
+		return process;
+	}
+
+	private static bool Listening(int port)
+	{
+		try { using var probe = new TcpClient("127.0.0.1", port); return true; }
 		catch (SocketException) { return false; }
 	}
 }

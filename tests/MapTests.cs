@@ -7,7 +7,7 @@ using Xunit;
 public class MapTests
 {
 	[Fact]
-	public void BOpensAndClosesTheMapAndMHidesTheMinimap()
+	public void BOpensAndClosesTheMapAndMHidesTheMinimapNowAndNextStart()
 	{
 		using var game = new Game();
 		game.Launch();
@@ -18,6 +18,13 @@ public class MapTests
 		Assert.DoesNotContain("Place marker", game.Driver.Screen());
 		Assert.Contains("8, 8", game.Driver.Screen());
 		game.Driver.Key("M");
+		Assert.DoesNotContain("8, 8", game.Driver.Screen());
+		// A marker saved afterwards keeps the hidden minimap in the same file for the next start.
+		game.Driver.Key("B");
+		game.Driver.Press("Place marker");
+		game.Driver.ClickMap(12, 9);
+		Assert.Contains("[Mark]", game.Driver.Screen());
+		game.Restart("mia", "Mia");
 		Assert.DoesNotContain("8, 8", game.Driver.Screen());
 		game.Driver.Press("Options");
 		Assert.Contains("[ ] Minimap", game.Driver.Screen());

@@ -1,4 +1,8 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using Xunit;
 
 /// <summary>The program's start: data, the file check before sign-in, the patch notes, exit.</summary>
@@ -30,6 +34,33 @@ public class StartTests
 		Assert.Contains("Updated 1 game files.", game.Driver.Screen());
 		Assert.Equal(File.ReadAllText(Path.Combine(Game.Repo, "stubs/patch/assets/sound/SoundList.lst")), File.ReadAllText(sounds));
 		Assert.DoesNotContain("(disabled)", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void AnUpdatedProgramThatCannotStartItselfAsksForARestartAndTheMessageStays()
+	{
+		using var game = new Game();
+		// An update source whose list changes the game's own program.
+		string folder = Directory.CreateTempSubdirectory("mirnext-patch-").FullName;
+		File.WriteAllText(Path.Combine(folder, "MirNext.dll"), "new");
+		File.WriteAllText(Path.Combine(folder, "files.txt"), $"MirNext.dll\t3\t{Convert.ToHexString(SHA256.HashData("new"u8))}\tprogram\n");
+		var port = new TcpListener(IPAddress.Loopback, 0);
+		port.Start();
+		int number = ((IPEndPoint)port.LocalEndpoint).Port;
+		port.Stop();
+		var source = UpdateSource.Serve(folder, number);
+		try
+		{
+			string project = Path.Combine(game.Root, "project.godot");
+			File.WriteAllText(project, File.ReadAllText(project).Replace("127.0.0.1:7401", "127.0.0.1:" + number));
+			game.Launch().Frames(10);
+			Assert.Contains("The game program was updated. Close Mir Next and start it again.", game.Driver.Screen());
+		}
+		finally
+		{
+			source.Kill();
+			Directory.Delete(folder, true);
+		}
 	}
 
 	[Fact]
