@@ -30,6 +30,8 @@ public class GuildTests
 		game.Driver.Press("Abilities");
 		game.Driver.Press("Invite");
 		Assert.True(game.Driver.WaitUntil(() => { lock (game.Server.Gate) return game.Server.Guilds[0].Ranks[^1].Permissions == 1; }));
+		// A click outside the open popup (here on the cog under it) only closes it: the roster repaints again.
+		game.Driver.Press("Abilities");
 		game.Driver.Type("Tax %", "10");
 		game.Driver.Press("Set tax");
 		Assert.True(game.Shows("Tax 10%"), game.Driver.Screen());

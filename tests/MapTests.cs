@@ -57,6 +57,8 @@ public class MapTests
 		d.Press("What the map shows");
 		d.Press("Markers");
 		Assert.Equal(1, game.Lines("Camp"));
+		// A click outside the list (on its button) only closes it.
+		d.Press("What the map shows");
 		d.Press("Options");
 		d.Press("Marker beams");
 		Assert.Equal(0, game.Lines("Camp"));

@@ -22,6 +22,8 @@ public class PartyTests
 		game.Driver.Key("P");
 		game.Driver.Press("Bo  Lv 1", right: true);
 		Assert.Contains("- Add friend\n- Inspect\n- Invite to group", game.Screen());
+		// A click outside the menu only closes it.
+		game.Driver.Click(8, 8);
 		game.Driver.Key("P");
 		game.Driver.Press("Remove");
 		Assert.True(game.Driver.WaitUntil(() => !game.Driver.Screen().Contains("Bo  Lv 1")), game.Driver.Screen());

@@ -53,8 +53,12 @@ public partial class Viewport : Node
 		if (e is InputEventMouse)
 		{
 			UpdateHover();
-			if (e is InputEventMouseButton { Pressed: true })
-				foreach (var p in Popup.Open.ToArray()) if (Hovered == null || Hovered.GetWindow() != p) p.Close();
+			// A press outside an open popup closes it and goes no further, as in Godot.
+			if (e is InputEventMouseButton { Pressed: true } && Popup.Open.Where(p => Hovered == null || Hovered.GetWindow() != p).ToList() is { Count: > 0 } outside)
+			{
+				foreach (var p in outside) p.Close();
+				return;
+			}
 		}
 		var order = SceneTree.TreeOrder(this);
 		for (int i = order.Count - 1; i >= 0 && !Handled; i--)
