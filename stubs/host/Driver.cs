@@ -125,6 +125,7 @@ public sealed class Driver
 		var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		if (w.Length == 0) return "";
 		string rest = line.Trim()[w[0].Length..].Trim();
+		int Held() => Array.IndexOf(w, "hold") is int h and > 0 ? int.Parse(w[h + 1]) : 1;
 		switch (w[0])
 		{
 			case "screen": return Screen();
@@ -135,8 +136,11 @@ public sealed class Driver
 			case "key": Key(w[1], w.Contains("ctrl"), w.Contains("shift"), w.Contains("alt")); break;
 			case "hold": Hold(w[1]); break;
 			case "release": Release(w[1]); break;
-			case "click": Click(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), w.Contains("double")); break;
-			case "mapclick": ClickMap(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right")); break;
+			case "click": Click(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), w.Contains("double"), Held()); break;
+			case "mapclick": ClickMap(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), Held()); break;
+			case "drag": Drag(string.Join(' ', w[1..^2]), float.Parse(w[^2]), float.Parse(w[^1])); break;
+			case "mapdrag": ClickMap(int.Parse(w[1]), int.Parse(w[2]), drag: new(float.Parse(w[3]), float.Parse(w[4]))); break;
+			case "mapwheel": WheelMap(int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3])); break;
 			case "wait": Frames(int.Parse(w[1])); break;
 			case "quit": Tree.Quit(); break;
 			default: throw new ArgumentException("unknown command: " + w[0]);
@@ -349,9 +353,9 @@ public sealed class Driver
 		=> ClickOn(Find<Control>(text, Names) ?? throw new InvalidOperationException($"nothing visible shows '{text}'"), drag: new(dx, dy));
 
 	/// <summary>A click in the middle of <paramref name="c"/>, taken by it (or the control under it when it ignores the mouse);
-	/// <paramref name="twice"/> makes it a double click; with <paramref name="drag"/>, the pointer moves that far with the button held;
-	/// <paramref name="point"/> is another place in it.</summary>
-	private void ClickOn(Control c, bool right = false, bool twice = false, Vector2 drag = default, Vector2? point = null)
+	/// <paramref name="twice"/> makes it a double click; the button stays down <paramref name="hold"/> frames; with
+	/// <paramref name="drag"/>, the pointer moves that far with the button held; <paramref name="point"/> is another place in it.</summary>
+	private void ClickOn(Control c, bool right = false, bool twice = false, Vector2 drag = default, Vector2? point = null, int hold = 0)
 	{
 		Control target = c;
 		while (target.MouseFilter == Control.MouseFilterEnum.Ignore && target.GetParent() is Control p) target = p;
@@ -362,6 +366,7 @@ public sealed class Driver
 		for (int i = 0; i < (twice ? 2 : 1); i++)
 		{
 			Button(at, button, true, i == 1);
+			Frames(hold);
 			if (drag != default)
 			{
 				Frames(1);
@@ -397,12 +402,32 @@ public sealed class Driver
 	}
 
 	/// <summary>Clicks cell <paramref name="x"/>,<paramref name="y"/> on the chart of the open map window, once it has
-	/// been laid out.</summary>
-	public void ClickMap(int x, int y, bool right = false)
+	/// been laid out: the button stays down <paramref name="hold"/> frames, or the pointer moves <paramref name="drag"/> with it down.</summary>
+	public void ClickMap(int x, int y, bool right = false, int hold = 0, Vector2 drag = default)
+		=> ClickOn(Chart(x, y, out Vector2 at), right, drag: drag, point: at, hold: hold);
+
+	/// <summary>Turns the wheel <paramref name="notches"/> times (up when positive, down when negative) with the pointer on
+	/// cell <paramref name="x"/>,<paramref name="y"/> of the open map window's chart: a press and release each, as Godot sends.</summary>
+	public void WheelMap(int x, int y, int notches)
+	{
+		Root.Forced = Chart(x, y, out Vector2 at);
+		MoveMouse(at);
+		var wheel = notches > 0 ? MouseButton.WheelUp : MouseButton.WheelDown;
+		for (int i = 0; i < Math.Abs(notches); i++)
+		{
+			Button(at, wheel, true);
+			Button(at, wheel, false);
+			Frames(1);
+		}
+	}
+
+	// The open map window's chart, laid out, and where cell x,y shows on it.
+	private MapMarks Chart(int x, int y, out Vector2 at)
 	{
 		Frames(2);
 		var marks = Visible().Select(v => v.Node).OfType<MapMarks>().First();
 		marks.View(out float ox, out float oy, out float w, out float h);
-		ClickOn(marks, right, point: marks.GetGlobalTransformWithCanvas() * new Vector2(ox + (x + 0.5f) * w / marks.MapW, oy + (y + 0.5f) * h / marks.MapH));
+		at = marks.GetGlobalTransformWithCanvas() * new Vector2(ox + (x + 0.5f) * w / marks.MapW, oy + (y + 0.5f) * h / marks.MapH);
+		return marks;
 	}
 }
