@@ -85,7 +85,7 @@ public class ItemTests
 	}
 
 	[Fact]
-	public void HeldItemIsCancelledOrDroppedAndTabPicksItUp()
+	public void HeldItemIsCancelledOrDroppedAndTabOrAHeldButtonPicksItUp()
 	{
 		using var game = new Game();
 		game.Launch();
@@ -102,6 +102,12 @@ public class ItemTests
 		game.Driver.Key("Tab");
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Items.Count) == 3));
 		Assert.True(game.Driver.WaitUntil(() => !game.Screen().Contains("\nWooden Sword\n")));
+		// The left button held 160 ms or more (here 12 frames, 200 ms) on the pile at your feet picks it up.
+		game.Driver.Press(game.BagCell(0));
+		game.Driver.Click(8, 8);
+		Assert.True(game.Shows("\nWooden Sword\n"), game.Driver.Screen());
+		game.Driver.Command("click 8 8 hold 12");
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Items.Count) == 3));
 	}
 
 	[Fact]

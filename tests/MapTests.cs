@@ -3,7 +3,7 @@ using System.Linq;
 using MirNext.Protocol;
 using Xunit;
 
-/// <summary>Jobs 85-93: the world map, the minimap, markers and their beams, shared markers.</summary>
+/// <summary>Jobs 85-93: the world map, the minimap, zoom and pan, markers and their beams, shared markers.</summary>
 public class MapTests
 {
 	[Fact]
@@ -40,13 +40,20 @@ public class MapTests
 	}
 
 	[Fact]
-	public void APlacedMarkerIsRenamedDrawnOnTheMapUnlessFilteredAndBeamsInTheWorld()
+	public void TheMapZoomsAndPansAndAPlacedMarkerIsRenamedDrawnOnItUnlessFilteredAndBeamsInTheWorld()
 	{
 		using var game = new Game();
 		game.Launch();
 		game.EnterWorld("nia", "Nia");
 		var d = game.Driver;
 		d.Key("B");
+		// Two wheel notches zoom in 1.18 times each; zoomed in, a left drag pans the chart with the pointer.
+		var chart = game.Nodes().OfType<MirNext.MapMarks>().Single();
+		d.Command("mapwheel 20 15 2");
+		Assert.Equal(1.18f * 1.18f, chart.Zoom, 3);
+		var pan = chart.Pan;
+		d.Command("mapdrag 20 15 100 0");
+		Assert.True(chart.Pan.X < pan.X && chart.Pan.Y == pan.Y, $"{pan} {chart.Pan}");
 		d.Press("Place marker");
 		d.ClickMap(12, 9);
 		Assert.Contains("[Mark]", d.Screen());

@@ -39,17 +39,19 @@ public class WindowTests
 		using var game = new Game();
 		game.Launch();
 		game.EnterWorld("hal", "Hal");
-		var chat = game.Chat();
-		Vector2 at = chat.Position + new Vector2(100, -50), size = chat.Size;
-		game.Driver.Drag("Chat", 100, -50);
-		Assert.Equal(at, chat.Position);
-		game.Driver.Drag("Drag to resize", 40, 30);
-		Assert.True(chat.Size.X > size.X && chat.Size.Y > size.Y);
-		size = chat.Size;
-		// The chat window is the topmost one.
+		UiWindow Bag() => game.Nodes().OfType<UiWindow>().Single(w => w.LayoutId == "inventory");
+		game.Driver.Key("I");
+		Vector2 at = Bag().Position + new Vector2(-100, 50), size = game.Chat().Size;
+		game.Driver.Command("drag Inventory -100 50");
+		Assert.Equal(at, Bag().Position);
+		// The Inventory is the topmost window.
 		game.Driver.Press("Lock position");
-		game.Driver.Drag("Chat", 100, 0);
-		Assert.Equal(at, chat.Position);
+		game.Driver.Command("drag Inventory 100 0");
+		Assert.Equal(at, Bag().Position);
+		// The grip is the chat window's: the Inventory has none.
+		game.Driver.Command("drag Drag to resize 40 30");
+		Assert.True(game.Chat().Size.X > size.X && game.Chat().Size.Y > size.Y);
+		size = game.Chat().Size;
 		// Escape closes the closable windows; chat stays.
 		game.Driver.Key("C");
 		game.Driver.Press("Options");
@@ -58,7 +60,8 @@ public class WindowTests
 		Assert.DoesNotContain("Run to targets", game.Driver.Screen());
 		Assert.Contains(Hint, game.Driver.Screen());
 		game.Restart("hal", "Hal");
-		Assert.Equal(at, game.Chat().Position);
+		game.Driver.Key("I");
+		Assert.Equal(at, Bag().Position);
 		Assert.Equal(size, game.Chat().Size);
 		game.Driver.Press("Options");
 		game.Driver.Press("Controls");

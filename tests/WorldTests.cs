@@ -25,11 +25,11 @@ public class WorldTests
 		using var game = new Game();
 		game.Launch();
 		game.EnterWorld("kit", "Kit");
-		game.Driver.Click(11, 8, right: true);
+		game.Driver.Command("click 10 8 right");
 		game.Driver.Frames(30);
 		Assert.Equal(8, game.Me(c => c.X));
 		// Held 250 ms or more (15 frames), the player walks along the bearing until it is let go.
-		game.Driver.Click(11, 8, right: true, hold: 40);
+		game.Driver.Command("click 10 8 right hold 40");
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) > 8), game.Driver.Screen());
 		Assert.Equal(8, game.Me(c => c.Y));
 	}
