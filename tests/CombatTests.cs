@@ -2,28 +2,24 @@ extern alias server;
 using System.Linq;
 using Xunit;
 using Item = server::MirNext.Protocol.Item;
-using MsgType = server::MirNext.Protocol.MsgType;
 
-/// <summary>Jobs 16-20, 22, 24-26 and the level read-out after a kill (113, 115): dying, fighting, casting, the bar, sockets.</summary>
+/// <summary>Jobs 16-20 (with the monsters' blows), 22, 24-26 and the level read-out after a kill (113, 115): dying, fighting, casting, the bar, sockets.</summary>
 public class CombatTests
 {
 	[Fact]
-	public void DeathShowsTheCardAndResurrectStandsThePlayerUp()
+	public void TheWolfBitesAPlayerBesideItToDeathAndResurrectStandsThemUpAtTheStart()
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("eve", "Eve");
-		// Something struck the player down.
-		game.Me(me =>
-		{
-			me.Hp = 0;
-			game.Server.Sessions.Single(s => s.Character == me).Send(me.State(), MsgType.Entity);
-			return 0;
-		});
+		// Beside the Forest Wolf (36, 14), off the path: it strikes 35 a blow, a wizard's defence takes 1.
+		game.EnterWorld("eve", "Eve", before: () => game.Me(c => (c.X, c.Y) = (35, 14)), place: "Greenfield");
+		Assert.True(game.Shows("Forest Wolf hits you for 34."), game.Driver.Screen());
 		Assert.True(game.Shows("You have died"), game.Driver.Screen());
+		Assert.Contains("0 / 100", game.Driver.Screen());
 		game.Driver.Press("Resurrect");
 		Assert.True(game.Driver.WaitUntil(() => !game.Driver.Screen().Contains("You have died")), game.Driver.Screen());
 		Assert.Contains("100 / 100", game.Driver.Screen());
+		Assert.Equal((8, 8), game.Me(c => (c.X, c.Y)));
 	}
 
 	[Fact]
@@ -38,6 +34,8 @@ public class CombatTests
 		game.Driver.Click(16, 10);
 		// Three swings of 8 fell the hen's 20 hp; its 20 xp passes level 2's 100.
 		Assert.True(game.Driver.WaitUntil(() => game.Driver.Screen().Split("Hit Hen for 8.").Length == 4), game.Driver.Screen());
+		// The hen strikes back, 3 a blow, all of which a warrior's defence of 4 takes.
+		Assert.Contains("Hen misses.", game.Driver.Screen());
 		Assert.True(game.Shows("Lv 2"), game.Driver.Screen());
 	}
 

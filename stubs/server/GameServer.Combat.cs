@@ -1,4 +1,4 @@
-// Stands in for the game server (a separate program, not in this repository): casting, kills and levels, dying, attack mode, the spell bar, spell sockets.
+// Stands in for the game server (a separate program, not in this repository): casting, kills and levels, monsters striking back, dying, attack mode, the spell bar, spell sockets.
 using MirNext.Protocol;
 
 namespace MirNext.StubServer;
@@ -48,6 +48,7 @@ public sealed partial class GameServer
 		if (mob != null)
 		{
 			mob.Hp = Math.Max(0, mob.Hp - power);
+			mob.Foe = me.Id;
 			result.Hits.Add(new HitEvent { TargetId = mob.Id, Amount = power, HpAfter = mob.Hp, Killed = mob.Hp == 0, X = mob.X, Y = mob.Y });
 		}
 		var ally = kernel == "heal" ? Playing().Select(s => s.Character!).FirstOrDefault(c => c.MapId == me.MapId && c.X == cast.TargetX && c.Y == cast.TargetY && c.Hp > 0) : null;
@@ -64,8 +65,7 @@ public sealed partial class GameServer
 		ToMap(me.MapId, result, MsgType.CastResult);
 		if (ally != null) ToMap(me.MapId, ally.State(), MsgType.Entity);
 		// The group's frames show the healed hp.
-		if (kernel == "heal" && ally?.Party is { } party)
-			foreach (var c in party.Members.Select(id => Characters[id])) Online(c)?.Send(PartyOf(c), MsgType.Party);
+		if (kernel == "heal" && ally?.Party != null) SendParty(ally);
 		if (kernel is "toggle" or "stance")
 		{
 			var progress = Progress(me);
@@ -82,6 +82,7 @@ public sealed partial class GameServer
 	private void Kill(Session session, Actor mob)
 	{
 		Actors.Remove(mob);
+		mob.Foe = 0;
 		Gain(session, mob.MaxHp);
 		Later(2000, () => ToMap(mob.MapId, new Despawn { Id = mob.Id }, MsgType.Despawn));
 		Later(30000, () =>
@@ -90,6 +91,32 @@ public sealed partial class GameServer
 			Actors.Add(mob);
 			ToMap(mob.MapId, mob.State(), MsgType.Entity);
 		});
+	}
+
+	/// <summary>A monster with a blow strikes at its pace: the player who hit it last, or (an aggressive one) any
+	/// player, beside it and off safe ground. The player's class defence (data/classes.json) takes from the blow;
+	/// a blow it takes whole is a miss. Hp 0 is death.</summary>
+	private void Strike()
+	{
+		long now = Environment.TickCount64;
+		foreach (var mob in Actors.Where(a => a.Kind == "mob" && a.Attack > 0 && a.NextBlow <= now).ToList())
+		{
+			var foe = Playing().Select(s => s.Character!).Where(c => c.MapId == mob.MapId && c.Hp > 0 && !Safe(c)
+					&& Math.Max(Math.Abs(c.X - mob.X), Math.Abs(c.Y - mob.Y)) == 1 && (mob.Aggressive || c.Id == mob.Foe))
+				.OrderBy(c => c.Id != mob.Foe).FirstOrDefault();
+			if (foe == null) continue;
+			mob.NextBlow = now + mob.Pace;
+			int amount = Math.Max(0, mob.Attack - (classes.GetValueOrDefault(foe.ClassId)?.Defence ?? 0));
+			foe.Hp = Math.Max(0, foe.Hp - amount);
+			var blow = new CastResult
+			{
+				CasterId = mob.Id, Kernel = "melee", OriginX = mob.X, OriginY = mob.Y, TargetX = foe.X, TargetY = foe.Y,
+				Direction = Facings[Math.Sign(foe.X - mob.X) + 1 + 3 * (Math.Sign(foe.Y - mob.Y) + 1)], CasterHp = mob.Hp,
+			};
+			blow.Hits.Add(new HitEvent { TargetId = foe.Id, Amount = amount, HpAfter = foe.Hp, Killed = foe.Hp == 0, X = foe.X, Y = foe.Y });
+			ToMap(mob.MapId, blow, MsgType.CastResult);
+			if (foe.Party != null) SendParty(foe);
+		}
 	}
 
 	private int ToNext(Character me) => me.Level < exp.Count ? (int)exp[me.Level] : 0;

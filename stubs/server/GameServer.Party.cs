@@ -71,6 +71,12 @@ public sealed partial class GameServer
 		return state;
 	}
 
+	/// <summary>The character's group, or the character alone, gets the party state again.</summary>
+	private void SendParty(Character c)
+	{
+		foreach (var m in c.Party?.Members.Select(id => Characters[id]) ?? [c]) Online(m)?.Send(PartyOf(m), MsgType.Party);
+	}
+
 	/// <summary>The session playing a character, if it is in the world.</summary>
 	private Session? Online(Character c) => Playing().FirstOrDefault(s => s.Character == c);
 }

@@ -63,7 +63,8 @@ public sealed partial class GameServer
 		var like = world.Actors.FirstOrDefault(a => a.Name == row.Name);
 		for (int i = 0; i < spawn.Count; i++)
 		{
-			var mob = new Actor { Id = ++lastId, Kind = "mob", Name = row.Name, Sprite = like?.Sprite ?? row.Id, MapId = me.MapId, X = x, Y = y, Hp = like?.MaxHp ?? 100 };
+			var mob = new Actor { Id = ++lastId, Kind = "mob", Name = row.Name, Sprite = like?.Sprite ?? row.Id, MapId = me.MapId, X = x, Y = y, Hp = like?.MaxHp ?? 100,
+				Attack = like?.Attack ?? 0, Pace = like?.Pace ?? 0, Aggressive = like?.Aggressive ?? false };
 			mob.MaxHp = mob.Hp;
 			Actors.Add(mob);
 			ToMap(me.MapId, mob.State(), MsgType.Entity);

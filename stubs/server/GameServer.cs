@@ -28,6 +28,8 @@ public sealed partial class GameServer
 	/// <summary>Characters and world actors share one id space; 0 is never used.</summary>
 	private ulong lastId;
 	private TcpListener? listener;
+	/// <summary>Lets the monsters strike (GameServer.Combat.cs) ten times a second.</summary>
+	private Timer? blows;
 
 	/// <summary>root is the repo root (res://) holding data/.</summary>
 	public GameServer(string root, string worldFile)
@@ -61,6 +63,7 @@ public sealed partial class GameServer
 	{
 		listener = new TcpListener(IPAddress.Loopback, port);
 		listener.Start();
+		blows = new Timer(_ => { lock (Gate) Strike(); }, null, 100, 100);
 		new Thread(Accept) { IsBackground = true }.Start();
 		return ((IPEndPoint)listener.LocalEndpoint).Port;
 	}
@@ -69,6 +72,7 @@ public sealed partial class GameServer
 	public void Stop()
 	{
 		listener?.Stop();
+		blows?.Dispose();
 		lock (Gate) foreach (var session in Sessions) session.Close();
 	}
 

@@ -64,6 +64,12 @@ public sealed class Actor
 	public Item? Loot;
 	public int Gold;
 	public bool Boss;
+	/// <summary>A monster's blow, the ms between its blows and whether it strikes whoever stands beside it;
+	/// who hit it last and when it may strike next (ms of Environment.TickCount64).</summary>
+	public int Attack, Pace;
+	public bool Aggressive;
+	public ulong Foe;
+	public long NextBlow;
 	/// <summary>An NPC's talk pages by answer id ("" is the first) and the goods it trades.</summary>
 	public Dictionary<string, TalkPage> Pages = new();
 	public List<Ware> Goods = new();
