@@ -9,7 +9,8 @@ public sealed partial class GameServer
 	private static readonly string[] Striking = { "melee", "melee_dash", "bolt", "shot" };
 
 	/// <summary>Spell 0 is the plain swing (class attack, reach 1, or 2 with Shift and skill 3 on). A "ready"
-	/// spell adds its power to the next swing. Toggles and stances flip and come back in Progress.</summary>
+	/// spell adds its power to the next swing. Toggles and stances flip and come back in Progress. A summon raises
+	/// world.json's pet beside the caster.</summary>
 	private void OnCast(Session session, Cast cast)
 	{
 		if (session.Character is not { } me) return;
@@ -20,7 +21,7 @@ public sealed partial class GameServer
 		string? reason = me.Hp <= 0 ? "You are dead."
 			: cast.SpellId != 0 && (row == null || skill == null) ? "Unknown spell."
 			: Striking.Contains(kernel) && Safe(me) ? "Walk out of town before offensive spells."
-			: kernel is not ("toggle" or "stance" or "buff_self") && Math.Max(Math.Abs(cast.TargetX - me.X), Math.Abs(cast.TargetY - me.Y)) > reach ? "Out of range."
+			: kernel is not ("toggle" or "stance" or "buff_self" or "summon") && Math.Max(Math.Abs(cast.TargetX - me.X), Math.Abs(cast.TargetY - me.Y)) > reach ? "Out of range."
 			: kernel == "ready" && me.Readied == cast.SpellId ? "already ready"
 			: me.Mp < (row?.Mana ?? 0) ? "Not enough mana."
 			: null;
@@ -66,6 +67,14 @@ public sealed partial class GameServer
 		if (ally != null) ToMap(me.MapId, ally.State(), MsgType.Entity);
 		// The group's frames show the healed hp.
 		if (kernel == "heal" && ally?.Party != null) SendParty(ally);
+		if (kernel == "summon")
+		{
+			var pet = new Actor { Id = ++lastId, Kind = "summon", Name = world.Pet.Name, Sprite = world.Pet.Sprite, MapId = me.MapId, Hp = world.Pet.Hp, MaxHp = world.Pet.Hp, Owner = me.Id };
+			(pet.X, pet.Y) = Beside(me);
+			Actors.Add(pet);
+			ToMap(me.MapId, pet.State(), MsgType.Entity);
+			SendParty(me);
+		}
 		if (kernel is "toggle" or "stance")
 		{
 			var progress = Progress(me);

@@ -37,6 +37,7 @@ public sealed partial class GameServer
 		me.X = move.X;
 		me.Y = move.Y;
 		ToMap(me.MapId, me.State(), MsgType.Entity);
+		Follow(me, Math.Sign(dx), Math.Sign(dy));
 	}
 
 	private static void Face(Character c, int x, int y)

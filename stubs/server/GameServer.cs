@@ -132,6 +132,7 @@ public sealed partial class GameServer
 			case MsgType.QuestAct: OnQuestAct(session, QuestAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Storage: OnStorage(session, StorageAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Party: OnParty(session, PartyAct.Parser.ParseFrom(payload)); break;
+			case MsgType.Pet: OnPet(session, PetAct.Parser.ParseFrom(payload)); break;
 			case MsgType.Guild: OnGuild(session, GuildAct.Parser.ParseFrom(payload)); break;
 			case MsgType.EnterCave: OnEnterCave(session); break;
 			case MsgType.LeaveCave: OnLeaveCave(session); break;

@@ -37,6 +37,8 @@ public sealed class Character
 	/// <summary>Who invited this character to a group or a guild, until answered.</summary>
 	public Character? PartyInviter, GuildInviter;
 	public bool PartyInvites = true, GuildInvites = true;
+	/// <summary>What the character's pets were told: all, assist, follow, guard or stay ("" is all).</summary>
+	public string PetMode = "";
 	/// <summary>The generated cave the character is in (0 is wall), and the mouth it came in by.</summary>
 	public byte[]? Cave;
 	public (string Map, int X, int Y) Mouth;
@@ -70,6 +72,8 @@ public sealed class Actor
 	public bool Aggressive;
 	public ulong Foe;
 	public long NextBlow;
+	/// <summary>A summon's owner, a character id.</summary>
+	public ulong Owner;
 	/// <summary>An NPC's talk pages by answer id ("" is the first) and the goods it trades.</summary>
 	public Dictionary<string, TalkPage> Pages = new();
 	public List<Ware> Goods = new();
@@ -105,7 +109,7 @@ public sealed class Guild
 	public Dictionary<long, string> Relations = new();
 }
 
-/// <summary>stubs/server/world.json: the one map, where players start, staff names, placed actors and home.</summary>
+/// <summary>stubs/server/world.json: the one map, where players start, staff names, placed actors, the summoned pet and home.</summary>
 public sealed class WorldFile
 {
 	public string Map = "";
@@ -116,6 +120,8 @@ public sealed class WorldFile
 	public int StartGold;
 	public List<string> Kit = new();
 	public List<Actor> Actors = new();
+	/// <summary>The body a summon spell raises: its name, sprite and hp.</summary>
+	public Actor Pet = new();
 	/// <summary>Where the teleport home leads, on the map, and its cooldown in seconds.</summary>
 	public HomePoint Home = new();
 	public List<QuestRow> Quests = new();
