@@ -5,7 +5,7 @@ using MirNext.Protocol;
 using Xunit;
 
 /// <summary>Jobs 21, 56-63 and 78: inviting, answering, leading and leaving a group, the party frame's player menu and a heal from it,
-/// blocking group and guild invites, a summoned pet, the pet tray and the pet's menu.</summary>
+/// blocking group and guild invites (group invites kept for the next start), a summoned pet, the pet tray and the pet's menu.</summary>
 public class PartyTests
 {
 	[Fact]
@@ -69,6 +69,11 @@ public class PartyTests
 		game.Driver.Press("Guild invites");
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c is { PartyInvites: false, GuildInvites: false })));
 		Assert.Contains("[ ] Guild invites\n[ ] Group invites", game.Screen());
+		// The next start shows the group setting the server keeps.
+		game.Restart("ann", "Ann");
+		game.Driver.Press("Options");
+		game.Driver.Press("Social");
+		Assert.Contains("[ ] Group invites", game.Screen());
 	}
 
 	[Fact]

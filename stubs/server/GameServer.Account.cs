@@ -63,6 +63,8 @@ public sealed partial class GameServer
 		session.Send(ok, MsgType.LoginOk);
 		SendSnapshot(session);
 		SendQuestLog(session);
+		// The group, pets and the invite setting as they were left.
+		session.Send(PartyOf(me), MsgType.Party);
 		ToMap(me.MapId, me.State(), MsgType.Entity, session);
 	}
 
