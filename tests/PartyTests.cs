@@ -71,11 +71,11 @@ public class PartyTests
 		game.Driver.Press("Guild invites");
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c is { PartyInvites: false, GuildInvites: false })));
 		Assert.Contains("[ ] Guild invites\n[ ] Group invites", game.Screen());
-		// The next start shows the group setting the server keeps.
+		// The next start shows the settings the server keeps.
 		game.Restart("ann", "Ann");
 		game.Driver.Press("Options");
 		game.Driver.Press("Social");
-		Assert.Contains("[ ] Group invites", game.Screen());
+		Assert.Contains("[ ] Guild invites\n[ ] Group invites", game.Screen());
 	}
 
 	[Fact]

@@ -63,8 +63,9 @@ public sealed partial class GameServer
 		session.Send(ok, MsgType.LoginOk);
 		SendSnapshot(session);
 		SendQuestLog(session);
-		// The group, pets and the invite setting as they were left.
+		// The group, pets, the guild and the invite settings as they were left.
 		session.Send(PartyOf(me), MsgType.Party);
+		session.Send(StateOf(me, ""), MsgType.Guild);
 		ToMap(me.MapId, me.State(), MsgType.Entity, session);
 	}
 
