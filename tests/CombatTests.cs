@@ -30,8 +30,6 @@ public class CombatTests
 	public void ClickingAHenWalksUpAndSwingsUntilItDiesAndTheXpLevelsUp()
 	{
 		using var game = new Game();
-		// The hen's 32 standing frames, so a click can hit it.
-		game.WriteArt("Monster/003.mir", 32);
 		game.Launch();
 		game.EnterWorld("ada", "Ada", "Warrior", () => { lock (game.Server.Gate) Hen(game, 16, 10); game.Me(c => c.Xp = 90); });
 		Assert.True(game.Shows("\nHen\n"));
@@ -54,7 +52,8 @@ public class CombatTests
 		// The camera settles on the last cell before the pointer aims.
 		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) <= 2));
 		game.Driver.Frames(60);
-		game.Driver.Click(2, 4);
+		// The pointer rests on the hen (a click would walk up and swing).
+		game.Driver.Hover(game.Nodes().OfType<MirNext.ActorView>().First(a => a.ShownName == "Hen"));
 		game.Driver.Hold("F1");
 		Assert.True(game.Shows("Hit Hen for 14."), game.Driver.Screen());
 		game.Driver.Release("F1");

@@ -37,7 +37,7 @@ public sealed class Game : IDisposable
 
 	public Game()
 	{
-		foreach (string dir in new[] { "data", "Shaders", "assets" }) Copy(Path.Combine(Repo, dir), Path.Combine(Root, dir));
+		foreach (string dir in new[] { "data", "Shaders", "assets", "art" }) Copy(Path.Combine(Repo, dir), Path.Combine(Root, dir));
 		File.Copy(Path.Combine(Repo, "project.godot"), Path.Combine(Root, "project.godot"));
 		UpdateSource.Start();
 		Address = "127.0.0.1:" + Server.Start(0);
@@ -152,26 +152,6 @@ public sealed class Game : IDisposable
 	{
 		while (true)
 			if (FrameCodec.ReadEnvelope(c.GetStream()) is var e && e.Type == t && p.ParseFrom(e.Payload) is var m && (ok == null || ok(m))) return m;
-	}
-
-	/// <summary>Writes an art library of opaque 32 by 48 frames standing over their cell (format: src/MirLib.cs),
-	/// so bodies drawn from it can be clicked: no art ships.</summary>
-	public void WriteArt(string library, int frames)
-	{
-		string file = Path.Combine(Root, "art", library);
-		Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-		using var w = new BinaryWriter(File.Create(file));
-		w.Write("MNA1".ToCharArray());
-		w.Write(0);
-		w.Write(frames);
-		var pixels = new byte[32 * 48 * 4];
-		System.Array.Fill(pixels, (byte)255);
-		for (int i = 0; i < frames; i++)
-		{
-			foreach (int v in new[] { 32, 48, -16, -40, 0, 0, 0, 0, -1 }) w.Write(v);
-			w.Write("");
-			w.Write(pixels);
-		}
 	}
 
 	/// <summary>Writes maps/<paramref name="id"/>.map in the classic format MirMap.cs reads: 16 by 16 cells, each back

@@ -40,8 +40,6 @@ public class HudTests
 	public void PlayerMenuInspectsBefriendsAndTheFriendsListWhispers()
 	{
 		using var game = new Game();
-		// The plain player body's 32 standing frames, so a click can hit it.
-		game.WriteArt("CArmour/00.mir", 32);
 		using var bo = game.Join("bob", "Bo", 10, 8);
 		game.Launch();
 		game.EnterWorld("dan", "Dan");

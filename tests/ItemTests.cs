@@ -127,8 +127,6 @@ public class ItemTests
 	public void CtrlOverAPileShowsEachCard()
 	{
 		using var game = new Game();
-		// The drops' pictures (Items.mir frame image+1), so the pointer can rest on them.
-		game.WriteArt("Items.mir", 32);
 		game.Launch();
 		game.EnterWorld("gus", "Gus");
 		game.Driver.Key("I");

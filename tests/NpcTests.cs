@@ -105,12 +105,10 @@ public class NpcTests
 		Assert.Equal(new[] { 20, 10 }, game.Me(c => c.Bank.Slots.ToArray()));
 	}
 
-	/// <summary>A new character in the world, with the standing art of the Merchant (npc/1) and the Guard (npc/2) to click.</summary>
+	/// <summary>A new character in the world, with the Merchant and the Guard in it.</summary>
 	static Game Start(string account, string name, System.Action<Character>? edit = null)
 	{
 		var game = new Game();
-		game.WriteArt("NPC/01.mir", 4);
-		game.WriteArt("NPC/02.mir", 4);
 		game.Launch();
 		game.EnterWorld(account, name, before: () => game.Me(c => { edit?.Invoke(c); return 0; }));
 		// The NPCs come in the snapshot, a little after the map shows.

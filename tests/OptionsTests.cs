@@ -25,10 +25,8 @@ public class OptionsTests
 	public void SofteningOffDrawsGroundTilesAndItemsCrispNowAndNextStart()
 	{
 		using var game = new Game();
-		// Map/00.mir frame 0 under every cell, and a dagger (Items.mir frame 1) lying at 9, 9: no map or art ships.
+		// Map/00.mir frame 0 under every cell, and a dagger (Items.mir frame 1) lying at 9, 9: no map ships.
 		game.WriteMap("greenfield");
-		game.WriteArt("Map/00.mir", 1);
-		game.WriteArt("Items.mir", 2);
 		lock (game.Server.Gate) game.Server.Actors.Add(new() { Id = 99, Kind = "item", Name = "Dagger", Sprite = "0", MapId = "greenfield", X = 9, Y = 9 });
 		game.Launch();
 		game.EnterWorld("al", "Alma", place: "Greenfield");
@@ -61,8 +59,6 @@ public class OptionsTests
 	public void RunToTargetsOffWalksUpToAClickedMonsterAndStaysOff()
 	{
 		using var game = new Game();
-		// The hen's frames, so a click can hit it.
-		game.WriteArt("Monster/003.mir", 100);
 		game.Launch();
 		game.EnterWorld("fay", "Fay");
 		game.Driver.Press("Options");

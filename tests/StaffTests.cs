@@ -4,11 +4,10 @@ using Xunit;
 /// <summary>Jobs 94-102: the Gamemaster window of a staff account ("admin" in world.json).</summary>
 public class StaffTests
 {
-	/// <summary>Enters as the staff account and opens the Gamemaster window; <paramref name="install"/> changes the install first.</summary>
-	static Game Staff(string character, System.Action<Game>? install = null)
+	/// <summary>Enters as the staff account and opens the Gamemaster window.</summary>
+	static Game Staff(string character)
 	{
 		var game = new Game();
-		install?.Invoke(game);
 		game.Launch();
 		game.EnterWorld("admin", character);
 		game.Driver.Press("Options");
@@ -68,12 +67,12 @@ public class StaffTests
 	[Fact]
 	public void TheLibraryBrowserListsAnArtFilesFramesAndDescribesOne()
 	{
-		using var game = Staff("Di", g => g.WriteArt("Items.mir", 8));
+		using var game = Staff("Di");
 		game.Driver.Press("Create");
 		game.Driver.Press("Library browser");
-		Assert.True(game.Shows("8 frames. Scroll, then click one."), game.Driver.Screen());
-		game.Driver.Press("7");
-		Assert.Contains("index 7   32×48  offset -16,-40", game.Driver.Screen());
+		Assert.True(game.Shows("[Root v] (CArmour / Map / Monster / NPC / Root)\n[Items.mir v] (Items.mir / SkillGems.mir)\n5898 frames."), game.Driver.Screen());
+		game.Driver.Press("31");
+		Assert.Contains("index 31   24×24  offset 0,0", game.Driver.Screen());
 	}
 
 	[Fact]
