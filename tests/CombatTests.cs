@@ -47,10 +47,9 @@ public class CombatTests
 		game.EnterWorld("fay", "Fay", before: () => { lock (game.Server.Gate) Hen(game, 2, 4); });
 		// Out of town first: offensive spells are refused there.
 		game.Driver.Hold("A");
-		Assert.True(game.Driver.WaitUntil(() => !game.Driver.Screen().Contains("safe")), game.Driver.Screen());
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) <= 2), game.Driver.Screen());
 		game.Driver.Release("A");
 		// The camera settles on the last cell before the pointer aims.
-		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) <= 2));
 		game.Driver.Frames(60);
 		// The pointer rests on the hen (a click would walk up and swing).
 		game.Driver.Hover(game.Nodes().OfType<MirNext.ActorView>().First(a => a.ShownName == "Hen"));

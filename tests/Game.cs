@@ -37,7 +37,7 @@ public sealed class Game : IDisposable
 
 	public Game()
 	{
-		foreach (string dir in new[] { "data", "Shaders", "assets", "art" }) Copy(Path.Combine(Repo, dir), Path.Combine(Root, dir));
+		foreach (string dir in new[] { "data", "Shaders", "assets", "art", "maps" }) Copy(Path.Combine(Repo, dir), Path.Combine(Root, dir));
 		File.Copy(Path.Combine(Repo, "project.godot"), Path.Combine(Root, "project.godot"));
 		UpdateSource.Start();
 		Address = "127.0.0.1:" + Server.Start(0);
@@ -108,7 +108,7 @@ public sealed class Game : IDisposable
 
 	/// <summary>Registers, creates one character and enters the world with it, where <paramref name="place"/> shows;
 	/// <paramref name="before"/> runs just before.</summary>
-	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null, string place = "Greenfield  safe")
+	public void EnterWorld(string account, string character, string cls = "Wizard", Action? before = null, string place = "\nGreenfield\n")
 	{
 		Account("Create account", account, "pw");
 		Assert.True(Shows("Choose a character"), Driver.Screen());
@@ -152,17 +152,6 @@ public sealed class Game : IDisposable
 	{
 		while (true)
 			if (FrameCodec.ReadEnvelope(c.GetStream()) is var e && e.Type == t && p.ParseFrom(e.Payload) is var m && (ok == null || ok(m))) return m;
-	}
-
-	/// <summary>Writes maps/<paramref name="id"/>.map in the classic format MirMap.cs reads: 16 by 16 cells, each back
-	/// tile frame 0 of library 0.</summary>
-	public void WriteMap(string id)
-	{
-		var map = new byte[8 + 16 * 16 * 26];
-		new byte[] { 1, 0, (byte)'C', (byte)'#', 16, 0, 16, 0 }.CopyTo(map, 0);
-		for (int p = 8; p < map.Length; p += 26) map[p + 2] = 1;
-		Directory.CreateDirectory(Path.Combine(Root, "maps"));
-		File.WriteAllBytes(Path.Combine(Root, "maps", id + ".map"), map);
 	}
 
 	public void Dispose()

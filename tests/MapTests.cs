@@ -1,5 +1,6 @@
 extern alias server;
 using System.Linq;
+using MirNext;
 using MirNext.Protocol;
 using Xunit;
 
@@ -24,14 +25,20 @@ public class MapTests
 	}
 
 	[Fact]
-	public void AnEntranceOnTheMapShowsTheMapBeyondItUntilClosed()
+	public void EntrancesOnTheMapShowThePlaceBeyondUntilClosed()
 	{
 		using var game = new Game();
-		game.WriteMap("greenfield-cave");
 		game.Launch();
 		game.EnterWorld("ned", "Ned");
 		game.Driver.Key("B");
 		Assert.DoesNotContain("Cave", game.Driver.Screen());
+		var chart = game.Nodes().OfType<MapMarks>().Single();
+		game.Driver.ClickMap(34, 25);
+		Assert.True(game.Shows("Cave"), game.Driver.Screen());
+		Assert.False(chart.ShowPlayer);
+		// The cave's entrance leads back to Greenfield, where the player is.
+		game.Driver.ClickMap(2, 2);
+		Assert.True(game.Driver.WaitUntil(() => chart.ShowPlayer && !game.Driver.Screen().Contains("Cave")), game.Driver.Screen());
 		game.Driver.ClickMap(34, 25);
 		Assert.True(game.Shows("Cave"), game.Driver.Screen());
 		game.Driver.Key("B");

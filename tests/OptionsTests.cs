@@ -25,11 +25,10 @@ public class OptionsTests
 	public void SofteningOffDrawsGroundTilesAndItemsCrispNowAndNextStart()
 	{
 		using var game = new Game();
-		// Map/00.mir frame 0 under every cell, and a dagger (Items.mir frame 1) lying at 9, 9: no map ships.
-		game.WriteMap("greenfield");
+		// Map/00.mir under every cell, and a dagger (Items.mir frame 1) lying at 9, 9.
 		lock (game.Server.Gate) game.Server.Actors.Add(new() { Id = 99, Kind = "item", Name = "Dagger", Sprite = "0", MapId = "greenfield", X = 9, Y = 9 });
 		game.Launch();
-		game.EnterWorld("al", "Alma", place: "Greenfield");
+		game.EnterWorld("al", "Alma");
 		Assert.True(game.Driver.WaitUntil(() => Drawn(game).Any(s => s.GetParent() is ActorView)));
 		Assert.All(Drawn(game), t => Assert.Equal(CanvasItem.TextureFilterEnum.Linear, t.TextureFilter));
 		game.Driver.Press("Options");

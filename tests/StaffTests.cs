@@ -44,8 +44,12 @@ public class StaffTests
 		d.Press("Teleport");
 		d.Type("Find a map", "cave");
 		d.Press("Teleport");
-		Assert.True(game.Shows("2, 2"), d.Screen());
+		Assert.True(game.Shows("Greenfield Cave\n2, 2"), d.Screen());
 		Assert.Equal("greenfield-cave", game.Me(c => c.MapId));
+		// The cave's rock north of its entrance (open ground on Greenfield) stops a step; east is open.
+		d.Key("W");
+		d.Key("D");
+		Assert.True(game.Shows("Greenfield Cave\n4, 2"), d.Screen());
 	}
 
 	[Fact]

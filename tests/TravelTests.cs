@@ -12,13 +12,12 @@ public class TravelTests
 		using var game = new Game();
 		game.Launch();
 		game.EnterWorld("cas", "Cas", before: () => game.Me(c => (c.X, c.Y) = (34, 25)),
-			place: "Greenfield  cave mouth  E");
+			place: "Greenfield\n34, 25");
 		game.Driver.Key("E");
 		Assert.True(game.Shows("Cave  exit  E"), game.Driver.Screen());
 		Assert.Contains("Generated cave. Stand on the exit and press E to leave.", game.Driver.Screen());
 		game.Driver.Key("E");
-		Assert.True(game.Shows("Greenfield  cave mouth  E"), game.Driver.Screen());
-		Assert.Contains("34, 25", game.Driver.Screen());
+		Assert.True(game.Shows("Greenfield\n34, 25"), game.Driver.Screen());
 	}
 
 	[Fact]

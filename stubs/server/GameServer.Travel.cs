@@ -7,6 +7,8 @@ namespace MirNext.StubServer;
 public sealed partial class GameServer
 {
 	private const int CaveW = 24, CaveH = 18;
+	/// <summary>Each map with a file under maps/ but the province's, by id.</summary>
+	private readonly Dictionary<string, bool[,]> charts = new();
 
 	/// <summary>On a cave mouth 'C' of the province grid (every map here): digs a cave by a random walk from its exit, where the player arrives.</summary>
 	private void OnEnterCave(Session session)
@@ -75,9 +77,22 @@ public sealed partial class GameServer
 		ToMap(me.MapId, me.State(), MsgType.Entity, session);
 	}
 
-	/// <summary>In a cave any nonzero tile is open; elsewhere the province grid decides.</summary>
-	private bool Walkable(Character me, int x, int y) => me.Cave == null ? Cell(x, y) != '#'
-		: x >= 0 && y >= 0 && x < CaveW && y < CaveH && me.Cave[y * CaveW + x] != 0;
+	/// <summary>In a cave any nonzero tile is open; on a map with its own file its open cells; elsewhere the province grid decides.</summary>
+	private bool Walkable(Character me, int x, int y) => me.Cave != null ? x >= 0 && y >= 0 && x < CaveW && y < CaveH && me.Cave[y * CaveW + x] != 0
+		: charts.TryGetValue(me.MapId, out var open) ? x >= 0 && y >= 0 && x < open.GetLength(0) && y < open.GetLength(1) && open[x, y]
+		: Cell(x, y) != '#';
+
+	/// <summary>The open cells of a maps/&lt;id&gt;.map in the classic format src/MirMap.cs reads: width and height (int16) at 4
+	/// and 6, then 26-byte cells column by column, closed by bit 0x20000000 of the back image (int32 at 2) or 0x8000 of
+	/// the front image (int16 at 12).</summary>
+	private static bool[,] OpenCells(byte[] f)
+	{
+		var open = new bool[BitConverter.ToInt16(f, 4), BitConverter.ToInt16(f, 6)];
+		for (int x = 0, p = 8; x < open.GetLength(0); x++)
+			for (int y = 0; y < open.GetLength(1); y++, p += 26)
+				open[x, y] = (BitConverter.ToInt32(f, p + 2) & 0x20000000) == 0 && (BitConverter.ToInt16(f, p + 12) & 0x8000) == 0;
+		return open;
+	}
 
 	/// <summary>Every character, online or not.</summary>
 	private void OnRank(Session session)

@@ -35,6 +35,8 @@ public sealed partial class GameServer
 		T Read<T>(string path) => JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json)!;
 		string data = Path.Combine(root, "data");
 		province = Read<ProvinceFile>(Path.Combine(data, "province.json"));
+		foreach (string file in Directory.GetFiles(Path.Combine(root, "maps"), "*.map"))
+			if (Path.GetFileNameWithoutExtension(file) is var id && id != province.Id) charts[id] = OpenCells(File.ReadAllBytes(file));
 		classes = Read<ClassFile>(Path.Combine(data, "classes.json")).Classes;
 		exp = Read<ProgressTable>(Path.Combine(data, "progress.json")).Exp;
 		foreach (string file in Directory.GetFiles(Path.Combine(data, "spells"), "*.json").Order(StringComparer.Ordinal))
