@@ -26,8 +26,6 @@ public class CombatTests
 	public void ClickingAHenWalksUpAndSwingsUntilItDiesAndTheXpLevelsUp()
 	{
 		using var game = new Game();
-		// The hen's 32 standing frames, so a click can hit it.
-		game.WriteArt("Monster/003.mir", 32);
 		game.Launch();
 		game.EnterWorld("ada", "Ada", "Warrior", () => { lock (game.Server.Gate) Hen(game, 16, 10); game.Me(c => c.Xp = 90); });
 		Assert.True(game.Shows("\nHen\n"));
@@ -47,12 +45,12 @@ public class CombatTests
 		game.EnterWorld("fay", "Fay", before: () => { lock (game.Server.Gate) Hen(game, 2, 4); });
 		// Out of town first: offensive spells are refused there.
 		game.Driver.Hold("A");
-		Assert.True(game.Driver.WaitUntil(() => !game.Driver.Screen().Contains("safe")), game.Driver.Screen());
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) <= 2), game.Driver.Screen());
 		game.Driver.Release("A");
 		// The camera settles on the last cell before the pointer aims.
-		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) <= 2));
 		game.Driver.Frames(60);
-		game.Driver.Click(2, 4);
+		// The pointer rests on the hen (a click would walk up and swing).
+		game.Driver.Hover(game.Nodes().OfType<MirNext.ActorView>().First(a => a.ShownName == "Hen"));
 		game.Driver.Hold("F1");
 		Assert.True(game.Shows("Hit Hen for 14."), game.Driver.Screen());
 		game.Driver.Release("F1");

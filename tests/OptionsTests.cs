@@ -25,13 +25,10 @@ public class OptionsTests
 	public void SofteningOffDrawsGroundTilesAndItemsCrispNowAndNextStart()
 	{
 		using var game = new Game();
-		// Map/00.mir frame 0 under every cell, and a dagger (Items.mir frame 1) lying at 9, 9: no map or art ships.
-		game.WriteMap("greenfield");
-		game.WriteArt("Map/00.mir", 1);
-		game.WriteArt("Items.mir", 2);
+		// Map/00.mir under every cell, and a dagger (Items.mir frame 1) lying at 9, 9.
 		lock (game.Server.Gate) game.Server.Actors.Add(new() { Id = 99, Kind = "item", Name = "Dagger", Sprite = "0", MapId = "greenfield", X = 9, Y = 9 });
 		game.Launch();
-		game.EnterWorld("al", "Alma", place: "Greenfield");
+		game.EnterWorld("al", "Alma");
 		Assert.True(game.Driver.WaitUntil(() => Drawn(game).Any(s => s.GetParent() is ActorView)));
 		Assert.All(Drawn(game), t => Assert.Equal(CanvasItem.TextureFilterEnum.Linear, t.TextureFilter));
 		game.Driver.Press("Options");
@@ -61,8 +58,6 @@ public class OptionsTests
 	public void RunToTargetsOffWalksUpToAClickedMonsterAndStaysOff()
 	{
 		using var game = new Game();
-		// The hen's frames, so a click can hit it.
-		game.WriteArt("Monster/003.mir", 100);
 		game.Launch();
 		game.EnterWorld("fay", "Fay");
 		game.Driver.Press("Options");
