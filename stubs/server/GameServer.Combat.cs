@@ -146,8 +146,8 @@ public sealed partial class GameServer
 	/// <summary>Runs <paramref name="act"/> under the gate after <paramref name="ms"/>.</summary>
 	private void Later(int ms, Action act) => Task.Delay(ms).ContinueWith(_ => { lock (Gate) act(); });
 
-	/// <summary>Province cells 'S' and 'P' are town; caves have none.</summary>
-	private bool Safe(Character c) => c.Cave == null && Cell(c.X, c.Y) is 'S' or 'P';
+	/// <summary>Province cells 'S' and 'P' are town; caves and maps with their own file have none.</summary>
+	private bool Safe(Character c) => c.Cave == null && !charts.ContainsKey(c.MapId) && Cell(c.X, c.Y) is 'S' or 'P';
 
 	/// <summary>The dead stand up whole at the start cell.</summary>
 	private void OnResurrect(Session session)
