@@ -20,7 +20,7 @@ public class PartyTests
 		Assert.Contains("* Ann  Lv 1\nBo  Lv 1\n[Lead]\n[Remove]", game.Screen());
 		// Bo's card in the party frame; a right click on it opens the player menu.
 		game.Driver.Key("P");
-		game.Driver.Press("Bo  Lv 1", right: true);
+		game.Driver.Command("press Bo  Lv 1 right");
 		Assert.Contains("- Add friend\n- Inspect\n- Invite to group", game.Screen());
 		// A click outside the menu only closes it.
 		game.Driver.Click(8, 8);

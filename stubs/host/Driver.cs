@@ -126,10 +126,11 @@ public sealed class Driver
 		if (w.Length == 0) return "";
 		string rest = line.Trim()[w[0].Length..].Trim();
 		int Held() => Array.IndexOf(w, "hold") is int h and > 0 ? int.Parse(w[h + 1]) : 1;
+		bool right = w.Length > 2 && w[^1] == "right";
 		switch (w[0])
 		{
 			case "screen": return Screen();
-			case "press": Press(rest); break;
+			case "press": Press(right ? rest[..^5].TrimEnd() : rest, right); break;
 			case "type": TypeWords(w[1..]); break;
 			case "enter": Enter(); break;
 			case "pick": Pick(rest); break;
