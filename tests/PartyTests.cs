@@ -5,7 +5,7 @@ using MirNext.Protocol;
 using Xunit;
 
 /// <summary>Jobs 21, 56-63 and 78: inviting, answering, leading and leaving a group, the party frame's player menu and a heal from it,
-/// blocking group and guild invites (group invites kept for the next start), a summoned pet, the pet tray and the pet's menu.</summary>
+/// blocking group and guild invites (kept for the next start), a summoned pet, the pet tray and the pet's menu.</summary>
 public class PartyTests
 {
 	[Fact]

@@ -44,15 +44,15 @@ public class StartTests
 		string folder = Directory.CreateTempSubdirectory("mirnext-patch-").FullName;
 		File.WriteAllText(Path.Combine(folder, "MirNext.dll"), "new");
 		File.WriteAllText(Path.Combine(folder, "files.txt"), $"MirNext.dll\t3\t{Convert.ToHexString(SHA256.HashData("new"u8))}\tprogram\n");
-		var port = new TcpListener(IPAddress.Loopback, 0);
-		port.Start();
-		int number = ((IPEndPoint)port.LocalEndpoint).Port;
-		port.Stop();
-		var source = UpdateSource.Serve(folder, number);
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		var source = UpdateSource.Serve(folder, port);
 		try
 		{
 			string project = Path.Combine(game.Root, "project.godot");
-			File.WriteAllText(project, File.ReadAllText(project).Replace("127.0.0.1:7401", "127.0.0.1:" + number));
+			File.WriteAllText(project, File.ReadAllText(project).Replace("127.0.0.1:7401", "127.0.0.1:" + port));
 			game.Launch().Frames(10);
 			Assert.Contains("The game program was updated. Close Mir Next and start it again.", game.Driver.Screen());
 		}
