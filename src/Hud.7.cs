@@ -421,6 +421,7 @@ public partial class Hud : CanvasLayer
                 mapMarks.HasPan = true;
                 FitChart(radarMap, radarW, radarH);
                 mapFrame?.SetTitle(string.IsNullOrEmpty(place) ? "Map" : place);
+                RefreshMarkList(); // the rows of this map's markers, as the pins above
             }
             // The player is stored as a fraction of the map, 0 to 1. For example, x 100 on a
             // 400-wide map is 0.25.

@@ -130,20 +130,27 @@ public class ItemTests
 	}
 
 	[Fact]
+	public void TheHostsCellCommandWearsWithTheRightButtonAndDrinksWithADoubleClick()
+	{
+		using var game = new Game();
+		game.Launch();
+		game.EnterWorld("hal", "Hal", "Warrior", () => game.Me(c => c.Hp = 10));
+		game.Driver.Command("key I");
+		game.Driver.Command("cell Inventory 0 right");
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Items.Single(i => i.Name == "Wooden Sword").Equipped) == "weapon"));
+		game.Driver.Command("cell Inventory 1 double");
+		Assert.True(game.Shows("60 / 100"), game.Driver.Screen());
+	}
+
+	[Fact]
 	public void CtrlOverAPileShowsEachCard()
 	{
 		using var game = new Game();
 		game.Launch();
-		game.EnterWorld("gus", "Gus");
-		game.Driver.Key("I");
-		foreach (int cell in new[] { 0, 1 })
-		{
-			game.Driver.Press(game.BagCell(cell));
-			game.Driver.Click(8, 8);
-		}
-		Assert.True(game.Shows("Health Potion (3)"));
-		game.Driver.Hold("Ctrl");
-		game.Driver.Hover(game.Nodes().OfType<ActorView>().First(a => a.Kind == "item").GetChildren().OfType<Sprite2D>().First());
+		game.EnterWorld("gus", "Gus", "Warrior");
+		// Typed as a host user types it: the sword and the potions dropped at the feet (8, 8), the pointer rested on them.
+		foreach (string line in new[] { "key I", "cell Inventory 0", "click 9 8", "cell Inventory 1", "click 9 8", "click 8 8 right", "hold Ctrl" })
+			game.Driver.Command(line);
 		Assert.True(game.Shows("1 of 2    left / right"), game.Driver.Screen());
 		game.Driver.Key("Right");
 		Assert.True(game.Shows("2 of 2    left / right"), game.Driver.Screen());

@@ -27,6 +27,11 @@ public class MapTests
 		Assert.Contains("[Mark]", game.Driver.Screen());
 		game.Restart("mia", "Mia");
 		Assert.DoesNotContain("8, 8", game.Driver.Screen());
+		// The map window opened first with the minimap hidden lists the saved marker as a row.
+		game.Driver.Key("B");
+		Assert.True(game.Shows("[Mark]"), game.Driver.Screen());
+		game.Driver.Press("Delete marker");
+		Assert.True(game.Driver.WaitUntil(() => !game.Screen().Contains("[Mark]")), game.Driver.Screen());
 		game.Driver.Press("Options");
 		Assert.Contains("[ ] Minimap", game.Driver.Screen());
 	}

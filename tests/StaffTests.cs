@@ -5,11 +5,11 @@ using Xunit;
 public class StaffTests
 {
 	/// <summary>Enters as the staff account and opens the Gamemaster window.</summary>
-	static Game Staff(string character)
+	static Game Staff(string character, string cls = "Wizard")
 	{
 		var game = new Game();
 		game.Launch();
-		game.EnterWorld("admin", character);
+		game.EnterWorld("admin", character, cls);
 		game.Driver.Press("Options");
 		game.Driver.Press("Session");
 		game.Driver.Press("Gamemaster");
@@ -30,6 +30,25 @@ public class StaffTests
 		game.Driver.Press("Invisible");
 		Assert.True(game.Shows("Staff only."), game.Driver.Screen());
 		Assert.Contains("[ ] Invisible", game.Driver.Screen());
+	}
+
+	[Fact]
+	public void SupermanOutlivesTheWolfsBlowsAndTheBossesTabShowsItDown()
+	{
+		using var game = Staff("Cid", "Warrior");
+		var d = game.Driver;
+		d.Press("Superman");
+		d.Press("Bosses");
+		d.Key("B");
+		d.Press("Teleport to");
+		d.ClickMap(35, 14);
+		d.Key("B");
+		// The wolf strikes 31 a blow through a warrior's defence; the 100 hp would be gone in four.
+		d.Click(36, 14);
+		Assert.True(game.Shows("Greenfield\nForest Wolf\ndown\n", 3000), d.Screen());
+		Assert.True(d.Screen().Split("Forest Wolf hits you for 31.").Length > 4, d.Screen());
+		Assert.DoesNotContain("You have died", d.Screen());
+		Assert.Matches("\ndown\n[23]\\ds\n", game.Screen());
 	}
 
 	[Fact]

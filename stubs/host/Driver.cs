@@ -138,6 +138,9 @@ public sealed class Driver
 			case "hold": Hold(w[1]); break;
 			case "release": Release(w[1]); break;
 			case "click": Click(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), w.Contains("double"), Held()); break;
+			case "cell":
+				var words = w[1..(Array.IndexOf(w, "hold") is int h and > 0 ? h : w.Length)].Where(s => s is not "right" and not "double").ToArray();
+				ClickCell(string.Join(' ', words[..^1]), int.Parse(words[^1]), w.Contains("right"), w.Contains("double"), Held()); break;
 			case "mapclick": ClickMap(int.Parse(w[1]), int.Parse(w[2]), w.Contains("right"), Held()); break;
 			case "drag": Drag(string.Join(' ', w[1..^2]), float.Parse(w[^2]), float.Parse(w[^1])); break;
 			case "mapdrag": ClickMap(int.Parse(w[1]), int.Parse(w[2]), drag: new(float.Parse(w[3]), float.Parse(w[4]))); break;
@@ -385,6 +388,9 @@ public sealed class Driver
 	{
 		var map = SceneTree.TreeOrder(Main).OfType<MapView>().First();
 		Vector2 corner = map.CellToWorld(x, y), at = default;
+		// On a map drawn from a map file that is the cell's corner (the point above and left of it is another cell):
+		// the pointer goes to its middle, where a body or a pile is drawn.
+		if (map.WorldToCell(corner - Vector2.One) != new Vector2I(x, y)) corner = (corner + map.CellToWorld(x + 1, y + 1)) / 2;
 		foreach (var nudge in new Vector2[] { new(0, 0), new(1, 1), new(4, 4), new(12, 8), new(24, 16) })
 		{
 			at = map.GetGlobalTransformWithCanvas() * (corner + nudge);
@@ -400,6 +406,17 @@ public sealed class Driver
 			Button(at, button, false);
 			Frames(1);
 		}
+	}
+
+	/// <summary>Clicks cell <paramref name="n"/> (from 0, row by row) of the grids of cells in the visible window titled
+	/// <paramref name="title"/>, in the order they show (a bag cell, a storage cell, which show no text), as <see cref="Click"/> does.</summary>
+	public void ClickCell(string title, int n, bool right = false, bool twice = false, int hold = 1)
+	{
+		var shown = Visible().Select(v => v.Node).ToList();
+		var window = shown.OfType<UiWindow>().LastOrDefault(u => SceneTree.TreeOrder(u).OfType<Label>().FirstOrDefault()?.Text == title)
+			?? throw new InvalidOperationException($"no visible window '{title}'");
+		var cells = shown.OfType<Button>().Where(b => b.GetParent() is GridContainer && SceneTree.TreeOrder(window).Contains(b)).ToList();
+		ClickOn(n < cells.Count ? cells[n] : throw new InvalidOperationException($"'{title}' shows {cells.Count} cells"), right, twice, hold: hold);
 	}
 
 	/// <summary>Clicks cell <paramref name="x"/>,<paramref name="y"/> on the chart of the open map window, once it has

@@ -92,6 +92,7 @@ public sealed partial class GameServer
 	{
 		Actors.Remove(mob);
 		mob.Foe = 0;
+		mob.Due = Environment.TickCount64 + 30000;
 		Gain(session, mob.MaxHp);
 		Later(2000, () => ToMap(mob.MapId, new Despawn { Id = mob.Id }, MsgType.Despawn));
 		Later(30000, () =>
@@ -103,20 +104,21 @@ public sealed partial class GameServer
 	}
 
 	/// <summary>A monster with a blow strikes at its pace: the player who hit it last, or (an aggressive one) any
-	/// player, beside it and off safe ground. The player's class defence (data/classes.json) takes from the blow;
-	/// a blow it takes whole is a miss. Hp 0 is death.</summary>
+	/// player, beside it and off safe ground; an aggressive one doesn't see a staff member's Hidden mode. The player's
+	/// class defence (data/classes.json) takes from the blow; a blow it takes whole is a miss. Hp 0 is death, which
+	/// Superman mode keeps off at 1.</summary>
 	private void Strike()
 	{
 		long now = Environment.TickCount64;
 		foreach (var mob in Actors.Where(a => a.Kind == "mob" && a.Attack > 0 && a.NextBlow <= now).ToList())
 		{
 			var foe = Playing().Select(s => s.Character!).Where(c => c.MapId == mob.MapId && c.Hp > 0 && !Safe(c)
-					&& Math.Max(Math.Abs(c.X - mob.X), Math.Abs(c.Y - mob.Y)) == 1 && (mob.Aggressive || c.Id == mob.Foe))
+					&& Math.Max(Math.Abs(c.X - mob.X), Math.Abs(c.Y - mob.Y)) == 1 && (mob.Aggressive && !c.Hidden || c.Id == mob.Foe))
 				.OrderBy(c => c.Id != mob.Foe).FirstOrDefault();
 			if (foe == null) continue;
 			mob.NextBlow = now + mob.Pace;
 			int amount = Math.Max(0, mob.Attack - (classes.GetValueOrDefault(foe.ClassId)?.Defence ?? 0));
-			foe.Hp = Math.Max(0, foe.Hp - amount);
+			foe.Hp = Math.Max(foe.Superman ? 1 : 0, foe.Hp - amount);
 			var blow = new CastResult
 			{
 				CasterId = mob.Id, Kernel = "melee", OriginX = mob.X, OriginY = mob.Y, TargetX = foe.X, TargetY = foe.Y,

@@ -37,13 +37,14 @@ public sealed partial class GameServer
 		Place(session, warp.MapId, gate?.Tx ?? world.StartX, gate?.Ty ?? world.StartY);
 	}
 
-	/// <summary>The actors world.json names bosses: up while alive.</summary>
+	/// <summary>The actors world.json names bosses: up while alive, else the seconds until they stand again.</summary>
 	private void OnBossBoard(Session session)
 	{
 		if (!Staff(session, "boss")) return;
 		var board = new BossBoard();
 		foreach (var a in world.Actors.Where(a => a.Boss))
-			board.Rows.Add(new BossRow { MapId = a.MapId, Name = a.Name, X = a.X, Y = a.Y, Up = a.Hp > 0 });
+			board.Rows.Add(new BossRow { MapId = a.MapId, Name = a.Name, X = a.X, Y = a.Y, Up = a.Hp > 0,
+				Seconds = a.Hp > 0 ? 0 : (int)Math.Max(0, (a.Due - Environment.TickCount64 + 999) / 1000) });
 		session.Send(board, MsgType.BossBoard);
 	}
 

@@ -72,6 +72,8 @@ public sealed class Actor
 	public bool Aggressive;
 	public ulong Foe;
 	public long NextBlow;
+	/// <summary>When a killed monster stands again (ms of Environment.TickCount64).</summary>
+	public long Due;
 	/// <summary>A summon's owner, a character id.</summary>
 	public ulong Owner;
 	/// <summary>An NPC's talk pages by answer id ("" is the first) and the goods it trades.</summary>
