@@ -415,7 +415,8 @@ public sealed class Driver
 		var shown = Visible().Select(v => v.Node).ToList();
 		var window = shown.OfType<UiWindow>().LastOrDefault(u => SceneTree.TreeOrder(u).OfType<Label>().FirstOrDefault()?.Text == title)
 			?? throw new InvalidOperationException($"no visible window '{title}'");
-		var cells = shown.OfType<Button>().Where(b => b.GetParent() is GridContainer && SceneTree.TreeOrder(window).Contains(b)).ToList();
+		var inside = SceneTree.TreeOrder(window).ToHashSet();
+		var cells = shown.OfType<Button>().Where(b => b.GetParent() is GridContainer && inside.Contains(b)).ToList();
 		ClickOn(n < cells.Count ? cells[n] : throw new InvalidOperationException($"'{title}' shows {cells.Count} cells"), right, twice, hold: hold);
 	}
 

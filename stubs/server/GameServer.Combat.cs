@@ -122,7 +122,7 @@ public sealed partial class GameServer
 			var blow = new CastResult
 			{
 				CasterId = mob.Id, Kernel = "melee", OriginX = mob.X, OriginY = mob.Y, TargetX = foe.X, TargetY = foe.Y,
-				Direction = Facings[Math.Sign(foe.X - mob.X) + 1 + 3 * (Math.Sign(foe.Y - mob.Y) + 1)], CasterHp = mob.Hp,
+				Direction = Facing(mob.X, mob.Y, foe.X, foe.Y), CasterHp = mob.Hp,
 			};
 			blow.Hits.Add(new HitEvent { TargetId = foe.Id, Amount = amount, HpAfter = foe.Hp, Killed = foe.Hp == 0, X = foe.X, Y = foe.Y });
 			ToMap(mob.MapId, blow, MsgType.CastResult);

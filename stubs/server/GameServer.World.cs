@@ -40,10 +40,12 @@ public sealed partial class GameServer
 		Follow(me, Math.Sign(dx), Math.Sign(dy));
 	}
 
+	/// <summary>The facing from x, y toward tx, ty; -1 on the same cell.</summary>
+	private static int Facing(int x, int y, int tx, int ty) => Facings[Math.Sign(tx - x) + 1 + 3 * (Math.Sign(ty - y) + 1)];
+
 	private static void Face(Character c, int x, int y)
 	{
-		int dx = Math.Sign(x - c.X), dy = Math.Sign(y - c.Y);
-		if (dx != 0 || dy != 0) c.Direction = Facings[dx + 1 + 3 * (dy + 1)];
+		if (Facing(c.X, c.Y, x, y) is int facing and >= 0) c.Direction = facing;
 	}
 
 	/// <summary>The province cell; outside it is '#'.</summary>
