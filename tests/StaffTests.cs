@@ -43,11 +43,11 @@ public class StaffTests
 		d.Press("Teleport to");
 		d.ClickMap(35, 14);
 		d.Key("B");
-		// The wolf strikes 31 a blow through a warrior's defence; the 100 hp would be gone in four.
+		// The wolf, aggressive, strikes 31 a blow through a warrior's defence; the 100 hp would be gone in four.
+		Assert.True(d.WaitUntil(() => d.Screen().Split("Forest Wolf hits you for 31.").Length > 5, 3000), d.Screen());
+		Assert.DoesNotContain("You have died", d.Screen());
 		d.Click(36, 14);
 		Assert.True(game.Shows("Greenfield\nForest Wolf\ndown\n", 3000), d.Screen());
-		Assert.True(d.Screen().Split("Forest Wolf hits you for 31.").Length > 4, d.Screen());
-		Assert.DoesNotContain("You have died", d.Screen());
 		Assert.Matches("\ndown\n[23]\\ds\n", game.Screen());
 	}
 
