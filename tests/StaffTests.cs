@@ -48,6 +48,7 @@ public class StaffTests
 		Assert.DoesNotContain("You have died", d.Screen());
 		d.Click(36, 14);
 		Assert.True(game.Shows("Greenfield\nForest Wolf\ndown\n", 3000), d.Screen());
+		Assert.DoesNotContain("You have died", d.Screen());
 		Assert.Matches("\ndown\n[23]\\ds\n", game.Screen());
 	}
 
