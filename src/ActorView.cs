@@ -764,8 +764,11 @@ public partial class ActorView : Node2D
             if (attackAfter >= 0)
             {
                 int then = attackAfter;
+                int after = pendingAction;
                 attackAfter = -1;
-                PlayAttack(then);
+                pendingAction = ActAttack;
+                if (after != ActAttack) PlayLibAttack(then, after);
+                else PlayAttack(then);
             }
             return;
         }
