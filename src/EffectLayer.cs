@@ -96,7 +96,7 @@ internal sealed partial class EffectLayer : Node2D
         if (crackling)
         {
             HideMotes();
-            foreach (var bolt in bolts) bolt.Visible = false;
+            for (int i = 0; i < bolts.Length; i++) Bolt(bolts[i], spot.Center, time, i);
             for (int i = 0; i < crackle.Length; i++)
             {
                 if (crackle[i] == null) continue;
@@ -274,7 +274,17 @@ internal sealed partial class EffectLayer : Node2D
         wash.GlobalRotation = body.GlobalRotation;
         // Keep the wash on the same texture pixel as the source, including
         // offsets and negative scales.
-        wash.GlobalPosition = body.ToGlobal(pixels.Position);
+        wash.GlobalPosition = body.ToGlobal(WashCorner(body, pixels));
+    }
+
+    private static Vector2 WashCorner(Sprite2D body, Rect2 pixels)
+    {
+        var drawn = body.GetRect();
+        var origin = body.RegionEnabled ? body.RegionRect.Position : Vector2.Zero;
+        var corner = pixels.Position - origin;
+        if (body.FlipH) corner.X = drawn.Size.X - (pixels.End.X - origin.X);
+        if (body.FlipV) corner.Y = drawn.Size.Y - (pixels.End.Y - origin.Y);
+        return drawn.Position + corner;
     }
 
     private readonly struct BodySpot { public Vector2 Center { get; init; } public Vector2 Size { get; init; } }
@@ -284,7 +294,7 @@ internal sealed partial class EffectLayer : Node2D
         if (body == null || body.Texture == null)
             return new BodySpot { Center = new Vector2(0, -24), Size = new Vector2(28, 48) };
         var pixels = BodyPixels(body);
-        var global = body.ToGlobal(pixels.Position + pixels.Size * 0.5f);
+        var global = body.ToGlobal(WashCorner(body, pixels) + pixels.Size * 0.5f);
         return new BodySpot
         {
             Center = rig.ToLocal(global),
