@@ -165,6 +165,7 @@ public partial class GameAudio : Node
         {
             string id  = System.Text.Encoding.ASCII.GetString(b, pos, 4);
             int    size = BitConverter.ToInt32(b, pos + 4);
+            if (size < 0) break;
             int    body = pos + 8;
             if (id == "fmt " && size >= 16 && body + 16 <= b.Length)
             {
