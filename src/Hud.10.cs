@@ -594,7 +594,7 @@ public partial class Hud : CanvasLayer
         EquipSlot("ring2", "Ring", new Vector2(224, RightRow(5)));
         EquipSlot("amulet", "Amulet", new Vector2(12, RightRow(6)));
         EquipSlot("boots", "Boots", new Vector2(65, RightRow(6)));
-        EquipSlot("belt", "Belt", new Vector2(BarWidth, RightRow(6)));
+        EquipSlot("belt", "Belt", new Vector2(118, RightRow(6)));
         EquipSlot("stone", "Stone", new Vector2(171, RightRow(6)));
         EquipSlot("poison", "Poison", new Vector2(224, RightRow(6)));
 
