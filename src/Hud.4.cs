@@ -30,6 +30,7 @@ public partial class Hud : CanvasLayer
             // The check box keeps its own copy of the id, so the selection set follows what is
             // ticked even after the rows are rebuilt; a repaint does not clear guildSelected.
             pick.Toggled += on => { var key = (ulong)id; if (on) guildSelected.Add(key); else guildSelected.Remove(key); };
+            pick.SetPressedNoSignal(guildSelected.Contains((ulong)id));
             row.AddChild(pick);
             row.AddChild(new ColorRect { Color = member.Online ? new Color(0.35f, 0.75f, 0.4f, 1f) : new Color(0.35f, 0.32f, 0.28f, 1f), CustomMinimumSize = new Vector2(8, 8) });
             var label = new Label { Text = member.Name + "  Lv " + member.Level + "  " + member.Rank + (member.Online ? "" : "  offline"), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -357,7 +358,8 @@ public partial class Hud : CanvasLayer
             slot.GuiInput += @event =>
             {
                 if (@event is not InputEventMouseButton mouse || !mouse.Pressed) return;
-                // Any mouse press reports the tab, cell and item; the last value is true for a
+                if (mouse.ButtonIndex != MouseButton.Left && mouse.ButtonIndex != MouseButton.Right) return;
+                // A left or right press reports the tab, cell and item; the last value is true for a
                 // right click.
                 GuildStorageClicked?.Invoke(guildTab, cell, id, mouse.ButtonIndex == MouseButton.Right);
             };

@@ -1,6 +1,7 @@
 extern alias server;
 using System.Linq;
 using System.Net.Sockets;
+using Godot;
 using MirNext.Protocol;
 using Xunit;
 
@@ -19,7 +20,10 @@ public class GuildTests
 		Found(game, "Oak");
 		game.Driver.Press("Roster");
 		Invite(game, bo, "Bo");
+		// Bo's tick stands when Cy's joining repaints the roster.
+		game.Driver.Press(game.Nodes().OfType<Label>().Last(l => l.Text == "Bo  Lv 1  Member").GetParent().GetChild<CheckBox>(0));
 		Invite(game, cy, "Cy");
+		Assert.Contains("[x]\nBo  Lv 1  Member", game.Screen());
 		game.Driver.Type("New title", "Officer");
 		game.Driver.Press("Add");
 		Assert.True(game.Shows("(Officer / Member)"), game.Driver.Screen());
