@@ -357,7 +357,7 @@ public partial class Hud : CanvasLayer
             BlipStamp(blips));
         // Radar visibility is part of the stamp, so showing the minimap again forces one full
         // refresh even if the player has not moved.
-        stamp = HashCode.Combine(stamp, spanY, place, radarVisible);
+        stamp = HashCode.Combine(stamp, spanY, place, radarVisible, MapOpen);
         // Matching stamps skip all work, both the minimap and the full map. A chart swap on the
         // open live map is the only thing that gets past an equal stamp.
         if (stamp == radarStamp && !mapChanged)

@@ -42,9 +42,19 @@ public class MapTests
 		using var game = new Game();
 		game.Launch();
 		game.EnterWorld("ned", "Ned");
+		// Opened, closed, a walk east with the map shut, opened again: the map shows the player where they stand.
 		game.Driver.Key("B");
-		Assert.DoesNotContain("Cave", game.Driver.Screen());
+		game.Driver.Key("B");
+		game.Driver.Hold("D");
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.X) > 8), game.Driver.Screen());
+		game.Driver.Release("D");
+		game.Driver.Frames(60);
+		var (x, y) = game.Me(c => (c.X, c.Y));
+		Assert.True(game.Shows($"{x}, {y}"), game.Driver.Screen());
+		game.Driver.Key("B");
 		var chart = game.Nodes().OfType<MapMarks>().Single();
+		Assert.Equal(new Godot.Vector2(x / 40f, y / 30f), chart.Player);
+		Assert.DoesNotContain("Cave", game.Driver.Screen());
 		game.Driver.ClickMap(34, 25);
 		Assert.True(game.Shows("Cave"), game.Driver.Screen());
 		Assert.False(chart.ShowPlayer);
