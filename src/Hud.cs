@@ -350,7 +350,7 @@ public partial class Hud : CanvasLayer
         PaintMoonTime();
         // Clearing the stored signature guarantees the next SetAuras call cannot match it,
         // whatever the server list holds.
-        if (changed) auraSignature = ""; // the next burst's list must rebuild for the moon row
+        if (changed) auraSignature = null; // the next burst's list must rebuild for the moon row
     }
 
     private void PaintMoonTime()
