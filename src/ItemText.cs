@@ -747,7 +747,8 @@ namespace MirNext
                 using JsonDocument doc = JsonDocument.Parse(stats);
                 // Only string values count. A number or object under the key gives "", just as an
                 // unreadable blob does.
-                if (doc.RootElement.TryGetProperty(key, out JsonElement field) && field.ValueKind == JsonValueKind.String)
+                if (doc.RootElement.ValueKind == JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty(key, out JsonElement field) && field.ValueKind == JsonValueKind.String)
                 {
                     return field.GetString() ?? "";
                 }
@@ -852,7 +853,8 @@ namespace MirNext
                 }
                 // An item level or quality that is not a 32-bit integer, such as a fraction or a
                 // string, is left at 0.
-                if (root.TryGetProperty("ilevel", out JsonElement n) && n.TryGetInt32(out int level))
+                if (root.TryGetProperty("ilevel", out JsonElement n) && n.ValueKind == JsonValueKind.Number
+                    && n.TryGetInt32(out int level))
                 {
                     blob.ItemLevel = level;
                 }
@@ -864,7 +866,8 @@ namespace MirNext
                 {
                     blob.Set = s.GetString() ?? "";
                 }
-                if (root.TryGetProperty("quality", out JsonElement q) && q.TryGetInt32(out int grade))
+                if (root.TryGetProperty("quality", out JsonElement q) && q.ValueKind == JsonValueKind.Number
+                    && q.TryGetInt32(out int grade))
                 {
                     blob.Quality = grade;
                 }
@@ -874,7 +877,7 @@ namespace MirNext
                     {
                         // Stat entries that are not integers are dropped one by one, and the rest
                         // still load.
-                        if (field.Value.TryGetInt32(out int value))
+                        if (field.Value.ValueKind == JsonValueKind.Number && field.Value.TryGetInt32(out int value))
                         {
                             blob.Stats[field.Name] = value;
                         }
@@ -888,7 +891,7 @@ namespace MirNext
                         var map = new Dictionary<string, int>();
                         foreach (JsonProperty field in body.Value.EnumerateObject())
                         {
-                            if (field.Value.TryGetInt32(out int value))
+                            if (field.Value.ValueKind == JsonValueKind.Number && field.Value.TryGetInt32(out int value))
                             {
                                 map[field.Name] = value;
                             }
