@@ -142,6 +142,7 @@ public partial class Main : Node2D
     private void TrackHover()
     {
         cursorTarget = null;
+        hoverId = 0;
         if (HoveringUi()) return;
         ActorView? actor = HoveredActor();
         if (actor == null || actor.Kind == "npc") return;

@@ -60,6 +60,12 @@ public class CombatTests
 		// Mana 50 - 5 - 12, and the slot counts down Ward's 10 s.
 		Assert.True(game.Shows("33 / 50"), game.Driver.Screen());
 		Assert.Contains("F2)]\n10.0", game.Screen());
+		// The pointer left the hen for the bar: F1 now aims at the cell under it, not at the hen.
+		game.Driver.Hold("F1");
+		Assert.True(game.Driver.WaitUntil(() => game.Me(c => c.Mp) < 33 || game.Screen().Contains("Out of range.")), game.Driver.Screen());
+		game.Driver.Release("F1");
+		game.Driver.Frames(30);
+		Assert.Equal(1, game.Lines("Hit Hen for 14."));
 	}
 
 	[Fact]
