@@ -84,10 +84,10 @@ public partial class MapChartView : Control
             var inset = 1.6f + i * 2.2f;
             var alpha = 0.24f * (1f - i / 5f);
             var shadow = Rounded(rim.Grow(-inset), Mathf.Max(3f, round - inset), 5);
-            DrawPolyline(shadow, new Color(0, 0, 0, alpha), 2.4f, true);
+            DrawPolyline(PlateArt.Closed([.. shadow]), new Color(0, 0, 0, alpha), 2.4f, true);
         }
         var wall = Rounded(rim.Grow(-1.2f), Mathf.Max(3f, round - 1.2f));
-        DrawPolyline(wall, new Color(0.86f, 0.68f, 0.32f, 0.9f), 1.6f, true);
+        DrawPolyline(PlateArt.Closed([.. wall]), new Color(0.86f, 0.68f, 0.32f, 0.9f), 1.6f, true);
     }
 
     /// <summary>
