@@ -900,7 +900,7 @@ public partial class MapView : Node2D
     {
         if (!InBounds(x, y))
             return outside;
-        if (mir == null)
+        if (mir == null || InCave)
         {
             if (!Walkable(x, y)) return new Color(0.16f, 0.14f, 0.11f, 1f);
             return Safe(x, y)

@@ -1,5 +1,8 @@
 extern alias server;
 using System.Linq;
+using System.Reflection;
+using Godot;
+using MirNext;
 using Xunit;
 using Character = server::MirNext.StubServer.Character;
 
@@ -16,6 +19,10 @@ public class TravelTests
 		game.Driver.Key("E");
 		Assert.True(game.Shows("Cave  exit  E"), game.Driver.Screen());
 		Assert.Contains("Generated cave. Stand on the exit and press E to leave.", game.Driver.Screen());
+		// The minimap paints the cave's own floor under the player, not the ground of the map it was entered from.
+		var radar = (TextureRect)typeof(Hud).GetField("radarImage", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(game.Nodes().OfType<Hud>().Single())!;
+		Assert.True(game.Driver.WaitUntil(() => radar.Texture.GetImage() is { } chart
+			&& chart.GetPixel(chart.GetWidth() / 2, chart.GetHeight() / 2) == new Color(122 / 255f, 107 / 255f, 71 / 255f)));
 		game.Driver.Key("E");
 		Assert.True(game.Shows("Greenfield\n34, 25"), game.Driver.Screen());
 	}
