@@ -413,6 +413,8 @@ public partial class UiWindow : PanelContainer
         // is a no-op. Because of this, a collapse request made before AllowCollapse is lost unless
         // it comes through wantCollapsed.
         if (!collapsible || Collapsed == on) return;
+        Collapsed = on;
+        UpdateMinimumSize();
         if (on)
         {
             // Remember a real size before shrinking it, so expanding restores the user's window size.
@@ -436,7 +438,6 @@ public partial class UiWindow : PanelContainer
             CustomMinimumSize = h;
             Size = h;
         }
-        Collapsed = on;
         if (collapseButton != null)
         {
             collapseButton.Icon = UiIcons.Mark(on ? "expand" : "collapse");
