@@ -8,7 +8,7 @@ public sealed partial class GameServer
 	public readonly List<Guild> Guilds = new();
 	private long lastGuild;
 
-	/// <summary>The ability bit an act needs (Hud.4.cs names them); the leader's title holds all ten.</summary>
+	/// <summary>The ability bit an act needs (Hud.cs names them); the leader's title holds all ten.</summary>
 	private static int Need(string op) => op switch
 	{
 		"invite" => 1, "kick" => 2, "move" or "withdraw" => 4, "withdraw_gold" => 8, "delete_notice" => 16, "set_tax" => 32,
