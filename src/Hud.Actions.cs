@@ -29,25 +29,25 @@ public partial class Hud
         // Window buttons are added before action buttons and carry a "window" meta. RefreshKeys
         // tells the two kinds apart by that meta and matches action buttons to slots by their
         // order, so this order must stay.
-        string[] wids = {"character","inventory","spells","group","guild","friends"};
-        foreach (string wId in wids)
+        string[] windowIds = {"character","inventory","spells","group","guild","friends"};
+        foreach (string windowId in windowIds)
         {
             // A per-iteration copy keeps the lambda bound to this window id.
-            string id=wId;
-            Godot.Button kb = new() { Alignment=Godot.HorizontalAlignment.Left };
-            kb.AddThemeFontSizeOverride("font_size",12);
-            kb.SetMeta("window",id);
-            kb.Pressed += () => { captureWindow=id; captureSlot=-1; capturing=true; kb.Text="Press a key..."; };
-            keyList.AddChild(kb);
+            string id=windowId;
+            Godot.Button keyButton = new() { Alignment=Godot.HorizontalAlignment.Left };
+            keyButton.AddThemeFontSizeOverride("font_size",12);
+            keyButton.SetMeta("window",id);
+            keyButton.Pressed += () => { captureWindow=id; captureSlot=-1; capturing=true; keyButton.Text="Press a key..."; };
+            keyList.AddChild(keyButton);
         }
         for (int i=0;i<actions.Length;i++)
         {
             // A per-iteration copy keeps each lambda bound to its own slot index.
             int slot=i;
-            Godot.Button kb = new() { Alignment=Godot.HorizontalAlignment.Left };
-            kb.AddThemeFontSizeOverride("font_size",12);
-            kb.Pressed += () => { captureSlot=slot; captureWindow=""; capturing=true; kb.Text="Press a key..."; };
-            keyList.AddChild(kb);
+            Godot.Button keyButton = new() { Alignment=Godot.HorizontalAlignment.Left };
+            keyButton.AddThemeFontSizeOverride("font_size",12);
+            keyButton.Pressed += () => { captureSlot=slot; captureWindow=""; capturing=true; keyButton.Text="Press a key..."; };
+            keyList.AddChild(keyButton);
         }
         RefreshKeys();
     }
@@ -164,8 +164,8 @@ public partial class Hud
         if (captureWindow.Length>0)
         {
             // The keys are copied because writing windowKeys while enumerating it would throw.
-            foreach (string wid in new List<string>(windowKeys.Keys))
-                if (wid!=captureWindow && windowKeys[wid]==key) windowKeys[wid]=Godot.Key.None;
+            foreach (string windowId in new List<string>(windowKeys.Keys))
+                if (windowId!=captureWindow && windowKeys[windowId]==key) windowKeys[windowId]=Godot.Key.None;
             // Window keys have no modifier, so only unmodified slot bindings of this key are
             // cleared. Ctrl+key and Shift+key on slots stay valid.
             for (int i=0;i<actions.Length;i++)
@@ -183,8 +183,8 @@ public partial class Hud
         // A modified slot key never collides with a window key, so window keys are cleared only
         // for an unmodified binding.
         if (mod==0)
-            foreach (string wid in new List<string>(windowKeys.Keys))
-                if (windowKeys[wid]==key) windowKeys[wid]=Godot.Key.None;
+            foreach (string windowId in new List<string>(windowKeys.Keys))
+                if (windowKeys[windowId]==key) windowKeys[windowId]=Godot.Key.None;
         if (captureSlot>=0)
         {
             actions[captureSlot].Key=key;
@@ -541,29 +541,29 @@ public partial class Hud
     private void RefreshKeys()
     {
         if (keyList==null) return;
-        int a=0;
+        int actionIndex=0;
         foreach (Godot.Node child in keyList.GetChildren())
         {
-            if (child is not Godot.Button kb) continue;
-            if (kb.HasMeta("window"))
+            if (child is not Godot.Button keyButton) continue;
+            if (keyButton.HasMeta("window"))
             {
-                string wid = kb.GetMeta("window").AsString();
-                if (capturing && captureWindow==wid) continue;
-                if (!windowKeys.TryGetValue(wid,out Godot.Key key)) continue;
-                string wname = wid switch { "character"=>"Character", "inventory"=>"Inventory", "group"=>"Group", "guild"=>"Guild", "friends"=>"Friends", _=>"Spells" };
-                kb.Text = $"{wname}    {KeyName(key)}";
+                string windowId = keyButton.GetMeta("window").AsString();
+                if (capturing && captureWindow==windowId) continue;
+                if (!windowKeys.TryGetValue(windowId,out Godot.Key key)) continue;
+                string windowTitle = windowId switch { "character"=>"Character", "inventory"=>"Inventory", "group"=>"Group", "guild"=>"Guild", "friends"=>"Friends", _=>"Spells" };
+                keyButton.Text = $"{windowTitle}    {KeyName(key)}";
                 continue;
             }
-            // a counts only action buttons, so the window buttons ahead of them do not shift the
+            // actionIndex counts only action buttons, so the window buttons ahead of them do not shift the
             // slot numbering.
-            if (a>=actions.Length) continue;
-            if (!capturing || captureSlot!=a)
+            if (actionIndex>=actions.Length) continue;
+            if (!capturing || captureSlot!=actionIndex)
             {
                 // Slot 10 shows as "Bar 2   1".
-                int bar = a/9 + 1;
-                kb.Text = $"Bar {bar}   {a%9+1}    {ModName(actions[a].Mod)}{KeyName(actions[a].Key)}";
+                int bar = actionIndex/9 + 1;
+                keyButton.Text = $"Bar {bar}   {actionIndex%9+1}    {ModName(actions[actionIndex].Mod)}{KeyName(actions[actionIndex].Key)}";
             }
-            a++;
+            actionIndex++;
         }
     }
 

@@ -8,9 +8,9 @@ namespace MirNext;
 public partial class Hud : CanvasLayer
 {
     // The Options window's handlers (BuildOptions).
-    private sealed partial class au
+    private sealed partial class OptionsHandlers
     {
-        internal Hud pz = null!;
+        internal Hud hud = null!;
         internal UiWindow? window;
         internal TabContainer? tabs;
         internal CheckButton? bar2, bar3;
@@ -21,10 +21,10 @@ public partial class Hud : CanvasLayer
             // True when at least one window is unlocked; one click then locks all of them,
             // otherwise it unlocks all.
             bool any = false;
-            foreach (var w in pz.windows.Values)
+            foreach (var w in hud.windows.Values)
                 if (!w.Locked)
                     any = true;
-            foreach (var w in pz.windows.Values)
+            foreach (var w in hud.windows.Values)
             {
                 w.SetLocked(any);
             }
@@ -39,41 +39,41 @@ public partial class Hud : CanvasLayer
             if (!on)
                 bar3!.ButtonPressed = false;
             // Setting bar3 above may fire OnBar3Toggled first; both paths reach the same count.
-            pz.SetBars(on ? (bar3!.ButtonPressed ? 3 : 2) : 1);
+            hud.SetBars(on ? (bar3!.ButtonPressed ? 3 : 2) : 1);
         }
         internal void OnBar3Toggled(bool on)
         {
             // Turning on bar 3 forces bar 2 on, keeping the count at 1, 2 or 3.
             if (on)
                 bar2!.ButtonPressed = true;
-            pz.SetBars(on ? 3 : (bar2!.ButtonPressed ? 2 : 1));
+            hud.SetBars(on ? 3 : (bar2!.ButtonPressed ? 2 : 1));
         }
 
         internal void OpenStaff()
         {
             // The staff view is filled before it is toggled so it opens showing the player's own
             // class and level.
-            pz.SelectStaff(pz.staffClassId, pz.playerLevel);
-            pz.Toggle("staff");
+            hud.SelectStaff(hud.staffClassId, hud.playerLevel);
+            hud.Toggle("staff");
         }
-        internal void OnSignOut() => pz.SignOutPressed?.Invoke();
-        internal void OnExit() => pz.ExitPressed?.Invoke();
-        internal void OnGuildInvitesToggled(bool on) => pz.GuildInvitesPressed?.Invoke(on);
-        internal void OnGroupInvitesToggled(bool on) => pz.GroupInvitesPressed?.Invoke(on);
+        internal void OnSignOut() => hud.SignOutPressed?.Invoke();
+        internal void OnExit() => hud.ExitPressed?.Invoke();
+        internal void OnGuildInvitesToggled(bool on) => hud.GuildInvitesPressed?.Invoke(on);
+        internal void OnGroupInvitesToggled(bool on) => hud.GroupInvitesPressed?.Invoke(on);
         internal void OnOnlyOwnToggled(bool on)
         {
             PartyViewOptions.SetOwn(on);
-            pz.RepaintParty();
+            hud.RepaintParty();
         }
         internal void OnOnlyPartyToggled(bool on)
         {
             PartyViewOptions.SetParty(on);
-            pz.RepaintParty();
+            hud.RepaintParty();
         }
         internal void OnBarePartyToggled(bool on)
         {
             PartyViewOptions.SetBare(on);
-            pz.ApplyPartyChrome();
+            hud.ApplyPartyChrome();
         }
 
         // Sizes the window to the current tab once that tab has laid out.
@@ -668,19 +668,19 @@ public static class AuraLook
             return "";
         // The first letter is raised; an underscore becomes a space and a capital inside the word
         // gets a space before it, so "soul_Shield" reads "Soul Shield".
-        var sb = new System.Collections.Generic.List<char> { char.ToUpper(name[0]) };
+        var chars = new System.Collections.Generic.List<char> { char.ToUpper(name[0]) };
         for (int i = 1; i < name.Length; i++)
         {
             char c = name[i];
             if (c == '_')
             {
-                sb.Add(' ');
+                chars.Add(' ');
                 continue;
             }
-            if (char.IsUpper(c) && sb.Count > 0 && sb[sb.Count - 1] != ' ')
-                sb.Add(' ');
-            sb.Add(c);
+            if (char.IsUpper(c) && chars.Count > 0 && chars[chars.Count - 1] != ' ')
+                chars.Add(' ');
+            chars.Add(c);
         }
-        return new string(sb.ToArray());
+        return new string(chars.ToArray());
     }
 }

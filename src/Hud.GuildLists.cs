@@ -185,8 +185,8 @@ public partial class Hud : CanvasLayer
         // An outgoing request and an alliance both end with break_ally; only the button text tells
         // them apart.
         string kind = relation.Kind == "war" ? "end_war" : "break_ally";
-        string label2 = relation.Kind == "war" ? "End war" : relation.Kind == "request" ? "Cancel" : "Break";
-        var end = new Button { Text = label2 };
+        string endCaption = relation.Kind == "war" ? "End war" : relation.Kind == "request" ? "Cancel" : "Break";
+        var end = new Button { Text = endCaption };
         end.AddThemeFontSizeOverride("font_size", 11);
         end.Pressed += () => GuildCommand?.Invoke(new GuildAct { Op = kind, GuildId = other });
         row.AddChild(end);
@@ -217,9 +217,9 @@ public partial class Hud : CanvasLayer
         create.AddThemeFontSizeOverride("font_size", ActionBottomPad);
         // Blank or space-only titles are ignored, and the field is cleared only after a title is
         // sent.
-        void make(string _ = "") { if (fresh.Text.Trim().Length == 0) return; GuildCommand?.Invoke(new GuildAct { Op = "new_rank", RankName = fresh.Text.Trim() }); fresh.Text = ""; }
-        fresh.TextSubmitted += make;
-        create.Pressed += () => make();
+        void SubmitNewTitle(string _ = "") { if (fresh.Text.Trim().Length == 0) return; GuildCommand?.Invoke(new GuildAct { Op = "new_rank", RankName = fresh.Text.Trim() }); fresh.Text = ""; }
+        fresh.TextSubmitted += SubmitNewTitle;
+        create.Pressed += () => SubmitNewTitle();
         add.AddChild(fresh);
         add.AddChild(create);
         guildRoster.AddChild(add);

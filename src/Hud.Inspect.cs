@@ -89,22 +89,22 @@ public partial class Hud : CanvasLayer
         // and under the slot buttons.
         inspectPage.AddChild(dollView);
         // The slot rows of the character page.
-        static float hy(int row) => RightRow(row);
+        static float RowY(int row) => RightRow(row);
         InspectSlot("weapon", "Weapon", new Vector2(84, 6));
         InspectSlot("armour", "Armour", new Vector2(132, 6));
-        InspectSlot("mount", "Mount", new Vector2(224, hy(0)));
-        InspectSlot("helmet", "Helmet", new Vector2(224, hy(1)));
-        InspectSlot("necklace", "Necklace", new Vector2(224, hy(2)));
-        InspectSlot("torch", "Torch", new Vector2(224, hy(3)));
-        InspectSlot("bracelet", "Bracelet", new Vector2(12, hy(4)));
-        InspectSlot("bracelet2", "Bracelet", new Vector2(224, hy(4)));
-        InspectSlot("ring", "Ring", new Vector2(12, hy(5)));
-        InspectSlot("ring2", "Ring", new Vector2(224, hy(5)));
-        InspectSlot("amulet", "Amulet", new Vector2(12, hy(6)));
-        InspectSlot("boots", "Boots", new Vector2(65, hy(6)));
-        InspectSlot("belt", "Belt", new Vector2(118, hy(6)));
-        InspectSlot("stone", "Stone", new Vector2(171, hy(6)));
-        InspectSlot("poison", "Poison", new Vector2(224, hy(6)));
+        InspectSlot("mount", "Mount", new Vector2(224, RowY(0)));
+        InspectSlot("helmet", "Helmet", new Vector2(224, RowY(1)));
+        InspectSlot("necklace", "Necklace", new Vector2(224, RowY(2)));
+        InspectSlot("torch", "Torch", new Vector2(224, RowY(3)));
+        InspectSlot("bracelet", "Bracelet", new Vector2(12, RowY(4)));
+        InspectSlot("bracelet2", "Bracelet", new Vector2(224, RowY(4)));
+        InspectSlot("ring", "Ring", new Vector2(12, RowY(5)));
+        InspectSlot("ring2", "Ring", new Vector2(224, RowY(5)));
+        InspectSlot("amulet", "Amulet", new Vector2(12, RowY(6)));
+        InspectSlot("boots", "Boots", new Vector2(65, RowY(6)));
+        InspectSlot("belt", "Belt", new Vector2(118, RowY(6)));
+        InspectSlot("stone", "Stone", new Vector2(171, RowY(6)));
+        InspectSlot("poison", "Poison", new Vector2(224, RowY(6)));
 
         // The stat sheet beside the doll.
         var sheet = new VBoxContainer

@@ -144,8 +144,8 @@ public partial class Hud : CanvasLayer
             SizeFlagsVertical = Godot.Control.SizeFlags.ExpandFill,
             HorizontalScrollMode = Godot.ScrollContainer.ScrollMode.Disabled
         };
-        var toolCol2 = new VBoxContainer { SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill };
-        toolCol2.AddThemeConstantOverride("separation", 2);
+        var markerColumn = new VBoxContainer { SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill };
+        markerColumn.AddThemeConstantOverride("separation", 2);
         var markHead = new HBoxContainer { SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill };
         markHead.AddChild(new Label { Text = "Markers", SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill });
         placeButton = MarkIcon("plus", "Place marker");
@@ -180,10 +180,10 @@ public partial class Hud : CanvasLayer
             filtersPopup.Popup();
         };
         mapFrame.AddChild(filtersPopup);
-        toolCol2.AddChild(markHead);
+        markerColumn.AddChild(markHead);
         markList = new VBoxContainer { SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill };
-        toolCol2.AddChild(markList);
-        toolScroll.AddChild(toolCol2);
+        markerColumn.AddChild(markList);
+        toolScroll.AddChild(markerColumn);
         toolCol.AddChild(toolScroll);
         mapBox.AddChild(toolCol);
 
@@ -593,9 +593,9 @@ public partial class Hud : CanvasLayer
         // PinsHere returns a new list, so adding foreign pins to it leaves the pin store
         // unchanged.
         List<MapPin> here = PinsHere();
-        string here2 = PinKey();
+        string pinKey = PinKey();
         foreach (MapPin pin in foreign)
-            if (pin.Map == here2) here.Add(pin);
+            if (pin.Map == pinKey) here.Add(pin);
         return here;
     }
 

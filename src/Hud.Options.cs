@@ -275,13 +275,13 @@ public partial class Hud : CanvasLayer
 
     private void BuildOptions()
     {
-        UiWindow coWindow = Window("options", "Options", new Vector2(520f, 80f), true);
-        coWindow.SetPlatePad(12);
-        coWindow.Visible = false;
-        TabContainer coTabs = PageTabs(coWindow, false);
-        coTabs.CustomMinimumSize = new Vector2(500f, 0f);
+        UiWindow optionsWindow = Window("options", "Options", new Vector2(520f, 80f), true);
+        optionsWindow.SetPlatePad(12);
+        optionsWindow.Visible = false;
+        TabContainer optionsTabs = PageTabs(optionsWindow, false);
+        optionsTabs.CustomMinimumSize = new Vector2(500f, 0f);
 
-        VBoxContainer displayPage = TabPage(coTabs, "Display", false, false);
+        VBoxContainer displayPage = TabPage(optionsTabs, "Display", false, false);
         displayPage.AddChild(CompactLabel("Resolution"));
         resolutionPlay = new OptionButton();
         FitPicker(resolutionPlay);
@@ -359,13 +359,13 @@ public partial class Hud : CanvasLayer
         runToTarget.Toggled += on => UiLook.SetApproachRun(on);
         displayPage.AddChild(runToTarget);
 
-        VBoxContainer namesPage = TabPage(coTabs, "Names", false, false);
+        VBoxContainer namesPage = TabPage(optionsTabs, "Names", false, false);
         AddNameChoice(namesPage, "Your name", "self");
         AddNameChoice(namesPage, "Players", "players");
         AddNameChoice(namesPage, "Monsters", "monsters");
         AddNameChoice(namesPage, "Items", "items");
 
-        VBoxContainer controlsPage = TabPage(coTabs, "Controls", false, false);
+        VBoxContainer controlsPage = TabPage(optionsTabs, "Controls", false, false);
         Button bindings = new() { Text = "Key bindings", Icon = UiIcons.Mark("key"), Alignment = HorizontalAlignment.Left };
         UiSkin.FitIcon(bindings, 18);
         Compact(bindings);
@@ -379,14 +379,14 @@ public partial class Hud : CanvasLayer
         bar3Toggle = new CheckButton { Text = "Spell bar 3", TooltipText = "Shift+F1–F9" };
         Compact(bar2Toggle);
         Compact(bar3Toggle);
-        var wiring = new au { pz = this, window = coWindow, tabs = coTabs, bar2 = bar2Toggle, bar3 = bar3Toggle, lockAll = lockAll };
+        var wiring = new OptionsHandlers { hud = this, window = optionsWindow, tabs = optionsTabs, bar2 = bar2Toggle, bar3 = bar3Toggle, lockAll = lockAll };
         lockAll.Pressed += wiring.ToggleLockAll;
         bar2Toggle.Toggled += wiring.OnBar2Toggled;
         bar3Toggle.Toggled += wiring.OnBar3Toggled;
         controlsPage.AddChild(bar2Toggle);
         controlsPage.AddChild(bar3Toggle);
 
-        VBoxContainer sessionPage = TabPage(coTabs, "Session", false, false);
+        VBoxContainer sessionPage = TabPage(optionsTabs, "Session", false, false);
         staffButton = new Button { Text = "Gamemaster", Icon = UiIcons.Mark("character"), Alignment = HorizontalAlignment.Left, Visible = false };
         UiSkin.FitIcon(staffButton, 18);
         Compact(staffButton);
@@ -408,7 +408,7 @@ public partial class Hud : CanvasLayer
         exit.Pressed += wiring.OnExit;
         sessionPage.AddChild(exit);
 
-        VBoxContainer socialPage = TabPage(coTabs, "Social", false, false);
+        VBoxContainer socialPage = TabPage(optionsTabs, "Social", false, false);
         PartyViewOptions.Load();
         // Invites start as accepted here and are not loaded from saved options. The game hears of
         // one only when the user toggles it.
@@ -438,9 +438,9 @@ public partial class Hud : CanvasLayer
         BuildKeyBindings();
         // Switching tabs or showing the window raises it above other windows, so the options stay
         // on top while in use, and fits it to the tab.
-        coTabs.TabChanged += tab => { RaiseWindow(coWindow); wiring.OnTabChanged(tab); };
-        coWindow.VisibilityChanged += () => { if (coWindow.Visible) { RaiseWindow(coWindow); wiring.OnWindowShown(); } };
-        HoldOnScreen(coWindow);
+        optionsTabs.TabChanged += tab => { RaiseWindow(optionsWindow); wiring.OnTabChanged(tab); };
+        optionsWindow.VisibilityChanged += () => { if (optionsWindow.Visible) { RaiseWindow(optionsWindow); wiring.OnWindowShown(); } };
+        HoldOnScreen(optionsWindow);
     }
 
     private void BuildQuests()

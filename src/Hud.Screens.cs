@@ -68,7 +68,7 @@ public partial class Hud : CanvasLayer
 		else if (onLib && libPreview != null)
 		{
 			// the magnifier belongs to the library window, so bring both forward
-			if (windows.TryGetValue("libs", out var lw)) play.MoveChild(lw, play.GetChildCount() - 1);
+			if (windows.TryGetValue("libs", out var libsWindow)) play.MoveChild(libsWindow, play.GetChildCount() - 1);
 			play.MoveChild(libPreview, play.GetChildCount() - 1);
 		}
 		KeepActionBarOnTop();
@@ -267,9 +267,9 @@ public partial class Hud : CanvasLayer
 		if (warpButton != null) warpButton.Visible = admin;
 		if (staffButton != null) staffButton.Visible = admin;
 		if (spellClassPick != null) spellClassPick.Visible = admin;
-		if (!admin && windows.TryGetValue("libs", out var lw)) lw.Visible = false;
-		if (!admin && windows.TryGetValue("items", out var iw)) iw.Visible = false;
-		if (!admin && windows.TryGetValue("staff", out var sw)) sw.Visible = false;
+		if (!admin && windows.TryGetValue("libs", out var libsWindow)) libsWindow.Visible = false;
+		if (!admin && windows.TryGetValue("items", out var itemsWindow)) itemsWindow.Visible = false;
+		if (!admin && windows.TryGetValue("staff", out var staffWindow)) staffWindow.Visible = false;
 	}
 
 	public void ShowPlay()

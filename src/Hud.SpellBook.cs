@@ -14,7 +14,7 @@ public partial class Hud : CanvasLayer
     {
         spellSkills.TryGetValue(spell.Id, out var skill);
         // Levels below one, and spells not yet learned, show as level one.
-        int lv = skill?.Level is >= 1 ? skill.Level : 1;
+        int skillLevel = skill?.Level is >= 1 ? skill.Level : 1;
         // Open sockets are held to 0..3 to match the three socket buttons built below.
         int opened = skill?.OpenedSockets ?? 0;
         if (opened < 0)
@@ -85,7 +85,7 @@ public partial class Hud : CanvasLayer
         var facts = new HBoxContainer();
         facts.AddThemeConstantOverride("separation", 14);
         column.AddChild(facts);
-        string level = $"LEVEL: {RankLabel(lv)}";
+        string level = $"LEVEL: {RankLabel(skillLevel)}";
         int need = skill?.ExpToNext ?? 0;
         if (need > 0)
         {
@@ -93,7 +93,7 @@ public partial class Hud : CanvasLayer
         }
 
         facts.AddChild(Fact(level));
-        string meter = SpellMeter(spell, lv);
+        string meter = SpellMeter(spell, skillLevel);
         if (meter != "")
         {
             if (spell.Kernel is "toggle" or "stance")
@@ -396,11 +396,11 @@ public partial class Hud : CanvasLayer
     private string SpellBlurb(SpellRow spell)
     {
         spellSkills.TryGetValue(spell.Id, out var skill);
-        int lv = skill?.Level is >= 1 ? skill.Level : 1;
+        int skillLevel = skill?.Level is >= 1 ? skill.Level : 1;
         var lines = new List<string>
         {
             spell.Name, SpellTipButton.PrettyElement(HitElement(spell)), spell.Description,
-            WarriorNow(spell, lv), OtherNow(spell, lv)
+            WarriorNow(spell, skillLevel), OtherNow(spell, skillLevel)
         };
         return string.Join("\n", lines.FindAll(line => !string.IsNullOrEmpty(line)));
     }

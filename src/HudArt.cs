@@ -122,9 +122,9 @@ public static class HudArt
         float radius = (ring.Outer - 0.012f) * cx;
         float inner = (ring.SolidInner + 0.012f) * cx;
 
-        for (int frow = 0; frow < h; frow++)
+        for (int row = 0; row < h; row++)
         {
-            float dy = frow + 0.5f - cy;
+            float dy = row + 0.5f - cy;
             for (int col = 0; col < w; col++)
             {
                 float dx = col + 0.5f - cx;
@@ -135,7 +135,7 @@ public static class HudArt
                     continue;
                 }
 
-                int i = (frow * w + col) * 4;
+                int i = (row * w + col) * 4;
 
                 // Fully opaque pixels are left exactly as they are.
                 if (raw[i + 3] == 0xFF)
