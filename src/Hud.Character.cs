@@ -141,21 +141,21 @@ public partial class Hud : CanvasLayer
         actionWell.Trays.Add(new Rect2(155f, topBar - 3, ActionSlotsWidth + 6, barH + 2));
 
         // The level medal and the experience groove along the top.
-        const float leverOuter = 14f;
+        const float grooveMidY = 14f;
         const float medalX = 144f;
         // The groove begins at the medal's right edge, 2 pixels inside it, so the 44-wide medal
         // overlaps its start: 144 + 44 - 2 = 186.
-        const float leverInner = medalX + 44f - 2f;
-        float leverTo = ActionOrb + ActionColumn - 8;
+        const float grooveLeft = medalX + 44f - 2f;
+        float grooveRight = ActionOrb + ActionColumn - 8;
         actionWell.Groove = new Rect2(
-            leverInner, leverOuter - 7f, leverTo - leverInner, 14f);
+            grooveLeft, grooveMidY - 7f, grooveRight - grooveLeft, 14f);
         actionWell.QueueRedraw();
 
         if (levelMedal != null)
         {
-            // The medal is 44 high and raised by 22 from leverOuter, so its centre lines up with
+            // The medal is 44 high and raised by 22 from grooveMidY, so its centre lines up with
             // the groove.
-            levelMedal.Position = new Vector2(medalX, leverOuter - 22f);
+            levelMedal.Position = new Vector2(medalX, grooveMidY - 22f);
             levelMedal.Size = new Vector2(44f, 44f);
             levelMedal.QueueRedraw();
         }
@@ -163,8 +163,8 @@ public partial class Hud : CanvasLayer
         {
             // The meter is inset 3 pixels on each side, hence the 6 taken off its width, and 10
             // high, centred like the groove.
-            expMeter.Position = new Vector2(leverInner + 3f, leverOuter - 5f);
-            expMeter.Size = new Vector2(leverTo - leverInner - 6f, 10f);
+            expMeter.Position = new Vector2(grooveLeft + 3f, grooveMidY - 5f);
+            expMeter.Size = new Vector2(grooveRight - grooveLeft - 6f, 10f);
             expMeter.QueueRedraw();
         }
 
@@ -512,7 +512,7 @@ public partial class Hud : CanvasLayer
     private void BuildCharacter()
     {
         Vector2 doll = new(264f, 340f);
-        dollView = doll;
+        dollSize = doll;
         Vector2 content = new(doll.X + 28, doll.Y + 140);
 
         UiWindow window = Window("character", "Character", content, collapsible: true);
@@ -554,11 +554,11 @@ public partial class Hud : CanvasLayer
 
         // The viewport is 360 larger in each direction than the doll, leaving 180 on every side
         // for effects drawn past its frame.
-        Vector2 doorway = doll + new Vector2(360, 360);
+        Vector2 stageSize = doll + new Vector2(360, 360);
         SubViewport stageView = new()
         {
             TransparentBg = true,
-            Size = new Vector2I((int)doorway.X, (int)doorway.Y),
+            Size = new Vector2I((int)stageSize.X, (int)stageSize.Y),
             HandleInputLocally = false,
             RenderTargetUpdateMode = SubViewport.UpdateMode.WhenParentVisible,
             UseHdr2D = true,
@@ -572,8 +572,8 @@ public partial class Hud : CanvasLayer
         SubViewportContainer framing = new()
         {
             Position = new Vector2(-180, -180),
-            CustomMinimumSize = doorway,
-            Size = doorway,
+            CustomMinimumSize = stageSize,
+            Size = stageSize,
             Stretch = false,
             MouseFilter = Control.MouseFilterEnum.Ignore,
             ClipContents = false,
@@ -584,19 +584,19 @@ public partial class Hud : CanvasLayer
         // The worn slots line the margins around the doll.
         swordButton = EquipSlot("weapon", "Weapon", new Vector2(84, 6));
         dressButton = EquipSlot("armour", "Armour", new Vector2(132, 6));
-        EquipSlot("mount", "Mount", new Vector2(224, RightRow(0)));
-        helmetButton = EquipSlot("helmet", "Helmet", new Vector2(224, RightRow(1)));
-        necklaceButton = EquipSlot("necklace", "Necklace", new Vector2(224, RightRow(2)));
-        EquipSlot("torch", "Torch", new Vector2(224, RightRow(3)));
-        braceletButton = EquipSlot("bracelet", "Bracelet", new Vector2(12, RightRow(4)));
-        EquipSlot("bracelet2", "Bracelet", new Vector2(224, RightRow(4)));
-        ringButton = EquipSlot("ring", "Ring", new Vector2(12, RightRow(5)));
-        EquipSlot("ring2", "Ring", new Vector2(224, RightRow(5)));
-        EquipSlot("amulet", "Amulet", new Vector2(12, RightRow(6)));
-        EquipSlot("boots", "Boots", new Vector2(65, RightRow(6)));
-        EquipSlot("belt", "Belt", new Vector2(118, RightRow(6)));
-        EquipSlot("stone", "Stone", new Vector2(171, RightRow(6)));
-        EquipSlot("poison", "Poison", new Vector2(224, RightRow(6)));
+        EquipSlot("mount", "Mount", new Vector2(224, SlotRow(0)));
+        helmetButton = EquipSlot("helmet", "Helmet", new Vector2(224, SlotRow(1)));
+        necklaceButton = EquipSlot("necklace", "Necklace", new Vector2(224, SlotRow(2)));
+        EquipSlot("torch", "Torch", new Vector2(224, SlotRow(3)));
+        braceletButton = EquipSlot("bracelet", "Bracelet", new Vector2(12, SlotRow(4)));
+        EquipSlot("bracelet2", "Bracelet", new Vector2(224, SlotRow(4)));
+        ringButton = EquipSlot("ring", "Ring", new Vector2(12, SlotRow(5)));
+        EquipSlot("ring2", "Ring", new Vector2(224, SlotRow(5)));
+        EquipSlot("amulet", "Amulet", new Vector2(12, SlotRow(6)));
+        EquipSlot("boots", "Boots", new Vector2(65, SlotRow(6)));
+        EquipSlot("belt", "Belt", new Vector2(118, SlotRow(6)));
+        EquipSlot("stone", "Stone", new Vector2(171, SlotRow(6)));
+        EquipSlot("poison", "Poison", new Vector2(224, SlotRow(6)));
 
         // A small button opens the attribute drawer.
         Button attributes = new()
@@ -709,7 +709,7 @@ public partial class Hud : CanvasLayer
     /// <summary>
     /// The y of slot row 0 to 6 down the sides of the doll.
     /// </summary>
-    private static float RightRow(int row) => SlotTop(row);
+    private static float SlotRow(int row) => SlotTop(row);
 
     private void ToggleStats() => statsOpen = !statsOpen;
 
@@ -730,7 +730,7 @@ public partial class Hud : CanvasLayer
         ScrollContainer scroll = new()
         {
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
-            CustomMinimumSize = new Vector2(260, dollView.Y),
+            CustomMinimumSize = new Vector2(260, dollSize.Y),
         };
         statsColumn = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         statsColumn.AddThemeConstantOverride("separation", 4);

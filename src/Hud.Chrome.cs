@@ -37,9 +37,9 @@ public partial class Hud : CanvasLayer
         // covers windows made after Load.
         UiLook.Changed += ApplySeeThrough;
 
-        int slots = ActionSlotsWidth;
-        int board = ActionBaseWidth;
-        var bar = Window("bar", "Action bar", new Vector2(board + PermBoard, 280), false);
+        int slotsWidth = ActionSlotsWidth;
+        int barWidth = ActionBaseWidth;
+        var bar = Window("bar", "Action bar", new Vector2(barWidth + PermBoard, 280), false);
         bar.HideFrame();
 
         var overlay = new VBoxContainer
@@ -57,26 +57,26 @@ public partial class Hud : CanvasLayer
         var run = new VBoxContainer
         {
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter,
-            CustomMinimumSize = new Vector2(board, 0),
+            CustomMinimumSize = new Vector2(barWidth, 0),
         };
         run.AddThemeConstantOverride("separation", 8);
         overlay.AddChild(run);
 
-        var middle = new CenterContainer { CustomMinimumSize = new Vector2(board, 0) };
+        var middle = new CenterContainer { CustomMinimumSize = new Vector2(barWidth, 0) };
         var middleStack = new global::Godot.VBoxContainer
         {
-            CustomMinimumSize = new global::Godot.Vector2(slots, 0f),
+            CustomMinimumSize = new global::Godot.Vector2(slotsWidth, 0f),
         };
         middleStack.AddThemeConstantOverride("separation", 4);
         middle.AddChild(middleStack);
         run.AddChild(middle);
         middleStack.AddChild(BuildAuraStrip());
-        BuildPetBar(middleStack, slots);
-        var sheet = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
-        sheet.AddThemeConstantOverride("separation", 4);
+        BuildPetBar(middleStack, slotsWidth);
+        var beltRow = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
+        beltRow.AddThemeConstantOverride("separation", 4);
 
-        middleStack.AddChild(ShelfTray(sheet));
-        for (int i = 0; i < belt.Length; i++) sheet.AddChild(BeltButton(i));
+        middleStack.AddChild(ShelfTray(beltRow));
+        for (int i = 0; i < belt.Length; i++) beltRow.AddChild(BeltButton(i));
 
         actionWell = new ActionWell { ClipContents = false, MouseFilter = Control.MouseFilterEnum.Stop };
         run.AddChild(actionWell);
@@ -172,7 +172,7 @@ public partial class Hud : CanvasLayer
             // Only bank 0 shows at start; the other two rows are built now and hidden.
             var row = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center, Visible = bank == 0 };
             row.AddThemeConstantOverride("separation", 4);
-            row.CustomMinimumSize = new Vector2(slots, 0);
+            row.CustomMinimumSize = new Vector2(slotsWidth, 0);
             skillBox.AddChild(row);
             // Slot index runs bank-major: bank 1, slot 4 is action 13, the same index the bindings
             // use (F5 with Mod 1).
@@ -423,9 +423,9 @@ public partial class Hud : CanvasLayer
             bool use = i < worn.Count;
             compareCards[i].Visible = use;
             if (!use) continue;
-            var there = ItemText.Describe(worn[i], shownData, LocalWearer());
-            there.Banner = "Compare to equipped";
-            compareCards[i].Present(there, UiSkin.Soften(ItemTexture(worn[i])));
+            var wornFact = ItemText.Describe(worn[i], shownData, LocalWearer());
+            wornFact.Banner = "Compare to equipped";
+            compareCards[i].Present(wornFact, UiSkin.Soften(ItemTexture(worn[i])));
         }
         compareRow.Visible = true;
     }

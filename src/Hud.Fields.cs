@@ -15,7 +15,7 @@ public partial class Hud : CanvasLayer
     readonly List<MapPin> foreign = new();
     /// <summary>Rows in the pin list, so clicking a pin can slide to its entry.</summary>
     readonly Dictionary<ulong, Button> markRows = new();
-    readonly MapFilter shown = new();
+    readonly MapFilter mapFilter = new();
     /// <summary>Next free pin number.</summary>
     ulong nextPinId = 1;
     /// <summary>Monster template armed to track on the map, "" when none.</summary>

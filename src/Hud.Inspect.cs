@@ -20,9 +20,9 @@ public partial class Hud : CanvasLayer
         // Built once; later calls find the window and do nothing.
         if (inspectWindow != null) return;
         var doll = new Vector2(264, 340);
-        // Screen size: the doll page plus the stat sheet beside it.
-        var screen = new Vector2(doll.X + 12 + 16 + 260 + 48, doll.Y + 156);
-        inspectWindow = Window("inspect", "Character", screen);
+        // Window size: the doll page plus the stat sheet beside it.
+        var windowSize = new Vector2(doll.X + 12 + 16 + 260 + 48, doll.Y + 156);
+        inspectWindow = Window("inspect", "Character", windowSize);
         inspectWindow.Visible = false;
         inspectWindow.AllowResize(Vector2.Zero);
 
@@ -59,13 +59,13 @@ public partial class Hud : CanvasLayer
         inspectPage.AddChild(frameHolder);
         // Its own viewport, oversized so the character is not cut off at the
         // page's border.
-        var dollSize = doll + new Vector2(360, 360);
+        var viewportSize = doll + new Vector2(360, 360);
         // The viewport is the page plus 360 each way, 624 by 700 for a 264 by 340 doll, so a
         // character drawn past the page edge still renders.
         var viewport = new SubViewport
         {
             TransparentBg = true,
-            Size = new Vector2I((int)dollSize.X, (int)dollSize.Y),
+            Size = new Vector2I((int)viewportSize.X, (int)viewportSize.Y),
             HandleInputLocally = false,
             RenderTargetUpdateMode = SubViewport.UpdateMode.Always,
             UseHdr2D = true,
@@ -76,20 +76,20 @@ public partial class Hud : CanvasLayer
         viewport.AddChild(inspectDoll);
         // Shifting the container by the same 180 lines the padded viewport back up with the page;
         // change one of these numbers and the doll slides off its slot frames.
-        var dollView = new SubViewportContainer
+        var dollFrame = new SubViewportContainer
         {
             Position = new Vector2(-180, -180),
-            CustomMinimumSize = dollSize,
-            Size = dollSize,
+            CustomMinimumSize = viewportSize,
+            Size = viewportSize,
             Stretch = false,
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
-        dollView.AddChild(viewport);
+        dollFrame.AddChild(viewport);
         // Added after the frame panel and before the slots, so the doll draws over the dark frame
         // and under the slot buttons.
-        inspectPage.AddChild(dollView);
+        inspectPage.AddChild(dollFrame);
         // The slot rows of the character page.
-        static float RowY(int row) => RightRow(row);
+        static float RowY(int row) => SlotRow(row);
         InspectSlot("weapon", "Weapon", new Vector2(84, 6));
         InspectSlot("armour", "Armour", new Vector2(132, 6));
         InspectSlot("mount", "Mount", new Vector2(224, RowY(0)));
@@ -125,21 +125,21 @@ public partial class Hud : CanvasLayer
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(260, doll.Y - 28),
         };
-        var statRows = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        statRows.AddThemeConstantOverride("separation", 4);
-        stats.AddChild(statRows);
+        var statColumn = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        statColumn.AddThemeConstantOverride("separation", 4);
+        stats.AddChild(statColumn);
         sheet.AddChild(stats);
-        AddStatSheet(statRows, inspectStatRows, inspectElementRows);
+        AddStatSheet(statColumn, inspectStatRows, inspectElementRows);
         body.AddChild(sheet);
         inspectWindow.Body.AddChild(body);
         var inspectSize = inspectWindow.Size;
         // A window that has not been laid out yet can report a tiny size; below 80 wide its
         // minimum size is trusted instead.
         if (inspectSize.X < 80) inspectSize = inspectWindow.CustomMinimumSize;
-        // The chosen size never drops below the screen size worked out above, 600 by 496 for the
+        // The chosen size never drops below the window size worked out above, 600 by 496 for the
         // default doll.
-        inspectWindow.SetChosenSize(new Vector2(Mathf.Max(inspectSize.X, screen.X),
-            Mathf.Max(inspectSize.Y, screen.Y)));
+        inspectWindow.SetChosenSize(new Vector2(Mathf.Max(inspectSize.X, windowSize.X),
+            Mathf.Max(inspectSize.Y, windowSize.Y)));
         HoldOnScreen(inspectWindow);
     }
 
@@ -376,14 +376,14 @@ public partial class Hud : CanvasLayer
         }
         else foreach (var row in state.Rows)
         {
-            var called = row.Name ?? "";
+            var friendName = row.Name ?? "";
             // Empty names still get a row but never count as befriended.
-            if (called.Length > 0) friendNames.Add(called);
+            if (friendName.Length > 0) friendNames.Add(friendName);
             var line = new HBoxContainer();
             line.AddThemeConstantOverride("separation", 6);
             var nameLabel = new Label
             {
-                Text = called,
+                Text = friendName,
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                 VerticalAlignment = VerticalAlignment.Center,
             };
@@ -402,10 +402,10 @@ public partial class Hud : CanvasLayer
             invite.AddThemeFontSizeOverride("font_size", 11);
             // Each row's buttons capture its own name, so pressing Invite or Whisper uses the row
             // it sits on.
-            invite.Pressed += () => GroupInvitePressed?.Invoke(called);
+            invite.Pressed += () => GroupInvitePressed?.Invoke(friendName);
             var whisper = new Button { Text = "Whisper" };
             whisper.AddThemeFontSizeOverride("font_size", 11);
-            whisper.Pressed += () => WhisperTo(called);
+            whisper.Pressed += () => WhisperTo(friendName);
             line.AddChild(nameLabel);
             line.AddChild(status);
             line.AddChild(invite);
@@ -588,14 +588,14 @@ public partial class Hud : CanvasLayer
         var line = new HBoxContainer();
         line.AddThemeConstantOverride("separation", 8);
         // Places 1, 2 and 3 get their own colours; every other place is dim.
-        var rank = place switch
+        var placeColor = place switch
         {
             1 => UiSkin.Gold,
             2 => new Color(0.78f, 0.78f, 0.82f),
             3 => new Color(0.72f, 0.52f, 0.32f),
             _ => UiSkin.Dim,
         };
-        line.AddChild(RankCaption(place.ToString(), 36, rank));
+        line.AddChild(RankCaption(place.ToString(), 36, placeColor));
         // The presence light beside the name, green while that name is signed in.
         var nameRow = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         nameRow.AddThemeConstantOverride("separation", 6);

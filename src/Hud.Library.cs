@@ -230,7 +230,7 @@ public partial class Hud : CanvasLayer
         // libShown lines up index-for-index with the items in libPick, and this check keeps the
         // two in step.
         if (libScroll is null || libPick is null || libPick.Selected < 0 || libPick.Selected >= libShown.Count) return;
-        browsing = MirLib.Open(libShown[libPick.Selected]);
+        browsedLib = MirLib.Open(libShown[libPick.Selected]);
         // A new library drops the old selection and the preview, because frame indexes refer to
         // the previous file.
         libSelected = -1;
@@ -242,20 +242,20 @@ public partial class Hud : CanvasLayer
     void LayoutLibrary()
     {
         if (libCanvas is null) return;
-        int count = browsing?.Count ?? 0;
+        int count = browsedLib?.Count ?? 0;
         // Eight cells per row, rounded up: 17 frames need 3 rows. The canvas height comes from
         // this so the scrollbar covers every frame.
         int rows = count == 0 ? 0 : (count + 8 - 1) / 8;
         libCanvas.CustomMinimumSize = new Vector2(656, rows * LibCellH);
         libCanvas.Size = libCanvas.CustomMinimumSize;
-        if (browsing is null) libStatus!.Text = "Library did not open.";
+        if (browsedLib is null) libStatus!.Text = "Library did not open.";
         else libStatus!.Text = $"{count} frames. Scroll, then click one.";
         ShowVisibleFrames();
     }
 
     void ShowVisibleFrames()
     {
-        if (libCanvas is null || browsing is null) return;
+        if (libCanvas is null || browsedLib is null) return;
         float viewHeight = libScroll!.Size.Y;
         // Before the first layout the scroll container can report almost no height, so a typical
         // height is assumed until it has one.
@@ -265,7 +265,7 @@ public partial class Hud : CanvasLayer
         int first = Math.Max(0, libScroll.ScrollVertical / LibCellH - 1);
         int visibleRows = (int)(viewHeight / LibCellH) + 3;
         int firstIndex = first * 8;
-        int lastIndex = Math.Min(browsing.Count, firstIndex + visibleRows * 8);
+        int lastIndex = Math.Min(browsedLib.Count, firstIndex + visibleRows * 8);
         int usedCells = Math.Max(0, lastIndex - firstIndex);
         // The pool only grows. Spare cells are hidden, not freed, and reused on the next scroll.
         while (libCells.Count < usedCells)
@@ -285,7 +285,7 @@ public partial class Hud : CanvasLayer
             var cell = libCells[k];
             if (k >= usedCells) { cell.Visible = false; continue; }
             int index = firstIndex + k;
-            MirFrame? frame = browsing.Frame(index);
+            MirFrame? frame = browsedLib.Frame(index);
             cell.Visible = true;
             // Each cell is placed by its absolute frame index, so it lands in the correct spot on
             // the full canvas whichever pool slot shows it.
@@ -302,7 +302,7 @@ public partial class Hud : CanvasLayer
     void DescribeFrame(int index)
     {
         libSelected = index;
-        MirFrame? frame = browsing?.Frame(index);
+        MirFrame? frame = browsedLib?.Frame(index);
         string s = frame is null ? "empty" : $"{frame.Width}×{frame.Height}  offset {frame.X},{frame.Y}";
         libStatus!.Text = $"index {index}   {s}";
         // A null frame clears the picture so the previous frame does not stay on show.
@@ -312,7 +312,7 @@ public partial class Hud : CanvasLayer
             string file = libPick is not null && libPick.Selected >= 0 && libPick.Selected < libShown.Count
                 ? libShown[libPick.Selected] : "";
             string art = frame is null ? "Empty frame" : $"{frame.Width} × {frame.Height}\nOffset {frame.X}, {frame.Y}\nOpaque {frame.OpaqueX}, {frame.OpaqueY}   {frame.OpaqueW} × {frame.OpaqueH}";
-            string saved = browsing?.DescribeIndex(index) ?? "";
+            string saved = browsedLib?.DescribeIndex(index) ?? "";
             libPreviewText.Text = string.IsNullOrEmpty(saved)
                 ? $"Index {index}\n{file}\n{art}"
                 : $"Index {index}\n{file}\n{art}\n{saved}";
@@ -612,12 +612,12 @@ public partial class Hud : CanvasLayer
     // A banner reports something outside your control -- a world event, a link. The
     // log below keeps it all; the banner is the part that takes the screen away, so
     // it goes once it has been read.
-    void ShowBanner(string text, string html)
+    void ShowBanner(string text, string colorHex)
     {
         if (bannerLabel == null || string.IsNullOrWhiteSpace(text)) return;
         bannerLabel.Text = text.Trim();
         // The banner takes the same colour as the channel's log line.
-        bannerLabel.AddThemeColorOverride("font_color", new Color(html));
+        bannerLabel.AddThemeColorOverride("font_color", new Color(colorHex));
         // The modulate is reset because the fade may have left it transparent.
         bannerLabel.Modulate = Colors.White;
         bannerLabel.Visible = true;

@@ -154,15 +154,15 @@ public partial class Hud : CanvasLayer
 
         var filterColumn = new VBoxContainer();
         filterColumn.AddThemeConstantOverride("separation", 0);
-        AddFilter(filterColumn, "Markers", on => shown.Marks = on);
-        AddFilter(filterColumn, "Monsters", on => shown.Monsters = on);
-        AddFilter(filterColumn, "Animals", on => shown.Animals = on);
-        AddFilter(filterColumn, "Players", on => shown.Players = on);
-        AddFilter(filterColumn, "Party", on => shown.Party = on);
-        AddFilter(filterColumn, "Sub-bosses", on => shown.SubBosses = on);
-        AddFilter(filterColumn, "Bosses", on => shown.Bosses = on);
-        AddFilter(filterColumn, "NPCs", on => shown.Npcs = on);
-        AddFilter(filterColumn, "Entrances", on => shown.Entrances = on);
+        AddFilter(filterColumn, "Markers", on => mapFilter.Marks = on);
+        AddFilter(filterColumn, "Monsters", on => mapFilter.Monsters = on);
+        AddFilter(filterColumn, "Animals", on => mapFilter.Animals = on);
+        AddFilter(filterColumn, "Players", on => mapFilter.Players = on);
+        AddFilter(filterColumn, "Party", on => mapFilter.Party = on);
+        AddFilter(filterColumn, "Sub-bosses", on => mapFilter.SubBosses = on);
+        AddFilter(filterColumn, "Bosses", on => mapFilter.Bosses = on);
+        AddFilter(filterColumn, "NPCs", on => mapFilter.Npcs = on);
+        AddFilter(filterColumn, "Entrances", on => mapFilter.Entrances = on);
 
         var filtersPopup = new Godot.PopupPanel();
         var popupPad = new Godot.MarginContainer();
@@ -259,7 +259,7 @@ public partial class Hud : CanvasLayer
         mapMarks = new MapMarks
         {
             MouseFilter = Godot.Control.MouseFilterEnum.Stop,
-            Shown = shown,
+            Shown = mapFilter,
             ClipContents = false,
             TextureFilter = Godot.CanvasItem.TextureFilterEnum.Nearest
         };

@@ -45,15 +45,15 @@ public partial class Hud : CanvasLayer
     {
         // Pressing again disarms. Arming clears the selection so the editor fills a new mark, not
         // the old one.
-        arm = arm == MapArm.Mark ? MapArm.None : MapArm.Mark;
-        if (arm == MapArm.Mark) selectedPin = 0;
+        armedTool = armedTool == MapArm.Mark ? MapArm.None : MapArm.Mark;
+        if (armedTool == MapArm.Mark) selectedPin = 0;
         RefreshArm();
         SyncEditor();
     }
 
     void ArmWarp()
     {
-        arm = arm == MapArm.Warp ? MapArm.None : MapArm.Warp;
+        armedTool = armedTool == MapArm.Warp ? MapArm.None : MapArm.Warp;
         RefreshArm();
     }
 
@@ -65,7 +65,7 @@ public partial class Hud : CanvasLayer
         armedSpawnCount = Mathf.Max(1, count);
         // The map opens before the tool is armed, so the click has somewhere to land.
         OpenMap();
-        arm = MapArm.Spawn;
+        armedTool = MapArm.Spawn;
         RefreshArm();
     }
 
@@ -73,7 +73,7 @@ public partial class Hud : CanvasLayer
     // later click on the map does not drop a pin.
     void CloseEditor()
     {
-        arm = MapArm.None;
+        armedTool = MapArm.None;
         selectedPin = 0;
         RefreshArm();
         SyncEditor();
@@ -84,19 +84,19 @@ public partial class Hud : CanvasLayer
     {
         if (placeButton != null)
         {
-            placeButton.Modulate = arm == MapArm.Mark ? new Color(1f, 0.85f, 0.4f) : Colors.White;
-            placeButton.TooltipText = arm == MapArm.Mark ? "Click the map" : "Place marker";
+            placeButton.Modulate = armedTool == MapArm.Mark ? new Color(1f, 0.85f, 0.4f) : Colors.White;
+            placeButton.TooltipText = armedTool == MapArm.Mark ? "Click the map" : "Place marker";
         }
         if (warpButton != null)
         {
-            warpButton.Modulate = arm == MapArm.Warp ? new Color(1f, 0.85f, 0.4f) : Colors.White;
-            warpButton.TooltipText = arm == MapArm.Warp ? "Click the map" : "Teleport to";
+            warpButton.Modulate = armedTool == MapArm.Warp ? new Color(1f, 0.85f, 0.4f) : Colors.White;
+            warpButton.TooltipText = armedTool == MapArm.Warp ? "Click the map" : "Teleport to";
         }
         // The map pans only when no tool is armed, so the two never disagree about
         // what a left-drag means.
-        if (mapMarks != null) mapMarks.PanMode = arm == MapArm.None;
+        if (mapMarks != null) mapMarks.PanMode = armedTool == MapArm.None;
         if (mapHint != null)
-            mapHint.Text = arm == MapArm.Spawn ? "Click the map to spawn" : "Scroll to zoom";
+            mapHint.Text = armedTool == MapArm.Spawn ? "Click the map to spawn" : "Scroll to zoom";
     }
 
     // The marker editor slides out of the side of the map window while a mark is
@@ -105,7 +105,7 @@ public partial class Hud : CanvasLayer
     {
         if (editor == null) return;
         const float width = 196f;
-        bool show = arm == MapArm.Mark || Selected() != null;
+        bool show = armedTool == MapArm.Mark || Selected() != null;
         float target = show ? width : 0f;
         float start = editor.CustomMinimumSize.X;
         // Nothing to do when the editor is already at its target width and visibility. Restarting
@@ -135,7 +135,7 @@ public partial class Hud : CanvasLayer
         {
             // State is checked again because placement or a selection may have started during the
             // 0.16 s shrink.
-            if (arm != MapArm.Mark && Selected() == null) editor.Visible = false;
+            if (armedTool != MapArm.Mark && Selected() == null) editor.Visible = false;
         }));
     }
 
@@ -271,21 +271,21 @@ public partial class Hud : CanvasLayer
                 ShowMarks();
             }
         }
-        else if (arm == MapArm.Warp)
+        else if (armedTool == MapArm.Warp)
         {
             // Warp and spawn are one-shot. The tool disarms before the request goes out.
-            arm = MapArm.None;
+            armedTool = MapArm.None;
             RefreshArm();
             WarpRequested?.Invoke(tileX, tileY);
         }
-        else if (arm == MapArm.Spawn)
+        else if (armedTool == MapArm.Spawn)
         {
-            arm = MapArm.None;
+            armedTool = MapArm.None;
             RefreshArm();
             if (!string.IsNullOrEmpty(armedSpawnId))
                 SpawnPressed?.Invoke(armedSpawnId, armedSpawnCount, false, tileX, tileY);
         }
-        else if (arm == MapArm.Mark)
+        else if (armedTool == MapArm.Mark)
         {
             // A fresh mark with whatever the editor holds right now. It is
             // selected straight away, so choosing privacy right after placing
@@ -303,13 +303,13 @@ public partial class Hud : CanvasLayer
             // Ids come from nextPinId, which LoadPins keeps above every saved id, so a new pin
             // never reuses one.
             selectedPin = pin.Id;
-            arm = MapArm.None;
+            armedTool = MapArm.None;
             if (pin.Shared) SendMark?.Invoke(PinMessage(pin, remove: false));
             RefreshArm();
             SavePins();
             ShowMarks();
         }
-        else if (arm == MapArm.None && mapMarks.HitEntrance(local, out string town))
+        else if (armedTool == MapArm.None && mapMarks.HitEntrance(local, out string town))
         {
             ShowPlace(town);
         }
@@ -431,7 +431,7 @@ public partial class Hud : CanvasLayer
     void SelectRow(ulong id, bool foreignPin, ulong owner)
     {
         if (foreignPin) return;
-        if (arm == MapArm.Mark) arm = MapArm.None;
+        if (armedTool == MapArm.Mark) armedTool = MapArm.None;
         RefreshArm();
         selectedPin = id;
         MapPin pin = Selected();

@@ -291,10 +291,10 @@ public partial class Hud : CanvasLayer
         // The option classes are loaded before the check buttons read their current values.
         // Otherwise the buttons could start from defaults.
         MapViewOptions.Load();
-        CheckButton fading = new() { Text = "Marker beams", ButtonPressed = MapViewOptions.Beams };
-        Compact(fading);
-        fading.Toggled += on => MapViewOptions.SetBeams(on);
-        displayPage.AddChild(fading);
+        CheckButton markerBeams = new() { Text = "Marker beams", ButtonPressed = MapViewOptions.Beams };
+        Compact(markerBeams);
+        markerBeams.Toggled += on => MapViewOptions.SetBeams(on);
+        displayPage.AddChild(markerBeams);
 
         minimapToggle = new CheckButton
         {

@@ -10,7 +10,7 @@ public partial class Hud : CanvasLayer
 	public override void _Ready()
 	{
 		Layer = ActionSeat;
-		var root = new Control { MouseFilter = Control.MouseFilterEnum.Ignore }; root.TextureFilter = CanvasItem.TextureFilterEnum.Nearest; root.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); var ui = UiSkin.RegularFont(); root.AddThemeFontOverride("font", ui); root.AddThemeFontOverride("normal_font", ui); root.AddThemeFontSizeOverride("font_size", 13); AddChild(root);
+		var root = new Control { MouseFilter = Control.MouseFilterEnum.Ignore }; root.TextureFilter = CanvasItem.TextureFilterEnum.Nearest; root.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); var font = UiSkin.RegularFont(); root.AddThemeFontOverride("font", font); root.AddThemeFontOverride("normal_font", font); root.AddThemeFontSizeOverride("font_size", 13); AddChild(root);
 		loginBackdrop = new ColorRect { Color = Colors.Black, MouseFilter = Control.MouseFilterEnum.Stop };
 		loginBackdrop.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); root.AddChild(loginBackdrop);
 		BuildLogin(root);
@@ -333,7 +333,7 @@ public partial class Hud : CanvasLayer
 		stateDoll?.SetFigure(female, assassin);
 		stateDoll?.ShowGear(dress, weaponId, weaponImage, armourImage);
 		// a default frame until the panel has given the doll its own size
-		stateDoll?.FitInto(dollView.X < 8 ? new Vector2(264, 340) : dollView);
+		stateDoll?.FitInto(dollSize.X < 8 ? new Vector2(264, 340) : dollSize);
 	}
 	public void SetFigure(bool female, bool assassin) { stateDoll?.SetFigure(female, assassin); }
 

@@ -370,10 +370,10 @@ public partial class Hud : CanvasLayer
             return 0;
         }
 
-        return ClassicLevel(row.Level);
+        return ClassicRank(row.Level);
     }
 
-    private static int ClassicLevel(int level)
+    private static int ClassicRank(int level)
     {
         // Maps skill levels 1..4 onto ranks 0..3; anything outside that range is clamped (level 7
         // gives rank 3).
@@ -426,10 +426,10 @@ public partial class Hud : CanvasLayer
             return "";
         }
 
-        int rung = ClassicLevel(level);
-        // rank counts levels from one, while rung counts them from zero; MagicShield at level 2
+        int rung = ClassicRank(level);
+        // shownLevel counts levels from one, while rung counts them from zero; MagicShield at level 2
         // gives +20 defence and -30% damage taken.
-        int rank = level >= 1 ? level : 1;
+        int shownLevel = level >= 1 ? level : 1;
         return spell.Name switch
         {
             "FatalSword" => $"Accuracy +{rung}. About one blow in ten hits harder.",
@@ -439,12 +439,12 @@ public partial class Hud : CanvasLayer
             "SwiftFeet" => "Movement speed +30%.",
             "MPEater" => "Some blows return mana.",
             "Hemorrhage" => "Some blows cut deeper and leave a bleed.",
-            "MagicShield" => $"Defence and magic defence +{10 + rank * 5}. Damage taken -{(rung + 2) * 10}%.",
+            "MagicShield" => $"Defence and magic defence +{10 + shownLevel * 5}. Damage taken -{(rung + 2) * 10}%.",
             "MagicBooster" => "Damage dealt +15%.",
-            "SoulShield" => $"Magic defence +{8 + rank * 4}.",
-            "BlessedArmour" => $"Defence +{8 + rank * 4}.",
+            "SoulShield" => $"Magic defence +{8 + shownLevel * 4}.",
+            "BlessedArmour" => $"Defence +{8 + shownLevel * 4}.",
             "UltimateEnhancer" => "Damage dealt +10%.",
-            "EnergyShield" => $"Defence and magic defence +{10 + rank * 5}. Damage taken -{(rung + 2) * 10}%.",
+            "EnergyShield" => $"Defence and magic defence +{10 + shownLevel * 5}. Damage taken -{(rung + 2) * 10}%.",
             _ => ""
         };
     }
@@ -456,7 +456,7 @@ public partial class Hud : CanvasLayer
             return "";
         }
 
-        int rung = ClassicLevel(level);
+        int rung = ClassicRank(level);
         return spell.Name switch
         {
             "Fencing" => $"Accuracy +{rung * 3}",

@@ -115,11 +115,11 @@ public partial class Hud : CanvasLayer
     // Shows the quest window, expanded and on top.
     private void OpenQuestLog()
         {
-            UiWindow log;
-            if (!windows.TryGetValue("quests", out log)) return;
-            log.Visible = true;
-            log.SetCollapsed(false);
-            RaiseWindow(log);
+            UiWindow questWindow;
+            if (!windows.TryGetValue("quests", out questWindow)) return;
+            questWindow.Visible = true;
+            questWindow.SetCollapsed(false);
+            RaiseWindow(questWindow);
         }
 
     // Top right, just under the topbar.

@@ -26,9 +26,9 @@ public partial class Hud : CanvasLayer
         // onto the HUD afterwards, and a theme set while it had no screen above
         // it can sit unwoven in the subtree while property overrides ride along
         // and color every label the instant the window is shown.
-        var skin = UiSkin.RegularFont();
-        window.AddThemeFontOverride("font", skin);
-        window.AddThemeFontOverride("normal_font", skin);
+        var font = UiSkin.RegularFont();
+        window.AddThemeFontOverride("font", font);
+        window.AddThemeFontOverride("normal_font", font);
         window.ZIndex = 40;
         window.Reparent(this);
 
@@ -412,11 +412,11 @@ public partial class Hud : CanvasLayer
         if (inventoryGoldPrompt != null && inventoryGoldPrompt.Visible && inventoryGoldAmount != null)
             edit = inventoryGoldAmount;
         if (edit == null) return;
-        var digits = edit.Text ?? "";
+        var text = edit.Text ?? "";
         var amount = 0;
         // Only digits count and everything else is skipped. "1,250" reads as 1250, and "abc" reads
         // as 0.
-        foreach (var ch in digits)
+        foreach (var ch in text)
             if (ch is >= '0' and <= '9') amount = amount * 10 + (ch - '0');
         // The ask is taken and cleared, and both prompts are hidden, before the amount is checked.
         // An empty or zero entry still closes the prompt and drops the question.

@@ -197,12 +197,12 @@ namespace MirNext
         static string PaintResists(UnitCard card, AuraLook.Sheet sheet)
         {
             var lines = new List<(string Text, Color Color)>();
-            Note(lines, "Fire", sheet.Fire, new Color(1f, 0.55f, 0.28f));
-            Note(lines, "Ice", sheet.Ice, new Color(0.55f, 0.82f, 1f));
-            Note(lines, "Lightning", sheet.Lightning, new Color(0.95f, 0.9f, 0.4f));
-            Note(lines, "Wind", sheet.Wind, new Color(0.6f, 0.9f, 0.62f));
-            Note(lines, "Holy", sheet.Holy, new Color(1f, 0.9f, 0.55f));
-            Note(lines, "Poison", sheet.Poison, new Color(0.55f, 0.9f, 0.4f));
+            AddResistLine(lines, "Fire", sheet.Fire, new Color(1f, 0.55f, 0.28f));
+            AddResistLine(lines, "Ice", sheet.Ice, new Color(0.55f, 0.82f, 1f));
+            AddResistLine(lines, "Lightning", sheet.Lightning, new Color(0.95f, 0.9f, 0.4f));
+            AddResistLine(lines, "Wind", sheet.Wind, new Color(0.6f, 0.9f, 0.62f));
+            AddResistLine(lines, "Holy", sheet.Holy, new Color(1f, 0.9f, 0.55f));
+            AddResistLine(lines, "Poison", sheet.Poison, new Color(0.55f, 0.9f, 0.4f));
             // Each element always uses the same color, so the line texts alone identify the band's
             // content.
             string sig = string.Join("|", lines.ConvertAll(line => line.Text));
@@ -247,7 +247,7 @@ namespace MirNext
             }
         }
 
-        static void Note(List<(string, Color)> lines, string element, int value, Color color)
+        static void AddResistLine(List<(string, Color)> lines, string element, int value, Color color)
         {
             // A zero resistance adds no line, so a sheet with all zeros yields an empty band and
             // an empty signature.

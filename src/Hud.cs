@@ -131,7 +131,7 @@ public partial class Hud : CanvasLayer
     private Label avgLevelLabel;
     private bool statsOpen;
     private float statsFloor;
-    private Vector2 dollView;
+    private Vector2 dollSize;
     private int sheetHp;
     private int sheetMp;
     private CheckButton bar2Toggle;
@@ -192,7 +192,7 @@ public partial class Hud : CanvasLayer
     private int draftIcon;
     private int draftColor;
     private ulong selectedPin;
-    private MapArm arm;
+    private MapArm armedTool;
     public Action<MapMark> SendMark;
     private GameData shownData;
     private string[] bagStamp;
@@ -248,7 +248,7 @@ public partial class Hud : CanvasLayer
     private ScrollContainer libScroll;
     private Control libCanvas;
     private Label libStatus;
-    private MirLib browsing;
+    private MirLib browsedLib;
     private PanelContainer libPreview;
     private TextureRect libPreviewPic;
     private Label libPreviewText;
