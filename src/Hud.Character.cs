@@ -656,9 +656,7 @@ public partial class Hud : CanvasLayer
             CustomMinimumSize = new Vector2(44, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        // The caption size reuses ActionBottomPad, so changing that padding also changes this font
-        // size.
-        caption.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        caption.AddThemeFontSizeOverride("font_size", 12);
         caption.AddThemeColorOverride("font_color", UiSkin.Dim);
         row.AddChild(caption);
         ExpMeter meter = new()

@@ -39,7 +39,7 @@ public partial class Hud : CanvasLayer
 
         int slotsWidth = ActionSlotsWidth;
         int barWidth = ActionBaseWidth;
-        var bar = Window("bar", "Action bar", new Vector2(barWidth + PermBoard, 280), false);
+        var bar = Window("bar", "Action bar", new Vector2(barWidth + 16, 280), false);
         bar.HideFrame();
 
         var overlay = new VBoxContainer
@@ -460,9 +460,9 @@ public partial class Hud : CanvasLayer
         // 100 px wide).
         Vector2 view = play.Size;
         if (view.X < 100) view = GetViewport().GetVisibleRect().Size;
-        // The bar is centred across its full width (base plus PermBoard), with its top 280 px
+        // The bar is centred across its full width (base plus 16), with its top 280 px
         // above the bottom, the same height given to the bar window.
-        windows["bar"].Place(new Vector2((view.X - (ActionBaseWidth + PermBoard)) * 0.5f, view.Y - 280));
+        windows["bar"].Place(new Vector2((view.X - (ActionBaseWidth + 16)) * 0.5f, view.Y - 280));
         if (windows.TryGetValue("menu", out var menu))
         {
             menu.FitEvenIfHidden();
@@ -511,10 +511,10 @@ public partial class Hud : CanvasLayer
 
     private int ActionSlotsWidth => 464;
 
-    private int ActionColumn => ActionSlotsWidth + PermBoard;
+    private int ActionColumn => ActionSlotsWidth + 16;
 
     /// <summary>
-    /// The base width is the slot column plus PermBoard, with one orb width on each side.
+    /// The base width is the slot column plus 16, with one orb width on each side.
     /// </summary>
     private int ActionBaseWidth => ActionOrb + ActionColumn + ActionOrb;
 }

@@ -26,21 +26,21 @@ public partial class Hud : CanvasLayer
     // MarginContainer keeps the window's padding around each page.
     private static Godot.VBoxContainer GuildPage(TabContainer tabs, string title)
     {
-        // The page font uses ActionBottomPad (12) as its size. The same constant also serves as
+        // The page font uses 12 as its size. The same number also serves as
         // the bottom margin below.
         var page = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         page.AddThemeConstantOverride("separation", 8);
-        page.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        page.AddThemeFontSizeOverride("font_size", 12);
 
-        // Left, top and right margins are ActionSeat (10) and the bottom margin is ActionBottomPad
-        // (12). The margin container sits inside a scroll container whose Name becomes the tab
+        // Left, top and right margins are 10 and the bottom margin is
+        // 12. The margin container sits inside a scroll container whose Name becomes the tab
         // title.
         var seat = new MarginContainer { Name = "Page",
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        seat.AddThemeConstantOverride("margin_left", ActionSeat);
-        seat.AddThemeConstantOverride("margin_top", ActionSeat);
-        seat.AddThemeConstantOverride("margin_right", ActionSeat);
-        seat.AddThemeConstantOverride("margin_bottom", ActionBottomPad);
+        seat.AddThemeConstantOverride("margin_left", 10);
+        seat.AddThemeConstantOverride("margin_top", 10);
+        seat.AddThemeConstantOverride("margin_right", 10);
+        seat.AddThemeConstantOverride("margin_bottom", 12);
         seat.AddChild(page);
 
         var scroll = new ScrollContainer
@@ -75,9 +75,9 @@ public partial class Hud : CanvasLayer
         var invite = guildInviteRow as HBoxContainer;
         invite.AddThemeConstantOverride("separation", 8);
         var inviteName = new LineEdit { PlaceholderText = "Invite a player", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        inviteName.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        inviteName.AddThemeFontSizeOverride("font_size", 12);
         var go = new Button { Text = "Invite" };
-        go.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        go.AddThemeFontSizeOverride("font_size", 12);
         go.Pressed += () =>
         {
             // The field is cleared even when the trimmed name is empty. Only a non-empty name
@@ -88,7 +88,7 @@ public partial class Hud : CanvasLayer
         };
         var group = new Button { Text = "Group selected", Icon = UiIcons.Mark("party") };
         UiSkin.FitIcon(group, 18);
-        group.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        group.AddThemeFontSizeOverride("font_size", 12);
         group.Pressed += InviteSelectedToGroup;
         invite.AddChild(inviteName);
         invite.AddChild(go);
@@ -99,8 +99,8 @@ public partial class Hud : CanvasLayer
         var pending = guildPending as HBoxContainer;
         var accept = new Button { Text = "Accept guild" };
         var decline = new Button { Text = "Decline" };
-        accept.AddThemeFontSizeOverride("font_size", ActionBottomPad);
-        decline.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        accept.AddThemeFontSizeOverride("font_size", 12);
+        decline.AddThemeFontSizeOverride("font_size", 12);
         accept.Pressed += () => GuildCommand?.Invoke(new Protocol.GuildAct { Op = "accept" });
         decline.Pressed += () => GuildCommand?.Invoke(new Protocol.GuildAct { Op = "decline" });
         pending.AddChild(accept);
@@ -114,7 +114,7 @@ public partial class Hud : CanvasLayer
         page.AddChild(scroll);
 
         var leave = new Button { Text = "Leave guild" };
-        leave.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        leave.AddThemeFontSizeOverride("font_size", 12);
         leave.Pressed += () => GuildCommand?.Invoke(new Protocol.GuildAct { Op = "leave" });
         page.AddChild(leave);
     }
@@ -139,11 +139,11 @@ public partial class Hud : CanvasLayer
             SizeFlagsVertical = Control.SizeFlags.ExpandFill,
             FitContent = false
         };
-        guildChat.AddThemeFontSizeOverride("normal_font_size", ActionBottomPad);
+        guildChat.AddThemeFontSizeOverride("normal_font_size", 12);
         page.AddChild(guildChat);
 
         guildChatInput = new LineEdit { PlaceholderText = "Guild chat" };
-        guildChatInput.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        guildChatInput.AddThemeFontSizeOverride("font_size", 12);
         guildChatInput.TextSubmitted += line =>
         {
             // The input is cleared before validating, so whitespace-only lines are discarded
@@ -170,15 +170,15 @@ public partial class Hud : CanvasLayer
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered
         });
         guildGold = new Label { Text = "0" };
-        guildGold.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        guildGold.AddThemeFontSizeOverride("font_size", 12);
         guildGold.AddThemeColorOverride("font_color", UiSkin.Gold);
         head.AddChild(guildGold);
         var amount = new LineEdit { PlaceholderText = "Amount", CustomMinimumSize = new Vector2(90, 0) };
-        amount.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        amount.AddThemeFontSizeOverride("font_size", 12);
         var deposit = new Button { Text = "Deposit" };
         guildWithdrawGold = new Button { Text = "Withdraw" };
-        deposit.AddThemeFontSizeOverride("font_size", ActionBottomPad);
-        guildWithdrawGold.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        deposit.AddThemeFontSizeOverride("font_size", 12);
+        guildWithdrawGold.AddThemeFontSizeOverride("font_size", 12);
         deposit.Pressed += () => SendGold(amount, true);
         guildWithdrawGold.Pressed += () => SendGold(amount, false);
         head.AddChild(amount);
@@ -194,7 +194,7 @@ public partial class Hud : CanvasLayer
             // number (0..3) rather than the final value of i.
             int tab = i;
             var pick = new Button { Text = $"Tab {i + 1}" };
-            pick.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+            pick.AddThemeFontSizeOverride("font_size", 12);
             pick.Pressed += () => { guildTab = tab; PaintGuildStorage(); };
             tabs.AddChild(pick);
         }
@@ -234,11 +234,11 @@ public partial class Hud : CanvasLayer
     {
         var title = new LineEdit { PlaceholderText = "Notice title" };
         var body = new LineEdit { PlaceholderText = "Notice" };
-        title.AddThemeFontSizeOverride("font_size", ActionBottomPad);
-        body.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        title.AddThemeFontSizeOverride("font_size", 12);
+        body.AddThemeFontSizeOverride("font_size", 12);
         var post = new Button { Text = "Post", Icon = UiIcons.Mark("plus") };
         UiSkin.FitIcon(post, 18);
-        post.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        post.AddThemeFontSizeOverride("font_size", 12);
         post.Pressed += () =>
         {
             // Title and body are sent as typed, even when empty, and both fields are cleared after
@@ -265,7 +265,7 @@ public partial class Hud : CanvasLayer
     private void BuildBlessings(VBoxContainer page)
     {
         var help = new Label { Text = "A blessing lasts one hour for members who are online.", AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        help.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        help.AddThemeFontSizeOverride("font_size", 12);
         help.AddThemeColorOverride("font_color", UiSkin.Dim);
         page.AddChild(help);
         var scroll = FillScroll();
@@ -280,11 +280,11 @@ public partial class Hud : CanvasLayer
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 4);
         guildDiplomacyName = new LineEdit { PlaceholderText = "Guild name", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        guildDiplomacyName.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        guildDiplomacyName.AddThemeFontSizeOverride("font_size", 12);
         var ally = new Button { Text = "Ally" };
         var war = new Button { Text = "War" };
-        ally.AddThemeFontSizeOverride("font_size", ActionBottomPad);
-        war.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        ally.AddThemeFontSizeOverride("font_size", 12);
+        war.AddThemeFontSizeOverride("font_size", 12);
         // The guild name is sent without trimming and the field is not cleared, so the same name
         // can be used for Ally and War in turn.
         ally.Pressed += () => GuildCommand?.Invoke(new Protocol.GuildAct { Op = "ally", Name = guildDiplomacyName.Text ?? "" });
@@ -311,7 +311,7 @@ public partial class Hud : CanvasLayer
     private static Label SectionLabel(string text)
     {
         var l = new Label { Text = text };
-        l.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        l.AddThemeFontSizeOverride("font_size", 12);
         l.AddThemeColorOverride("font_color", UiSkin.Gold);
         return l;
     }

@@ -34,7 +34,7 @@ public partial class Hud : CanvasLayer
             row.AddChild(pick);
             row.AddChild(new ColorRect { Color = member.Online ? new Color(0.35f, 0.75f, 0.4f, 1f) : new Color(0.35f, 0.32f, 0.28f, 1f), CustomMinimumSize = new Vector2(8, 8) });
             var label = new Label { Text = member.Name + "  Lv " + member.Level + "  " + member.Rank + (member.Online ? "" : "  offline"), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-            label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+            label.AddThemeFontSizeOverride("font_size", 12);
             label.AddThemeColorOverride("font_color", member.Online ? UiSkin.Ink : UiSkin.Dim);
             row.AddChild(label);
             bool theyLead = false;
@@ -119,13 +119,13 @@ public partial class Hud : CanvasLayer
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 8);
         var label = new Label { Text = "Experience +5%    200,000 gold    " + status, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        label.AddThemeFontSizeOverride("font_size", 12);
         label.AddThemeColorOverride("font_color", UiSkin.Ink);
         row.AddChild(label);
         if ((state.Permissions & PermBuff) != 0)
         {
             var buy = new Button { Text = active ? "Refresh" : "Buy" };
-            buy.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+            buy.AddThemeFontSizeOverride("font_size", 12);
             buy.Pressed += () => GuildCommand?.Invoke(new GuildAct { Op = "buy_buff" });
             row.AddChild(buy);
         }
@@ -164,7 +164,7 @@ public partial class Hud : CanvasLayer
         string name = string.IsNullOrEmpty(relation.Name) ? "Guild " + relation.GuildId : relation.Name;
         string note = relation.Kind switch { "inbound" => "  ·  wants an alliance", "request" => "  ·  alliance offered", _ => "" };
         var label = new Label { Text = name + note, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        label.AddThemeFontSizeOverride("font_size", 12);
         label.AddThemeColorOverride("font_color", UiSkin.Ink);
         row.AddChild(label);
         // Without the diplomacy ability the row shows only the name and note, with no buttons.
@@ -196,7 +196,7 @@ public partial class Hud : CanvasLayer
     private static Label DimLine(string text)
     {
         var label = new Label { Text = text };
-        label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        label.AddThemeFontSizeOverride("font_size", 12);
         label.AddThemeColorOverride("font_color", UiSkin.Dim);
         return label;
     }
@@ -205,16 +205,16 @@ public partial class Hud : CanvasLayer
     private void PaintTitles(GuildState state)
     {
         var header = new Label { Text = "Titles" };
-        header.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        header.AddThemeFontSizeOverride("font_size", 12);
         header.AddThemeColorOverride("font_color", UiSkin.Gold);
         guildRoster!.AddChild(header);
         foreach (GuildRank rank in state.Ranks) guildRoster.AddChild(TitleRow(rank));
         var add = new HBoxContainer();
         add.AddThemeConstantOverride("separation", 4);
         var fresh = new LineEdit { PlaceholderText = "New title", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        fresh.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        fresh.AddThemeFontSizeOverride("font_size", 12);
         var create = new Button { Text = "Add" };
-        create.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        create.AddThemeFontSizeOverride("font_size", 12);
         // Blank or space-only titles are ignored, and the field is cleared only after a title is
         // sent.
         void SubmitNewTitle(string _ = "") { if (fresh.Text.Trim().Length == 0) return; GuildCommand?.Invoke(new GuildAct { Op = "new_rank", RankName = fresh.Text.Trim() }); fresh.Text = ""; }
@@ -237,9 +237,9 @@ public partial class Hud : CanvasLayer
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 4);
         var name = new LineEdit { Text = saved, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        name.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        name.AddThemeFontSizeOverride("font_size", 12);
         Button save = new() { Text = "Save", Visible = false };
-        save.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        save.AddThemeFontSizeOverride("font_size", 12);
         void commit(string _ = "")
         {
             string wanted = name.Text.Trim();
@@ -291,7 +291,7 @@ public partial class Hud : CanvasLayer
             var box = new CheckBox { Text = names[i], Disabled = lead, FocusMode = Control.FocusModeEnum.None };
             // A leader rank shows every box ticked and locked, whatever its mask holds.
             box.SetPressedNoSignal((perms & bit) != 0 || lead);
-            box.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+            box.AddThemeFontSizeOverride("font_size", 12);
             box.Toggled += _ =>
             {
                 if (lead) return;
@@ -340,8 +340,8 @@ public partial class Hud : CanvasLayer
     {
         if (guildGrid is null || shownGuild is null) return;
         foreach (Node child in guildGrid.GetChildren(false)) child.QueueFree();
-        int slots = ActionSlotSize;
-        // A tab with no slot count falls back to ActionSlotSize cells.
+        int slots = 48;
+        // A tab with no slot count falls back to 48 cells.
         if (guildTab >= 0 && guildTab < shownGuild.Slots.Count) slots = shownGuild.Slots[guildTab];
         var items = new Dictionary<int, StorageItem>();
         foreach (StorageItem item in shownGuild.Items)
@@ -389,10 +389,10 @@ public partial class Hud : CanvasLayer
         {
             var row = new VBoxContainer();
             var title = new Label { Text = notice.Title + "  ·  " + notice.Author };
-            title.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+            title.AddThemeFontSizeOverride("font_size", 12);
             title.AddThemeColorOverride("font_color", UiSkin.Ink);
             var body = new Label { Text = notice.Body, AutowrapMode = TextServer.AutowrapMode.WordSmart };
-            body.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+            body.AddThemeFontSizeOverride("font_size", 12);
             body.AddThemeColorOverride("font_color", UiSkin.Dim);
             row.AddChild(title); row.AddChild(body);
             // Each notice gets its own Remove button when the viewer holds the board ability.

@@ -22,18 +22,18 @@ public partial class Hud : CanvasLayer
         twins.AddThemeConstantOverride("separation", 18);
         shell.AddChild(twins);
 
-        // ActionBottomPad doubles as the plate's inset and as the small font size used throughout
+        // 12 is both the plate's inset and the small font size used throughout
         // these screens.
-        login = new PlatePanel(ActionBottomPad) { CustomMinimumSize = new Vector2(440, 0) };
+        login = new PlatePanel(12) { CustomMinimumSize = new Vector2(440, 0) };
         twins.AddChild(login);
         var pad = LoginPad();
         login.AddChild(pad);
         accountPage = new VBoxContainer();
-        (accountPage as VBoxContainer).AddThemeConstantOverride("separation", ActionSeat);
+        (accountPage as VBoxContainer).AddThemeConstantOverride("separation", 10);
         pad.AddChild(accountPage);
 
         var title = new Label { Text = "Mir Next" };
-        title.AddThemeFontSizeOverride("font_size", PermBoard);
+        title.AddThemeFontSizeOverride("font_size", 16);
         title.AddThemeColorOverride("font_color", UiSkin.Gold);
         accountPage.AddChild(title);
         accountPage.AddChild(FieldLabel("Account"));
@@ -45,7 +45,7 @@ public partial class Hud : CanvasLayer
         UiSkin.PaintField(passwordEdit);
         accountPage.AddChild(passwordEdit);
         rememberLogin = new CheckBox { Text = "Remember me" };
-        rememberLogin.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        rememberLogin.AddThemeFontSizeOverride("font_size", 12);
         rememberLogin.AddThemeColorOverride("font_color", UiSkin.Dim);
         accountPage.AddChild(rememberLogin);
 
@@ -96,7 +96,7 @@ public partial class Hud : CanvasLayer
         accountPage.AddChild(patchBox);
 
         loginStatus = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        loginStatus.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        loginStatus.AddThemeFontSizeOverride("font_size", 12);
         loginStatus.AddThemeColorOverride("font_color", UiSkin.Ink);
         accountPage.AddChild(loginStatus);
 
@@ -109,10 +109,10 @@ public partial class Hud : CanvasLayer
         // The roster page sits in the same pad as the account page and starts hidden, so only one
         // of the two shows at a time.
         rosterPage = new VBoxContainer { Visible = false };
-        (rosterPage as VBoxContainer).AddThemeConstantOverride("separation", ActionSeat);
+        (rosterPage as VBoxContainer).AddThemeConstantOverride("separation", 10);
         pad.AddChild(rosterPage);
         rosterTitle = new Label { Text = "Characters" };
-        rosterTitle.AddThemeFontSizeOverride("font_size", PermBoard);
+        rosterTitle.AddThemeFontSizeOverride("font_size", 16);
         rosterTitle.AddThemeColorOverride("font_color", UiSkin.Gold);
         rosterPage.AddChild(rosterTitle);
         rosterPage.AddChild(FieldLabel("Choose a character"));
@@ -168,7 +168,7 @@ public partial class Hud : CanvasLayer
         rosterActions.AddChild(exitRoster);
         rosterPage.AddChild(rosterActions);
         rosterStatus = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        rosterStatus.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        rosterStatus.AddThemeFontSizeOverride("font_size", 12);
         rosterStatus.AddThemeColorOverride("font_color", UiSkin.Ink);
         rosterPage.AddChild(rosterStatus);
     }
@@ -193,7 +193,7 @@ public partial class Hud : CanvasLayer
         name.AddThemeColorOverride("font_color", UiSkin.Gold);
         var sub = new Label { Text = ClassTitle(character.ClassId) + "   ·   " + gender,
             MouseFilter = Control.MouseFilterEnum.Ignore };
-        sub.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        sub.AddThemeFontSizeOverride("font_size", 12);
         sub.AddThemeColorOverride("font_color", UiSkin.Dim);
         stack.AddChild(name);
         stack.AddChild(sub);
@@ -213,10 +213,10 @@ public partial class Hud : CanvasLayer
     private static MarginContainer LoginPad()
     {
         var pad = new MarginContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        pad.AddThemeConstantOverride("margin_left", ActionSeat);
-        pad.AddThemeConstantOverride("margin_top", ActionSeat);
-        pad.AddThemeConstantOverride("margin_right", ActionSeat);
-        pad.AddThemeConstantOverride("margin_bottom", ActionBottomPad);
+        pad.AddThemeConstantOverride("margin_left", 10);
+        pad.AddThemeConstantOverride("margin_top", 10);
+        pad.AddThemeConstantOverride("margin_right", 10);
+        pad.AddThemeConstantOverride("margin_bottom", 12);
         return pad;
     }
 
@@ -238,7 +238,7 @@ public partial class Hud : CanvasLayer
     private static Label FieldLabel(string text)
     {
         var label = new Label { Text = text };
-        label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        label.AddThemeFontSizeOverride("font_size", 12);
         label.AddThemeColorOverride("font_color", UiSkin.Dim);
         return label;
     }
@@ -247,7 +247,7 @@ public partial class Hud : CanvasLayer
     {
         var label = new Label { Text = text, AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        label.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        label.AddThemeFontSizeOverride("font_size", 12);
         label.AddThemeColorOverride("font_color", UiSkin.Ink);
         return label;
     }
@@ -255,7 +255,7 @@ public partial class Hud : CanvasLayer
     private static void PaintLoginButton(Button button)
     {
         button.AddThemeFontOverride("font", UiSkin.RegularFont());
-        button.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        button.AddThemeFontSizeOverride("font_size", 12);
         button.AddThemeColorOverride("font_color", UiSkin.Ink);
         // Keeps any taller minimum already set and raises only shorter ones to 28; width stays as
         // it was.
@@ -272,7 +272,7 @@ public partial class Hud : CanvasLayer
     private static void PaintChoice(OptionButton pick)
     {
         pick.AddThemeFontOverride("font", UiSkin.RegularFont());
-        pick.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        pick.AddThemeFontSizeOverride("font_size", 12);
     }
 
     /// <summary>
@@ -284,17 +284,17 @@ public partial class Hud : CanvasLayer
         var column = new VBoxContainer { Visible = false };
         column.AddThemeConstantOverride("separation", 4);
         var note = new Label { Text = "Sign-in is locked until the update finishes.", AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        note.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        note.AddThemeFontSizeOverride("font_size", 12);
         note.AddThemeColorOverride("font_color", new Color(0.95f, 0.82f, 0.45f));
         column.AddChild(note);
         patchFileLabel = new Label();
-        patchFileLabel.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        patchFileLabel.AddThemeFontSizeOverride("font_size", 12);
         column.AddChild(patchFileLabel);
         // Both bars run from 0 to 100, so callers pass a percentage, not a byte count.
         patchFile = new ProgressBar { MinValue = 0, MaxValue = 100, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 14) };
         column.AddChild(patchFile);
         patchAllLabel = new Label();
-        patchAllLabel.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+        patchAllLabel.AddThemeFontSizeOverride("font_size", 12);
         column.AddChild(patchAllLabel);
         patchAll = new ProgressBar { MinValue = 0, MaxValue = 100, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 14) };
         column.AddChild(patchAll);

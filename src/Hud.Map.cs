@@ -118,7 +118,7 @@ public partial class Hud : CanvasLayer
         // The big map window, 900 x 580: the map beside a scrollable column
         // of map tools, and the marker editor in between when it is open.
         mapFrame = Window("map", "Map", new Godot.Vector2(900, 580), true);
-        mapFrame.DressContent(ActionSeat, 8, 6);
+        mapFrame.DressContent(10, 8, 6);
         mapFrame.Visible = false;
         var settings = mapFrame.AddHeaderButton(UiIcons.Mark("options"), "What the map shows");
         warpButton = mapFrame.AddHeaderButton(UiIcons.Mark("warp"), "Teleport to");

@@ -192,7 +192,7 @@ public partial class Hud : CanvasLayer
         bagGrid.AddThemeConstantOverride("v_separation", 6);
         // The array length sets both the number of cells and the slot numbers 0 to Length-1 that
         // are passed to WireBag.
-        bagCells = new Button[PermDiplomacy];
+        bagCells = new Button[64];
         for (int i = 0; i < bagCells.Length; i++)
         {
             Button cell = new();

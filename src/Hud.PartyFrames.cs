@@ -25,7 +25,7 @@ public partial class Hud : CanvasLayer
         // Rows shrink once there are more than five members. For example, 10 members gives a
         // squeeze of 0.5, so the bar is max(8, 6) = 8 and the separation is max(2, 2) = 2.
         float squeeze = total <= 5 ? 1f : 5f / total;
-        int font = Math.Max(ActionSeat, (int)Math.Round(13 * squeeze));
+        int font = Math.Max(10, (int)Math.Round(13 * squeeze));
         int bar = Math.Max(8, (int)Math.Round(12 * squeeze));
         int sep = Math.Max(2, (int)Math.Round(4 * squeeze));
         groupColumn.AddThemeConstantOverride("separation", sep);
@@ -382,7 +382,7 @@ public partial class Hud : CanvasLayer
         if (auras == live.AuraSig) return;
         live.AuraSig = auras;
         foreach (Node child in live.Icons.GetChildren()) child.QueueFree();
-        int size = PermBoard;
+        int size = 16;
         foreach (AuraView aura in AuraLook.Parse(auras))
         {
             live.Icons.AddChild(new TextureRect

@@ -9,7 +9,7 @@ public partial class Hud : CanvasLayer
 {
 	public override void _Ready()
 	{
-		Layer = ActionSeat;
+		Layer = 10;
 		var root = new Control { MouseFilter = Control.MouseFilterEnum.Ignore }; root.TextureFilter = CanvasItem.TextureFilterEnum.Nearest; root.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); var font = UiSkin.RegularFont(); root.AddThemeFontOverride("font", font); root.AddThemeFontOverride("normal_font", font); root.AddThemeFontSizeOverride("font_size", 13); AddChild(root);
 		loginBackdrop = new ColorRect { Color = Colors.Black, MouseFilter = Control.MouseFilterEnum.Stop };
 		loginBackdrop.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); root.AddChild(loginBackdrop);
@@ -233,7 +233,7 @@ public partial class Hud : CanvasLayer
 			if (!string.IsNullOrWhiteSpace(title))
 			{
 				var heading = new Label { Text = title };
-				heading.AddThemeFontSizeOverride("font_size", ActionBottomPad);
+				heading.AddThemeFontSizeOverride("font_size", 12);
 				heading.AddThemeColorOverride("font_color", UiSkin.Gold);
 				newsItems.AddChild(heading);
 			}
@@ -482,14 +482,14 @@ public partial class Hud : CanvasLayer
 
 	Control BuildNews()
 	{
-		var card = new PlatePanel(ActionBottomPad) { CustomMinimumSize = new Vector2(340, 0) };
-		var m = LoginPad(); var box = new VBoxContainer(); box.AddThemeConstantOverride("separation", ActionSeat); m.AddChild(box); card.AddChild(m);
+		var card = new PlatePanel(12) { CustomMinimumSize = new Vector2(340, 0) };
+		var m = LoginPad(); var box = new VBoxContainer(); box.AddThemeConstantOverride("separation", 10); m.AddChild(box); card.AddChild(m);
 		var t = new Label { Text = "Patch notes" }; t.AddThemeFontSizeOverride("font_size", 13); t.AddThemeColorOverride("font_color", UiSkin.Gold); box.AddChild(t);
 		// The list scrolls within a fixed window so long notes never push the sign-in form off
 		// the bottom of the screen.
 		var scroll = new ScrollContainer { CustomMinimumSize = new Vector2(0, 390), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
 		box.AddChild(scroll);
-		newsItems = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }; newsItems.AddThemeConstantOverride("separation", ActionSeat);
+		newsItems = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }; newsItems.AddThemeConstantOverride("separation", 10);
 		scroll.AddChild(newsItems);
 		newsItems.AddChild(NewsNote("Loading notes…"));
 		return card;

@@ -216,10 +216,10 @@ public partial class Hud : CanvasLayer
                     Name = title, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                     SizeFlagsVertical = scroll ? Control.SizeFlags.ExpandFill : Control.SizeFlags.ShrinkBegin
                 };
-                seat.AddThemeConstantOverride("margin_left", ActionSeat);
-                seat.AddThemeConstantOverride("margin_top", ActionSeat);
-                seat.AddThemeConstantOverride("margin_right", ActionSeat);
-                seat.AddThemeConstantOverride("margin_bottom", ActionBottomPad);
+                seat.AddThemeConstantOverride("margin_left", 10);
+                seat.AddThemeConstantOverride("margin_top", 10);
+                seat.AddThemeConstantOverride("margin_right", 10);
+                seat.AddThemeConstantOverride("margin_bottom", 12);
                 seat.AddChild(page);
                 // Without scrolling the margin seat itself becomes the tab, so its Name is the tab
                 // title.

@@ -39,7 +39,7 @@ public partial class Hud : CanvasLayer
         };
 
         var row = new HBoxContainer();
-        row.AddThemeConstantOverride("separation", ActionBottomPad);
+        row.AddThemeConstantOverride("separation", 12);
         window.Body.AddChild(row);
 
         var bagColumn = new VBoxContainer();
@@ -51,8 +51,8 @@ public partial class Hud : CanvasLayer
         var bag = new GridContainer { Columns = 8 };
         bag.AddThemeConstantOverride("h_separation", 3);
         bag.AddThemeConstantOverride("v_separation", 3);
-        // One cell for each bag slot, PermDiplomacy in all.
-        storageBagCells = new Button[PermDiplomacy];
+        // One cell for each bag slot, 64 in all.
+        storageBagCells = new Button[64];
         for (var slot = 0; slot < storageBagCells.Length; slot++)
         {
             var cell = new Button();
@@ -119,7 +119,7 @@ public partial class Hud : CanvasLayer
         tools.AddChild(withdrawButton);
         paneColumn.AddChild(tools);
 
-        var grid = new GridContainer { Columns = ActionSeat };
+        var grid = new GridContainer { Columns = 10 };
         grid.AddThemeConstantOverride("h_separation", 3);
         grid.AddThemeConstantOverride("v_separation", 3);
         // This is the most cells the bank draws. PaintStorage hides the ones past the open tab's
@@ -390,7 +390,7 @@ public partial class Hud : CanvasLayer
             if (child is not Button button) { index++; continue; }
             var on = index == storageTab;
             // The open tab is drawn larger, 30 high against 26, which lifts it above the others.
-            button.CustomMinimumSize = new Vector2(on ? ActionSlotSize : ActionMedal, on ? 30 : 26);
+            button.CustomMinimumSize = new Vector2(on ? 48 : 44, on ? 30 : 26);
             button.AddThemeFontSizeOverride("font_size", 14);
             button.AddThemeColorOverride("font_color", on ? UiSkin.Ink : UiSkin.Dim);
             // Hover always wears the lit face, so the selected tab never flashes
