@@ -627,7 +627,7 @@ public partial class Hud : CanvasLayer
         window.Body.AddChild(skillPage);
         skillPage.AddChild(new Label { Text = "Sockets" });
         skillPick = new OptionButton();
-        skillPick.ItemSelected += (long index) => SkillPicked?.Invoke((int)skillPick.GetItemId((int)index));
+        skillPick.ItemSelected += (long index) => SkillPicked?.Invoke(skillPick.GetItemId((int)index));
         skillPage.AddChild(skillPick);
         skillInfo = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
         skillPage.AddChild(skillInfo);

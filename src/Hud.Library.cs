@@ -276,7 +276,7 @@ public partial class Hud : CanvasLayer
             UiSkin.Badge(cell, "Index", false);
             // The index is read from meta when the cell is pressed, not captured here, because the
             // same cell is rebound to different frames as the view scrolls.
-            cell.Pressed += () => DescribeFrame(((GodotObject)cell).GetMeta("index", -1).AsInt32());
+            cell.Pressed += () => DescribeFrame(cell.GetMeta("index", -1).AsInt32());
             libCanvas.AddChild(cell);
             libCells.Add(cell);
         }

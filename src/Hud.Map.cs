@@ -383,7 +383,7 @@ public partial class Hud : CanvasLayer
         }
         // The minimap stays the live chart: the map window browses other maps
         // but the corner of the screen is always us.
-        IReadOnlyList<ChartMark> sites = cave ? (IReadOnlyList<ChartMark>)Array.Empty<ChartMark>()
+        IReadOnlyList<ChartMark> sites = cave ? Array.Empty<ChartMark>()
             : LinkBook.Marks(radarMap);
         if (radarMarks != null)
             radarMarks.MapId = radarMap;

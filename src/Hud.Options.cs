@@ -479,7 +479,7 @@ public partial class Hud : CanvasLayer
         // The empty-state label is kept and reused. Every other row is freed and rebuilt from the
         // new list. QueueFree removes rows at the end of the frame, so old rows may be present
         // briefly beside the new ones.
-        foreach (Node child in questRows.GetChildren(false)) if (child != (Node)questEmpty) child.QueueFree();
+        foreach (Node child in questRows.GetChildren(false)) if (child != questEmpty) child.QueueFree();
         // A null list is treated like an empty one and shows "No active quests.".
         bool some = quests != null && quests.Count > 0;
         questEmpty.Visible = !some;

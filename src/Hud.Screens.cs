@@ -407,7 +407,7 @@ public partial class Hud : CanvasLayer
 				continue;
 			}
 			float total = Mathf.Max(1f, c.end - c.start);
-			float remain = Mathf.Clamp((float)(c.end - now) / total, 0f, 1f);
+			float remain = Mathf.Clamp((c.end - now) / total, 0f, 1f);
 			if (shade != null)
 			{
 				shade.Visible = true;

@@ -213,7 +213,7 @@ namespace MirNext
             card.LeanSig = sig;
             // Old labels are queued for freeing rather than removed at once, so they stay in the
             // tree until the end of the frame.
-            foreach (var child in card.Leans.GetChildren(false)) ((Node)child).QueueFree();
+            foreach (var child in card.Leans.GetChildren(false)) child.QueueFree();
             foreach (var line in lines) {
                 var label = new Label {
                     Text = line.Text,
@@ -278,7 +278,7 @@ namespace MirNext
             string sig = string.Join("|", pieces);
             if (sig == card.AuraSig) return sig; // no change
             card.AuraSig = sig;
-            foreach (var child in card.Auras.GetChildren(false)) ((Node)child).QueueFree();
+            foreach (var child in card.Auras.GetChildren(false)) child.QueueFree();
             foreach (AuraView aura in parsed) {
                 var icon = new TextureRect {
                     Texture = AuraLook.Icon(aura.Name),
