@@ -13,8 +13,7 @@ public partial class Hud
         if (bannerLabel==null || !bannerLabel.Visible) return;
         if (now < bannerHold) return;
         if (now >= bannerFade) { bannerLabel.Visible=false; return; }
-        float a = (float)(bannerFade - now);
-        bannerLabel.Modulate = new Godot.Color(1, 1, 1, a/1000f);
+        bannerLabel.Modulate = new Godot.Color(1, 1, 1, (bannerFade - now)/1000f);
     }
 
     private void BuildKeyBindings()
@@ -32,12 +31,10 @@ public partial class Hud
         string[] windowIds = {"character","inventory","spells","group","guild","friends"};
         foreach (string windowId in windowIds)
         {
-            // A per-iteration copy keeps the lambda bound to this window id.
-            string id=windowId;
             Godot.Button keyButton = new() { Alignment=Godot.HorizontalAlignment.Left };
             keyButton.AddThemeFontSizeOverride("font_size",12);
-            keyButton.SetMeta("window",id);
-            keyButton.Pressed += () => { captureWindow=id; captureSlot=-1; capturing=true; keyButton.Text="Press a key..."; };
+            keyButton.SetMeta("window",windowId);
+            keyButton.Pressed += () => { captureWindow=windowId; captureSlot=-1; capturing=true; keyButton.Text="Press a key..."; };
             keyList.AddChild(keyButton);
         }
         for (int i=0;i<actions.Length;i++)

@@ -186,7 +186,6 @@ public partial class Hud : CanvasLayer
             caseSlotHost.Size = new Vector2(ActionSlotsWidth, ActionSlotSize);
         }
 
-        const int colX = ActionOrb;
         int colY = topBar + 1;
         if (actionLeft != null)
         {
@@ -196,7 +195,7 @@ public partial class Hud : CanvasLayer
         }
         if (actionRight != null)
         {
-            actionRight.Position = new Vector2(colX + ActionColumn, colY);
+            actionRight.Position = new Vector2(ActionOrb + ActionColumn, colY);
             actionRight.Size = new Vector2(ActionOrb, ActionSlotSize);
             (actionRight as Container)?.QueueSort();
         }
@@ -259,7 +258,7 @@ public partial class Hud : CanvasLayer
 
     private Button MenuButton(string text, string id)
     {
-        Button raw = new()
+        Button b = new()
         {
             Text = text,
             TooltipText = text,
@@ -267,7 +266,6 @@ public partial class Hud : CanvasLayer
             Icon = UiIcons.Menu(id),
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
         };
-        Button b = raw;
         UiSkin.FitIcon(b, 18);
         b.AddThemeFontOverride("font", UiSkin.RegularFont());
         b.AddThemeFontSizeOverride("font_size", 12);
@@ -390,10 +388,8 @@ public partial class Hud : CanvasLayer
         tabs.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         window.Body.AddChild(tabs);
         chatTabs.Clear();
-        foreach (string raw in ChatKinds)
+        foreach (string kind in ChatKinds)
         {
-            // The loop variable is copied so each tab's handlers capture their own kind.
-            string kind = raw;
             Button tab = new() { Text = ChatTabLabel(kind) };
             tab.TooltipText = kind == "all"
                 ? "All. Right click to hide kinds from this view."
@@ -761,12 +757,11 @@ public partial class Hud : CanvasLayer
     /// </summary>
     private Button EquipSlot(string slot, string tip, Vector2 at)
     {
-        Button b = new()
+        Button slotButton = new()
         {
             Position = at,
             TooltipText = tip + ". Right click a matching item to wear it. Right click here to put it away.",
         };
-        Button slotButton = b;
         UiSkin.PaintSlot(slotButton, 40);
         // The slot id is stored on the button so handlers can tell which slot was hit.
         slotButton.SetMeta("slot", slot);

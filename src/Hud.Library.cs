@@ -352,9 +352,7 @@ public partial class Hud : CanvasLayer
             2 => new Color(1f, 0.86f, 0.6f),
             _ => new Color(0.97f, 0.95f, 0.88f),
         });
-        // The index is copied into a local so each handler keeps its own slot number.
-        int slot = index;
-        btn.Pressed += () => PlaceSpell(slot);
+        btn.Pressed += () => PlaceSpell(index);
         actions[index].Button = btn;
         return btn;
     }
@@ -376,11 +374,10 @@ public partial class Hud : CanvasLayer
 
     void AddPetMode(string icon, string tip, string mode)
     {
-        string picked = mode;
-        var button = PetCommand(icon, tip, () => PetModePicked?.Invoke(picked));
+        var button = PetCommand(icon, tip, () => PetModePicked?.Invoke(mode));
         // ShowPetControls finds the active mode through this meta value, so it must match the mode
         // strings the game sends.
-        button.SetMeta("pet_mode", picked);
+        button.SetMeta("pet_mode", mode);
         petModeButtons.Add(button);
         petRow!.AddChild(button);
     }
@@ -417,7 +414,6 @@ public partial class Hud : CanvasLayer
         // The badge shows a 1-based number, while events carry the 0-based slot.
         key.Text = (index + 1).ToString(); // belt slots show their own numbers
         UiSkin.Badge(btn, "Stack", true);
-        int slot = index;
         // A Button's own mouse handling eats right button before it becomes a
         // press, so read this button directly.
         btn.GuiInput += (@event) =>
@@ -425,9 +421,9 @@ public partial class Hud : CanvasLayer
             // Only presses act. Releases and every other input are ignored. Shift with the left
             // button clears the slot instead of using the belt.
             if (@event is not InputEventMouseButton m || !m.Pressed) return;
-            if (m.ButtonIndex == MouseButton.Right) BeltUsePressed?.Invoke(slot);
-            else if (m.ButtonIndex == MouseButton.Left && m.ShiftPressed) BeltClearPressed?.Invoke(slot);
-            else if (m.ButtonIndex == MouseButton.Left) BeltPressed?.Invoke(slot);
+            if (m.ButtonIndex == MouseButton.Right) BeltUsePressed?.Invoke(index);
+            else if (m.ButtonIndex == MouseButton.Left && m.ShiftPressed) BeltClearPressed?.Invoke(index);
+            else if (m.ButtonIndex == MouseButton.Left) BeltPressed?.Invoke(index);
         };
         btn.SetMeta("belt", index);
         return btn;

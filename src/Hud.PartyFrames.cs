@@ -183,7 +183,6 @@ public partial class Hud : CanvasLayer
 
     private void BindPetMenu(Control row, ulong id)
     {
-        ulong pet = id;
         row.GuiInput += (@event) =>
         {
             if (@event is not InputEventMouseButton button || !button.Pressed ||
@@ -195,8 +194,8 @@ public partial class Hud : CanvasLayer
             menu.AddItem("Dismiss", 2);
             menu.IdPressed += (pick) =>
             {
-                if (pick == 1) PetRecall?.Invoke(pet);
-                else if (pick == 2) PetDismiss?.Invoke(pet);
+                if (pick == 1) PetRecall?.Invoke(id);
+                else if (pick == 2) PetDismiss?.Invoke(id);
             };
             var rect = row.GetGlobalRect();
             PopMenu(menu, new Vector2I((int)rect.End.X + 4, (int)rect.Position.Y));

@@ -714,8 +714,7 @@ public partial class Hud : CanvasLayer
             actions[i].Mod = config.GetValue("barbind", $"mod{i}", i / 9).AsInt32();
             // Bare digits 1 to 6 are reserved by the game, so a stored digit key is dropped rather
             // than kept on a bar slot.
-            Key bareDigit = actions[i].Key;
-            if (bareDigit is >= Key.Key1 and <= Key.Key6)
+            if (actions[i].Key is >= Key.Key1 and <= Key.Key6)
             {
                 actions[i].Key = Key.None;
             }
