@@ -87,7 +87,7 @@ public partial class Hud
                 row.Position=Godot.Vector2.Zero;
                 // This row is sized by hand because caseSlotHost does not lay it out like skillBox
                 // does.
-                row.Size=new Godot.Vector2(ActionSlotsWidth,48);
+                row.Size=new Godot.Vector2(ActionSlotsWidth,ActionSlotSize);
                 row.QueueSort();
             }
         }

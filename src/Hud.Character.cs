@@ -109,7 +109,7 @@ public partial class Hud : CanvasLayer
         const int barH = 52;
         // Slots plus 4-pixel gaps between them, so no gap trails the last row; for 3 stacked rows
         // this is 3 * ActionSlotSize + 8.
-        int stackH = stack == 0 ? 0 : stack * ActionSlotSize + (stack - 1) * 4;
+        int stackH = stack == 0 ? 0 : stack * ActionSlotSize + (stack - 1) * ActionGap;
         const int top = 34;
         // The case row sits under the stacked rows, each 52 pixels tall; with two stacked rows it
         // starts at 34 + 104 = 138.
@@ -145,7 +145,7 @@ public partial class Hud : CanvasLayer
         const float medalX = 144f;
         // The groove begins at the medal's right edge, 2 pixels inside it, so the 44-wide medal
         // overlaps its start: 144 + 44 - 2 = 186.
-        const float grooveLeft = medalX + 44f - 2f;
+        const float grooveLeft = medalX + ActionMedal - 2f;
         float grooveRight = ActionOrb + ActionColumn - 8;
         actionWell.Groove = new Rect2(
             grooveLeft, grooveMidY - 7f, grooveRight - grooveLeft, 14f);
@@ -156,7 +156,7 @@ public partial class Hud : CanvasLayer
             // The medal is 44 high and raised by 22 from grooveMidY, so its centre lines up with
             // the groove.
             levelMedal.Position = new Vector2(medalX, grooveMidY - 22f);
-            levelMedal.Size = new Vector2(44f, 44f);
+            levelMedal.Size = new Vector2(ActionMedal, ActionMedal);
             levelMedal.QueueRedraw();
         }
         if (expMeter != null)

@@ -86,7 +86,7 @@ public partial class Hud : CanvasLayer
         levelLabel = levelMedal.Label;
         actionWell.AddChild(levelMedal);
         skillBox = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-        skillBox.AddThemeConstantOverride("separation", 4);
+        skillBox.AddThemeConstantOverride("separation", ActionGap);
         actionWell.AddChild(skillBox);
 
         caseSlotHost = new Control { MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -157,8 +157,8 @@ public partial class Hud : CanvasLayer
         actionRight.AddChild(rightCol);
         actionWell.AddChild(actionRight);
 
-        healthOrb = new PoolOrb { CustomMinimumSize = new Vector2(150, 150), Fill = UiSkin.Health };
-        manaOrb = new PoolOrb { CustomMinimumSize = new Vector2(150, 150), Fill = UiSkin.Mana };
+        healthOrb = new PoolOrb { CustomMinimumSize = new Vector2(ActionOrb, ActionOrb), Fill = UiSkin.Health };
+        manaOrb = new PoolOrb { CustomMinimumSize = new Vector2(ActionOrb, ActionOrb), Fill = UiSkin.Mana };
         actionWell.AddChild(healthOrb);
         actionWell.AddChild(manaOrb);
         healthOrb.SetRing(HudArt.HealthRing());
@@ -171,7 +171,7 @@ public partial class Hud : CanvasLayer
         {
             // Only bank 0 shows at start; the other two rows are built now and hidden.
             var row = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center, Visible = bank == 0 };
-            row.AddThemeConstantOverride("separation", 4);
+            row.AddThemeConstantOverride("separation", ActionGap);
             row.CustomMinimumSize = new Vector2(slotsWidth, 0);
             skillBox.AddChild(row);
             // Slot index runs bank-major: bank 1, slot 4 is action 13, the same index the bindings

@@ -427,10 +427,10 @@ public partial class Hud : CanvasLayer
         bool canTax = (s.Permissions & PermTax) != 0;
         if (guildTaxInput != null) guildTaxInput.Visible = canTax;
         if (guildTaxSet != null) guildTaxSet.Visible = canTax;
-        if (guildInviteRow != null) guildInviteRow.Visible = (s.Permissions & 1) != 0;
+        if (guildInviteRow != null) guildInviteRow.Visible = (s.Permissions & PermInvite) != 0;
         if (guildPending != null) guildPending.Visible = !string.IsNullOrEmpty(s.InviteName);
         if (guildWithdrawGold != null)
-            guildWithdrawGold.Visible = (s.Permissions & 8) != 0;
+            guildWithdrawGold.Visible = (s.Permissions & PermGold) != 0;
         PaintRoster(s);
         PaintGuildChatLog(s);
         PaintGuildStorage();

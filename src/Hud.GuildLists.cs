@@ -15,7 +15,7 @@ public partial class Hud : CanvasLayer
         // closes.
         if (guildRoster is null || rankMenuOpen) return;
         foreach (Node child in guildRoster.GetChildren(false)) child.QueueFree();
-        bool canRemove = (state.Permissions & 2) != 0;
+        bool canRemove = (state.Permissions & PermKick) != 0;
         bool canAssign = (state.Permissions & PermAssign) != 0;
         bool iAmLeader = false;
         // Leadership is found by matching rank names against my rank, while other members are

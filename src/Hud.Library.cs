@@ -245,8 +245,8 @@ public partial class Hud : CanvasLayer
         int count = browsedLib?.Count ?? 0;
         // Eight cells per row, rounded up: 17 frames need 3 rows. The canvas height comes from
         // this so the scrollbar covers every frame.
-        int rows = count == 0 ? 0 : (count + 8 - 1) / 8;
-        libCanvas.CustomMinimumSize = new Vector2(656, rows * LibCellH);
+        int rows = count == 0 ? 0 : (count + LibColumns - 1) / LibColumns;
+        libCanvas.CustomMinimumSize = new Vector2(LibColumns * LibCellW, rows * LibCellH);
         libCanvas.Size = libCanvas.CustomMinimumSize;
         if (browsedLib is null) libStatus!.Text = "Library did not open.";
         else libStatus!.Text = $"{count} frames. Scroll, then click one.";
@@ -264,8 +264,8 @@ public partial class Hud : CanvasLayer
         // are never blank.
         int first = Math.Max(0, libScroll.ScrollVertical / LibCellH - 1);
         int visibleRows = (int)(viewHeight / LibCellH) + 3;
-        int firstIndex = first * 8;
-        int lastIndex = Math.Min(browsedLib.Count, firstIndex + visibleRows * 8);
+        int firstIndex = first * LibColumns;
+        int lastIndex = Math.Min(browsedLib.Count, firstIndex + visibleRows * LibColumns);
         int usedCells = Math.Max(0, lastIndex - firstIndex);
         // The pool only grows. Spare cells are hidden, not freed, and reused on the next scroll.
         while (libCells.Count < usedCells)
@@ -289,7 +289,7 @@ public partial class Hud : CanvasLayer
             cell.Visible = true;
             // Each cell is placed by its absolute frame index, so it lands in the correct spot on
             // the full canvas whichever pool slot shows it.
-            cell.Position = new Vector2(index % 8 * LibCellW, index / 8 * LibCellH);
+            cell.Position = new Vector2(index % LibColumns * LibCellW, index / LibColumns * LibCellH);
             var tag = cell.GetNodeOrNull<Label>("Index");
             if (tag is not null) tag.Text = index.ToString();
             UiSkin.SetPicture(cell, frame?.Texture, 4);

@@ -148,7 +148,7 @@ public partial class Hud : CanvasLayer
     {
         var jewel = new Button
         {
-            CustomMinimumSize = new Vector2(26, 26),
+            CustomMinimumSize = new Vector2(SocketSize, SocketSize),
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter,
             SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
             ClipContents = true
