@@ -26,15 +26,13 @@ public partial class Hud : CanvasLayer
     // MarginContainer keeps the window's padding around each page.
     private static Godot.VBoxContainer GuildPage(TabContainer tabs, string title)
     {
-        // The page font uses 12 as its size. The same number also serves as
-        // the bottom margin below.
+        // The page font is 12, as is the bottom margin below.
         var page = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         page.AddThemeConstantOverride("separation", 8);
         page.AddThemeFontSizeOverride("font_size", 12);
 
-        // Left, top and right margins are 10 and the bottom margin is
-        // 12. The margin container sits inside a scroll container whose Name becomes the tab
-        // title.
+        // Left, top and right margins are 10 and the bottom margin is 12. The margin container
+        // sits inside a scroll container whose Name becomes the tab title.
         var seat = new MarginContainer { Name = "Page",
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         seat.AddThemeConstantOverride("margin_left", 10);
