@@ -50,7 +50,7 @@ public partial class ActorView : Node2D
             Mathf.Round(stand.Y + stand.OpaqueY + stand.OpaqueH * 0.5f));
         // This monster's art is drawn at double size, so every landmark read
         // off its sheet must be doubled to land on the doubled art.
-        if (mobName == "omalord") mobAnchor *= 2f;
+        if (spriteKey == "omalord") mobAnchor *= 2f;
         // Set only after a real measurement, so each monster is read once. EnsureMob keeps this
         // cache, so a switched sprite still uses the first anchor.
         mobAnchorReady = true;
@@ -79,8 +79,8 @@ public partial class ActorView : Node2D
         if (Kind == "item" && GradeLook.Glows(shownGrade)) return GradeLook.Ui(shownGrade);
         // A pet wears the colour of its rank, `pl<n>`.
         if (shownGrade.Length > 2 && shownGrade.StartsWith("pl")
-            && int.TryParse(shownGrade.Substring(2), out int pl))
-            return GradeLook.PetColor(pl);
+            && int.TryParse(shownGrade.Substring(2), out int petLevel))
+            return GradeLook.PetColor(petLevel);
         // A rare or elite mob reads by its grade; anything else is white.
         if (Kind == "mob" && shownGrade is "rare" or "elite")
             return GradeLook.ColorOf(shownGrade);
@@ -189,18 +189,18 @@ public partial class ActorView : Node2D
         if (doll != null) doll.TickAction(delta);
         else if (mobLib != null && pose == Pose.Die)
         {
-            bool scare = Scarecrow();
+            bool isScarecrow = Scarecrow();
             // A scarecrow falls over 10 frames spread across the whole pose, never faster than
             // 0.08 s each. A 1.2 s pose gives 0.12 s per frame. Other monsters run at 0.1 s per
             // frame.
-            int count = scare ? 10 : DeathFrames();
-            float frameT = scare
+            int count = isScarecrow ? 10 : DeathFrames();
+            float frameSeconds = isScarecrow
                 ? Mathf.Max(0.08f, poseLimit / 10f)
                 : 0.1f;
             // The clamp holds the last frame once time runs past the strip.
-            int played = Mathf.Clamp((int)(poseTime / frameT), 0, count - 1);
+            int played = Mathf.Clamp((int)(poseTime / frameSeconds), 0, count - 1);
             ShowDeathFrame(played);
-            if (scare && mobSprite != null)
+            if (isScarecrow && mobSprite != null)
             {
                 // The scarecrow fades out over the whole fall.
                 float fade = poseLimit <= 0 ? 1f : Mathf.Clamp(poseTime / poseLimit, 0f, 1f);
@@ -320,10 +320,10 @@ public partial class ActorView : Node2D
             ghost.GetParent()?.RemoveChild(ghost);
             overlay.AddChild(ghost);
         }
-        var shader = OutlineMaterial();
+        var material = OutlineMaterial();
         // A missing outline shader hides the ghost instead of drawing the raw body twice.
-        if (shader == null) { ghost.Visible = false; return; }
-        ghost.Material = shader;
+        if (material == null) { ghost.Visible = false; return; }
+        ghost.Material = material;
         ghost.Texture = source.Texture;
         ghost.TextureFilter = CanvasItem.TextureFilterEnum.Linear;
         ghost.Centered = source.Centered;
@@ -369,9 +369,9 @@ public partial class ActorView : Node2D
             aimOutline.GetParent()?.RemoveChild(aimOutline);
             overlay.AddChild(aimOutline);
         }
-        var shader = AimMaterial();
-        if (shader == null) { aimOutline.Visible = false; return; }
-        aimOutline.Material = shader;
+        var material = AimMaterial();
+        if (material == null) { aimOutline.Visible = false; return; }
+        aimOutline.Material = material;
         aimOutline.Texture = body.Texture;
         aimOutline.TextureFilter = CanvasItem.TextureFilterEnum.Linear;
         aimOutline.Centered = body.Centered;
@@ -415,13 +415,13 @@ public partial class ActorView : Node2D
         var anchor = NameAnchor();
         // Crisp in step with the map's own canvas transform: the screen layer
         // places the name at final scale, so the map's zoom cannot soften it.
-        var host = (GetParent()?.GetParent() as MapView)?.ScreenNames;
-        if (host != null)
+        var screenLayer = (GetParent()?.GetParent() as MapView)?.ScreenNames;
+        if (screenLayer != null)
         {
-            if (nameTag.GetParent() != host)
+            if (nameTag.GetParent() != screenLayer)
             {
                 nameTag.GetParent()?.RemoveChild(nameTag);
-                host.AddChild(nameTag);
+                screenLayer.AddChild(nameTag);
             }
             nameTag.ZIndex = 10;
             // The canvas transform turns the global anchor into screen pixels, so the tag is
@@ -444,10 +444,10 @@ public partial class ActorView : Node2D
         // A townsperson and an item on the ground always carry a pill.
         bool showPill = Kind == "npc" || Kind == "item";
         nameTag.Show(shownName, NameInk(), Nameplates.Visible(Kind, Mine, Pointed), showPill, Kind == "item");
-        PlaceQuestBang(host, nameTag.Position);
+        PlaceQuestBang(screenLayer, nameTag.Position);
     }
 
-    void PlaceQuestBang(Node host, Vector2 at)
+    void PlaceQuestBang(Node screenLayer, Vector2 at)
     {
         if (string.IsNullOrEmpty(questKind))
         {
@@ -455,21 +455,21 @@ public partial class ActorView : Node2D
             return;
         }
         if (questBang == null || !GodotObject.IsInstanceValid(questBang)) questBang = new QuestBang();
-        var parent = host ?? (Node)this;
+        var parent = screenLayer ?? (Node)this;
         if (questBang.GetParent() != parent)
         {
             questBang.GetParent()?.RemoveChild(questBang);
             parent.AddChild(questBang);
         }
         questBang.ZIndex = 20;
-        float top = 22f;
+        float halfHeight = 22f;
         var stand = mobLib?.Frame(17);
         // The mark sits half the standing frame's opaque height, plus 24, above the name. With
         // OpaqueH = 60 the gap is 30 + 24 = 54. Short or missing frames use 22 + 24 = 46.
-        if (stand != null && stand.OpaqueH > 8) top = stand.OpaqueH * 0.5f;
-        float gap = top + 24f;
+        if (stand != null && stand.OpaqueH > 8) halfHeight = stand.OpaqueH * 0.5f;
+        float gap = halfHeight + 24f;
         // Screen pixels when the name sits on the screen layer.
-        if (host != null)
+        if (screenLayer != null)
             gap *= Mathf.Max(0.5f, GetViewport().GetCanvasTransform().Scale.Y);
         questBang.Position = at + new Vector2(0, -gap);
         questBang.Show(questKind);
@@ -479,13 +479,13 @@ public partial class ActorView : Node2D
 
     void EnsureMob(string sprite)
     {
-        if (mobName == sprite && mobSprite != null) return;
+        if (spriteKey == sprite && mobSprite != null) return;
         if (mobSprite != null && GodotObject.IsInstanceValid(mobSprite)) { mobSprite.QueueFree(); mobSprite = null; }
         HideHoly();
-        mobName = sprite ?? "";
+        spriteKey = sprite ?? "";
         // A name such as "npc/12" opens townsperson art 12. Anything else opens by name.
-        mobLib = mobName.StartsWith("npc/") && int.TryParse(mobName[4..], out int npcIndex)
-            ? MonsterArt.OpenNpc(npcIndex) : MonsterArt.Open(mobName);
+        mobLib = spriteKey.StartsWith("npc/") && int.TryParse(spriteKey[4..], out int npcIndex)
+            ? MonsterArt.OpenNpc(npcIndex) : MonsterArt.Open(spriteKey);
         // When the art fails to open, no sprite is made. A later call with the same name then
         // tries to open it again.
         if (mobLib == null) return;
@@ -501,19 +501,19 @@ public partial class ActorView : Node2D
         // Dummies and townsfolk are never voiced. Seen is set on every audible call, but the voice
         // plays once per actor.
         audible = inView && !dead && mobLib != null
-            && mobName.Length > 0 && mobName != "dummy" && !mobName.StartsWith("npc/");
+            && spriteKey.Length > 0 && spriteKey != "dummy" && !spriteKey.StartsWith("npc/");
         if (!audible) return;
         seen = true;
         if (voiced) return;
         voiced = true;
-        GameAudio.Monster(mobName, 0);
+        GameAudio.Monster(spriteKey, 0);
     }
 
     void CacheNpcFrames()
     {
         npcFrames = null;
         npcInterval = 450;
-        if (mobLib == null || !mobName.StartsWith("npc/")) return;
+        if (mobLib == null || !spriteKey.StartsWith("npc/")) return;
         // The action's own interval when its header names one, else 450 ms.
         if (mobLib.TryAction(0, out MirActionStrip stand) && stand.Interval >= 20) npcInterval = stand.Interval;
         var strip = Strip(0, 0, 4, 0);
@@ -552,9 +552,9 @@ public partial class ActorView : Node2D
         // Span is the last frame index past the skipped lead. A 6-frame strip with a blank first
         // frame plays frames 1 to 5.
         int span = Mathf.Max(0, strip.Count - 1 - first);
-        float frameT = interval / 1000f;
+        float frameSeconds = interval / 1000f;
         // Time past the strip holds the last frame.
-        int frame = first + (span == 0 ? 0 : Mathf.Clamp((int)(time / frameT), 0, span));
+        int frame = first + (span == 0 ? 0 : Mathf.Clamp((int)(time / frameSeconds), 0, span));
         ShowStrip(strip, frame);
         PaintMobFx(action, frame);
     }
@@ -569,7 +569,7 @@ public partial class ActorView : Node2D
 
     void ShowDeathFrame(int frame)
     {
-        if (mobName == "deer")
+        if (spriteKey == "deer")
         {
             HideMobFx();
             // A deer falls through 7 frames per direction, 148 to 154 facing 0.
@@ -602,7 +602,7 @@ public partial class ActorView : Node2D
         return art == null || art.Width <= 4 && art.Height <= 1;
     }
 
-    bool BoneOnGround() => mobName is "skeleton" or "22" or "600" or "601" or "602" or "603";
+    bool BoneOnGround() => spriteKey is "skeleton" or "22" or "600" or "601" or "602" or "603";
 
     // A summon fades away on death unless it leaves bones behind.
     bool FadeSummon() => Kind == "summon" && !BoneOnGround();
@@ -617,7 +617,7 @@ public partial class ActorView : Node2D
     void ShowCorpse()
     {
         if (Scarecrow()) HideScarecrow();
-        else if (mobName == "deer" || TunedDeath()) DrawMob(154 + facing * 10);
+        else if (spriteKey == "deer" || TunedDeath()) DrawMob(154 + facing * 10);
         else
         {
             var strip = Strip(ActDead, 153, 1, 9);
@@ -656,7 +656,7 @@ public partial class ActorView : Node2D
         dust.Visible = alpha > 0.02f;
     }
 
-    bool Scarecrow() => Kind != "dummy" && (mobName == "5" || mobName == "scarecrow");
+    bool Scarecrow() => Kind != "dummy" && (spriteKey == "5" || spriteKey == "scarecrow");
 
     void HideScarecrow()
     {
@@ -667,14 +667,14 @@ public partial class ActorView : Node2D
 
     void DieStrip(out int start, out int count)
     {
-        if (mobName == "deer") { start = 148; count = 7; }
+        if (spriteKey == "deer") { start = 148; count = 7; }
         else { start = 145; count = 10; }
     }
 
     // The holy deva wears its aura over each of its strips.
     void PaintHoly(MobStrip strip, int frame)
     {
-        if (mobName != "deva" && mobName != "117") { HideHoly(); return; }
+        if (spriteKey != "deva" && spriteKey != "117") { HideHoly(); return; }
         int from, stride;
         // Each body strip start maps to its own aura strip and per-facing stride. Any other strip
         // hides the aura.
@@ -714,7 +714,7 @@ public partial class ActorView : Node2D
 
     void PaintMobFx(int action, int frame)
     {
-        if (!MobFx.Index(mobName, action, frame, facing, out int index)) HideMobFx();
+        if (!MobFx.Index(spriteKey, action, frame, facing, out int index)) HideMobFx();
         else DrawMobFx(index);
     }
 
@@ -731,7 +731,7 @@ public partial class ActorView : Node2D
         if (art == null || art.Width <= 4 && art.Height <= 1) { mobFx.Visible = false; return; }
         // This monster is drawn at double size, so its effect offset and scale are doubled to
         // match, as its name anchor is.
-        float scale = mobName == "omalord" ? 2f : 1f;
+        float scale = spriteKey == "omalord" ? 2f : 1f;
         mobFx.Texture = art.Texture;
         mobFx.Scale = new Vector2(scale, scale);
         mobFx.Position = new Vector2(art.X * scale, art.Y * scale);

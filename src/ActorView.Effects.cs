@@ -12,7 +12,7 @@ public partial class ActorView : Node2D
     private void DrawMob(int index)
     {
         if (mobSprite == null || mobLib == null) return;
-        float scale = mobName == "omalord" ? 2f : 1f;
+        float scale = spriteKey == "omalord" ? 2f : 1f;
         // The enlarged mob draws from the plain frames, every other mob from the presentation
         // frames.
         var f = scale > 1f ? mobLib.Frame(index) : mobLib.Presentation(index);
@@ -42,13 +42,13 @@ public partial class ActorView : Node2D
     {
         // ZIndex -1 puts the glow behind the item's own sprite.
         gradeFx = new Node2D { Visible = false, ZIndex = -1, Position = new Vector2(24, 16) };
-        var add = new CanvasItemMaterial { BlendMode = CanvasItemMaterial.BlendModeEnum.Add };
+        var additive = new CanvasItemMaterial { BlendMode = CanvasItemMaterial.BlendModeEnum.Add };
         gradeBeam = new Sprite2D
         {
             Texture = GradeLook.Beam(),
             Centered = true,
             Position = new Vector2(0, -56),
-            Material = add,
+            Material = additive,
         };
         gradePool = new Sprite2D
         {
@@ -56,7 +56,7 @@ public partial class ActorView : Node2D
             Centered = true,
             Scale = new Vector2(2.1f, 0.8f),
             Position = new Vector2(0, 4),
-            Material = add,
+            Material = additive,
         };
         gradeFx.AddChild(gradeBeam);
         gradeFx.AddChild(gradePool);
@@ -86,13 +86,13 @@ public partial class ActorView : Node2D
         if (gradeFx != null) gradeFx.Visible = showBeam;
         if (showBeam)
         {
-            var tcol = GradeLook.Ui(shownGrade);
+            var gradeColor = GradeLook.Ui(shownGrade);
             // The pulse moves alpha between 0.64 and 1.0 of its base; legendary and mythic pulse
             // faster.
             float pulse = 0.82f + 0.18f * Mathf.Sin(now
                 * (shownGrade is "legendary" or "mythic" ? 3.4f : 2.1f));
-            gradeBeam.Modulate = new Color(tcol.R, tcol.G, tcol.B, 0.9f * pulse);
-            gradePool.Modulate = new Color(tcol.R, tcol.G, tcol.B, 0.55f * pulse);
+            gradeBeam.Modulate = new Color(gradeColor.R, gradeColor.G, gradeColor.B, 0.9f * pulse);
+            gradePool.Modulate = new Color(gradeColor.R, gradeColor.G, gradeColor.B, 0.55f * pulse);
             float rise = shownGrade is "legendary" or "mythic" ? 1.2f
                 : shownGrade == "rare" ? 1.08f : 1f;
             gradeBeam.Scale = new Vector2(1f, rise);
@@ -112,10 +112,10 @@ public partial class ActorView : Node2D
     static bool HasShield(string ailment)
     {
         if (string.IsNullOrEmpty(ailment)) return false;
-        int cut = ailment.IndexOf('#');
+        int hashAt = ailment.IndexOf('#');
         // Only the text after the first `#` holds the names; with no `#`, the whole tag is
         // searched.
-        string names = cut >= 0 ? ailment[(cut + 1)..] : ailment;
+        string names = hashAt >= 0 ? ailment[(hashAt + 1)..] : ailment;
         foreach (string name in names.Split(','))
             if (name.StartsWith("shield:")) return true;
         return false;

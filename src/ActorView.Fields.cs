@@ -14,18 +14,18 @@ public partial class ActorView : Node2D
     public string RawName { get; private set; } = "";
 
     // the art name: a monster's library, "npc/N" for townsfolk art N
-    private string mobName = "";
+    private string spriteKey = "";
     private string shownGrade = "", shownAilment = "", shownName = "";
     private string questKind = "";
     private string armourId = "00";
     // the heading a readied or landing strike faces; -1 = none
     private int strikeDir = -1;
     // the library action of the last swing, and a swing queued for the step's end (-1 = none)
-    private int attackAction, attackAfter = -1, pendingAction = ActAttack;
+    private int attackAction, queuedAttackDir = -1, pendingAction = ActAttack;
     // ms per townsfolk frame
     private int npcInterval = 450;
-    private int shownFacing;
-    private float poseLimit, castPose = SpellFx.CastSeconds;
+    private int facingBeforeStep;
+    private float poseLimit, castPoseSeconds = SpellFx.CastSeconds;
     private float moveSeconds = 0.6f, walkPace = 1f;
     private readonly Queue<Vector2I> dashLeft = new();
     private readonly Queue<Vector2> dashWorld = new();

@@ -13,7 +13,7 @@ public partial class ActorView : Node2D
     public int CellX, CellY;
     public Vector2I ServerCell() => chasing ? new Vector2I(chaseX, chaseY) : new Vector2I(CellX, CellY);
     public bool OnCell(int x, int y) => (CellX == x && CellY == y) || (chasing && chaseX == x && chaseY == y);
-    public string Sprite => mobName;
+    public string Sprite => spriteKey;
     public Texture2D DropIcon => icon?.Texture;
     public bool Wanted => Kind == "player" && shownGrade == "wanted";
     public bool IsWalking => walking;
@@ -136,7 +136,7 @@ public partial class ActorView : Node2D
         if (stunned)
         {
             chasing = false;
-            attackAfter = -1;
+            queuedAttackDir = -1;
             if (pose == Pose.Attack || pose == Pose.Struck)
             {
                 pose = Pose.None;
@@ -245,28 +245,28 @@ public partial class ActorView : Node2D
 
     private void RefreshDrop()
     {
-        if (Kind == "item") ShowDrop(mobName);
+        if (Kind == "item") ShowDrop(spriteKey);
     }
 
     private void ShowDrop(string sprite)
     {
-        mobName = sprite ?? "";
+        spriteKey = sprite ?? "";
         if (icon == null) return;
         bool smooth = ArtOptions.SmoothItems;
-        MirFrame got = null;
-        // Gem sprites are "gem:grade:shape". Anything else with the wrong number of parts or
+        MirFrame frame = null;
+        // Gem sprites are "gem:shape:tier". Anything else with the wrong number of parts or
         // non-numeric fields shows no icon.
         if (sprite != null && sprite.StartsWith("gem:"))
         {
-            string[] q = sprite.Split(':');
-            if (q.Length == 3 && int.TryParse(q[1], out int grade) && int.TryParse(q[2], out int shape))
-                got = ItemArt.Gem(grade, shape, smooth);
+            string[] parts = sprite.Split(':');
+            if (parts.Length == 3 && int.TryParse(parts[1], out int shape) && int.TryParse(parts[2], out int tier))
+                frame = ItemArt.Gem(shape, tier, smooth);
         }
-        else if (int.TryParse(sprite, out int art) && art >= 0)
-            got = MirLib.Open("Items.mir")?.Shown(art + 1, smooth);
-        icon.Texture = got?.Texture;
+        else if (int.TryParse(sprite, out int image) && image >= 0)
+            frame = MirLib.Open("Items.mir")?.Shown(image + 1, smooth);
+        icon.Texture = frame?.Texture;
         icon.TextureFilter = smooth ? CanvasItem.TextureFilterEnum.Linear : CanvasItem.TextureFilterEnum.Nearest;
-        icon.Visible = got != null;
+        icon.Visible = frame != null;
     }
 
     public void SetHp(int hp)
@@ -332,11 +332,11 @@ public partial class ActorView : Node2D
     {
         attackAction = action;
         if (dead) return;
-        // A swing that arrives mid-step is queued in attackAfter and played when the step ends.
+        // A swing that arrives mid-step is queued in queuedAttackDir and played when the step ends.
         // pendingAction keeps the library action for that replay.
         if (walking || chasing)
         {
-            attackAfter = direction;
+            queuedAttackDir = direction;
             return;
         }
         facing = direction;
@@ -349,7 +349,7 @@ public partial class ActorView : Node2D
         else if (mobLib != null)
         {
             ShowAttack(0);
-            if (audible) GameAudio.Monster(mobName, 1);
+            if (audible) GameAudio.Monster(spriteKey, 1);
         }
     }
 
@@ -369,7 +369,7 @@ public partial class ActorView : Node2D
         if (dead) return;
         if (walking || chasing)
         {
-            attackAfter = direction;
+            queuedAttackDir = direction;
             return;
         }
         facing = direction;
@@ -401,12 +401,12 @@ public partial class ActorView : Node2D
         poseLimit = doll != null ? 0.4f : (Scarecrow() ? 1.4f : 1);
         if (doll == null && mobLib != null && !Scarecrow())
         {
-            int fell = DeathFrames();
-            if (fell > 10) poseLimit = fell * 0.1f;
+            int deathFrames = DeathFrames();
+            if (deathFrames > 10) poseLimit = deathFrames * 0.1f;
         }
         strikeDir = -1;
         chasing = false;
-        attackAfter = -1;
+        queuedAttackDir = -1;
         castQueued = false;
         if (hpFill != null) hpFill.Visible = false;
         if (hpBack != null) hpBack.Visible = false;
@@ -418,7 +418,7 @@ public partial class ActorView : Node2D
         else if (mobLib != null)
         {
             ShowDeathFrame(0);
-            if (seen && audible) GameAudio.Monster(mobName, 3);
+            if (seen && audible) GameAudio.Monster(spriteKey, 3);
         }
     }
 
@@ -444,8 +444,8 @@ public partial class ActorView : Node2D
 
     public void PlayCast(float seconds = 0)
     {
-        // Cast durations under 0.05 s are ignored, and the previous castPose is kept.
-        if (seconds >= 0.05f) castPose = seconds;
+        // Cast durations under 0.05 s are ignored, and the previous castPoseSeconds is kept.
+        if (seconds >= 0.05f) castPoseSeconds = seconds;
         if (dead) return;
         if (doll == null)
         {
@@ -461,7 +461,7 @@ public partial class ActorView : Node2D
         castQueued = false;
         pose = Pose.Spell;
         poseTime = 0;
-        poseLimit = castPose;
+        poseLimit = castPoseSeconds;
         doll.BeginAction(facing, 296, 6, 6, poseLimit);
     }
 
@@ -470,7 +470,7 @@ public partial class ActorView : Node2D
         if (dead || pose == Pose.Die) return;
         // A hit very early in a step restores the facing from before the step, which can avoid a
         // flicker toward the new direction.
-        if (walking && walkTime < 0.08f) facing = shownFacing;
+        if (walking && walkTime < 0.08f) facing = facingBeforeStep;
         // A hit finishes any movement at once. A chase jumps to its target cell, a walk to its
         // goal and a slide to its end, so the flinch plays in place.
         if (chasing)
@@ -483,7 +483,7 @@ public partial class ActorView : Node2D
         else if (walking) Position = goal;
         walking = false;
         chasing = false;
-        attackAfter = -1;
+        queuedAttackDir = -1;
         castQueued = false;
         if (sliding)
         {
@@ -497,7 +497,7 @@ public partial class ActorView : Node2D
         else if (mobLib != null)
         {
             ShowStruck();
-            if (audible) GameAudio.Monster(mobName, 2);
+            if (audible) GameAudio.Monster(spriteKey, 2);
         }
     }
 
@@ -555,7 +555,7 @@ public partial class ActorView : Node2D
         walking = false;
         chasing = false;
         dashing = false;
-        attackAfter = -1;
+        queuedAttackDir = -1;
         sliding = true;
         slideFrom = Position;
         slideTo = world;
@@ -565,11 +565,11 @@ public partial class ActorView : Node2D
         CellX = x;
         CellY = y;
         goal = world;
-        int step = FacingOf(world - Position);
+        int newFacing = FacingOf(world - Position);
         // Facing away from travel turns the direction by half of the 8 directions, as in a
         // knockback.
-        if (!faceTravel) step = (step + 4) % 8;
-        facing = step;
+        if (!faceTravel) newFacing = (newFacing + 4) % 8;
+        facing = newFacing;
         if (doll != null) doll.SetDirection(facing);
         else if (mobLib != null) ShowStanding();
         PaintBody();
@@ -582,7 +582,7 @@ public partial class ActorView : Node2D
         chasing = false;
         dashing = false;
         sliding = false;
-        attackAfter = -1;
+        queuedAttackDir = -1;
         castQueued = false;
         pose = Pose.Shove;
         poseTime = 0;
@@ -661,7 +661,7 @@ public partial class ActorView : Node2D
     {
         CellX = x;
         CellY = y;
-        shownFacing = facing;
+        facingBeforeStep = facing;
         facing = direction;
         walkFrom = Position;
         goal = world;
@@ -694,7 +694,7 @@ public partial class ActorView : Node2D
         pose = Pose.None;
         strikeDir = -1;
         chasing = false;
-        attackAfter = -1;
+        queuedAttackDir = -1;
         castQueued = false;
         if (dead)
         {
@@ -731,19 +731,19 @@ public partial class ActorView : Node2D
             if (walking) return;
             dashing = false;
         }
-        if (mobLib != null && (chasing || attackAfter >= 0))
+        if (mobLib != null && (chasing || queuedAttackDir >= 0))
         {
             StepChase();
             if (walking) return;
         }
-        if (attackAfter >= 0)
+        if (queuedAttackDir >= 0)
         {
-            int then = attackAfter;
-            int after = pendingAction;
-            attackAfter = -1;
+            int queuedDir = queuedAttackDir;
+            int queuedAction = pendingAction;
+            queuedAttackDir = -1;
             pendingAction = ActAttack;
-            if (after != ActAttack) PlayLibAttack(then, after);
-            else PlayAttack(then);
+            if (queuedAction != ActAttack) PlayLibAttack(queuedDir, queuedAction);
+            else PlayAttack(queuedDir);
         }
         else if (castQueued)
         {
@@ -761,14 +761,14 @@ public partial class ActorView : Node2D
         if (stepX == 0 && stepY == 0)
         {
             chasing = false;
-            if (attackAfter >= 0)
+            if (queuedAttackDir >= 0)
             {
-                int then = attackAfter;
-                int after = pendingAction;
-                attackAfter = -1;
+                int queuedDir = queuedAttackDir;
+                int queuedAction = pendingAction;
+                queuedAttackDir = -1;
                 pendingAction = ActAttack;
-                if (after != ActAttack) PlayLibAttack(then, after);
-                else PlayAttack(then);
+                if (queuedAction != ActAttack) PlayLibAttack(queuedDir, queuedAction);
+                else PlayAttack(queuedDir);
             }
             return;
         }
@@ -846,7 +846,7 @@ public partial class ActorView : Node2D
 
     private int DeathFrames()
     {
-        if (mobName == "deer") return 7;
+        if (spriteKey == "deer") return 7;
         if (Scarecrow() || TunedDeath()) return 10;
         return Strip(ActDie, 144, 10, 0).Count;
     }
@@ -854,26 +854,26 @@ public partial class ActorView : Node2D
     private void ShowStanding()
     {
         HideMobFx();
-        if (mobName.StartsWith("npc/"))
+        if (spriteKey.StartsWith("npc/"))
         {
             DrawMob(NpcStandFrame());
             return;
         }
-        MobStrip cut = Strip(ActStanding, 0, 4, 0);
-        ShowStrip(cut, cut.Count > 1 ? 1 : 0);
+        MobStrip strip = Strip(ActStanding, 0, 4, 0);
+        ShowStrip(strip, strip.Count > 1 ? 1 : 0);
     }
 
     private void ShowWalking()
     {
         HideMobFx();
-        MobStrip cut = Strip(ActWalking, 32, 6, 0);
-        int span = cut.Count > 1 ? cut.Count - 1 : 1;
+        MobStrip strip = Strip(ActWalking, 32, 6, 0);
+        int span = strip.Count > 1 ? strip.Count - 1 : 1;
         float seconds = moveSeconds > 0.05f ? moveSeconds : 0.6f;
         // Walking frames are spread over the step after skipping the first frame. With 6 frames
         // and a 0.6 s step, each of the 5 frames shows for 0.12 s.
         int step = (int)(walkTime / (seconds / span));
         if (step > span - 1) step = span - 1;
         if (step < 0) step = 0;
-        ShowStrip(cut, cut.Count > 1 ? 1 + step : 0);
+        ShowStrip(strip, strip.Count > 1 ? 1 + step : 0);
     }
 }
