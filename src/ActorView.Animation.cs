@@ -63,7 +63,7 @@ public partial class ActorView : Node2D
     {
         if (Kind == "player" && shownGrade == "wanted")
             return new Color(1f, 0.28f, 0.22f, 1f);
-        if (Kind == "player" && !Mine && GuildId != 0)
+        if (Kind == "player" && !IsSelf && GuildId != 0)
         {
             // Order decides the ink: a guild at war beats party membership, which beats the
             // player's own guild, which beats an ally.
@@ -73,7 +73,7 @@ public partial class ActorView : Node2D
             if (SocialView.Allies.Contains((long)GuildId)) return new Color(0.35f, 0.78f, 0.72f, 1f);
         }
         // A party member outside any guild still reads blue.
-        if (Kind == "player" && !Mine && SocialView.Party.Contains(Id))
+        if (Kind == "player" && !IsSelf && SocialView.Party.Contains(Id))
             return new Color(0.43f, 0.78f, 0.94f, 1f);
         if (Kind == "npc") return new Color(0.20f, 1f, 0.22f, 1f);
         if (Kind == "item" && GradeLook.Glows(shownGrade)) return GradeLook.Ui(shownGrade);
@@ -443,7 +443,7 @@ public partial class ActorView : Node2D
         }
         // A townsperson and an item on the ground always carry a pill.
         bool showPill = Kind == "npc" || Kind == "item";
-        nameTag.Show(shownName, NameInk(), Nameplates.Visible(Kind, Mine, Pointed), showPill, Kind == "item");
+        nameTag.Show(shownName, NameInk(), Nameplates.Visible(Kind, IsSelf, Pointed), showPill, Kind == "item");
         PlaceQuestBang(screenLayer, nameTag.Position);
     }
 

@@ -42,7 +42,7 @@ public partial class ActorView : Node2D
     private int[] npcFrames;
     private bool mobAnchorReady;
     private Vector2 mobAnchor;
-    public bool Pointed, Mine;
+    public bool Pointed, IsSelf;
     public ulong GuildId;
     private ColorRect hpBack, hpFill;
 

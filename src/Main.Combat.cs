@@ -832,7 +832,7 @@ namespace MirNext
 				if (!GodotObject.IsInstanceValid(actor)) continue;
 				actor.RowOcclusion = rowDepth;
 				actor.Revealed = false;
-				actor.Mine = actor.Id == selfId;
+				actor.IsSelf = actor.Id == selfId;
 				actor.Pointed = false;
 				// Dead actors and drops are never hovered, and nothing is hovered over the panel.
 				if ((overPanel || actor.Dead || actor.Kind == "item") || !actor.HitBody(cursor)) continue;
