@@ -455,7 +455,7 @@ public partial class ActorView : Node2D
             return;
         }
         if (questBang == null || !GodotObject.IsInstanceValid(questBang)) questBang = new QuestBang();
-        var parent = screenLayer ?? (Node)this;
+        var parent = screenLayer ?? this;
         if (questBang.GetParent() != parent)
         {
             questBang.GetParent()?.RemoveChild(questBang);

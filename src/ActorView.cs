@@ -188,8 +188,7 @@ public partial class ActorView : Node2D
                 }
                 else if (moved)
                 {
-                    int direction = FacingOf(world - from);
-                    BeginTravel(state.X, state.Y, world, direction, span >= 2);
+                    BeginTravel(state.X, state.Y, world, FacingOf(world - from), span >= 2);
                 }
                 else goal = world;
             }
@@ -543,10 +542,9 @@ public partial class ActorView : Node2D
         }
         Vector2I cell = dashLeft.Dequeue();
         Vector2 world = dashWorld.Dequeue();
-        int direction = FacingOf(world - Position);
         // Dash steps run at 3.6 times normal speed. Advance pulls the next cell from the queue
         // when each step ends.
-        BeginTravel(cell.X, cell.Y, world, direction, true, 3.6f);
+        BeginTravel(cell.X, cell.Y, world, FacingOf(world - Position), true, 3.6f);
     }
 
     public void BeginSlide(int x, int y, Vector2 world, float seconds, bool faceTravel = true)
