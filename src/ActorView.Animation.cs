@@ -244,14 +244,14 @@ public partial class ActorView : Node2D
     void ApplyDepth()
     {
         // Depth rows are 32 map pixels tall. Y = 70 falls in row 2.
-        int row = Mathf.FloorToInt(Position.Y / 32f);
+        int row = Mathf.FloorToInt(Position.Y / MirMap.CellH);
         // A corpse sorts under the living bodies on its row.
         bool lying = dead && Kind != "item";
         // With row occlusion off, an item sits at -1, under bodies at 0.
-        if (Kind == "item") ZIndex = RowOcclusion ? MirMap.DepthAt(row, 6) : -1;
+        if (Kind == "item") ZIndex = RowOcclusion ? MirMap.DepthAt(row, MirMap.DepthItem) : -1;
         else if (!RowOcclusion) ZIndex = 0;
         else if (lying) ZIndex = MirMap.DepthCorpse(row);
-        else ZIndex = MirMap.DepthAt(row, 8);
+        else ZIndex = MirMap.DepthAt(row, MirMap.DepthActor);
         // Any partial fade left on the actor is reset to opaque white every tick.
         if (Modulate.A < 1f) Modulate = Colors.White;
         SyncOutline();
@@ -515,8 +515,8 @@ public partial class ActorView : Node2D
         npcInterval = 450;
         if (mobLib == null || !spriteKey.StartsWith("npc/")) return;
         // The action's own interval when its header names one, else 450 ms.
-        if (mobLib.TryAction(0, out MirActionStrip stand) && stand.Interval >= 20) npcInterval = stand.Interval;
-        var strip = Strip(0, 0, 4, 0);
+        if (mobLib.TryAction(ActStanding, out MirActionStrip stand) && stand.Interval >= 20) npcInterval = stand.Interval;
+        var strip = Strip(ActStanding, 0, 4, 0);
         var listed = new List<int>();
         for (int n = 0; n < strip.Count; n++)
             if (mobLib.Frame(strip.Start + n) != null) listed.Add(strip.Start + n);
@@ -543,7 +543,7 @@ public partial class ActorView : Node2D
     void ShowAttack(float time)
     {
         // With no attack action named, action 9 is used.
-        int action = attackAction > 0 ? attackAction : 9;
+        int action = attackAction > 0 ? attackAction : ActAttack;
         var strip = Strip(action, 80, 6, 0);
         int interval = 100;
         if (mobLib != null && mobLib.TryAction(action, out MirActionStrip act) && act.Interval > 0) interval = act.Interval;

@@ -179,7 +179,7 @@ public partial class ActorView : Node2D
     public static int FacingOf(Vector2 delta)
     {
         // A step shorter than one unit has no usable heading, so it falls back to facing 4.
-        if (delta.LengthSquared() < 1f) return 4;
+        if (delta.LengthSquared() < 1f) return (int)Direction.Down;
         double ang = Math.Atan2(delta.X, -delta.Y) * 180 / Math.PI; // 0° = north, clockwise
         if (ang < 0) ang += 360;
         // Adding 22.5 before dividing by 45 centres each sector on its heading, so 350° gives

@@ -782,7 +782,7 @@ public partial class ActorView : Node2D
         int nextX = CellX + stepX;
         int nextY = CellY + stepY;
         // Step positions are worked back from the chase target in 48-by-32 pixel cells.
-        Vector2 world = chaseWorld + new Vector2((nextX - chaseX) * 48, (nextY - chaseY) * 32);
+        Vector2 world = chaseWorld + new Vector2((nextX - chaseX) * MirMap.CellW, (nextY - chaseY) * MirMap.CellH);
         BeginTravel(nextX, nextY, world, FacingOf(new Vector2(stepX, stepY)), false);
     }
 
