@@ -18,7 +18,7 @@ public partial class Main : Node2D
         }
 
         Vector2 local = map.ToLocal(GetGlobalMousePosition());
-        ActorView? underfoot = null;
+        ActorView? pointedDrop = null;
         float shortest = float.MaxValue;
         foreach (ActorView actor in actors.Values)
         {
@@ -28,9 +28,9 @@ public partial class Main : Node2D
             if (d >= shortest)
                 continue;
             shortest = d;
-            underfoot = actor;
+            pointedDrop = actor;
         }
-        if (underfoot == null)
+        if (pointedDrop == null)
         {
             groundStack.Clear();
             hud.HideGround();
@@ -41,7 +41,7 @@ public partial class Main : Node2D
         foreach (ActorView actor in actors.Values)
         {
             if (!GodotObject.IsInstanceValid(actor) || actor.Kind != "item" || actor.Dead) continue;
-            if (actor.CellX != underfoot.CellX || actor.CellY != underfoot.CellY) continue;
+            if (actor.CellX != pointedDrop.CellX || actor.CellY != pointedDrop.CellY) continue;
             pile.Add(actor);
         }
         // Sorting by Id keeps the pile in the same order every frame, so groundIndex points at the
@@ -49,44 +49,44 @@ public partial class Main : Node2D
         pile.Sort((a, b) => a.Id.CompareTo(b.Id));
 
         // A fresh pile opens on the thing beneath the cursor; the same pile keeps the number.
-        bool sameHeap = groundCellX == underfoot.CellX && groundCellY == underfoot.CellY
+        bool sameHeap = groundCellX == pointedDrop.CellX && groundCellY == pointedDrop.CellY
             && groundStack.Count == pile.Count;
-        groundCellX = underfoot.CellX;
-        groundCellY = underfoot.CellY;
+        groundCellX = pointedDrop.CellX;
+        groundCellY = pointedDrop.CellY;
         groundStack.Clear();
         foreach (ActorView actor in pile) groundStack.Add(actor.Id);
         if (!sameHeap)
         {
             groundIndex = 0;
             for (int k = 0; k < pile.Count; k++)
-                if (pile[k].Id == underfoot.Id) groundIndex = k;
+                if (pile[k].Id == pointedDrop.Id) groundIndex = k;
         }
         else if (groundIndex >= pile.Count) groundIndex = 0;
 
         // groundIndex is in range here: a new pile sets it to the hovered item, and a shrunken
         // pile resets it to 0.
-        ActorView under = pile[groundIndex];
-        ItemFact top = GroundFact(under, data, hud.LocalWearer());
+        ActorView shownDrop = pile[groundIndex];
+        ItemFact shownFact = GroundFact(shownDrop, data, hud.LocalWearer());
         // The note counts from one. With index 0 in a pile of 3 it reads "1 of 3". A single item
         // gets no note.
-        if (pile.Count > 1) top.Notes.Insert(0, $"{groundIndex + 1} of {pile.Count}    left / right");
-        List<ItemFact> carry = new() { top };
-        List<Texture2D> trimCarry = new() { under.DropIcon };
+        if (pile.Count > 1) shownFact.Notes.Insert(0, $"{groundIndex + 1} of {pile.Count}    left / right");
+        List<ItemFact> facts = new() { shownFact };
+        List<Texture2D> icons = new() { shownDrop.DropIcon };
         // Shift adds one card for each equipped bag item whose Kind matches the ground item's
-        // ClassId. Each card gets its own icon, so carry and trimCarry stay the same length and in
+        // ClassId. Each card gets its own icon, so facts and icons stay the same length and in
         // the same order.
         if (Input.IsKeyPressed(Key.Shift))
         {
             foreach (Item mine in items)
             {
-                if (mine == null || string.IsNullOrEmpty(mine.Equipped) || mine.Kind != under.ClassId) continue;
+                if (mine == null || string.IsNullOrEmpty(mine.Equipped) || mine.Kind != shownDrop.ClassId) continue;
                 ItemFact wornFact = ItemText.Describe(mine, data, hud.LocalWearer());
                 wornFact.Banner = "Equipped";
-                carry.Add(wornFact);
-                trimCarry.Add(hud.ItemTexture(mine));
+                facts.Add(wornFact);
+                icons.Add(hud.ItemTexture(mine));
             }
         }
-        hud.ShowGround(carry, trimCarry);
+        hud.ShowGround(facts, icons);
     }
 
     private static ItemFact GroundFact(ActorView actor, GameData data, ItemText.Wearer? wearer = null)
@@ -112,17 +112,17 @@ public partial class Main : Node2D
         // failed TryParse sets its out value to 0. If the gem form does not match, the else branch
         // parses the whole sprite as the image number, and a non-number leaves 0.
         if (sprite.StartsWith("gem:")
-                && sprite.Split(':') is { Length: 3 } stats
-                && int.TryParse(stats[1], out shape) && int.TryParse(stats[2], out tier))
+                && sprite.Split(':') is { Length: 3 } parts
+                && int.TryParse(parts[1], out shape) && int.TryParse(parts[2], out tier))
             image = 0;
         else int.TryParse(sprite, out image);
-        Item fact = new()
+        Item item = new()
         {
             Id = actor.Id, Kind = actor.ClassId ?? "", Name = name,
             Stats = actor.Ailment ?? "", Count = count, Image = image,
             Shape = shape, Tier = tier,
         };
-        return ItemText.Describe(fact, data, wearer);
+        return ItemText.Describe(item, data, wearer);
     }
 
     // Control can be held with the cursor over the stat card or a menu, where the pile must not open.
@@ -197,17 +197,17 @@ public partial class Main : Node2D
 
     private ActorView? ActorAt(int x, int y)
     {
-        ActorView? below = null;
+        ActorView? occupant = null;
         foreach (ActorView actor in actors.Values)
         {
             if (!GodotObject.IsInstanceValid(actor) || actor.Dead || actor.Kind == "item" || !actor.OnCell(x, y))
                 continue;
-            below = actor; // ground beneath never stands between the caster and what shares its square
+            occupant = actor; // ground beneath never stands between the caster and what shares its square
             // A mob or dummy on the cell wins at once. Otherwise the last other live non-item
             // actor found on the cell is returned, or null.
             if (actor.Kind == "mob" || actor.Kind == "dummy") return actor;
         }
-        return below;
+        return occupant;
     }
 
     private bool Living(ulong id, out ActorView? actor)
@@ -232,13 +232,13 @@ public partial class Main : Node2D
         // to the target.
         pendingFromX = selfX;
         pendingFromY = selfY;
-        Vector2 toward = map.CellToWorld(x, y);
+        Vector2 targetWorld = map.CellToWorld(x, y);
         selfDir = DirectionOf(System.Math.Sign(x - selfX), System.Math.Sign(y - selfY));
         selfX = x;
         selfY = y;
         movePending = true;
         moveSentAt = Time.GetTicksMsec();
-        Self()?.BeginTravel(selfX, selfY, toward, selfDir, running, pace);
+        Self()?.BeginTravel(selfX, selfY, targetWorld, selfDir, running, pace);
         GameAudio.Footstep(running, map.HardGround(x, y), footRight);
         // Footsteps alternate feet on each step.
         footRight = !footRight;
@@ -294,7 +294,7 @@ public partial class Main : Node2D
         if (castLockId == 0) return;
         // The cast lock lasts only while its target lives and stays within the range of the spell
         // held now.
-        if (!Living(castLockId, out ActorView? held) || !InHeldRange(held))
+        if (!Living(castLockId, out ActorView? castTarget) || !InHeldRange(castTarget))
             castLockId = 0;
     }
 
@@ -324,29 +324,29 @@ public partial class Main : Node2D
         }
         if (heldBeltFrom >= 0)
         {
-            // swingDown turns the held button into a single press. The belt hold clears on the
+            // leftWasDown turns the held button into a single press. The belt hold clears on the
             // frame the button goes down, not on every frame it stays down.
             bool stroke = Input.IsMouseButtonPressed(MouseButton.Left) && !HoveringUi();
-            if (stroke && !swingDown) ClearBeltHold();
-            swingDown = stroke;
+            if (stroke && !leftWasDown) ClearBeltHold();
+            leftWasDown = stroke;
             if (swingLockId != 0) DropLock();
             return;
         }
         if (AimingAtFeetDrop() && heldId == 0)
         {
-            swingDown = Input.IsMouseButtonPressed(MouseButton.Left);
+            leftWasDown = Input.IsMouseButtonPressed(MouseButton.Left);
             return;
         }
         if (heldId != 0)
         {
             bool dropping = Input.IsMouseButtonPressed(MouseButton.Left) && !HoveringUi();
             // The held item drops only on the press edge, so one click drops it once.
-            if (dropping && !swingDown) DropHeld();
-            swingDown = dropping;
+            if (dropping && !leftWasDown) DropHeld();
+            leftWasDown = dropping;
             if (swingLockId != 0) DropLock();
             return;
         }
-        swingDown = Input.IsMouseButtonPressed(MouseButton.Left) && !HoveringUi();
+        leftWasDown = Input.IsMouseButtonPressed(MouseButton.Left) && !HoveringUi();
         if (Directing()) return;
         // Casters skip melee while a spell key is held. Warriors can swing while holding one.
         if (HeldSpellIndex() >= 0 && classId != "warrior") return;
@@ -434,7 +434,7 @@ public partial class Main : Node2D
             if (swingLockId != 0) DropLock();
             // Clicking an NPC drops the melee lock and also opens talk, unless the player is
             // downed.
-            if (!Downed() && hit is { Sprite: string host } && host.StartsWith("npc/"))
+            if (!Downed() && hit is { Sprite: string sprite } && sprite.StartsWith("npc/"))
                 net.Send(new Talk { NpcId = hit.Id }, MsgType.Talk);
             return;
         }
@@ -479,12 +479,12 @@ public partial class Main : Node2D
             {
                 // The slot and the time held are read before chargeSlot is reset. ReleaseCharged
                 // gets the milliseconds since the charge began.
-                int readyIndex = chargeSlot;
+                int chargedSlot = chargeSlot;
                 int heldFor = (int)(Time.GetTicksMsec() - chargeFrom);
                 chargeSlot = -1;
-                ReleaseCharged(readyIndex, heldFor);
+                ReleaseCharged(chargedSlot, heldFor);
             }
-            armedSpell = -1;
+            armedSlot = -1;
             // Letting go of every spell key resets the latch, so the next toggle press sends
             // again.
             castLatch = false;
@@ -497,7 +497,7 @@ public partial class Main : Node2D
             if (!castLatch)
             {
                 castLatch = true;
-                armedSpell = held;
+                armedSlot = held;
                 LockAim();
                 Vector2I at = CastTarget();
                 net.Send(new Cast { SpellId = spell.Id, TargetX = at.X, TargetY = at.Y }, MsgType.Cast);
@@ -524,19 +524,19 @@ public partial class Main : Node2D
                 chargeFrom = Time.GetTicksMsec();
                 LockAim();
             }
-            armedSpell = held;
+            armedSlot = held;
         }
         else
         {
             chargeSlot = -1;
             // Area spells carry no actor lock. They aim at a cell.
             if (spell != null && AreaSpell(spell.Id)) castLockId = 0;
-            else if (held != armedSpell) LockAim();
+            else if (held != armedSlot) LockAim();
             else if (PartyAimReady(held) && (!SingleHeal(spell) || HealBody(hud.PartyAimId))) { castLockId = hud.PartyAimId; castLockX = hud.PartyAimX; castLockY = hud.PartyAimY; }
             else if (Living(hoverId, out ActorView? under) && under!.Id != castLockId
                 && InHeldRange(under) && (!SingleHeal(spell) || CanHeal(under)))
             { castLockId = under.Id; castLockX = under.CellX; castLockY = under.CellY; }
-            armedSpell = held;
+            armedSlot = held;
             ReleaseCast(held);
         }
     }
@@ -549,11 +549,11 @@ public partial class Main : Node2D
         if (held >= 0 && hud != null && PartyAimReady(held)) wanted = hud.PartyAimId;
         // Only the previous glow target is switched off, and only when it changes. The new target
         // is lit every frame.
-        if (partyGlowId != 0 && partyGlowId != wanted && actors.TryGetValue(partyGlowId, out ActorView? was)
-            && GodotObject.IsInstanceValid(was)) was.SetAimGlow(false);
+        if (partyGlowId != 0 && partyGlowId != wanted && actors.TryGetValue(partyGlowId, out ActorView? previousGlow)
+            && GodotObject.IsInstanceValid(previousGlow)) previousGlow.SetAimGlow(false);
         partyGlowId = wanted;
-        if (wanted != 0 && actors.TryGetValue(wanted, out ActorView? now) && GodotObject.IsInstanceValid(now))
-            now.SetAimGlow(true);
+        if (wanted != 0 && actors.TryGetValue(wanted, out ActorView? glowTarget) && GodotObject.IsInstanceValid(glowTarget))
+            glowTarget.SetAimGlow(true);
     }
 
     private bool PartyAimReady(int index)
@@ -768,7 +768,7 @@ public partial class Main : Node2D
     {
         clickedSlot = index;
         LockAim();
-        armedSpell = index;
+        armedSlot = index;
         ReleaseCast(index);
         clickedSlot = -1;
     }
@@ -790,14 +790,14 @@ public partial class Main : Node2D
 
     private void OnSocketGem(ulong gemId)
     {
-        if (!skills.TryGetValue(socketSpellId, out SkillState? sk)) return;
+        if (!skills.TryGetValue(socketSpellId, out SkillState? skill)) return;
         // The first index below OpenedSockets that no gem uses is picked. If all are used,
         // socketIndex equals OpenedSockets.
-        int socketIndex = sk.OpenedSockets;
-        for (int i = 0; i < sk.OpenedSockets; i++)
+        int socketIndex = skill.OpenedSockets;
+        for (int i = 0; i < skill.OpenedSockets; i++)
         {
             bool used = false;
-            foreach (SocketedGem current in sk.Sockets)
+            foreach (SocketedGem current in skill.Sockets)
             {
                 if (current.Index == i) used = true;
             }
@@ -818,11 +818,11 @@ public partial class Main : Node2D
 
     private void RefreshSockets()
     {
-        skills.TryGetValue(socketSpellId, out SkillState? sk);
+        skills.TryGetValue(socketSpellId, out SkillState? skill);
         SpellRow? spell = data.Spell(socketSpellId);
         string name = spell?.Name ?? "Spell";
         List<string> lines = new() { name };
-        int opened = sk?.OpenedSockets ?? 0;
+        int opened = skill?.OpenedSockets ?? 0;
         lines.Add($"Sockets {opened}/3");
         // The panel always lists three sockets. Indexes at or above the opened count show as
         // locked.
@@ -834,9 +834,9 @@ public partial class Main : Node2D
                 continue;
             }
             string fitted = "empty";
-            if (sk != null)
+            if (skill != null)
             {
-                foreach (SocketedGem gem in sk.Sockets)
+                foreach (SocketedGem gem in skill.Sockets)
                 {
                     if (gem.Index == i) fitted = data.ShapeName(gem.Shape) + " " + Tier(gem.Tier);
                 }

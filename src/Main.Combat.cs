@@ -29,16 +29,16 @@ namespace MirNext
 				}
 				if (worn.Equipped == "weapon")
 				{
-					int shaped = worn.Shape, image = worn.Image;
-					ItemBaseRow worn2 = data?.BaseOf("", worn.Name);
+					int shape = worn.Shape, image = worn.Image;
+					ItemBaseRow weaponBase = data?.BaseOf("", worn.Name);
 					// A class entry overrides shape and image one by one, and only with positive
 					// values, so a zero keeps the item's own value.
-					if (worn2?.Classes != null && worn2.Classes.TryGetValue(classId, out ClassLook weapon))
+					if (weaponBase?.Classes != null && weaponBase.Classes.TryGetValue(classId, out ClassLook classLook))
 					{
-						if (weapon.Shape > 0) shaped = weapon.Shape;
-						if (weapon.Image > 0) image = weapon.Image;
+						if (classLook.Shape > 0) shape = classLook.Shape;
+						if (classLook.Image > 0) image = classLook.Image;
 					}
-					weaponId = shaped.ToString("00");
+					weaponId = shape.ToString("00");
 					weaponImage = image;
 				}
 				if (worn.Equipped == "torch")
@@ -81,15 +81,15 @@ namespace MirNext
 		{
 			// The player's own actor is never removed here, whatever the server sends.
 			if (id == selfId) return;
-			if (actors.TryGetValue(id, out ActorView obj))
+			if (actors.TryGetValue(id, out ActorView actor))
 			{
 				// Drop the entry before freeing the node, so no later lookup returns a node that
 				// is queued for freeing.
 				actors.Remove(id);
-				if (GodotObject.IsInstanceValid(obj))
+				if (GodotObject.IsInstanceValid(actor))
 				{
-					if (obj.MistOnDeath && vfx != null) vfx.PlayMist(obj.Position);
-					obj.QueueFree();
+					if (actor.MistOnDeath && vfx != null) vfx.PlayMist(actor.Position);
+					actor.QueueFree();
 				}
 			}
 		}
@@ -131,8 +131,8 @@ namespace MirNext
 			// A level-up effect needs no caster; a missing actor is passed on as null.
 			if (result.Vfx == "level")
 			{
-				actors.TryGetValue(result.CasterId, out ActorView quaff);
-				vfx?.PlayLevel(quaff, result.CasterId == selfId);
+				actors.TryGetValue(result.CasterId, out ActorView levelled);
+				vfx?.PlayLevel(levelled, result.CasterId == selfId);
 				return;
 			}
 			// A resolved deferred cast only lands its impact; no caster pose, cooldown or log line
@@ -237,9 +237,9 @@ namespace MirNext
 				if (result.SpellId == 5 || result.SpellId == 7) SlideVictims(result);
 				vfx.Play(result, caster, ActorById, ActorAt);
 				// Teleport (36) plays its launch sound later, once the strike delay has passed.
-				bool deferredPose = result.SpellId == 36;
+				bool deferTeleportSound = result.SpellId == 36;
 				// Spell 0 has no cast sound.
-				if (result.SpellId != 0 && !deferredPose) GameAudio.PlaySpell(result.SpellId);
+				if (result.SpellId != 0 && !deferTeleportSound) GameAudio.PlaySpell(result.SpellId);
 				if (result.SpellId == 5 && result.Vfx == "dashfail") GameAudio.Struck();
 				else if (meleeAttack) GameAudio.Swing();
 				if (result.Kernel == "stance" && result.CasterId == selfId)
@@ -290,8 +290,8 @@ namespace MirNext
 					// Misses, negative amounts and self hits get no flinch and no impact sound.
 					if (hit.Amount <= 0 || hit.TargetId == result.CasterId) continue;
 					deferredStruck = true;
-					{ ulong struckEarly = hit.TargetId;
-					  if (actors.TryGetValue(struckEarly, out ActorView struckActor) && GodotObject.IsInstanceValid(struckActor))
+					{ ulong targetId = hit.TargetId;
+					  if (actors.TryGetValue(targetId, out ActorView struckActor) && GodotObject.IsInstanceValid(struckActor))
 					  { struckActor.SetHp(hit.HpAfter); }
 					  // The flinch waits out the missile flight.
 					  SceneTreeTimer flinch = GetTree().CreateTimer(strikeDelay, true);
@@ -299,11 +299,11 @@ namespace MirNext
 					  {
 						  // The victim may have been removed during the delay, so it is looked up
 						  // again when the timer fires.
-						  if (actors.TryGetValue(struckEarly, out ActorView late) && GodotObject.IsInstanceValid(late)) StrikeOrKill(late);
+						  if (actors.TryGetValue(targetId, out ActorView late) && GodotObject.IsInstanceValid(late)) StrikeOrKill(late);
 					  };
 					}
 				}
-				if (deferredPose)
+				if (deferTeleportSound)
 				{
 					SceneTreeTimer teleportLines = GetTree().CreateTimer(strikeDelay, true);
 					teleportLines.Timeout += () => GameAudio.PlaySpell(36);
@@ -332,13 +332,13 @@ namespace MirNext
 		{
 			// The origin cell goes first, so the dash starts from where the caster stood.
 			var cells = new List<Vector2I> { new Vector2I(result.OriginX, result.OriginY) };
-			var wells = new List<Vector2> { map.CellToWorld(result.OriginX, result.OriginY) };
+			var points = new List<Vector2> { map.CellToWorld(result.OriginX, result.OriginY) };
 			foreach (Cell cell in result.Chain)
 			{
 				cells.Add(new Vector2I(cell.X, cell.Y));
-				wells.Add(map.CellToWorld(cell.X, cell.Y));
+				points.Add(map.CellToWorld(cell.X, cell.Y));
 			}
-			caster.BeginDash(cells, wells);
+			caster.BeginDash(cells, points);
 		}
 
 		/// <summary>Entrapment (7) and Lunge (5) pull the victim to a new cell; the view
@@ -355,12 +355,12 @@ namespace MirNext
 				float gap = victim.Position.DistanceTo(dest);
 				// A victim already within 6 pixels of its cell is left in place.
 				if (gap < 6f) continue;
-				bool gaitSlide = result.SpellId == 5;
+				bool isDash = result.SpellId == 5;
 				// Pulls last 0.14 s per chain cell, at least 0.14 s; other moves scale with the
 				// distance, 320 pixels a second, clamped to 0.1..0.55 s. A 96-pixel gap takes 0.3
 				// s.
-				float span = gaitSlide || result.SpellId == 7 ? Mathf.Max(0.14f, result.Chain.Count * 0.14f) : Mathf.Clamp(gap / 320f, 0.1f, 0.55f);
-				victim.BeginSlide(hit.X, hit.Y, dest, span, !gaitSlide);
+				float span = isDash || result.SpellId == 7 ? Mathf.Max(0.14f, result.Chain.Count * 0.14f) : Mathf.Clamp(gap / 320f, 0.1f, 0.55f);
+				victim.BeginSlide(hit.X, hit.Y, dest, span, !isDash);
 			}
 		}
 
@@ -547,9 +547,9 @@ namespace MirNext
 			}
 			rightDown = rightNow;
 			// A right button held 250 ms or more walks; a shorter press only turns.
-			bool orbit = steerMove && Time.GetTicksMsec() - rightDownAt >= 250;
+			bool holdWalks = steerMove && Time.GetTicksMsec() - rightDownAt >= 250;
 			if (steerMove && rightNow) AimSteer();
-			if (steerMove && rightNow && !orbit)
+			if (steerMove && rightNow && !holdWalks)
 			{
 				// Hold the aim picture for the whole click.
 				ActorView self = Self();
@@ -576,7 +576,7 @@ namespace MirNext
 				// Remember the key direction for a later mouse hold.
 				stepX = Math.Sign(dx); stepY = Math.Sign(dy);
 			}
-			else if (orbit)
+			else if (holdWalks)
 			{
 				// A mouse hold walks along the aimed bearing, or the facing when nothing was
 				// aimed.
@@ -621,7 +621,7 @@ namespace MirNext
 				// A paced move runs only from its third step on.
 				&& (!paced || gaitWalks >= 2)
 				// No running onto a drop.
-				&& !DropAt(selfX + dx, selfY + dy);
+				&& !HasDropAt(selfX + dx, selfY + dy);
 			int beforeX = selfX, beforeY = selfY;
 			// Overweight slows the pace to 0.45x.
 			float pace = (overweight ? 0.45f : 1f) * MoveFactor();
@@ -652,9 +652,9 @@ namespace MirNext
 			Vector2 mouse = map.ToLocal(GetGlobalMousePosition());
 			Vector2 me = map.ToLocal(self.AimPoint());
 			// Cell units of 48 by 32 pixels, so the bearing is measured in cells, not pixels.
-			var room = new Vector2((mouse.X - me.X) / 48f, (mouse.Y - me.Y) / 32f);
+			var cellOffset = new Vector2((mouse.X - me.X) / 48f, (mouse.Y - me.Y) / 32f);
 			// Within 0.12 of a cell of the player the aim is too uncertain, so the facing is kept.
-			if (room.LengthSquared() < 0.12f * 0.12f) return false; // too close to aim
+			if (cellOffset.LengthSquared() < 0.12f * 0.12f) return false; // too close to aim
 			Vector2I cursor = map.WorldToCell(mouse);
 			Vector2I standing = map.WorldToCell(me);
 			int dx = cursor.X - standing.X, dy = cursor.Y - standing.Y;
@@ -663,7 +663,7 @@ namespace MirNext
 			// cell delta there is too coarse.
 			if (distance == 0 || distance > 3)
 			{
-				dir = ActorView.FacingOf(room);
+				dir = ActorView.FacingOf(cellOffset);
 				return true;
 			}
 			dir = DirectionOf(Math.Sign(dx), Math.Sign(dy));
@@ -676,10 +676,10 @@ namespace MirNext
 		private float MoveFactor()
 		{
 			int pct = ItemText.Total(items, classId, data, "moveSpeed");
-			string ail = Self()?.Ailment ?? "";
+			string ailment = Self()?.Ailment ?? "";
 			// Swift and light do not stack: swift (+30) wins over light (+15).
-			if (ail.Contains("swift:")) pct += 30;
-			else if (ail.Contains("light:")) pct += 15;
+			if (ailment.Contains("swift:")) pct += 30;
+			else if (ailment.Contains("light:")) pct += 15;
 			if (pct < 0) pct = 0;
 			if (pct > 100) pct = 100;
 			// The factor ranges 1.0..2.0; for example +40 percent gives 1.4.
@@ -707,12 +707,12 @@ namespace MirNext
 					int d = (direction + start * step + 8) % 8;
 					(int tx, int ty) = Deltas[d];
 					if (!Free(selfX + tx, selfY + ty)) { start += 2; continue; }
-					float room = new Vector2(tx * 48, ty * 32).Dot(aim);
+					float alignment = new Vector2(tx * 48, ty * 32).Dot(aim);
 					// Only directions with a positive dot product count, so the slide never moves
 					// away from the aim.
-					if (room > score)
+					if (alignment > score)
 					{
-						score = room;
+						score = alignment;
 						best = d;
 					}
 					start += 2;

@@ -52,9 +52,9 @@ public partial class Main : Node2D
     /// -1 means no slot is charging. chargeFrom has meaning only while this is 0 or more.
     /// </summary>
     private int chargeSlot = -1;
-    // the cast's target and the click's cell and which quick-select key cast
-    // (-1 = number key), held until the release
-    private int armedSpell = -1;
+    // the bar slot whose spell is held and armed, so a newly held slot locks its aim
+    // afresh (-1: no spell key held)
+    private int armedSlot = -1;
     // the bar slot a click casts, which aims as a held key would (-1: none)
     private int clickedSlot = -1;
     // the worn spine's sprite sheets - the torso follows the model, not the hero

@@ -184,18 +184,18 @@ public partial class Main : Node2D {
 			var shot = data?.Spell(31);
 			return shot != null && shot.Range > 0 ? shot.Range : 8;
 		}
-		return Input.IsKeyPressed(Key.Shift) && skills.TryGetValue(3, out var deep) && deep.Toggled ? 2 : 1;
+		return Input.IsKeyPressed(Key.Shift) && skills.TryGetValue(3, out var longReach) && longReach.Toggled ? 2 : 1;
 	}
 
 	/// An archer with a strung longbow (shape >= 200) and at least one arrow equipped.
 	private bool BowReady() {
 		if (classId != "archer") return false;
-		bool strung = false, keeps = false;
+		bool hasLongbow = false, hasArrows = false;
 		foreach (var it in items) {
-			if (it.Equipped == "weapon" && it.Shape >= 200) strung = true;
-			if (it.Equipped == "arrow" && it.Count > 0) keeps = true;
+			if (it.Equipped == "weapon" && it.Shape >= 200) hasLongbow = true;
+			if (it.Equipped == "arrow" && it.Count > 0) hasArrows = true;
 		}
-		return strung && keeps;
+		return hasLongbow && hasArrows;
 	}
 
 	/// True if some living actor already occupies that cell.
@@ -248,15 +248,15 @@ public partial class Main : Node2D {
 		Shader bloom = GD.Load<Shader>("res://Shaders/bloom.gdshader");
 		if (bloom == null) return;
 		// Layer 1 draws the glow above the default canvas layer.
-		var bay = new CanvasLayer { Layer = 1 };
+		var glowLayer = new CanvasLayer { Layer = 1 };
 		var screen = new ColorRect {
 			Color = Colors.White,
 			MouseFilter = Control.MouseFilterEnum.Ignore,
 			Material = new ShaderMaterial { Shader = bloom },
 		};
 		screen.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
-		bay.AddChild(screen);
-		AddChild(bay);
+		glowLayer.AddChild(screen);
+		AddChild(glowLayer);
 	}
 
 	/// <summary>

@@ -390,12 +390,12 @@ public partial class Main : Node2D
         // arrives. That needs a step in flight (movePending, or a move sent within 300 ms), and
         // the echo must be within 2 cells. Example: at (10,10) from (9,10), a reply at (9,10) 120
         // ms after sending is kept; the same reply 400 ms later snaps back.
-        bool stilling = selfX != pendingFromX || selfY != pendingFromY;
-        bool sole = movePending || (Godot.Time.GetTicksMsec() - moveSentAt <= 300);
+        bool steppedAway = selfX != pendingFromX || selfY != pendingFromY;
+        bool stepInFlight = movePending || (Godot.Time.GetTicksMsec() - moveSentAt <= 300);
         bool keep = isSelf
-            && stilling
+            && steppedAway
             && state.X == pendingFromX && state.Y == pendingFromY
-            && Cheb(selfX, selfY, state.X, state.Y) <= 2 && sole;
+            && Cheb(selfX, selfY, state.X, state.Y) <= 2 && stepInFlight;
         if (isSelf)
         {
             if (!string.IsNullOrEmpty(state.ClassId) && state.ClassId != classId)
@@ -414,11 +414,11 @@ public partial class Main : Node2D
                 // A jump of more than 2 cells counts as a teleport and releases the swing lock,
                 // the stand-drop timer and any readied attack. A normal one-cell step keeps them.
                 int moved = Cheb(actor.CellX, actor.CellY, state.X, state.Y);
-                bool spanned = actor.CellX == state.X && actor.CellY == state.Y;
+                bool onServerCell = actor.CellX == state.X && actor.CellY == state.Y;
                 selfX = state.X;
                 selfY = state.Y;
                 movePending = false;
-                if (!spanned) snap = true;
+                if (!onServerCell) snap = true;
                 if (moved > 2)
                 {
                     swingLockId = 0;
@@ -931,7 +931,7 @@ public partial class Main : Node2D
         return found;
     }
 
-    bool DropAt(int x, int y)
+    bool HasDropAt(int x, int y)
     {
         return ItemOnCell(x, y) != null;
     }

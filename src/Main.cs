@@ -66,7 +66,7 @@ public partial class Main : Node2D
 	private ulong castLockId;
 	private int castLockX, castLockY;
 	private ulong swingLockId;
-	private bool swingDown, rightDown, steerMove, steerAimed;
+	private bool leftWasDown, rightDown, steerMove, steerAimed;
 	private ulong rightDownAt, nextSwing, standDropAt;
 	private int gaitWalks;
 	private bool pacedMove;
