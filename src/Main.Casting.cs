@@ -173,7 +173,6 @@ public partial class Main : Node2D
     private UnitView? UnitOf(ActorView? actor, string name, int knownLevel, bool mine)
     {
         if (actor == null || !GodotObject.IsInstanceValid(actor)) return null;
-        bool portrait = mine || actor.Kind == "player";
         return new UnitView
         {
             Name = string.IsNullOrEmpty(name) ? actor.ShownName : name,
@@ -185,7 +184,7 @@ public partial class Main : Node2D
             MaxHp = mine ? maxHp : actor.MaxHp,
             Mp = mine ? mp : actor.Mp,
             MaxMp = mine ? maxMp : actor.MaxMp,
-            Portrait = portrait,
+            Portrait = mine || actor.Kind == "player",
             Leans = !mine,
         };
     }
@@ -658,8 +657,7 @@ public partial class Main : Node2D
         // Melee-kernel spells hold the pose 0.6 s. Others hold for the length of their own effect
         // pose.
         castHoldLeft = (spell.Kernel ?? "").StartsWith("melee") ? 0.6f : SpellFx.PoseSeconds(spell.Id);
-        int cooldown = SpellCooldown(spell);
-        nextCastAt = Time.GetTicksMsec() + (ulong)cooldown;
+        nextCastAt = Time.GetTicksMsec() + (ulong)SpellCooldown(spell);
         if (spell.Id == 5)
         {
             // Masking with 7 keeps the facing within the eight entries of Deltas. The target is
@@ -672,8 +670,7 @@ public partial class Main : Node2D
         if (spell.Id == 39 || spell.Id == 38 || spell.Id == 46)
         {
             castLockId = 0;
-            Vector2 aim = map.ToLocal(GetGlobalMousePosition());
-            Vector2I at = map.WorldToCell(aim);
+            Vector2I at = map.WorldToCell(map.ToLocal(GetGlobalMousePosition()));
             int rx = at.X - selfX;
             int ry = at.Y - selfY;
             // The character turns only when the cursor cell differs from its own cell.
@@ -738,8 +735,7 @@ public partial class Main : Node2D
         castHold = true;
         castGrace = false;
         castHoldLeft = 0.6f;
-        int cooldown = SpellCooldown(spell);
-        nextCastAt = Time.GetTicksMsec() + (ulong)cooldown;
+        nextCastAt = Time.GetTicksMsec() + (ulong)SpellCooldown(spell);
         Vector2I at = CastTarget();
         int dx = at.X - selfX;
         int dy = at.Y - selfY;
@@ -820,8 +816,7 @@ public partial class Main : Node2D
     {
         skills.TryGetValue(socketSpellId, out SkillState? skill);
         SpellRow? spell = data.Spell(socketSpellId);
-        string name = spell?.Name ?? "Spell";
-        List<string> lines = new() { name };
+        List<string> lines = new() { spell?.Name ?? "Spell" };
         int opened = skill?.OpenedSockets ?? 0;
         lines.Add($"Sockets {opened}/3");
         // The panel always lists three sockets. Indexes at or above the opened count show as

@@ -155,8 +155,7 @@ namespace MirNext
 				if (result.CasterId == selfId)
 				{
 					hp = result.CasterHp; mp = result.CasterMp;
-					SpellRow readied = data.Spell(result.SpellId);
-					int wait = SpellCooldown(readied);
+					int wait = SpellCooldown(data.Spell(result.SpellId));
 					if (wait > 0)
 					{
 						nextCastAt = Time.GetTicksMsec() + (ulong)wait;
@@ -194,8 +193,7 @@ namespace MirNext
 					}
 					else if (meleeAttack)
 					{
-						int swing = MeleeDirection(caster, result);
-						caster.PlayAttack(swing);
+						caster.PlayAttack(MeleeDirection(caster, result));
 					}
 					else if (result.Vfx == "arrow")
 					{
@@ -294,8 +292,7 @@ namespace MirNext
 					  if (actors.TryGetValue(targetId, out ActorView struckActor) && GodotObject.IsInstanceValid(struckActor))
 					  { struckActor.SetHp(hit.HpAfter); }
 					  // The flinch waits out the missile flight.
-					  SceneTreeTimer flinch = GetTree().CreateTimer(strikeDelay, true);
-					  flinch.Timeout += () =>
+					  GetTree().CreateTimer(strikeDelay, true).Timeout += () =>
 					  {
 						  // The victim may have been removed during the delay, so it is looked up
 						  // again when the timer fires.
@@ -305,8 +302,7 @@ namespace MirNext
 				}
 				if (deferTeleportSound)
 				{
-					SceneTreeTimer teleportLines = GetTree().CreateTimer(strikeDelay, true);
-					teleportLines.Timeout += () => GameAudio.PlaySpell(36);
+					GetTree().CreateTimer(strikeDelay, true).Timeout += () => GameAudio.PlaySpell(36);
 				}
 				// The impact sounds, played once the strike delay has passed.
 				if (deferredStruck)
@@ -314,8 +310,7 @@ namespace MirNext
 					// Stage 2 is the impact sound of spells with a missile, stage 1 of the rest.
 					int stage = SpellFx.Resolve(result)?.Missile != null ? 2 : 1;
 					int spellId = result.SpellId;
-					SceneTreeTimer lines = GetTree().CreateTimer(strikeDelay, true);
-					lines.Timeout += () =>
+					GetTree().CreateTimer(strikeDelay, true).Timeout += () =>
 					{
 						// Teleport's sound already plays from its own timer, so only the struck
 						// sound is added here.

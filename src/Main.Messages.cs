@@ -435,8 +435,7 @@ public partial class Main : Node2D
         }
         // The walk renders at the player's true cell until the server says
         // differently, so a reply landing mid-step cannot yank it back.
-        var view = map.CellToWorld(keep ? selfX : state.X, keep ? selfY : state.Y);
-        actor.Apply(state, view, snap && !keep, !keep);
+        actor.Apply(state, map.CellToWorld(keep ? selfX : state.X, keep ? selfY : state.Y), snap && !keep, !keep);
         // After Apply, the self actor can still sit off the server cell. A living player is then
         // forced onto it, so the local view never drifts from the authoritative position.
         if (isSelf && !keep && !state.Dead && state.Hp > 0

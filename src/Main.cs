@@ -254,8 +254,7 @@ public partial class Main : Node2D
 		{
 			// An element is sent joined to the base id as "id|element". For example "sword" with
 			// "fire" becomes "sword|fire".
-			string baseId = string.IsNullOrEmpty(element) ? id : id + "|" + element;
-			net.Send(new GrantItem { BaseId = baseId }, MsgType.GrantItem);
+			net.Send(new GrantItem { BaseId = string.IsNullOrEmpty(element) ? id : id + "|" + element }, MsgType.GrantItem);
 		};
 		hud.SpawnPressed += (monsterId, count, atFeet, x, y) =>
 		{
