@@ -647,7 +647,7 @@ namespace MirNext
 			Vector2 mouse = map.ToLocal(GetGlobalMousePosition());
 			Vector2 me = map.ToLocal(self.AimPoint());
 			// Cell units of 48 by 32 pixels, so the bearing is measured in cells, not pixels.
-			var cellOffset = new Vector2((mouse.X - me.X) / 48f, (mouse.Y - me.Y) / 32f);
+			var cellOffset = new Vector2((mouse.X - me.X) / MirMap.CellW, (mouse.Y - me.Y) / MirMap.CellH);
 			// Within 0.12 of a cell of the player the aim is too uncertain, so the facing is kept.
 			if (cellOffset.LengthSquared() < 0.12f * 0.12f) return false; // too close to aim
 			Vector2I cursor = map.WorldToCell(mouse);
@@ -688,7 +688,7 @@ namespace MirNext
 		{
 			int direction = DirectionOf(dx, dy);
 			Vector2 aim;
-			if (HoveringUi() && !steerMove) aim = new Vector2(dx * 48, dy * 32);
+			if (HoveringUi() && !steerMove) aim = new Vector2(dx * MirMap.CellW, dy * MirMap.CellH);
 			else aim = MouseAim();
 			int best = -1;
 			float score = 0f;
@@ -702,7 +702,7 @@ namespace MirNext
 					int d = (direction + start * step + 8) % 8;
 					(int tx, int ty) = Deltas[d];
 					if (!Free(selfX + tx, selfY + ty)) { start += 2; continue; }
-					float alignment = new Vector2(tx * 48, ty * 32).Dot(aim);
+					float alignment = new Vector2(tx * MirMap.CellW, ty * MirMap.CellH).Dot(aim);
 					// Only directions with a positive dot product count, so the slide never moves
 					// away from the aim.
 					if (alignment > score)
@@ -800,7 +800,7 @@ namespace MirNext
 			for (int d = 0; d < Deltas.Length; d++)
 				if (Deltas[d].Item1 == dx && Deltas[d].Item2 == dy) return d;
 			// A delta not in the table, such as (0,0), falls back to facing 4.
-			return 4;
+			return (int)Direction.Down;
 		}
 
 		private bool CanRun(int dx, int dy)
