@@ -62,7 +62,7 @@ public sealed class MirMap
         // An invalid id falls back to map "0". This keeps path separators and ".." out of the
         // combined path.
         if (!SafeId(id)) id = "0";
-        string projectRoot = ProjectSettingsGlobal();
+        string projectRoot = InstallRoot();
         return Path.GetFullPath(Path.Combine(projectRoot, "maps", id + ".map"));
     }
     public static bool SafeId(string id)
@@ -72,7 +72,7 @@ public sealed class MirMap
         foreach (char c in id) if (!(c >= 'a' && c <= 'z') && !(c >= 'A' && c <= 'Z') && !(c >= '0' && c <= '9') && c != '_' && c != '-') return false;
         return true;
     }
-    static string ProjectSettingsGlobal()
+    static string InstallRoot()
     {
         return ClientPaths.InstallRoot();
     }
@@ -115,8 +115,8 @@ public sealed class MirMap
             m.Cells[i] = c;
             // A set bit in either image word makes the cell blocked (flag 0). Otherwise it is
             // walkable (flag 1).
-            bool walkable = (c.BackImage & 0x20000000) != 0 || (c.FrontImage & 0x8000) != 0;
-            m.Flags[i] = walkable ? (byte)0 : (byte)1;
+            bool blocked = (c.BackImage & 0x20000000) != 0 || (c.FrontImage & 0x8000) != 0;
+            m.Flags[i] = blocked ? (byte)0 : (byte)1;
             p += CellBytes;
         }
         return m;
@@ -126,29 +126,29 @@ public sealed class MirMap
     {
         // Width and height are XOR-ed with the 16-bit value at offset 23. The same value is
         // applied to the middle and front image words of every cell.
-        short key16 = System.BitConverter.ToInt16(raw, 23);
-        int w = System.BitConverter.ToInt16(raw, 21) ^ key16;
-        int h = System.BitConverter.ToInt16(raw, 25) ^ key16;
+        short xorKey = System.BitConverter.ToInt16(raw, 23);
+        int w = System.BitConverter.ToInt16(raw, 21) ^ xorKey;
+        int h = System.BitConverter.ToInt16(raw, 25) ^ xorKey;
         // The 4000 cap keeps w * h * 15 from overflowing int before the length check.
         if (w <= 0 || h <= 0 || w >= 4000 || h >= 4000 || raw.Length < 54 + w * h * 15) return null;
         MirMap m = Blank(w, h);
         int p = 54;                    // header is always 54 bytes
         for (int x = 0; x < w; x++) for (int y = 0; y < h; y++)
         {
-            int dword = System.BitConverter.ToInt32(raw, p) ^ -1439126984;
-            short midI = (short)(System.BitConverter.ToInt16(raw, p + 4) ^ key16);
-            short frtI = (short)(System.BitConverter.ToInt16(raw, p + 6) ^ key16);
+            int backImage = System.BitConverter.ToInt32(raw, p) ^ -1439126984;
+            short middleImage = (short)(System.BitConverter.ToInt16(raw, p + 4) ^ xorKey);
+            short frontImage = (short)(System.BitConverter.ToInt16(raw, p + 6) ^ xorKey);
             // The front library index is stored minus 2. A stored 100 maps to 90, and results of
             // 255 or more become -1.
-            int fb = raw[p + 12] + 2; if (fb == 102) fb = 90; if (fb >= 255) fb = -1;
+            int frontLibrary = raw[p + 12] + 2; if (frontLibrary == 102) frontLibrary = 90; if (frontLibrary >= 255) frontLibrary = -1;
             int i = y * w + x;
             m.Cells[i] = new MirCell {
-                BackIndex = 0, BackImage = dword,
-                MiddleIndex = 1, MiddleImage = midI,
-                FrontIndex = (short)fb, FrontImage = frtI,
+                BackIndex = 0, BackImage = backImage,
+                MiddleIndex = 1, MiddleImage = middleImage,
+                FrontIndex = (short)frontLibrary, FrontImage = frontImage,
                 FrontAnimationFrame = raw[p + 10], Light = raw[p + 13] };
-            bool walkable = (dword & 0x20000000) != 0 || (frtI & 0x8000) != 0;
-            m.Flags[i] = walkable ? (byte)0 : (byte)1;
+            bool blocked = (backImage & 0x20000000) != 0 || (frontImage & 0x8000) != 0;
+            m.Flags[i] = blocked ? (byte)0 : (byte)1;
             p += 15;
         }
         return m;
@@ -232,9 +232,9 @@ public sealed class MirMap
         MarkDisc(338, 272, 12);
         MarkDisc(296, 622, 12);
         SpawnX = 338; SpawnY = 272;             // game spawn
-        int gi = SpawnY * Width + SpawnX;
+        int spawnIndex = SpawnY * Width + SpawnX;
         // The spawn is marked only if it lies inside the flag array and is not blocked.
-        if (gi >= 0 && gi < Flags.Length && Flags[gi] != 0) Flags[gi] = 5;
+        if (spawnIndex >= 0 && spawnIndex < Flags.Length && Flags[spawnIndex] != 0) Flags[spawnIndex] = 5;
     }
 
     // ---------------------------------------------------------------
@@ -258,14 +258,14 @@ public sealed class MirMap
         // This is a summed-area table with a zero row and column at index 0. s[y, x] counts
         // walkable cells in the rectangle [0, x) by [0, y).
         int[] s = new int[(Width + 1) * (Height + 1)];
-        int W1 = Width + 1;
+        int stride = Width + 1;
         for (int y = 1; y <= Height; y++)
         {
             int row = 0;
             for (int x = 1; x <= Width; x++)
             {
                 if (Flags[(y - 1) * Width + (x - 1)] != 0) row++;
-                s[y * W1 + x] = s[(y - 1) * W1 + x] + row;
+                s[y * stride + x] = s[(y - 1) * stride + x] + row;
             }
         }
         return s;
@@ -273,12 +273,12 @@ public sealed class MirMap
 
     int RectSum(int[] sum, int x0, int y0, int x1, int y1)
     {
-        int W1 = Width + 1;
+        int stride = Width + 1;
         if (x0 < 0) x0 = 0; if (y0 < 0) y0 = 0;
         // The bounds are inclusive and clamped to the map. Clamped ranges still count only the
         // cells inside.
         if (x1 > Width - 1) x1 = Width - 1; if (y1 > Height - 1) y1 = Height - 1;
-        return sum[y0 * W1 + x0] - sum[y0 * W1 + x1 + 1] - sum[(y1 + 1) * W1 + x0] + sum[(y1 + 1) * W1 + x1 + 1];
+        return sum[y0 * stride + x0] - sum[y0 * stride + x1 + 1] - sum[(y1 + 1) * stride + x0] + sum[(y1 + 1) * stride + x1 + 1];
     }
 
     static int Cheb(int x, int y, int x2, int y2)
@@ -305,10 +305,10 @@ public static class MobFx
         {
             if (r.Library != lib || r.Action != action || frame < r.FromFrame) continue;
             // no dir stride means dir-invariant
-            int stride = r.DirStride == 0 ? 0 : direction & 7;
+            int facing = r.DirStride == 0 ? 0 : direction & 7;
             // Example: library 126, action 9, frame 5, direction 2 gives 624 + 5 + 2 * 4 - 3 =
             // 634.
-            index = r.Base + frame + stride * r.DirStride + r.Shift;
+            index = r.Base + frame + facing * r.DirStride + r.Shift;
             // A negative result counts as no effect.
             return index >= 0;
         }
