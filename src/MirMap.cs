@@ -62,8 +62,7 @@ public sealed class MirMap
         // An invalid id falls back to map "0". This keeps path separators and ".." out of the
         // combined path.
         if (!SafeId(id)) id = "0";
-        string projectRoot = InstallRoot();
-        return Path.GetFullPath(Path.Combine(projectRoot, "maps", id + ".map"));
+        return Path.GetFullPath(Path.Combine(InstallRoot(), "maps", id + ".map"));
     }
     public static bool SafeId(string id)
     {
@@ -87,8 +86,8 @@ public sealed class MirMap
         // Anything unrecognised returns null before any town marking.
         byte[] f = System.IO.File.ReadAllBytes(path);
         MirMap m = null;
-        if (f.Length >= 8 && f[2] == (byte)'C' && f[3] == (byte)'#' && f[0] == 1 && f[1] == 0) m = LoadClassic(f);
-        else if (f.Length >= 54 && f[0] == DepthBand && f[2] == (byte)'a' && f[7] == (byte)'1' && f[14] == (byte)'1') m = Load2010(f);
+        if (f.Length >= 8 && f[2] == 'C' && f[3] == '#' && f[0] == 1 && f[1] == 0) m = LoadClassic(f);
+        else if (f.Length >= 54 && f[0] == DepthBand && f[2] == 'a' && f[7] == '1' && f[14] == '1') m = Load2010(f);
         if (m == null) return null;
         if (markTown) m.MarkTown();
         return m;
