@@ -87,7 +87,7 @@ public sealed class MirMap
         byte[] f = System.IO.File.ReadAllBytes(path);
         MirMap m = null;
         if (f.Length >= 8 && f[2] == 'C' && f[3] == '#' && f[0] == 1 && f[1] == 0) m = LoadClassic(f);
-        else if (f.Length >= 54 && f[0] == DepthBand && f[2] == 'a' && f[7] == '1' && f[14] == '1') m = Load2010(f);
+        else if (f.Length >= 54 && f[0] == 0x10 && f[2] == 'a' && f[7] == '1' && f[14] == '1') m = Load2010(f);
         if (m == null) return null;
         if (markTown) m.MarkTown();
         return m;
@@ -195,7 +195,7 @@ public sealed class MirMap
             int core = RectSum(sum, cx - ClearRadius, cy - ClearRadius, cx + ClearRadius, cy + ClearRadius);
             // The core is 13x13 = 169 cells. It must be at least 70 percent walkable: core * 100
             // >= 11830, so 119 or more cells.
-            if (core * 100 < 13 * 13 * 70) continue;                 // dense core
+            if (core * 100 < (2 * ClearRadius + 1) * (2 * ClearRadius + 1) * 70) continue;                 // dense core
             int big = RectSum(sum, cx - TownRadius, cy - TownRadius, cx + TownRadius, cy + TownRadius);
             // (2 * 28 + 1)^2 = 3249 cells. The outer fill must be 45 to 88 percent, which rejects
             // open fields and solid blocks.
