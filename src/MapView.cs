@@ -1275,11 +1275,11 @@ public partial class MapView : Node2D
     {
         at = default;
         var frame = MirLib.Open(MirLib.MapLibrary(library))?.Frame(image - 1);
-        if (frame == null || !frame.HasGem)
+        if (frame == null || !frame.HasFlame)
             return false;
         float left = x * 48;
         float bottom = (y + 1) * 32 - frame.Height;
-        at = new Vector2(left + frame.GemX, bottom + frame.OpaqueY + 8f);
+        at = new Vector2(left + frame.FlameX, bottom + frame.OpaqueY + 8f);
         return true;
     }
 
@@ -1341,8 +1341,8 @@ public partial class MapView : Node2D
 
             float left = xx * 48;
             float bottom = (yy + 1) * 32 - frame.Height;
-            var at2 = !townPost && frame.HasGem
-                ? new Vector2(left + frame.GemX, bottom + frame.OpaqueY + 8f)
+            var at2 = !townPost && frame.HasFlame
+                ? new Vector2(left + frame.FlameX, bottom + frame.OpaqueY + 8f)
                 : new Vector2(left + frame.OpaqueX + frame.OpaqueW * 0.5f, bottom + frame.OpaqueY + 8f);
 
             // A town post returns at once: the first one in scan order wins, not the nearest.

@@ -11,12 +11,12 @@ namespace MirNext;
 /// The file, little-endian:
 ///   "MNA1"; int32 action count, then per action int32 id, start, count, skip, interval (ms);
 ///   int32 frame count, then per frame int32 width, height, x, y (draw offset), blade ends
-///   ax, ay, bx, by, gem x (-1: none), a note (BinaryWriter string: 7-bit length, UTF-8), then
+///   ax, ay, bx, by, flame x (-1: none), a note (BinaryWriter string: 7-bit length, UTF-8), then
 ///   width*height RGBA8 pixels, rows top down. A frame with no width or height is empty.
 /// The opaque box and the tone are measured from the pixels.
 public sealed class MirLib
 {
-    struct Entry { public int W, H, X, Y, AX, AY, BX, BY, GemX, Pixels; public string Note; }
+    struct Entry { public int W, H, X, Y, AX, AY, BX, BY, FlameX, Pixels; public string Note; }
 
     static readonly Dictionary<string, MirLib> open = new();
     readonly string name;
@@ -83,7 +83,7 @@ public sealed class MirLib
         {
             var e = new Entry { W = r.ReadInt32(), H = r.ReadInt32(), X = r.ReadInt32(), Y = r.ReadInt32(),
                 AX = r.ReadInt32(), AY = r.ReadInt32(), BX = r.ReadInt32(), BY = r.ReadInt32(),
-                GemX = r.ReadInt32(), Note = r.ReadString() };
+                FlameX = r.ReadInt32(), Note = r.ReadString() };
             e.Pixels = (int)r.BaseStream.Position;
             if (e.W > 0 && e.H > 0) r.BaseStream.Position += 4L * e.W * e.H;
             entries[i] = e;
@@ -134,7 +134,7 @@ public sealed class MirLib
             X = e.X, Y = e.Y, Width = e.W, Height = e.H,
             OpaqueX = left, OpaqueY = top, OpaqueW = right - left + 1, OpaqueH = bottom - top + 1,
             EndAX = e.AX, EndAY = e.AY, EndBX = e.BX, EndBY = e.BY,
-            GemX = e.GemX, HasGem = e.GemX >= 0,
+            FlameX = e.FlameX, HasFlame = e.FlameX >= 0,
             Tone = n == 0 ? new Color(0, 0, 0, 0) : new Color(r / n / 255f, g / n / 255f, b / n / 255f, n / (float)(e.W * e.H)),
         };
     }
@@ -157,8 +157,8 @@ public sealed class MirFrame
     /// The blade's two ends, in frame pixels.
     public int EndAX, EndAY, EndBX, EndBY;
     /// Where across the frame a brazier's or bowl's flame sits.
-    public int GemX;
-    public bool HasGem;
+    public int FlameX;
+    public bool HasFlame;
     /// Mean colour of the opaque pixels; alpha is the share of the frame they cover.
     public Color Tone;
 }
