@@ -124,8 +124,8 @@ namespace MirNext
         {
             // Clips of 500 ms or less give 0.5 s. For example, a 1800 ms clip gives 1.8 s and a
             // 300 ms clip gives 0.5 s. Unknown ids and spells with no cast clip use CastSeconds.
-            if (TryGet(spellId, out var a) && a.Cast != null && a.Cast.Ms > 0)
-                return Math.Max(0.5f, a.Cast.Ms / 1000f);
+            if (TryGet(spellId, out var a) && a.Cast != null && a.Cast.LengthMs > 0)
+                return Math.Max(0.5f, a.Cast.LengthMs / 1000f);
             return CastSeconds;
         }
 
@@ -180,17 +180,17 @@ namespace MirNext
         }
 
         /// <summary>
-        /// dirStep defaults to 0. Ms is the clip's total length in milliseconds, not a per-frame
+        /// dirStep defaults to 0. LengthMs is the clip's total length in milliseconds, not a per-frame
         /// time.
         /// </summary>
         private static MagicClip C(int lib, int start, int count, int ms, int dirStep = 0) =>
-            new MagicClip { Lib = lib, Start = start, Count = count, Ms = ms, DirStep = dirStep };
+            new MagicClip { Lib = lib, Start = start, Count = count, LengthMs = ms, DirStep = dirStep };
 
         /// <summary>
-        /// Ms grows with the frame count. For example, 6 frames gives 180 ms.
+        /// LengthMs grows with the frame count. For example, 6 frames gives 180 ms.
         /// </summary>
         private static MagicClip M(int lib, int start, int count, int skip) =>
-            new MagicClip { Lib = lib, Start = start, Count = count, Skip = skip, Sixteen = true, Ms = 30 * count };   // 30 ms per missile frame
+            new MagicClip { Lib = lib, Start = start, Count = count, Skip = skip, Sixteen = true, LengthMs = 30 * count };   // 30 ms per missile frame
 
         /// <summary>
         /// The ground parameter is stored inverted, so the default false means ImpactOnTarget is

@@ -10,8 +10,8 @@ public sealed class MagicClip
     /// </summary>
     public int Start;    // first frame; directions follow at Count each
     public int Count = 10;
-    /// <summary>Milliseconds per frame.</summary>
-    public int Ms = 600;
+    /// <summary>The whole clip's length in milliseconds.</summary>
+    public int LengthMs = 600;
     /// <summary>
     /// Direction d then starts at Start + (Count + DirStep)·d.
     /// </summary>

@@ -248,7 +248,7 @@ public partial class VfxPlayer : Node2D
 		if (clip.DirStep != 0) start += (direction & 7) * clip.DirStep;
 		// Clip length in seconds is floored at 0.05 s; FrameSec spreads it over the frames, so
 		// 1000 ms over 10 frames gives 0.1 s per frame, never below 0.04 s.
-		float frames = Math.Max(0.05f, clip.Ms / 1000f);
+		float frames = Math.Max(0.05f, clip.LengthMs / 1000f);
 		// The effect lives for the longer of the requested hold and the clip's own length; a
 		// longer hold marks it Steady so its last frame stays up.
 		float hold2 = hold > frames ? hold : frames;
@@ -530,8 +530,8 @@ public partial class VfxPlayer : Node2D
 	{
 		if (map == null || result == null || find == null) return;
 		// Both markers follow the snared actor and run for 1.5 s and 1.2 s respectively.
-		var net = new MagicClip { Lib = 2, Start = 1010, Count = 10, Ms = 1500 };
-		var bind = new MagicClip { Lib = 2, Start = 1020, Count = 8, Ms = 1200 };
+		var net = new MagicClip { Lib = 2, Start = 1010, Count = 10, LengthMs = 1500 };
+		var bind = new MagicClip { Lib = 2, Start = 1020, Count = 8, LengthMs = 1200 };
 		foreach (var hit in result.Hits)
 		{
 			if (hit.TargetId == 0 || hit.TargetId == result.CasterId) continue;
@@ -672,8 +672,8 @@ public partial class VfxPlayer : Node2D
 		if (map == null || who == null || !GodotObject.IsInstanceValid(who)) return;
 		// Own level-up spins a longer, faster clip than another player's
 		var clip = !self
-			? new MagicClip { Lib = 2, Start = 1180, Count = 16, Ms = 2500 }
-			: new MagicClip { Lib = 2, Start = 1200, Count = 20, Ms = 2000 };
+			? new MagicClip { Lib = 2, Start = 1180, Count = 16, LengthMs = 2500 }
+			: new MagicClip { Lib = 2, Start = 1200, Count = 20, LengthMs = 2000 };
 		SpawnClip(clip, who.Position, 0, who, 0f, false, 0f, 0);
 		GameAudio.Play(10156);
 	}
@@ -682,7 +682,7 @@ public partial class VfxPlayer : Node2D
 	public void PlayMist(Vector2 at)
 	{
 		if (map == null) return;
-		SpawnClip(new MagicClip { Lib = 2, Start = 691, Count = 10, Ms = 1000 }, at, 0, null, 0f, false, 0f, 0);
+		SpawnClip(new MagicClip { Lib = 2, Start = 691, Count = 10, LengthMs = 1000 }, at, 0, null, 0f, false, 0f, 0);
 	}
 
 	// A volley of impacts without a cast: chains, explosions, embers and numbers only
