@@ -124,8 +124,8 @@ namespace MirNext
         {
             // Clips of 500 ms or less give 0.5 s. For example, a 1800 ms clip gives 1.8 s and a
             // 300 ms clip gives 0.5 s. Unknown ids and spells with no cast clip use CastSeconds.
-            if (TryGet(spellId, out var a) && a.Cast != null && a.Cast.LengthMs > 0)
-                return Math.Max(0.5f, a.Cast.LengthMs / 1000f);
+            if (TryGet(spellId, out var visual) && visual.Cast != null && visual.Cast.LengthMs > 0)
+                return Math.Max(0.5f, visual.Cast.LengthMs / 1000f);
             return CastSeconds;
         }
 

@@ -146,11 +146,11 @@ public partial class VfxPlayer : Node2D
 		string kernel = result.Kernel ?? "";
 		bool standing = kernel.StartsWith("buff") || kernel == "stance" || result.Vfx == "aura";
 		// Ring spells bracket the caster; the others never sink behind it
-		bool spin52 = result.SpellId is 42 or 49;
-		bool spin41 = result.SpellId is 38 or 46;
-		if (art.Cast != null && spin52) SpawnRing(art.Cast, host?.Position ?? from, result.Direction, host);
+		bool splitRing = result.SpellId is 42 or 49;
+		bool keepInFront = result.SpellId is 38 or 46;
+		if (art.Cast != null && splitRing) SpawnRing(art.Cast, host?.Position ?? from, result.Direction, host);
 		else if (art.Cast != null) SpawnClip(art.Cast, host?.Position ?? from, result.Direction, host,
-			behind: !posted && grounded && !standing && !spin41, hold: 0f, delay: 0f);
+			behind: !posted && grounded && !standing && !keepInFront, hold: 0f, delay: 0f);
 		// Walls, volleys and thrown lines travel cell by cell; the art carries the count
 		if (art.Stream != null && art.StreamCells > 0)
 		{
@@ -163,7 +163,7 @@ public partial class VfxPlayer : Node2D
 		if (art.Missile != null) SpawnMissile(art, result, from, to, aim);
 		else if (art.Impact != null && result.Zone.Count == 0)
 			SpawnClip(art.Impact, to, 0, art.ImpactOnTarget ? aim : null,
-				delay: SpellFx.StrikeDelay(result), behind: !spin41 && !art.ImpactOnTarget, hold: 0f);
+				delay: SpellFx.StrikeDelay(result), behind: !keepInFront && !art.ImpactOnTarget, hold: 0f);
 		// Conjured zones repeat the art on every cell
 		if (result.Vfx == "ground_persist")
 		{
@@ -248,10 +248,10 @@ public partial class VfxPlayer : Node2D
 		if (clip.DirStep != 0) start += (direction & 7) * clip.DirStep;
 		// Clip length in seconds is floored at 0.05 s; FrameSec spreads it over the frames, so
 		// 1000 ms over 10 frames gives 0.1 s per frame, never below 0.04 s.
-		float frames = Math.Max(0.05f, clip.LengthMs / 1000f);
+		float clipSeconds = Math.Max(0.05f, clip.LengthMs / 1000f);
 		// The effect lives for the longer of the requested hold and the clip's own length; a
 		// longer hold marks it Steady so its last frame stays up.
-		float hold2 = hold > frames ? hold : frames;
+		float life = hold > clipSeconds ? hold : clipSeconds;
 		Material mat = additive;
 		if (split != 0 && splitShader != null)
 		{
@@ -266,9 +266,9 @@ public partial class VfxPlayer : Node2D
 		live.Add(new LiveFx
 		{
 			Sprite = sprite, Lib = lib, Start = start, Count = clip.Count,
-			FrameSec = Math.Max(0.04f, frames / clip.Count),
-			Delay = delay, Life = delay + hold2, Follow = follow, From = at, Behind = behind,
-			Steady = hold > frames, Split = split
+			FrameSec = Math.Max(0.04f, clipSeconds / clip.Count),
+			Delay = delay, Life = delay + life, Follow = follow, From = at, Behind = behind,
+			Steady = hold > clipSeconds, Split = split
 		});
 	}
 
@@ -461,9 +461,9 @@ public partial class VfxPlayer : Node2D
 		var s = Core(color, 0.5f);
 		// This is the start cell; the sprite glides to dest over 0.26 s and is then re-seated by
 		// its new row.
-		var end = map.CellToWorld(x, y);
+		var start = map.CellToWorld(x, y);
 		var dest = map.CellToWorld(tx, ty);
-		Drop(s, end, 2);
+		Drop(s, start, 2);
 		var tween = CreateTween();
 		tween.TweenProperty(s, "position", dest, 0.26f);
 		tween.TweenCallback(Callable.From(() => Seat(s, dest, 2)));
