@@ -78,7 +78,7 @@ namespace MirNext
             // The sheet starts from the class's base powers, accuracy and agility, and worn items
             // add to them. Stats the class lacks start at zero.
             AddClass(worn, classId, data);
-            var firings = new List<string>();
+            var wornLines = new List<string>();
             var counts = new Dictionary<string, int>();
             if (items != null)
             {
@@ -96,7 +96,7 @@ namespace MirNext
                                  out Dictionary<string, int> values))
                     {
                         // An unreadable piece is listed by name only and adds no stats.
-                        firings.Add(item.Name);
+                        wornLines.Add(item.Name);
                         continue;
                     }
                     AddEnchant(values, element);
@@ -108,7 +108,7 @@ namespace MirNext
                     if (grade != "") line += "  " + Title(grade);
                     if (ilevel > 0) line += $"  ilvl {ilevel}";
                     if (element != "") line += "  " + Title(element);
-                    firings.Add(line);
+                    wornLines.Add(line);
                 }
             }
 
@@ -135,11 +135,11 @@ namespace MirNext
             int level = AverageItemLevel(items);
             var lines = new List<string> { $"Item level {level}" };
             AppendStats(lines, worn, data);
-            if (firings.Count > 0)
+            if (wornLines.Count > 0)
             {
                 lines.Add("");
                 lines.Add("Worn");
-                lines.AddRange(firings);
+                lines.AddRange(wornLines);
             }
             if (data != null && counts.Count > 0)
             {
@@ -201,12 +201,12 @@ namespace MirNext
         public static void Span(IReadOnlyList<Protocol.Item> items, string classId, GameData data, string stat,
                                 out int min, out int max)
         {
-            // Powers keep two running bounds: fixedBase collects the low end and low collects the
-            // high end, despite its name. Other stats add into the single total, so their min and
+            // Powers keep two running bounds: low collects the low end and high collects the
+            // high end. Other stats add into the single total, so their min and
             // max are equal.
             bool power = IsPower(stat);
-            int fixedBase = power ? ClassStat(classId, data, stat) : 0;
-            int low = fixedBase;
+            int low = power ? ClassStat(classId, data, stat) : 0;
+            int high = low;
             int total = 0;
             if (!power) total = ClassStat(classId, data, stat);
             if (items != null)
@@ -234,8 +234,8 @@ namespace MirNext
                                 // this stat, the scaled range replaces the blob's own value, so
                                 // the stat is not counted twice.
                                 Scale(range.Min, range.Max, blob.Quality, out int lo, out int hi);
-                                fixedBase += lo;
-                                low += hi;
+                                low += lo;
+                                high += hi;
                                 hasRange = true;
                             }
                         }
@@ -244,8 +244,8 @@ namespace MirNext
                     {
                         if (power)
                         {
-                            fixedBase += value;
                             low += value;
+                            high += value;
                         }
                         else total += value;
                     }
@@ -257,8 +257,8 @@ namespace MirNext
             total += SetBonus(items, data, stat);
             if (power)
             {
-                min = fixedBase + total;
-                max = low + total;
+                min = low + total;
+                max = high + total;
                 // Keeps max from falling below min, for example when a base row holds a negative
                 // range.
                 if (max < min) max = min;
@@ -466,20 +466,20 @@ namespace MirNext
                     if (supply.Restore == "full") fact.Notes.Add("Restores health and mana.");
                     else if (supply.Restore is "hp" or "mana")
                     {
-                        string should = supply.Restore == "hp" ? "health" : "mana";
-                        fact.Notes.Add($"Restores {supply.Amount} {should} over {supply.DurationMs / 1000f:0.#}s");
+                        string pool = supply.Restore == "hp" ? "health" : "mana";
+                        fact.Notes.Add($"Restores {supply.Amount} {pool} over {supply.DurationMs / 1000f:0.#}s");
                     }
                     if (supply.Stack == 3) fact.Notes.Add("Stacks to 3.");
                 }
                 else if (supply.Kind == "bundle")
                 {
                     // Falls back to the default stack size when the opened supply has none.
-                    int shop = data.StackSize;
+                    int stackSize = data.StackSize;
                     // The bundle text names the opened supply by its raw id, and it uses the
                     // default stack size when that supply is missing or has no stack.
                     SupplyRow opened = data.Supply(supply.Opens);
-                    if (opened != null && opened.Stack > 0) shop = opened.Stack;
-                    fact.Notes.Add($"Opens into {shop} {supply.Opens}");
+                    if (opened != null && opened.Stack > 0) stackSize = opened.Stack;
+                    fact.Notes.Add($"Opens into {stackSize} {supply.Opens}");
                 }
             }
             else if (item.Kind == "potion")
@@ -867,9 +867,9 @@ namespace MirNext
                     blob.Set = s.GetString() ?? "";
                 }
                 if (root.TryGetProperty("quality", out JsonElement q) && q.ValueKind == JsonValueKind.Number
-                    && q.TryGetInt32(out int grade))
+                    && q.TryGetInt32(out int quality))
                 {
-                    blob.Quality = grade;
+                    blob.Quality = quality;
                 }
                 if (root.TryGetProperty("stats", out JsonElement all) && all.ValueKind == JsonValueKind.Object)
                 {
@@ -883,20 +883,20 @@ namespace MirNext
                         }
                     }
                 }
-                if (root.TryGetProperty("classStats", out JsonElement bodies) && bodies.ValueKind == JsonValueKind.Object)
+                if (root.TryGetProperty("classStats", out JsonElement classStats) && classStats.ValueKind == JsonValueKind.Object)
                 {
-                    foreach (JsonProperty body in bodies.EnumerateObject())
+                    foreach (JsonProperty classEntry in classStats.EnumerateObject())
                     {
-                        if (body.Value.ValueKind != JsonValueKind.Object) continue;
+                        if (classEntry.Value.ValueKind != JsonValueKind.Object) continue;
                         var map = new Dictionary<string, int>();
-                        foreach (JsonProperty field in body.Value.EnumerateObject())
+                        foreach (JsonProperty field in classEntry.Value.EnumerateObject())
                         {
                             if (field.Value.ValueKind == JsonValueKind.Number && field.Value.TryGetInt32(out int value))
                             {
                                 map[field.Name] = value;
                             }
                         }
-                        blob.ClassStats[body.Name] = map;
+                        blob.ClassStats[classEntry.Name] = map;
                     }
                 }
                 // Ok is set only after a full parse. A root that is not an object returns early
