@@ -133,9 +133,9 @@ namespace MirNext
                 var contents = Supply(row.Opens);
                 if (contents != null && contents.Weight > 0) unit = contents.Weight;
                 if (contents != null && contents.Stack > 0) stack = contents.Stack;
-                int bag = (int)(stack * unit * row.WeightFactor + 0.5f);
+                int bundleWeight = (int)(stack * unit * row.WeightFactor + 0.5f);
                 // At least 1 per bundle, so a tiny factor never makes a bundle weightless.
-                return Math.Max(1, bag) * count;
+                return Math.Max(1, bundleWeight) * count;
             }
             // A zero or missing weight counts as 1, so every supply adds to the load.
             int w = row.Weight > 0 ? row.Weight : 1;
@@ -203,9 +203,9 @@ namespace MirNext
                 foreach (var s in shapes.Shapes)
                     data.ShapeNames[s.Id] = s.Name;
             data.Province = JsonSerializer.Deserialize<ProvinceFile>(ReadText("res://data/province.json"), opts);
-            var mechanics = JsonSerializer.Deserialize<ClassFile>(ReadText("res://data/classes.json"), opts);
-            if (mechanics?.Classes != null)
-                foreach (var pair in mechanics.Classes)
+            var classFile = JsonSerializer.Deserialize<ClassFile>(ReadText("res://data/classes.json"), opts);
+            if (classFile?.Classes != null)
+                foreach (var pair in classFile.Classes)
                     data.Classes[pair.Key] = pair.Value;
             var stats = JsonSerializer.Deserialize<StatFile>(ReadText("res://data/stats.json"), opts);
             if (stats?.Stats != null)
