@@ -138,8 +138,7 @@ namespace MirNext
                 return Math.Max(1, bundleWeight) * count;
             }
             // A zero or missing weight counts as 1, so every supply adds to the load.
-            int w = row.Weight > 0 ? row.Weight : 1;
-            return w * count;
+            return (row.Weight > 0 ? row.Weight : 1) * count;
         }
         /// <summary>How many of the same item fit in one inventory stack (res://data/potions.json).</summary>
         public int StackSize { get; private set; } = 20;
