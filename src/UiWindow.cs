@@ -289,12 +289,12 @@ public partial class UiWindow : PanelContainer
     }
 
     // Move the lock button between the title bar and a header band a panel has filled. No-op if already there.
-    public void MoveLock(Control host)
+    public void MoveLock(Control band)
     {
         // Reparenting moves only the lock button; its Pressed handler goes with it.
-        if (host == null || lockButton.GetParent() == host) return;
+        if (band == null || lockButton.GetParent() == band) return;
         lockButton.GetParent()?.RemoveChild(lockButton);
-        host.AddChild(lockButton);
+        band.AddChild(lockButton);
     }
 
     public void RestoreLock()
@@ -322,9 +322,9 @@ public partial class UiWindow : PanelContainer
             // A parent under 100 wide is taken to be not laid out yet, so the visible viewport is
             // used instead.
             if (size.X < 100f) size = GetViewport().GetVisibleRect().Size;
-            var me = Size.X > 40f ? Size : CustomMinimumSize;
-            Position = new Vector2(Mathf.Round(Mathf.Max(0f, (size.X - me.X) * 0.5f)),
-                Mathf.Round(Mathf.Max(0f, (size.Y - me.Y) * 0.5f)));
+            var ownSize = Size.X > 40f ? Size : CustomMinimumSize;
+            Position = new Vector2(Mathf.Round(Mathf.Max(0f, (size.X - ownSize.X) * 0.5f)),
+                Mathf.Round(Mathf.Max(0f, (size.Y - ownSize.Y) * 0.5f)));
         }).CallDeferred();
     }
 
@@ -433,10 +433,10 @@ public partial class UiWindow : PanelContainer
         {
             body.Visible = true;
             if (resizeGrip != null) resizeGrip.Visible = true;
-            var h = expandedSize;
-            if (h.Y < 120f) h = new Vector2(Mathf.Max(360f, Size.X), 220f);
-            CustomMinimumSize = h;
-            Size = h;
+            var restored = expandedSize;
+            if (restored.Y < 120f) restored = new Vector2(Mathf.Max(360f, Size.X), 220f);
+            CustomMinimumSize = restored;
+            Size = restored;
         }
         if (collapseButton != null)
         {
@@ -523,12 +523,12 @@ public partial class UiWindow : PanelContainer
         if (size.X < 100f) size = GetViewport().GetVisibleRect().Size;
         // The size limit leaves a 48-pixel margin inside the room, but never drops below 240 by
         // 180. A 1280 by 720 room allows at most 1232 by 672.
-        var floorWidth = Mathf.Max(240f, size.X - 48f);
-        var floorHeight = Mathf.Max(180f, size.Y - 48f);
+        var maxWidth = Mathf.Max(240f, size.X - 48f);
+        var maxHeight = Mathf.Max(180f, size.Y - 48f);
         var current = CustomMinimumSize.X >= 80f && CustomMinimumSize.Y >= 40f ? CustomMinimumSize : Size;
         if (current.X < 40f || current.Y < 40f) current = Size.X >= 40f ? Size : CustomMinimumSize;
-        current.X = Mathf.Min(current.X, floorWidth);
-        current.Y = Mathf.Min(current.Y, floorHeight);
+        current.X = Mathf.Min(current.X, maxWidth);
+        current.Y = Mathf.Min(current.Y, maxHeight);
         if (sizeLocked) SetChosenSize(current);
         else
         {
@@ -567,8 +567,8 @@ public partial class UiWindow : PanelContainer
             var room = GetParent() as Control;
             var size = room?.Size ?? Vector2.Zero;
             if (size.X < 100f) size = GetViewport().GetVisibleRect().Size;
-            var me = Size.X > 80f ? Size : CustomMinimumSize;
-            Position = new Vector2(Mathf.Round(Mathf.Max(0f, (size.X - me.X) * 0.5f)), Mathf.Round(Mathf.Max(0f, (size.Y - me.Y) * 0.5f)));
+            var ownSize = Size.X > 80f ? Size : CustomMinimumSize;
+            Position = new Vector2(Mathf.Round(Mathf.Max(0f, (size.X - ownSize.X) * 0.5f)), Mathf.Round(Mathf.Max(0f, (size.Y - ownSize.Y) * 0.5f)));
             placed = true;
             var cfg = new ConfigFile();
             cfg.Load("user://ui_layout.cfg");
