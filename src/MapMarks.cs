@@ -39,17 +39,17 @@ public partial class MapMarks : Control
         // The outputs are set before any early return, so callers always see zeros when the
         // control is smaller than 2 px.
         drawW = drawH = ox = oy = 0f;
-        int cw = Math.Max(1, MapW), ch = Math.Max(1, MapH);
+        int cellsW = Math.Max(1, MapW), cellsH = Math.Max(1, MapH);
         if (Size.X < 2f || Size.Y < 2f) return false;
-        float f = Mathf.Min(Size.X / cw, Size.Y / ch);
+        float f = Mathf.Min(Size.X / cellsW, Size.Y / cellsH);
         // Zoom below 1 is drawn as 1, so the map always fills at least the fitted size.
         float z = Zoom < 1f ? 1f : Zoom;
         float pxCell = f * z;
-        drawW = cw * pxCell; drawH = ch * pxCell;
+        drawW = cellsW * pxCell; drawH = cellsH * pxCell;
         // Besides measuring, this writes Pan: until a zoom or pan sets HasPan, the view stays
         // centred on the map. With Size 400x300, a 100x50 map and Zoom 2, f=4 and pxCell=8. That
         // gives drawW=800 and ox=200-50*8=-200.
-        if (!HasPan) Pan = new Vector2(cw * 0.5f, ch * 0.5f);
+        if (!HasPan) Pan = new Vector2(cellsW * 0.5f, cellsH * 0.5f);
         ox = Size.X * 0.5f - Pan.X * pxCell;
         oy = Size.Y * 0.5f - Pan.Y * pxCell;
         return true;
@@ -116,16 +116,16 @@ public partial class MapMarks : Control
     void ZoomAt(Vector2 mouse, float factor)
     {
         if (!View(out float ox, out float oy, out float drawW, out _)) return;
-        int cw = Math.Max(1, MapW), ch = Math.Max(1, MapH);
-        float f = drawW / cw; // pixels per cell at the current zoom
+        int cellsW = Math.Max(1, MapW), cellsH = Math.Max(1, MapH);
+        float f = drawW / cellsW; // pixels per cell at the current zoom
         // Cell under the cursor stays put while the map scales around it.
         float cellX = (mouse.X - ox) / f, cellY = (mouse.Y - oy) / f;
         // Each wheel notch scales by 1.18, and Zoom stays within 1 to 14.
         Zoom = Mathf.Clamp(Zoom * factor, 1f, 14f);
         HasPan = true;
         // Back at base zoom the view recentres, since panning is disabled there.
-        if (Zoom <= 1.001f) { Zoom = 1f; Pan = new Vector2(cw * 0.5f, ch * 0.5f); QueueRedraw(); return; }
-        float pxCell = Mathf.Min(Size.X / cw, Size.Y / ch) * Zoom;
+        if (Zoom <= 1.001f) { Zoom = 1f; Pan = new Vector2(cellsW * 0.5f, cellsH * 0.5f); QueueRedraw(); return; }
+        float pxCell = Mathf.Min(Size.X / cellsW, Size.Y / cellsH) * Zoom;
         Pan = new Vector2(cellX - (mouse.X - Size.X * 0.5f) / pxCell,
                           cellY - (mouse.Y - Size.Y * 0.5f) / pxCell);
         ClampPan(); QueueRedraw();
@@ -141,7 +141,7 @@ public partial class MapMarks : Control
 
     public override void _Draw()
     {
-        int cw = Math.Max(1, MapW), ch = Math.Max(1, MapH);
+        int cellsW = Math.Max(1, MapW), cellsH = Math.Max(1, MapH);
         if (!View(out float ox, out float oy, out float drawW, out float drawH)) return;
         var filter = Shown ?? new MapFilter();
         if (Blips != null)
@@ -150,19 +150,19 @@ public partial class MapMarks : Control
                 if (!filter.Allows(b.Rank)) continue;
                 // The +0.5 places marks at cell centres. Culling uses a margin so partly visible
                 // glyphs still draw.
-                var at = new Vector2(ox + (b.X + 0.5f) / cw * drawW, oy + (b.Y + 0.5f) / ch * drawH);
+                var at = new Vector2(ox + (b.X + 0.5f) / cellsW * drawW, oy + (b.Y + 0.5f) / cellsH * drawH);
                 if (at.X < -8 || at.Y < -8 || at.X > Size.X + 8 || at.Y > Size.Y + 8) continue;
                 MapGlyph.Draw(this, at, b.Rank, 1.15f);
             }
         if (ShowPlayer)
             DrawCircle(new Vector2(ox + Player.X * drawW, oy + Player.Y * drawH), 5f, new Color(0.95f, 0.86f, 0.35f));
         var font = UiSkin.RegularFont();
-        float cell = drawW / cw;
+        float cell = drawW / cellsW;
         var dot = DrawLinks(ox, oy, drawW, drawH, cell, filter, hoverOn ? hover : (Vector2?)null);
         if (Pins != null && filter.Marks)
             foreach (var p in Pins)
             {
-                var at = new Vector2(ox + (p.X + 0.5f) / cw * drawW, oy + (p.Y + 0.5f) / ch * drawH);
+                var at = new Vector2(ox + (p.X + 0.5f) / cellsW * drawW, oy + (p.Y + 0.5f) / cellsH * drawH);
                 if (at.X < -20 || at.Y < -20 || at.X > Size.X + 20 || at.Y > Size.Y + 20) continue;
                 // Pin labels are dropped below 4 px per cell to avoid clutter when zoomed out.
                 string label = cell >= 4f ? p.Label : "";
@@ -170,8 +170,8 @@ public partial class MapMarks : Control
             }
         if (dot != null)
         {
-            var v = new Vector2(ox + (dot.X / dot.Count + 0.5f) / cw * drawW,
-                                oy + (dot.Y / dot.Count + 0.5f) / ch * drawH);
+            var v = new Vector2(ox + (dot.X / dot.Count + 0.5f) / cellsW * drawW,
+                                oy + (dot.Y / dot.Count + 0.5f) / cellsH * drawH);
             string kind = dot.Kind ?? "";
             // NPC dots show their display name; links fall back to their kind.
             string name = dot.Spot ? NpcNames.Display(dot.Name)
@@ -184,16 +184,16 @@ public partial class MapMarks : Control
                 && !name.Contains(kind, StringComparison.OrdinalIgnoreCase))
                 name = name + "  " + kind;
             var hoverFont = UiSkin.RegularFont();
-            var sz = hoverFont.GetStringSize(name, HorizontalAlignment.Left, -1, 15);
+            var textSize = hoverFont.GetStringSize(name, HorizontalAlignment.Left, -1, 15);
             // The tooltip sits up and right of the dot and flips below it near the top. It is then
             // clamped inside the control's margins.
-            var tp = v + new Vector2(10f, -sz.Y - 6f);
-            if (tp.Y < 4f) tp.Y = v.Y + 10f;
-            if (tp.Y + sz.Y > Size.Y - 4f) tp.Y = Mathf.Max(4f, Size.Y - 4f - sz.Y);
-            if (tp.X + sz.X > Size.X - 6f) tp.X = Size.X - 6f - sz.X;
-            if (tp.X < 6f) tp.X = 6f;
-            DrawStringOutline(hoverFont, tp, name, HorizontalAlignment.Left, -1, 15, 6, Colors.Black);
-            DrawString(hoverFont, tp, name, HorizontalAlignment.Left, -1, 15, Colors.White);
+            var tipAt = v + new Vector2(10f, -textSize.Y - 6f);
+            if (tipAt.Y < 4f) tipAt.Y = v.Y + 10f;
+            if (tipAt.Y + textSize.Y > Size.Y - 4f) tipAt.Y = Mathf.Max(4f, Size.Y - 4f - textSize.Y);
+            if (tipAt.X + textSize.X > Size.X - 6f) tipAt.X = Size.X - 6f - textSize.X;
+            if (tipAt.X < 6f) tipAt.X = 6f;
+            DrawStringOutline(hoverFont, tipAt, name, HorizontalAlignment.Left, -1, 15, 6, Colors.Black);
+            DrawString(hoverFont, tipAt, name, HorizontalAlignment.Left, -1, 15, Colors.White);
         }
     }
 
@@ -212,21 +212,21 @@ public partial class MapMarks : Control
     {
         destination = "";
         if (!View(out float ox, out float oy, out float drawW, out float drawH)) return false;
-        int cw = Math.Max(1, MapW), ch = Math.Max(1, MapH);
-        float cell = drawW / cw;
+        int cellsW = Math.Max(1, MapW), cellsH = Math.Max(1, MapH);
+        float cell = drawW / cellsW;
         var filter = Shown ?? new MapFilter();
         LinkDot best = null;
         // Only dots within 18 px of the point can win; the nearest one is chosen.
-        float bd = 18f;
+        float bestDistance = 18f;
         foreach (var dot in Gather())
         {
             // This uses the same visibility rule as drawing, so hidden entrances can't be clicked.
             if (!EntranceVisible(dot, cell, filter)) continue;
             if (string.IsNullOrEmpty(dot.To)) continue; // a point, not a warp
             float sx = dot.X / dot.Count, sy = dot.Y / dot.Count;
-            var v = new Vector2(ox + (sx + 0.5f) / cw * drawW, oy + (sy + 0.5f) / ch * drawH);
-            float kd = v.DistanceTo(local);
-            if (kd < bd) { best = dot; bd = kd; }
+            var v = new Vector2(ox + (sx + 0.5f) / cellsW * drawW, oy + (sy + 0.5f) / cellsH * drawH);
+            float distance = v.DistanceTo(local);
+            if (distance < bestDistance) { best = dot; bestDistance = distance; }
         }
         if (best == null) return false;
         destination = best.To;
@@ -236,9 +236,9 @@ public partial class MapMarks : Control
     LinkDot DrawLinks(float ox, float oy, float drawW, float drawH, float cell, MapFilter filter,
         Vector2? hoverAt)
     {
-        int cw = Math.Max(1, MapW), ch = Math.Max(1, MapH);
+        int cellsW = Math.Max(1, MapW), cellsH = Math.Max(1, MapH);
         LinkDot best = null;
-        float bd = 18f;
+        float bestDistance = 18f;
         foreach (var dot in Gather())
         {
             // NPC dots follow the NPC toggle and hide below 3.2 pixels per cell.
@@ -249,7 +249,7 @@ public partial class MapMarks : Control
             }
             else if (!EntranceVisible(dot, cell, filter)) continue;
             float sx = dot.X / dot.Count, sy = dot.Y / dot.Count;
-            var v = new Vector2(ox + (sx + 0.5f) / cw * drawW, oy + (sy + 0.5f) / ch * drawH);
+            var v = new Vector2(ox + (sx + 0.5f) / cellsW * drawW, oy + (sy + 0.5f) / cellsH * drawH);
             if (v.X < -20 || v.Y < -20 || v.X > Size.X + 20 || v.Y > Size.Y + 20) continue;
             // Node art when available, otherwise the matching site glyph.
             if (!MapLinkArt.Draw(this, v, dot.Icon, dot.Kind == "cave" ? 28f : 22f))
@@ -265,7 +265,7 @@ public partial class MapMarks : Control
             // hover point is given.
             if (hoverAt == null) continue;
             float d = v.DistanceTo(hoverAt.Value);
-            if (d < bd) { best = dot; bd = d; }
+            if (d < bestDistance) { best = dot; bestDistance = d; }
         }
         return best;
     }
