@@ -183,8 +183,7 @@ public partial class MapMarks : Control
             if (!dot.Spot && !string.IsNullOrEmpty(kind)
                 && !name.Contains(kind, StringComparison.OrdinalIgnoreCase))
                 name = name + "  " + kind;
-            var hoverFont = UiSkin.RegularFont();
-            var textSize = hoverFont.GetStringSize(name, HorizontalAlignment.Left, -1, 15);
+            var textSize = font.GetStringSize(name, HorizontalAlignment.Left, -1, 15);
             // The tooltip sits up and right of the dot and flips below it near the top. It is then
             // clamped inside the control's margins.
             var tipAt = v + new Vector2(10f, -textSize.Y - 6f);
@@ -192,8 +191,8 @@ public partial class MapMarks : Control
             if (tipAt.Y + textSize.Y > Size.Y - 4f) tipAt.Y = Mathf.Max(4f, Size.Y - 4f - textSize.Y);
             if (tipAt.X + textSize.X > Size.X - 6f) tipAt.X = Size.X - 6f - textSize.X;
             if (tipAt.X < 6f) tipAt.X = 6f;
-            DrawStringOutline(hoverFont, tipAt, name, HorizontalAlignment.Left, -1, 15, 6, Colors.Black);
-            DrawString(hoverFont, tipAt, name, HorizontalAlignment.Left, -1, 15, Colors.White);
+            DrawStringOutline(font, tipAt, name, HorizontalAlignment.Left, -1, 15, 6, Colors.Black);
+            DrawString(font, tipAt, name, HorizontalAlignment.Left, -1, 15, Colors.White);
         }
     }
 
