@@ -297,10 +297,10 @@ public partial class MapMarks : Control
             bool link = s.Kind is "province" or "cave" or "door";
             if (!link && !s.Spot) continue;
             // Caves and doors get their node icon; sailor NPCs get theirs.
-            int icon = s.Kind switch { "cave" => 6, "door" => 7, _ => -1 };
+            int icon = s.Kind switch { "cave" => MapLinkArt.Cave, "door" => MapLinkArt.Door, _ => -1 };
             // The sailor icon check runs after the kind switch, so it overrides whatever icon that
             // gave.
-            if (s.Spot && s.Name != null && s.Name.StartsWith("Sailor", StringComparison.OrdinalIgnoreCase)) icon = 127;
+            if (s.Spot && s.Name != null && s.Name.StartsWith("Sailor", StringComparison.OrdinalIgnoreCase)) icon = MapLinkArt.Ship;
             if (link)
             {
                 LinkDot hit = null;
