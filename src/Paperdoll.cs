@@ -24,7 +24,7 @@ public partial class Paperdoll : Node2D
 	MirLib townBody, townHair;
 	MirLib bowStill, bowShot;
 	/// The archer's own armour/hair pair used while the bow is drawn.
-	MirLib arBody, arHair;
+	MirLib archerBody, archerHair;
 	bool bowReady;
 	bool fullMoveCycle;
 	bool female;
@@ -157,7 +157,7 @@ public partial class Paperdoll : Node2D
 	void ApplyLook()
 	{
 		int weaponId = -1;
-		if (!string.IsNullOrEmpty(pendingWeapon) && int.TryParse(pendingWeapon, out int wi)) weaponId = wi;
+		if (!string.IsNullOrEmpty(pendingWeapon) && int.TryParse(pendingWeapon, out int parsedId)) weaponId = parsedId;
 		bool assassin = lookClass == "assassin";
 		// Weapon ids 100 to 199 are dual-wield pairs; 150 opens "AWeapon/50 R.mir" and "AWeapon/50
 		// L.mir".
@@ -174,17 +174,17 @@ public partial class Paperdoll : Node2D
 		wornHair = MirLib.Open(useAssassinArmour ? "AHair/00.mir" : "CHair/00.mir") ?? hairLib;
 		if (assassin && dualWield)
 		{
-			string wname = (weaponId - 100).ToString("00");
-			weaponLib = MirLib.Open("AWeapon/" + wname + " R.mir");
-			offHand = MirLib.Open("AWeapon/" + wname + " L.mir");
+			string pairId = (weaponId - 100).ToString("00");
+			weaponLib = MirLib.Open("AWeapon/" + pairId + " R.mir");
+			offHand = MirLib.Open("AWeapon/" + pairId + " L.mir");
 		}
 		else if (weaponId >= 200 && lookClass == "archer")
 		{
-			string bname = (weaponId - 200).ToString("00");
-			bowStill = MirLib.Open("ARWeapon/" + bname + ".mir");
-			bowShot = MirLib.Open("ARWeapon/" + bname + " S.mir");
-			arBody = MirLib.Open("ARArmour/" + pendingArmour + ".mir") ?? MirLib.Open("ARArmour/00.mir");
-			arHair = MirLib.Open("ARHair/00.mir");
+			string bowId = (weaponId - 200).ToString("00");
+			bowStill = MirLib.Open("ARWeapon/" + bowId + ".mir");
+			bowShot = MirLib.Open("ARWeapon/" + bowId + " S.mir");
+			archerBody = MirLib.Open("ARArmour/" + pendingArmour + ".mir") ?? MirLib.Open("ARArmour/00.mir");
+			archerHair = MirLib.Open("ARHair/00.mir");
 			// Without a resting bow library the bow swap stays off, and HoldBow does nothing.
 			bowReady = bowStill != null;
 			weaponLib = bowStill;
@@ -220,8 +220,8 @@ public partial class Paperdoll : Node2D
 		if (!bowReady) return;
 		if (drawn)
 		{
-			dressed = arBody ?? townBody;
-			wornHair = arHair ?? townHair;
+			dressed = archerBody ?? townBody;
+			wornHair = archerHair ?? townHair;
 			weaponLib = bowShot ?? bowStill;
 			// The archer's shooting libraries use their own female offset, 352, for both armour
 			// and weapon.
@@ -395,7 +395,7 @@ public partial class Paperdoll : Node2D
 
 	void ShowAction()
 	{
-		int a;
+		int offset;
 		if (reverseAction)
 		{
 			int count = actionCount < 1 ? 1 : actionCount;
@@ -406,26 +406,26 @@ public partial class Paperdoll : Node2D
 			int step0 = Math.Min(count - 1, (int)(actionTime / per0));
 			// Counts down from count to 1, so the shove runs the walk group backwards and never
 			// reaches offset 0.
-			a = count - step0;
+			offset = count - step0;
 		}
 		else if ((actionStart == 136 || actionStart == 296 || actionStart == 360)
 			&& actionCount > 1)
 		{
 			// These strike groups skip offset 0 and advance every 0.1 s, stopping one short of the
 			// last frame; with 6 frames they show offsets 1 to 4.
-			a = 1 + Math.Min(actionCount - 2, (int)(actionTime / 0.1f));
+			offset = 1 + Math.Min(actionCount - 2, (int)(actionTime / 0.1f));
 		}
 		else if (actionCount <= 1)
 		{
-			a = 0;
+			offset = 0;
 		}
 		else
 		{
 			float per0 = actionSeconds / actionCount;
 			if (per0 < 0.04f) per0 = 0.04f;
-			a = Math.Min(actionCount - 1, (int)(actionTime / per0));
+			offset = Math.Min(actionCount - 1, (int)(actionTime / per0));
 		}
-		Show(actionStart, actionStep, a);
+		Show(actionStart, actionStep, offset);
 	}
 
 	/// `frame` is the offset from a group's start state.
@@ -437,25 +437,25 @@ public partial class Paperdoll : Node2D
 		drawFrame = frame;
 		// Armour and weapon indices share start and direction but carry separate sex offsets, e.g.
 		// female town armour 808 + 0 + 4*4 = 824.
-		int af = armourOffset + start + direction * step;
-		int wf = weaponOffset + start + direction * step;
+		int armourBase = armourOffset + start + direction * step;
+		int weaponBase = weaponOffset + start + direction * step;
 		int blockStride = step < 1 ? 1 : step;
 		MirLib bodyLib = dressed ?? Paperdoll.bodyLib;
 		for (int i = 0; i < blockStride; i++)
 		{
 			// Frame index wraps within one direction's block; with step 6 and frame 4, tries
 			// 4,5,0,1,2,3 so the first present frame of the block is shown.
-			int idx = af + (frame + i) % blockStride;
+			int idx = armourBase + (frame + i) % blockStride;
 			// A missing armour frame skips to the next candidate; hair and weapons are drawn only
 			// for the frame the armour found.
 			if (!ShowLayer(armour, bodyLib, idx)) continue;
 			ShowLayer(hair, wornHair ?? hairLib, idx);
-			int wi = wf + (frame + i) % blockStride;
+			int weaponIndex = weaponBase + (frame + i) % blockStride;
 			// Directions 0 and 5 to 7 put the main blade behind the body; the off hand always
 			// takes the opposite side.
 			bool weaponBehind = direction is 0 or (>= 5 and <= 7);
-			DrawWeapon(weapon, weaponLib, glowMat, sparks, wi, weaponBehind);
-			DrawWeapon(offWeapon, offHand, offGlow, offSparks, wi, !weaponBehind);
+			DrawWeapon(weapon, weaponLib, glowMat, sparks, weaponIndex, weaponBehind);
+			DrawWeapon(offWeapon, offHand, offGlow, offSparks, weaponIndex, !weaponBehind);
 			return;
 		}
 		// No armour frame exists anywhere in the block, so every layer but the hidden body is
@@ -472,14 +472,14 @@ public partial class Paperdoll : Node2D
 		if (lib == null || !ShowLayer(sprite, lib, index)) { sprite.Visible = false; return; }
 		// Behind the body at -1, in front of every layer at 4.
 		sprite.ZIndex = behind ? -1 : 4;
-		var mf = lib.Frame(index);
-		if (mf == null) return;
+		var frame = lib.Frame(index);
+		if (frame == null) return;
 		// Sparks sit at the blade end for the current facing, and tip_uv puts that point in 0..1
 		// texture space at the pixel centre.
-		var (tip, outward) = BladeSparks.End(mf, Facing());
+		var (tip, outward) = BladeSparks.End(frame, Facing());
 		if (spark != null) { spark.Position = tip; spark.SetOutward(outward); }
-		if (mat != null && mf.Width > 0 && mf.Height > 0)
-			mat.SetShaderParameter("tip_uv", new Vector2((tip.X + 0.5f) / mf.Width, (tip.Y + 0.5f) / mf.Height));
+		if (mat != null && frame.Width > 0 && frame.Height > 0)
+			mat.SetShaderParameter("tip_uv", new Vector2((tip.X + 0.5f) / frame.Width, (tip.Y + 0.5f) / frame.Height));
 	}
 
 	void AttachGlow(Sprite2D sprite, out ShaderMaterial mat, out BladeSparks spark)
