@@ -459,20 +459,20 @@ public partial class MapView : Node2D
         int far = MirMap.DepthAt(row, 8);
         foreach (var placed in tiles.Values)
         {
-            var n = placed.Sprite;
-            if (placed.Flat || !n.Visible || n.Texture == null)
+            var sprite = placed.Sprite;
+            if (placed.Flat || !sprite.Visible || sprite.Texture == null)
                 continue;
             // A sprite's effective depth adds its row node's z, because the sprite's own z is only
             // 0 to 7.
-            int z = n.ZIndex + (n.GetParent() is Node2D parent ? parent.ZIndex : 0);
+            int z = sprite.ZIndex + (sprite.GetParent() is Node2D parent ? parent.ZIndex : 0);
             // Only sprites deeper than the body's row, plus 8, can hide it.
             if (z <= far)
                 continue;
             // The on-screen rectangle of the sprite, built in the same local space as the body
             // rectangle.
-            var size = n.RegionEnabled ? n.RegionRect.Size : n.Texture.GetSize();
-            var at = n.Position + n.Offset;
-            if (n.Centered)
+            var size = sprite.RegionEnabled ? sprite.RegionRect.Size : sprite.Texture.GetSize();
+            var at = sprite.Position + sprite.Offset;
+            if (sprite.Centered)
                 at -= size * 0.5f;
             if (new Rect2(at, size).Intersects(body))
                 return true;
@@ -1087,20 +1087,20 @@ public partial class MapView : Node2D
 
         // A frame exactly one or two cells big is lay-flat ground; anything else
         // stands in the world.
-        bool lay = (frame.Width == 48 && frame.Height == 32)
+        bool cellSized = (frame.Width == 48 && frame.Height == 32)
             || (frame.Width == 96 && frame.Height == 64);
-        bool floor = layer == 0 || lay;
+        bool flat = layer == 0 || cellSized;
         // Flat layers keep their layer index as z, so back, middle and front stack in that order
         // within a row. Standing art all shares 7.
-        int z = floor ? layer : 7;
-        var sprite = Rent(floor);
+        int z = flat ? layer : 7;
+        var sprite = Rent(flat);
         sprite.Texture = frame.Texture;
         // What the art looks like is ArtOptions.SmoothMap.
         sprite.TextureFilter = soften ? CanvasItem.TextureFilterEnum.Linear : CanvasItem.TextureFilterEnum.Nearest;
         sprite.Position = new Vector2(x * 48, y * 32);
         sprite.Visible = true;
-        var row = floor ? FloorRow(y) : Row(y);
-        if (floor)
+        var row = flat ? FloorRow(y) : Row(y);
+        if (flat)
         {
             sprite.Offset = Vector2.Zero;
             sprite.ZIndex = z;
@@ -1119,7 +1119,7 @@ public partial class MapView : Node2D
 
         Insert(row, sprite, x, layer);
         // The row is stored so Park can find and drop the row node once it empties.
-        tiles[key] = new Placed { Sprite = sprite, Pass = tilePass, Flat = floor, Row = y };
+        tiles[key] = new Placed { Sprite = sprite, Pass = tilePass, Flat = flat, Row = y };
     }
 
     /// Adds a sprite to its row in cell order, then layer order within a cell.
@@ -1322,7 +1322,7 @@ public partial class MapView : Node2D
         bool found = false;
         // Braziers farther than 48 pixels, one cell's width, from the cell centre are never taken.
         float best = 48f;
-        var step = new Vector2(x * 48 + 24f, y * 32 + 16f);
+        var cellCentre = new Vector2(x * 48 + 24f, y * 32 + 16f);
         for (int dy = -reachY; dy <= reachY; dy++)
         for (int dx = -reachX; dx <= reachX; dx++)
         {
@@ -1341,17 +1341,17 @@ public partial class MapView : Node2D
 
             float left = xx * 48;
             float bottom = (yy + 1) * 32 - frame.Height;
-            var at2 = !townPost && frame.HasFlame
+            var candidate = !townPost && frame.HasFlame
                 ? new Vector2(left + frame.FlameX, bottom + frame.OpaqueY + 8f)
                 : new Vector2(left + frame.OpaqueX + frame.OpaqueW * 0.5f, bottom + frame.OpaqueY + 8f);
 
             // A town post returns at once: the first one in scan order wins, not the nearest.
-            if (townPost) { at = at2; row = yy; return true; }
-            float dist = at2.DistanceTo(step);
+            if (townPost) { at = candidate; row = yy; return true; }
+            float dist = candidate.DistanceTo(cellCentre);
             // On a tie, the later brazier in scan order replaces the earlier one.
             if (dist > best) continue;
             best = dist;
-            at = at2;
+            at = candidate;
             row = yy;
             found = true;
         }
