@@ -239,11 +239,11 @@ public partial class MapView : Node2D
         {
             Name = "Ground",
             TileSet = set,
-            ZIndex = -3000,
+            ZIndex = MirMap.DepthFloor,
         };
         AddChild(ground);
 
-        floor = new Node2D { Name = "Floor", ZIndex = -3000 };
+        floor = new Node2D { Name = "Floor", ZIndex = MirMap.DepthFloor };
         AddChild(floor);
 
         scenery = new Node2D { Name = "Scenery", YSortEnabled = false };
@@ -294,7 +294,7 @@ public partial class MapView : Node2D
         // depth origin is passed back in, so the split does not move.
         viewX = int.MinValue;
         if (x != int.MinValue)
-            Focus(x, y, MirMap.DepthOrigin * 32);
+            Focus(x, y, MirMap.DepthOrigin * MirMap.CellH);
     }
 
     /// Shows a numbered Mir map if its extracted bundle is present. The client stays
@@ -486,7 +486,7 @@ public partial class MapView : Node2D
     {
         // The depth split is the row under the seen point. Example: seenY 700 gives row 21, since
         // 700/32 = 21.9 floored.
-        int origin = Mathf.FloorToInt(seenY / 32f);
+        int origin = Mathf.FloorToInt(seenY / MirMap.CellH);
         bool shifted = origin != MirMap.DepthOrigin;
         MirMap.SetDepthOrigin(origin);
         // An unchanged window decodes nothing. Only the row depths move when the split shifts.
@@ -569,14 +569,14 @@ public partial class MapView : Node2D
     /// </summary>
     public Vector2 CellToWorld(int x, int y) =>
         mir != null && !InCave
-            ? new Vector2(x * 48, y * 32)
+            ? new Vector2(x * MirMap.CellW, y * MirMap.CellH)
             : ground.MapToLocal(new Vector2I(x, y));
 
     public Vector2I WorldToCell(Vector2 local) =>
         mir != null && !InCave
             ? new Vector2I(
-                Mathf.FloorToInt(local.X / 48f),
-                Mathf.FloorToInt(local.Y / 32f))
+                Mathf.FloorToInt(local.X / MirMap.CellW),
+                Mathf.FloorToInt(local.Y / MirMap.CellH))
             : ground.LocalToMap(local);
 
     public bool InBounds(int x, int y) =>
@@ -779,8 +779,8 @@ public partial class MapView : Node2D
         var view = GetViewport()?.GetVisibleRect().Size ?? new Vector2(1280, 720);
         // Example: a 1280x720 view gives spanX ceil(1280/1.25/48)*2 = 44 and spanY
         // ceil(720/1.25/32)*2 = 36.
-        spanX = Mathf.Max(16, Mathf.CeilToInt(view.X / 1.25f / 48f) * 2);
-        spanY = Mathf.Max(12, Mathf.CeilToInt(view.Y / 1.25f / 32f) * 2);
+        spanX = Mathf.Max(16, Mathf.CeilToInt(view.X / 1.25f / MirMap.CellW) * 2);
+        spanY = Mathf.Max(12, Mathf.CeilToInt(view.Y / 1.25f / MirMap.CellH) * 2);
         x0 = cx - spanX / 2;
         y0 = cy - spanY / 2;
     }
@@ -1087,17 +1087,17 @@ public partial class MapView : Node2D
 
         // A frame exactly one or two cells big is lay-flat ground; anything else
         // stands in the world.
-        bool cellSized = (frame.Width == 48 && frame.Height == 32)
+        bool cellSized = (frame.Width == MirMap.CellW && frame.Height == MirMap.CellH)
             || (frame.Width == 96 && frame.Height == 64);
         bool flat = layer == 0 || cellSized;
         // Flat layers keep their layer index as z, so back, middle and front stack in that order
         // within a row. Standing art all shares 7.
-        int z = flat ? layer : 7;
+        int z = flat ? layer : MirMap.DepthObject;
         var sprite = Rent(flat);
         sprite.Texture = frame.Texture;
         // What the art looks like is ArtOptions.SmoothMap.
         sprite.TextureFilter = soften ? CanvasItem.TextureFilterEnum.Linear : CanvasItem.TextureFilterEnum.Nearest;
-        sprite.Position = new Vector2(x * 48, y * 32);
+        sprite.Position = new Vector2(x * MirMap.CellW, y * MirMap.CellH);
         sprite.Visible = true;
         var row = flat ? FloorRow(y) : Row(y);
         if (flat)
@@ -1112,8 +1112,8 @@ public partial class MapView : Node2D
         {
             // The frame's bottom edge sits on the cell's bottom edge. Example: a 100-pixel-tall
             // tree gets an offset of -68, so it rises above its cell.
-            sprite.Offset = new Vector2(0, 32 - frame.Height);
-            sprite.ZIndex = 7;
+            sprite.Offset = new Vector2(0, MirMap.CellH - frame.Height);
+            sprite.ZIndex = MirMap.DepthObject;
             sprite.Scale = Vector2.One;
         }
 
@@ -1277,8 +1277,8 @@ public partial class MapView : Node2D
         var frame = MirLib.Open(MirLib.MapLibrary(library))?.Frame(image - 1);
         if (frame == null || !frame.HasFlame)
             return false;
-        float left = x * 48;
-        float bottom = (y + 1) * 32 - frame.Height;
+        float left = x * MirMap.CellW;
+        float bottom = (y + 1) * MirMap.CellH - frame.Height;
         at = new Vector2(left + frame.FlameX, bottom + frame.OpaqueY + 8f);
         return true;
     }
@@ -1307,7 +1307,7 @@ public partial class MapView : Node2D
         if (FindPost(x, y, 6, 14, false, out at, out row))
             return true;
         // With no fixture found, the flame sits centred on the cell, 28 pixels above its top.
-        at = new Vector2(x * 48 + 24f, y * 32 - 28f);
+        at = new Vector2(x * MirMap.CellW + 24f, y * MirMap.CellH - 28f);
         row = y;
         return false;
     }
@@ -1321,8 +1321,8 @@ public partial class MapView : Node2D
         row = y;
         bool found = false;
         // Braziers farther than 48 pixels, one cell's width, from the cell centre are never taken.
-        float best = 48f;
-        var cellCentre = new Vector2(x * 48 + 24f, y * 32 + 16f);
+        float best = MirMap.CellW;
+        var cellCentre = new Vector2(x * MirMap.CellW + 24f, y * MirMap.CellH + 16f);
         for (int dy = -reachY; dy <= reachY; dy++)
         for (int dx = -reachX; dx <= reachX; dx++)
         {
@@ -1339,8 +1339,8 @@ public partial class MapView : Node2D
             // Frames shorter than 8 pixels, or with fewer than 8 opaque rows, are passed over.
             if (frame == null || frame.Height < 8 || frame.OpaqueH < 8) continue;
 
-            float left = xx * 48;
-            float bottom = (yy + 1) * 32 - frame.Height;
+            float left = xx * MirMap.CellW;
+            float bottom = (yy + 1) * MirMap.CellH - frame.Height;
             var candidate = !townPost && frame.HasFlame
                 ? new Vector2(left + frame.FlameX, bottom + frame.OpaqueY + 8f)
                 : new Vector2(left + frame.OpaqueX + frame.OpaqueW * 0.5f, bottom + frame.OpaqueY + 8f);
