@@ -40,8 +40,8 @@ public partial class BladeSparks : Node2D
     /// </summary>
     public static (Vector2 tip, Vector2 outward) End(MirFrame frame, Vector2 face)
     {
-        var a = new Vector2((float)frame.EndAX, (float)frame.EndAY);
-        var b = new Vector2((float)frame.EndBX, (float)frame.EndBY);
+        var a = new Vector2(frame.EndAX, frame.EndAY);
+        var b = new Vector2(frame.EndBX, frame.EndBY);
         var worldA = new Vector2(frame.X + a.X, frame.Y + a.Y);
         var worldB = new Vector2(frame.X + b.X, frame.Y + b.Y);
         // The comparison is done on world positions, but the returned tip stays in the frame's own

@@ -312,8 +312,8 @@ internal sealed partial class EffectLayer : Node2D
             // A recorded bound smaller than 2 pixels on either side is ignored and the region or
             // texture is used instead.
             if (width >= 2 && height >= 2)
-                return new Rect2((float)(int)body.GetMeta("opaque_x"),
-                                 (float)(int)body.GetMeta("opaque_y"), width, height);
+                return new Rect2((int)body.GetMeta("opaque_x"),
+                                 (int)body.GetMeta("opaque_y"), width, height);
         }
         var region = body.RegionEnabled ? body.RegionRect.Size : body.Texture.GetSize();
         var offset = body.RegionEnabled ? body.RegionRect.Position : Vector2.Zero;

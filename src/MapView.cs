@@ -1251,7 +1251,7 @@ public partial class MapView : Node2D
         // same across redraws.
         torch.Phase = x * 0.37f + y * 0.21f;
         torch.Radius = radius;
-        torch.Flicker((float)Time.GetTicksMsec() / 1000f, nightAmount);
+        torch.Flicker(Time.GetTicksMsec() / 1000f, nightAmount);
         // Recorded so FillBowls can tell which braziers already have a flame.
         flameAt.Add(at);
     }

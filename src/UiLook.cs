@@ -26,7 +26,7 @@ public static class UiLook
         var cfg = new ConfigFile();
         if (cfg.Load("user://ui_look.cfg") != Error.Ok) return;
         // Saved values are clamped as well, so a hand-edited file cannot go below 0.35 or above 1.
-        panelOpacity = Mathf.Clamp((float)(float)cfg.GetValue("look", "panel_opacity", 0.78f), 0.35f, 1f);
+        panelOpacity = Mathf.Clamp((float)cfg.GetValue("look", "panel_opacity", 0.78f), 0.35f, 1f);
         approachRun = (bool)cfg.GetValue("look", "approach_run", true);
     }
 
