@@ -46,7 +46,7 @@ public partial class MapBeacon : Node2D
     public override void _Process(double delta)
     {
         // depth by the pin's own world row
-        int row = Mathf.FloorToInt(Position.Y / 32f);
+        int row = Mathf.FloorToInt(Position.Y / MirMap.CellH);
         ZIndex = MirMap.DepthAt(row, 15);
     }
 

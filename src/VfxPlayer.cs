@@ -48,7 +48,7 @@ public partial class VfxPlayer : Node2D
 		// 3 or more on the top layer (15). The row is the foot Y over 32, so a foot at Y 100 sorts
 		// with row 3.
 		int layer = lift <= 0 ? 5 : lift >= 3 ? 15 : 13;
-		node.ZIndex = MirMap.DepthAt(Mathf.FloorToInt(feet.Y / 32f), layer);
+		node.ZIndex = MirMap.DepthAt(Mathf.FloorToInt(feet.Y / MirMap.CellH), layer);
 	}
 
 	// Register a transient effect node with the current batch so it is freed with it
