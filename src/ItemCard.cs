@@ -168,13 +168,12 @@ public partial class ItemCard : PanelContainer
 
     private static Control Rule(Color color)
     {
-        ColorRect rule = new ColorRect
+        return new ColorRect
         {
             Color = new Color(color.R, color.G, color.B, 0.55f),
             CustomMinimumSize = new Vector2(0f, 1f),
             MouseFilter = MouseFilterEnum.Ignore,
         };
-        return rule;
     }
 
     private static Control Pair(string name, string value, int size, Color valueColor)
