@@ -93,10 +93,10 @@ public static class LinkBook
         // Set before reading so a missing or empty file is tried once only; every later call sees
         // the empty tables rather than retrying.
         loaded = true;
-        var f = FileAccess.Open("res://data/links.json", FileAccess.ModeFlags.Read);
-        if (f == null) return;
-        var text = f.GetAsText();
-        f.Close();
+        var file = FileAccess.Open("res://data/links.json", FileAccess.ModeFlags.Read);
+        if (file == null) return;
+        var text = file.GetAsText();
+        file.Close();
         var opt = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         var book = JsonSerializer.Deserialize<BookFile>(text, opt);
         if (book == null) return;
@@ -178,11 +178,11 @@ public static class LinkBook
             named.Add((p.id, label));
         }
 
-        var after = new Dictionary<string, int>();
+        var labelCounts = new Dictionary<string, int>();
         foreach (var p in named)
         {
-            after.TryGetValue(p.label, out var c);
-            after[p.label] = c + 1;
+            labelCounts.TryGetValue(p.label, out var c);
+            labelCounts[p.label] = c + 1;
         }
 
         // Numbering follows ordinal id order, so the map with the smallest id keeps the bare label
@@ -193,7 +193,7 @@ public static class LinkBook
         foreach (var p in named)
         {
             var label = p.label;
-            if (after[p.label] > 1)
+            if (labelCounts[p.label] > 1)
             {
                 seen.TryGetValue(p.label, out var n);
                 n++;

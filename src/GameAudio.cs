@@ -58,10 +58,10 @@ public partial class GameAudio : Node
     {
         // Running adds 2 and the right foot adds 1 to the ground's base, e.g. hard running right
         // foot gives 10008.
-        int base_ = hard
+        int index = hard
             ? (running ? (rightFoot ? 10008 : 10007) : (rightFoot ? 10006 : 10005))
             : (running ? (rightFoot ? 10004 : 10003) : (rightFoot ? 10002 : 10001));
-        inst?.PlayStep(base_);
+        inst?.PlayStep(index);
     }
 
     /// <summary>
@@ -153,25 +153,25 @@ public partial class GameAudio : Node
     private static AudioStreamWav LoadWav(string path)
     {
         if (!File.Exists(path)) return null;
-        byte[] b = File.ReadAllBytes(path);
+        byte[] bytes = File.ReadAllBytes(path);
         // Checks only "RI" of the RIFF tag; 44 bytes is the smallest canonical PCM header.
-        if (b.Length < 44 || b[0] != 0x52 || b[1] != 0x49) return null; // RIFF
+        if (bytes.Length < 44 || bytes[0] != 0x52 || bytes[1] != 0x49) return null; // RIFF
 
         // Defaults apply when no fmt chunk comes before data.
         int channels = 1, rate = 44100, bits = 16;
         int dataPos = -1, dataSize = 0;
         int pos = 12;
-        while (pos + 8 <= b.Length)
+        while (pos + 8 <= bytes.Length)
         {
-            string id  = System.Text.Encoding.ASCII.GetString(b, pos, 4);
-            int    size = BitConverter.ToInt32(b, pos + 4);
+            string id  = System.Text.Encoding.ASCII.GetString(bytes, pos, 4);
+            int    size = BitConverter.ToInt32(bytes, pos + 4);
             if (size < 0) break;
             int    body = pos + 8;
-            if (id == "fmt " && size >= 16 && body + 16 <= b.Length)
+            if (id == "fmt " && size >= 16 && body + 16 <= bytes.Length)
             {
-                channels = BitConverter.ToInt16(b, body + 2);
-                rate     = BitConverter.ToInt32(b, body + 4);
-                bits     = BitConverter.ToInt16(b, body + 14);
+                channels = BitConverter.ToInt16(bytes, body + 2);
+                rate     = BitConverter.ToInt32(bytes, body + 4);
+                bits     = BitConverter.ToInt16(bytes, body + 14);
             }
             else if (id == "data")
             {
@@ -184,9 +184,9 @@ public partial class GameAudio : Node
         }
         // Any sample width except 16 bits is rejected, as is a data chunk running past the end of
         // the file.
-        if (dataPos < 0 || bits != 16 || dataPos + dataSize > b.Length) return null;
+        if (dataPos < 0 || bits != 16 || dataPos + dataSize > bytes.Length) return null;
         var pcm = new byte[dataSize];
-        Buffer.BlockCopy(b, dataPos, pcm, 0, dataSize);
+        Buffer.BlockCopy(bytes, dataPos, pcm, 0, dataSize);
         return new AudioStreamWav
         {
             Format = AudioStreamWav.FormatEnum.Format16Bits,

@@ -58,16 +58,16 @@ public static class Patcher
 			int fetched = 0;
 			foreach (string line in lines)
 			{
-				string[] f = line.Split('\t');
-				current = f[0];
-				string path = Path.Combine(root, f[0]);
-				long size = long.Parse(f[1]);
-				if (!Same(path, size, f[2]))
+				string[] fields = line.Split('\t');
+				current = fields[0];
+				string path = Path.Combine(root, fields[0]);
+				long size = long.Parse(fields[1]);
+				if (!Same(path, size, fields[2]))
 				{
-					lock (gate) { view.FileName = f[0]; view.FileBytes = 0; view.FileSize = size; }
-					await Fetch(new Uri(source, f[0]), path);
+					lock (gate) { view.FileName = fields[0]; view.FileBytes = 0; view.FileSize = size; }
+					await Fetch(new Uri(source, fields[0]), path);
 					fetched++;
-					if (f.Length > 3 && f[3] == "program") lock (gate) view.Restart = true;
+					if (fields.Length > 3 && fields[3] == "program") lock (gate) view.Restart = true;
 				}
 				lock (gate) { view.Step++; view.FileSize = 0; }
 			}
