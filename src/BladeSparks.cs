@@ -24,7 +24,7 @@ public partial class BladeSparks : Node2D
     private static readonly CanvasItemMaterial Additive = new() { BlendMode = CanvasItemMaterial.BlendModeEnum.Add };
 
     /// <summary>What is on show, so the colour ramp is only rebuilt when it changes rather than every frame.</summary>
-    private string shown = "\0";
+    private string shownElement = "\0";
 
     public static BladeSparks Make(bool bold)
     {
@@ -90,9 +90,9 @@ public partial class BladeSparks : Node2D
         if (!on) return;
 
         // One element has one colour, so the ramps are only rebuilt when the element changes.
-        if (element != shown)
+        if (element != shownElement)
         {
-            shown = element;
+            shownElement = element;
             var tint = VfxPlayer.ElementColor(element.Length == 0 ? "fire" : element);
             Texture2D ramp = ShadeRamp(tint);
             // Both layers share one ramp texture; the particles themselves are white, so the ramp

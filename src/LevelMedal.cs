@@ -53,13 +53,13 @@ public partial class LevelMedal : Control
         var c = Size * 0.5f;
         // The disc is 31% of the shorter side, so it fits inside the square art; at d = 40 it is
         // 12.4px.
-        float rO = d * 0.31f;
+        float discRadius = d * 0.31f;
 
         // the round stone disc with its shadow, and a faint inner gold glint
-        DrawCircle(c + new Vector2(0f, 1.5f), rO + 1.5f, new Color(0f, 0f, 0f, 0.5f));
+        DrawCircle(c + new Vector2(0f, 1.5f), discRadius + 1.5f, new Color(0f, 0f, 0f, 0.5f));
         // Drawn before the art so the disc shows through any transparent centre in the texture.
-        DrawCircle(c, rO, new Color(0.05f, 0.04f, 0.035f, 0.98f));
-        DrawArc(c, rO - 1.5f, 0f, Mathf.Tau, 48, new Color(0.9f, 0.72f, 0.38f, 0.3f), 1f, true);
+        DrawCircle(c, discRadius, new Color(0.05f, 0.04f, 0.035f, 0.98f));
+        DrawArc(c, discRadius - 1.5f, 0f, Mathf.Tau, 48, new Color(0.9f, 0.72f, 0.38f, 0.3f), 1f, true);
 
         // the medal art fills the square medal rect
         if (art != null)
@@ -67,10 +67,10 @@ public partial class LevelMedal : Control
         else
         {
             // code-drawn fallback if HudArt.LevelMedal is missing: bronze ring + gold ring
-            DrawArc(c, rO + 1, 0f, Mathf.Tau, 48, new Color(0.36f, 0.26f, 0.12f), 3f, true);
+            DrawArc(c, discRadius + 1, 0f, Mathf.Tau, 48, new Color(0.36f, 0.26f, 0.12f), 3f, true);
             // The gold line goes on the same radius after the wider bronze line so bronze shows on
             // both sides of it.
-            DrawArc(c, rO + 1, 0f, Mathf.Tau, 48, new Color(0.88f, 0.70f, 0.36f), 1.2f, true);
+            DrawArc(c, discRadius + 1, 0f, Mathf.Tau, 48, new Color(0.88f, 0.70f, 0.36f), 1.2f, true);
         }
     }
 }

@@ -35,22 +35,22 @@ static class MapGlyph
         // Without a font the marker is skipped entirely rather than drawn as a bare disc.
         if (font == null) return;
         // The badge is raised 8 px so it sits above the entity glyph drawn at the same point.
-        Vector2 b = at + new Vector2(0, -8);
-        item.DrawCircle(b, 13, new Color(0, 0, 0, 0.95f));
-        item.DrawCircle(b, 11, new Color(0.08f, 0.06f, 0.03f));
-        item.DrawArc(b, 10.2f, 0, Mathf.Tau, 20, col, 2.2f, true);
+        Vector2 badge = at + new Vector2(0, -8);
+        item.DrawCircle(badge, 13, new Color(0, 0, 0, 0.95f));
+        item.DrawCircle(badge, 11, new Color(0.08f, 0.06f, 0.03f));
+        item.DrawArc(badge, 10.2f, 0, Mathf.Tau, 20, col, 2.2f, true);
         float w = font.GetStringSize(bang, HorizontalAlignment.Left, -1, 18).X;
         float asc = font.GetAscent(18);
         // Centres the glyph horizontally; asc * 0.32 lowers the baseline so the glyph sits roughly
         // in the middle of the 11 px disc.
-        Vector2 pos = b + new Vector2(-w * 0.5f, asc * 0.32f);
-        Color o = new(0, 0, 0, 1);
+        Vector2 pos = badge + new Vector2(-w * 0.5f, asc * 0.32f);
+        Color outline = new(0, 0, 0, 1);
         // Four copies offset by one pixel in black form an outline, and the coloured copy is drawn
         // last so it lands on top.
-        item.DrawString(font, pos + new Vector2(-1, 0), bang, HorizontalAlignment.Left, -1, 18, o);
-        item.DrawString(font, pos + new Vector2(1, 0), bang, HorizontalAlignment.Left, -1, 18, o);
-        item.DrawString(font, pos + new Vector2(0, -1), bang, HorizontalAlignment.Left, -1, 18, o);
-        item.DrawString(font, pos + new Vector2(0, 1), bang, HorizontalAlignment.Left, -1, 18, o);
+        item.DrawString(font, pos + new Vector2(-1, 0), bang, HorizontalAlignment.Left, -1, 18, outline);
+        item.DrawString(font, pos + new Vector2(1, 0), bang, HorizontalAlignment.Left, -1, 18, outline);
+        item.DrawString(font, pos + new Vector2(0, -1), bang, HorizontalAlignment.Left, -1, 18, outline);
+        item.DrawString(font, pos + new Vector2(0, 1), bang, HorizontalAlignment.Left, -1, 18, outline);
         item.DrawString(font, pos, bang, HorizontalAlignment.Left, -1, 18, col);
     }
 

@@ -121,22 +121,22 @@ public partial class NpcDialog : PlatePanel
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
         };
         box.AddChild(scroll);
-        var page = new VBoxContainer
+        var content = new VBoxContainer
         {
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        page.AddThemeConstantOverride("separation", 8);
-        scroll.AddChild(page);
+        content.AddThemeConstantOverride("separation", 8);
+        scroll.AddChild(content);
 
         lines = new VBoxContainer();
         lines.AddThemeConstantOverride("separation", 4);
         lines.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        page.AddChild(lines);
+        content.AddChild(lines);
 
         goods = new VBoxContainer();
         goods.AddThemeConstantOverride("separation", 4);
         goods.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        page.AddChild(goods);
+        content.AddChild(goods);
     }
 
     public void Show(NpcPage page, int portraitIndex)

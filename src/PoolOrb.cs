@@ -23,7 +23,7 @@ public partial class PoolOrb : Control
     private ShaderMaterial liquidMaterial;
     private TextureRect bezel;
     private Label count;
-    private Label most;
+    private Label maxLabel;
 
     public Color Fill
     {
@@ -80,17 +80,17 @@ public partial class PoolOrb : Control
         count.AddThemeConstantOverride("outline_size", 3);
         AddChild(count);
 
-        most = new Label
+        maxLabel = new Label
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
             MouseFilter = MouseFilterEnum.Ignore,
         };
-        most.AddThemeFontSizeOverride("font_size", 11);
-        most.AddThemeColorOverride("font_color", new Color(0.86f, 0.82f, 0.76f, 0.9f));
-        most.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.85f));
-        most.AddThemeConstantOverride("outline_size", 2);
-        AddChild(most);
+        maxLabel.AddThemeFontSizeOverride("font_size", 11);
+        maxLabel.AddThemeColorOverride("font_color", new Color(0.86f, 0.82f, 0.76f, 0.9f));
+        maxLabel.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.85f));
+        maxLabel.AddThemeConstantOverride("outline_size", 2);
+        AddChild(maxLabel);
 
         // Layout depends on Size, so children are repositioned on every resize rather than once.
         Resized += Arrange;
@@ -120,7 +120,7 @@ public partial class PoolOrb : Control
             Mathf.Clamp((0.3f - ratio) / 0.2f, 0f, 1f));
         count.Text = amount.ToString();
         // With no maximum the lower label is left blank rather than showing 0.
-        most.Text = cap > 0 ? cap.ToString() : "";
+        maxLabel.Text = cap > 0 ? cap.ToString() : "";
         QueueRedraw();
     }
 
@@ -165,8 +165,8 @@ public partial class PoolOrb : Control
         // half a pool radius tall.
         count.Position = new Vector2(mid.X - pool, mid.Y - pool * 0.5f - 4f);
         count.Size = new Vector2(pool * 2f, pool * 0.5f);
-        most.Position = new Vector2(mid.X - pool, mid.Y + 1f);
-        most.Size = new Vector2(pool * 2f, pool * 0.5f);
+        maxLabel.Position = new Vector2(mid.X - pool, mid.Y + 1f);
+        maxLabel.Size = new Vector2(pool * 2f, pool * 0.5f);
     }
 
     public override void _Draw()

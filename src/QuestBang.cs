@@ -48,13 +48,13 @@ public partial class QuestBang : Node2D
 		var outline = new Color(0, 0, 0, 1f);
 		// Dividing by the device scale keeps the outline near 1.5 physical pixels, so at scale 2
 		// each offset is 0.75.
-		float o = 1.5f / device;
+		float outlineStep = 1.5f / device;
 		// Eight offset copies in black form the outline; the centre copy is skipped and drawn last
 		// in colour on top.
 		for (int ox = -1; ox <= 1; ox++)
 			for (int oy = -1; oy <= 1; oy++)
 				if (ox != 0 || oy != 0)
-					DrawString(font, baseline + new Vector2(ox * o, oy * o), glyph, HorizontalAlignment.Left, -1, fontSize, outline,
+					DrawString(font, baseline + new Vector2(ox * outlineStep, oy * outlineStep), glyph, HorizontalAlignment.Left, -1, fontSize, outline,
 						TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction.Auto, TextServer.Orientation.Horizontal, device);
 		DrawString(font, baseline, glyph, HorizontalAlignment.Left, -1, fontSize, col,
 			TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction.Auto, TextServer.Orientation.Horizontal, device);

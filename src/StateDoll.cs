@@ -14,7 +14,7 @@ public partial class StateDoll : Node2D
     Sprite2D hair;
     Sprite2D pants;
     Sprite2D body;
-    MirLib state, pages;
+    MirLib stateItems, pages;
     bool female, assassin;
     bool pageArt;
 
@@ -29,7 +29,7 @@ public partial class StateDoll : Node2D
 
     public override void _Ready()
     {
-        state = MirLib.Open("Stateitem.mir");
+        stateItems = MirLib.Open("Stateitem.mir");
         pages = MirLib.Open("Prguse.mir");
         body = new Sprite2D { Centered = false, Name = "Body", ZIndex = -3, Visible = true,
             TextureFilter = CanvasItem.TextureFilterEnum.Linear,
@@ -117,12 +117,12 @@ public partial class StateDoll : Node2D
     {
         // Armour draws the set item's own Stateitem.mir frame, else the robe
         // when dressed. The caller resolves the image from its page table.
-        int armour = armourImage > 0 ? armourImage : (dress ? DressImage : 0);
+        int armourIndex = armourImage > 0 ? armourImage : (dress ? DressImage : 0);
         // Weapon frames live in Stateitem.mir (30 = wooden, 57 = dragon).
-        int weapon = weaponImage > 0 ? weaponImage : WeaponImage(weaponId);
+        int weaponIndex = weaponImage > 0 ? weaponImage : WeaponImage(weaponId);
         // Armour and weapon each hide themselves when their image resolves to 0.
-        Place(this.armour, Picture(armour));
-        AimGlow(Place(this.weapon, Picture(weapon)));
+        Place(this.armour, Picture(armourIndex));
+        AimGlow(Place(this.weapon, Picture(weaponIndex)));
         // The legs only stand in when the body art is missing.
         if (body != null) body.Visible = body.Texture != null;
         // The pants show only when there is no body art, so the legs never draw over the body
@@ -180,7 +180,7 @@ public partial class StateDoll : Node2D
     /// re-aim the glow.</summary>
     MirFrame Place(Sprite2D sprite, int image)
     {
-        var frame = image > 0 ? state?.Frame(image) : null;
+        var frame = image > 0 ? stateItems?.Frame(image) : null;
         // A missing sprite or frame hides the piece and returns null, so AimGlow leaves the sparks
         // and tip where they were.
         if (sprite == null || frame == null) { if (sprite != null) sprite.Visible = false; return null; }
