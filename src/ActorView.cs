@@ -327,6 +327,15 @@ public partial class ActorView : Node2D
         PlaySwing(direction, action);
     }
 
+    // The swing queued mid-step, with the library action it came with (the default attack for
+    // PlayAttack's).
+    private void PlayQueuedAttack()
+    {
+        int direction = queuedAttackDir;
+        queuedAttackDir = -1;
+        PlayLibAttack(direction, pendingAction);
+    }
+
     private void PlaySwing(int direction, int action)
     {
         attackAction = action;
@@ -734,15 +743,7 @@ public partial class ActorView : Node2D
             StepChase();
             if (walking) return;
         }
-        if (queuedAttackDir >= 0)
-        {
-            int queuedDir = queuedAttackDir;
-            int queuedAction = pendingAction;
-            queuedAttackDir = -1;
-            pendingAction = ActAttack;
-            if (queuedAction != ActAttack) PlayLibAttack(queuedDir, queuedAction);
-            else PlayAttack(queuedDir);
-        }
+        if (queuedAttackDir >= 0) PlayQueuedAttack();
         else if (castQueued)
         {
             PlayCast();
@@ -759,15 +760,7 @@ public partial class ActorView : Node2D
         if (stepX == 0 && stepY == 0)
         {
             chasing = false;
-            if (queuedAttackDir >= 0)
-            {
-                int queuedDir = queuedAttackDir;
-                int queuedAction = pendingAction;
-                queuedAttackDir = -1;
-                pendingAction = ActAttack;
-                if (queuedAction != ActAttack) PlayLibAttack(queuedDir, queuedAction);
-                else PlayAttack(queuedDir);
-            }
+            if (queuedAttackDir >= 0) PlayQueuedAttack();
             return;
         }
         int ax = Math.Abs(dx);
