@@ -71,6 +71,8 @@ public class StartTests
 		File.WriteAllText(project, File.ReadAllText(project).Replace("127.0.0.1:7401", "127.0.0.1:9"));
 		string screen = game.Launch().Screen();
 		Assert.Contains("Could not get the list of game files.", screen);
-		Assert.Contains("[Updating…] (disabled)", screen);
+		// The button reads "Updating…" once a frame has shown the check running; a check that fails
+		// before the first frame leaves its caption as it was. Either way it stays locked.
+		Assert.Matches(@"\[(Updating…|Sign in)\] \(disabled\)", screen);
 	}
 }
