@@ -440,7 +440,7 @@ public partial class Hud : CanvasLayer
 	{
 		if (accountEdit == null || passwordEdit == null || rememberLogin == null) return;
 		var cfg = new ConfigFile();
-		if (cfg.Load("user://login.cfg") != Error.Ok) return;
+		if (cfg.LoadEncryptedPass("user://login.cfg", OS.GetUniqueId()) != Error.Ok) return;
 		bool remember = cfg.GetValue("login", "remember", false).AsBool();
 		rememberLogin.ButtonPressed = remember;
 		if (hostEdit != null) hostEdit.Text = OS.HasFeature("editor") ? "127.0.0.1:7400" : "play.example:7400";
@@ -458,12 +458,13 @@ public partial class Hud : CanvasLayer
 
 	// Writes or clears the memory to match what is on screen. Nothing is kept under an
 	// account other than the one in the boxes, so switching accounts cannot drag the
-	// previous account's password along with it.
+	// previous account's password along with it. The file is encrypted with this machine's
+	// id, so the password is never on disk in clear text.
 	void SaveLoginMemory()
 	{
 		if (rememberLogin == null) return;
 		var cfg = new ConfigFile();
-		cfg.Load("user://login.cfg");
+		cfg.LoadEncryptedPass("user://login.cfg", OS.GetUniqueId());
 		bool remember = rememberLogin.ButtonPressed;
 		cfg.SetValue("login", "remember", remember);
 		if (remember)
@@ -477,7 +478,7 @@ public partial class Hud : CanvasLayer
 			cfg.SetValue("login", "account", "");
 			cfg.SetValue("login", "password", "");
 		}
-		cfg.Save("user://login.cfg");
+		cfg.SaveEncryptedPass("user://login.cfg", OS.GetUniqueId());
 	}
 
 	Control BuildNews()

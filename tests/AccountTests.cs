@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -27,6 +28,8 @@ public class AccountTests
 		game.Driver.Press("Remember me");
 		game.Account("Create account", "cid", "pw3");
 		Assert.True(game.Shows("cid (player)"));
+		// The password is remembered, but never kept in clear text.
+		Assert.DoesNotContain("pw3", File.ReadAllText(Path.Combine(game.User, "login.cfg")));
 		string screen = game.Launch().Screen();
 		Assert.Contains("{account name|cid}", screen);
 		Assert.Contains("{password|***}", screen);

@@ -3,7 +3,7 @@ using System;
 
 namespace Godot;
 
-public enum Error { Ok = 0, Failed = 1, FileNotFound = 7, ParseError = 43 }
+public enum Error { Ok = 0, Failed = 1, FileNotFound = 7, FileCorrupt = 16, ParseError = 43 }
 
 public enum HorizontalAlignment { Left = 0, Center = 1, Right = 2 }
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Godot;
@@ -81,6 +82,34 @@ public partial class ConfigFile : RefCounted
 
 	public Error Save(string path)
 	{
+		File.WriteAllText(ProjectSettings.GlobalizePath(path), Text());
+		return Error.Ok;
+	}
+
+	/// <summary>The same text, AES-encrypted under a key made from <paramref name="pass"/> (a fresh IV first).</summary>
+	public Error SaveEncryptedPass(string path, string pass)
+	{
+		using var aes = Aes.Create();
+		aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(pass));
+		var body = aes.EncryptCbc(Encoding.UTF8.GetBytes(Text()), aes.IV);
+		File.WriteAllBytes(ProjectSettings.GlobalizePath(path), [.. aes.IV, .. body]);
+		return Error.Ok;
+	}
+
+	public Error LoadEncryptedPass(string path, string pass)
+	{
+		var file = ProjectSettings.GlobalizePath(path);
+		if (!File.Exists(file)) return Error.FileNotFound;
+		var data = File.ReadAllBytes(file);
+		if (data.Length < 32) return Error.FileCorrupt;
+		using var aes = Aes.Create();
+		aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(pass));
+		try { return Parse(Encoding.UTF8.GetString(aes.DecryptCbc(data[16..], data[..16]))); }
+		catch (CryptographicException) { return Error.FileCorrupt; }
+	}
+
+	private string Text()
+	{
 		var text = new StringBuilder();
 		foreach (var (section, keys) in sections)
 		{
@@ -91,15 +120,17 @@ public partial class ConfigFile : RefCounted
 					? "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" : value.AsString()).Append('\n');
 			}
 		}
-		File.WriteAllText(ProjectSettings.GlobalizePath(path), text.ToString());
-		return Error.Ok;
+		return text.ToString();
 	}
 
 	public Error Load(string path)
 	{
 		var file = ProjectSettings.GlobalizePath(path);
-		if (!File.Exists(file)) return Error.FileNotFound;
-		var t = File.ReadAllText(file);
+		return File.Exists(file) ? Parse(File.ReadAllText(file)) : Error.FileNotFound;
+	}
+
+	private Error Parse(string t)
+	{
 		var section = "";
 		for (int i = 0; i < t.Length;)
 		{

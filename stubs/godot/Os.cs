@@ -54,6 +54,7 @@ public static class OS
 
 	public static int CreateInstance(string[] arguments) => -1;
 	public static string GetExecutablePath() => Environment.ProcessPath ?? "";
+	public static string GetUniqueId() => Environment.MachineName;
 
 	public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
 }
