@@ -89,8 +89,7 @@ public partial class ConfigFile : RefCounted
 	/// <summary>The same text, AES-encrypted under a key made from <paramref name="pass"/> (a fresh IV first).</summary>
 	public Error SaveEncryptedPass(string path, string pass)
 	{
-		using var aes = Aes.Create();
-		aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(pass));
+		using var aes = Cipher(pass);
 		var body = aes.EncryptCbc(Encoding.UTF8.GetBytes(Text()), aes.IV);
 		File.WriteAllBytes(ProjectSettings.GlobalizePath(path), [.. aes.IV, .. body]);
 		return Error.Ok;
@@ -102,10 +101,16 @@ public partial class ConfigFile : RefCounted
 		if (!File.Exists(file)) return Error.FileNotFound;
 		var data = File.ReadAllBytes(file);
 		if (data.Length < 32) return Error.FileCorrupt;
-		using var aes = Aes.Create();
-		aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(pass));
+		using var aes = Cipher(pass);
 		try { return Parse(Encoding.UTF8.GetString(aes.DecryptCbc(data[16..], data[..16]))); }
 		catch (CryptographicException) { return Error.FileCorrupt; }
+	}
+
+	private static Aes Cipher(string pass)
+	{
+		var aes = Aes.Create();
+		aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(pass));
+		return aes;
 	}
 
 	private string Text()
